@@ -1,0 +1,795 @@
+using BepInEx;
+using HarmonyLib;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.AI;
+
+namespace MuckReforged;
+
+internal static partial class CaveNetwork
+{
+	private enum CaveSurfaceKind
+	{
+		Floor,
+		Wall,
+		Ceiling
+	}
+
+	private enum OreTier
+	{
+		Stone,
+		Coal,
+		Iron,
+		Gold,
+		Mithril,
+		Adamantite,
+		Obamium,
+		Ruby,
+		Unknown
+	}
+
+	private struct WaterColliderState
+	{
+		internal bool Enabled;
+	}
+
+	private struct WaterRendererState
+	{
+		internal bool Enabled;
+
+		internal bool ForceRenderingOff;
+	}
+}
+
+[HarmonyPatch(typeof(ChestManager), "RemoveChest")]
+internal static class GeneratedTreasureRemovalPatch
+{
+	private static void Prefix(ChestManager __instance, int chestId)
+	{
+		Chest chest;
+		GameObject value;
+		if (__instance?.chests == null || !__instance.chests.TryGetValue(chestId, out chest) || (UnityEngine.Object)(object)chest == (UnityEngine.Object)null || ResourceManager.Instance?.list == null || !ResourceManager.Instance.list.TryGetValue(chestId, out value) || ResourceManager.Instance.builds?.ContainsKey(chestId) == true || (UnityEngine.Object)(object)value == (UnityEngine.Object)null || (UnityEngine.Object)(object)value.GetComponentInChildren<Chest>(true) != (UnityEngine.Object)(object)chest)
+		{
+			return;
+		}
+		if (LocalClient.serverOwner)
+		{
+			RunSaveService.TrackRemovedResource(chestId);
+		}
+		BiomeExpansion.NoteRemoved(chestId);
+		ResourceManager.Instance.list.Remove(chestId);
+	}
+}
+
+internal sealed class CaveEncounterIdentity : MonoBehaviour, SharedObject
+{
+	private int id;
+
+	public void SetId(int value)
+	{
+		id = value;
+	}
+
+	public int GetId()
+	{
+		return id;
+	}
+}
+
+internal sealed class CaveGuardDefeatMarker : MonoBehaviour
+{
+	internal int EncounterId = -1;
+}
+
+[HarmonyPatch(typeof(HitableMob), "OnKill")]
+internal static class CaveGuardDefeatSavePatch
+{
+	private static void Prefix(HitableMob __instance)
+	{
+		CaveGuardDefeatMarker component = ((Component)__instance)?.GetComponent<CaveGuardDefeatMarker>();
+		if (LocalClient.serverOwner && (UnityEngine.Object)(object)component != (UnityEngine.Object)null && component.EncounterId >= 0)
+		{
+			RunSaveService.TrackRemovedResource(component.EncounterId);
+		}
+	}
+}
+
+internal sealed class CaveGroundMobMotor : MonoBehaviour
+{
+	private Mob mob;
+
+	private Vector3 destination;
+
+	private bool hasDestination;
+
+	private int groundMask;
+
+	private Vector3 knockbackVelocity;
+
+	private float knockbackUntil;
+
+	private bool motorKnocked;
+
+	private int routeIndex;
+
+	private Vector3 routeTarget;
+
+	private float nextRouteRefresh;
+
+	private float nextTargetRefresh;
+
+	private float nextStuckRebuild;
+
+	private Vector3 lastRemotePosition;
+
+	private Vector3 remoteCorrection;
+
+	private float nextHostSync;
+
+	private Vector3 lastSyncedPosition;
+
+	private const float HostSyncInterval = 0.5f;
+
+	private const float SnapDistance = 10f;
+
+	private readonly RaycastHit[] groundHits = new RaycastHit[16];
+
+	private readonly List<Vector3> route = new List<Vector3>();
+
+	private void Awake()
+	{
+		mob = ((Component)this).GetComponent<Mob>();
+		lastRemotePosition = ((Component)this).transform.position;
+		int num = LayerMask.NameToLayer("Ground");
+		groundMask = ((num >= 0) ? (1 << num) : (-5));
+		if ((UnityEngine.Object)(object)mob?.agent != (UnityEngine.Object)null)
+		{
+			mob.agent.updatePosition = false;
+			mob.agent.updateRotation = false;
+		}
+	}
+
+	internal void SetDestination(Vector3 value)
+	{
+		destination = value;
+		hasDestination = true;
+		if (Time.time < nextRouteRefresh && routeIndex < route.Count && (value - routeTarget).sqrMagnitude < 36f)
+		{
+			return;
+		}
+		nextRouteRefresh = Time.time + 1.25f;
+		routeTarget = value;
+		routeIndex = 0;
+		hasDestination = CaveNetwork.TryBuildNavigationRoute(((Component)this).transform.position, value, route);
+	}
+
+	internal void ApplyKnockback(Vector3 value)
+	{
+		Vector3 vector = new Vector3(value.x, 0f, value.z);
+		if (!(vector.sqrMagnitude < 0.01f))
+		{
+			knockbackVelocity = vector.normalized * SnapDistance;
+			knockbackUntil = Time.time + 0.75f;
+			motorKnocked = true;
+			if ((UnityEngine.Object)(object)mob != (UnityEngine.Object)null)
+			{
+				mob.knocked = true;
+			}
+			if ((UnityEngine.Object)(object)mob?.animator != (UnityEngine.Object)null)
+			{
+				mob.animator.SetBool("Knockback", true);
+			}
+		}
+	}
+
+	internal void ReceiveRemotePosition(Vector3 position)
+	{
+		Vector3 vector = position - ((Component)this).transform.position;
+		if (vector.sqrMagnitude > 100f)
+		{
+			((Component)this).transform.position = position;
+			remoteCorrection = Vector3.zero;
+			lastRemotePosition = position;
+		}
+		else
+		{
+			remoteCorrection = vector;
+		}
+	}
+
+	private void Update()
+	{
+		if (!((UnityEngine.Object)(object)mob == (UnityEngine.Object)null) && CaveNetwork.IsInside(((Component)this).transform.position))
+		{
+			if (!LocalClient.serverOwner)
+			{
+				ClientUpdate();
+			}
+			else if (!RunSaveService.RestoreBlocked && CaveNetwork.BuildResult.State == CaveBuildState.Passed)
+			{
+				if (Time.time >= nextHostSync)
+				{
+					nextHostSync = Time.time + 0.5f;
+					if ((((Component)this).transform.position - lastSyncedPosition).sqrMagnitude > 0.04f)
+					{
+						lastSyncedPosition = ((Component)this).transform.position;
+						try
+						{
+							ServerSend.MobMove(mob.GetId(), ((Component)this).transform.position);
+						}
+						catch (Exception ex)
+						{
+							Plugin.Log.LogDebug((object)("Cave mob sync skipped: " + ex.Message));
+						}
+					}
+				}
+				Simulate();
+			}
+		}
+	}
+
+	private void ClientUpdate()
+	{
+		Vector3 position = ((Component)this).transform.position;
+		if (CaveNetwork.BuildResult.State == CaveBuildState.Passed)
+		{
+			Simulate();
+		}
+		if (remoteCorrection.sqrMagnitude > 0.0001f)
+		{
+			Vector3 vector = remoteCorrection * Mathf.Clamp01(Time.deltaTime * 6f);
+			((Component)this).transform.position += vector;
+			remoteCorrection -= vector;
+		}
+		Vector3 velocity = (((Component)this).transform.position - position) / Mathf.Max(Time.deltaTime, 0.001f);
+		velocity.y = 0f;
+		SetVelocity(velocity);
+		lastRemotePosition = ((Component)this).transform.position;
+	}
+
+	private void Simulate()
+	{
+		if ((UnityEngine.Object)(object)mob.target != (UnityEngine.Object)null && Time.time >= nextTargetRefresh)
+		{
+			nextTargetRefresh = Time.time + 0.35f;
+			SetDestination(mob.target.position);
+		}
+		if (motorKnocked)
+		{
+			if (Time.time < knockbackUntil)
+			{
+				float num = knockbackVelocity.magnitude * Time.deltaTime;
+				Vector3 next;
+				if (TryStep(knockbackVelocity.normalized, num, out next))
+				{
+					((Component)this).transform.position = next;
+				}
+				knockbackVelocity = Vector3.Lerp(knockbackVelocity, Vector3.zero, Time.deltaTime * 4.5f);
+				SetVelocity(knockbackVelocity);
+				return;
+			}
+			motorKnocked = false;
+			mob.knocked = false;
+			if ((UnityEngine.Object)(object)mob.animator != (UnityEngine.Object)null)
+			{
+				mob.animator.SetBool("Knockback", false);
+			}
+		}
+		if (!hasDestination || mob.IsAttacking())
+		{
+			return;
+		}
+		Vector3 position = destination;
+		while (routeIndex < route.Count)
+		{
+			Vector3 vector = route[routeIndex] - ((Component)this).transform.position;
+			vector.y = 0f;
+			if (vector.sqrMagnitude > 7.84f)
+			{
+				position = route[routeIndex];
+				break;
+			}
+			routeIndex++;
+		}
+		Vector3 vector2 = position - ((Component)this).transform.position;
+		vector2.y = 0f;
+		if (vector2.sqrMagnitude < 1.4f)
+		{
+			hasDestination = false;
+			SetVelocity(Vector3.zero);
+			return;
+		}
+		float num2 = Mathf.Clamp(mob.mobType?.speed ?? 3f, 1.5f, 12f) * Time.deltaTime;
+		Vector3 vector3 = vector2.normalized;
+		Vector3 vector4;
+		if (!TrySteeredStep(vector3, num2, out vector4))
+		{
+			SetVelocity(Vector3.zero);
+			if (!(Time.time < nextStuckRebuild))
+			{
+				nextStuckRebuild = Time.time + 0.6f + UnityEngine.Random.value * 0.3f;
+				nextRouteRefresh = 0f;
+				CaveNetwork.TryBuildNavigationRoute(((Component)this).transform.position, destination, route);
+				routeIndex = 0;
+			}
+		}
+		else
+		{
+			Vector3 vector5 = (vector4 - ((Component)this).transform.position) / Mathf.Max(Time.deltaTime, 0.001f);
+			((Component)this).transform.position = vector4;
+			if (vector5.sqrMagnitude > 0.02f)
+			{
+				((Component)this).transform.rotation = Quaternion.Slerp(((Component)this).transform.rotation, Quaternion.LookRotation(new Vector3(vector5.x, 0f, vector5.z)), Time.deltaTime * 8f);
+			}
+			SetVelocity(vector5);
+		}
+	}
+
+	private bool TrySteeredStep(Vector3 direction, float step, out Vector3 next)
+	{
+		int[] array = new int[12] { 0, 24, -24, 48, -48, 72, -72, 105, -105, 145, -145, 180 };
+		foreach (int num in array)
+		{
+			if (TryStep(Quaternion.Euler(0f, (float)num, 0f) * direction, step, out next))
+			{
+				return true;
+			}
+		}
+		next = ((Component)this).transform.position;
+		return false;
+	}
+
+	private bool TryStep(Vector3 direction, float step, out Vector3 next)
+	{
+		next = ((Component)this).transform.position;
+		Vector3 point = ((Component)this).transform.position + Vector3.up * 0.64f;
+		Vector3 point2 = ((Component)this).transform.position + Vector3.up * 2.55f;
+		if (Physics.CapsuleCast(point, point2, 0.34f, direction, step + 0.15f, groundMask, QueryTriggerInteraction.Ignore))
+		{
+			return false;
+		}
+		int num = Physics.RaycastNonAlloc(((Component)this).transform.position + direction * step + Vector3.up * 3f, Vector3.down, groundHits, 7f, groundMask, QueryTriggerInteraction.Ignore);
+		float num2 = float.PositiveInfinity;
+		Vector3 point3 = Vector3.zero;
+		bool result = false;
+		for (int i = 0; i < num; i++)
+		{
+			RaycastHit val = groundHits[i];
+			if (!(Vector3.Dot(val.normal, Vector3.up) < 0.52f) && CaveNetwork.IsInside(val.point + Vector3.up * 0.8f) && !(Mathf.Abs(val.point.y - ((Component)this).transform.position.y) > 1.25f) && !(val.distance >= num2))
+			{
+				num2 = val.distance;
+				point3 = val.point;
+				result = true;
+			}
+		}
+		if (!result)
+		{
+			return false;
+		}
+		next = point3 + Vector3.up * 0.08f;
+		return true;
+	}
+
+	private void SetVelocity(Vector3 velocity)
+	{
+		if ((UnityEngine.Object)(object)mob?.animator != (UnityEngine.Object)null)
+		{
+			mob.animator.SetFloat("Speed", velocity.magnitude);
+		}
+	}
+}
+
+[HarmonyPatch(typeof(Mob), "Animate")]
+internal static class CaveMobVanillaAnimationPatch
+{
+	private static bool Prefix(Mob __instance)
+	{
+		return ((Component)__instance)?.GetComponent<CaveGroundMobMotor>() == (UnityEngine.Object)null;
+	}
+}
+
+[HarmonyPatch(typeof(Mob), "FootSteps")]
+internal static class CaveMobVanillaFootstepPatch
+{
+	private static bool Prefix(Mob __instance)
+	{
+		return ((Component)__instance)?.GetComponent<CaveGroundMobMotor>() == (UnityEngine.Object)null;
+	}
+}
+
+[HarmonyPatch(typeof(Mob), "Knockback")]
+internal static class CaveMobKnockbackPatch
+{
+	private static bool Prefix(Mob __instance, Vector3 dir)
+	{
+		CaveGroundMobMotor component = ((Component)__instance)?.GetComponent<CaveGroundMobMotor>();
+		if ((UnityEngine.Object)(object)component == (UnityEngine.Object)null)
+		{
+			return true;
+		}
+		component.ApplyKnockback(dir);
+		return false;
+	}
+}
+
+[HarmonyPatch(typeof(Mob), "SetDestination")]
+internal static class CaveMobDestinationPatch
+{
+	private static bool Prefix(Mob __instance, Vector3 dest)
+	{
+		CaveGroundMobMotor component = ((Component)__instance)?.GetComponent<CaveGroundMobMotor>();
+		if ((UnityEngine.Object)(object)component == (UnityEngine.Object)null)
+		{
+			return true;
+		}
+		component.SetDestination(dest);
+		return false;
+	}
+}
+
+[HarmonyPatch(typeof(Mob), "SetTarget")]
+internal static class CaveMobTargetPatch
+{
+	private static bool Prefix(Mob __instance, int targetId)
+	{
+		if ((UnityEngine.Object)((Component)__instance)?.GetComponent<CaveGroundMobMotor>() == (UnityEngine.Object)null)
+		{
+			return true;
+		}
+		__instance.targetPlayerId = targetId;
+		Transform target;
+		if (GameManager.players == null || !GameManager.players.TryGetValue(targetId, out PlayerManager value))
+		{
+			target = null;
+		}
+		else
+		{
+			target = ((Component)value).transform;
+		}
+		__instance.target = target;
+		return false;
+	}
+}
+
+[HarmonyPatch(typeof(Mob), "SetPosition")]
+internal static class CaveMobPositionPatch
+{
+	private static bool Prefix(Mob __instance, Vector3 nextPosition)
+	{
+		if ((UnityEngine.Object)(object)__instance == (UnityEngine.Object)null || !CaveNetwork.IsInside(nextPosition))
+		{
+			return true;
+		}
+		if (CaveNetwork.IsVillagerType(__instance.mobType))
+		{
+			return true;
+		}
+		if ((UnityEngine.Object)((Component)__instance).GetComponent<MobFlying>() != (UnityEngine.Object)null)
+		{
+			return false;
+		}
+		CaveGroundMobMotor component = ((Component)__instance).GetComponent<CaveGroundMobMotor>();
+		if ((UnityEngine.Object)component != (UnityEngine.Object)null && !LocalClient.serverOwner && CaveNetwork.IsInside(((Component)__instance).transform.position))
+		{
+			component.ReceiveRemotePosition(nextPosition);
+			return false;
+		}
+		if ((UnityEngine.Object)component == (UnityEngine.Object)null)
+		{
+			((Component)__instance).gameObject.AddComponent<CaveGroundMobMotor>();
+		}
+		((Component)__instance).transform.position = nextPosition;
+		return false;
+	}
+}
+
+[HarmonyPatch(typeof(MobSpawner), "SpawnMob")]
+internal static class ContentVariantSpawnPatch
+{
+	private static void Postfix(int mobType, int mobId)
+	{
+		if (MobManager.Instance?.mobs != null && MobManager.Instance.mobs.TryGetValue(mobId, out var value))
+		{
+			NewMonsterRegistry.ApplySpawnedType(value, mobType);
+			if (!CaveNetwork.IsVillagerType(value.mobType) && CaveNetwork.IsInside(((Component)value).transform.position) && (UnityEngine.Object)((Component)value).GetComponent<MobFlying>() == (UnityEngine.Object)null && (UnityEngine.Object)((Component)value).GetComponent<CaveGroundMobMotor>() == (UnityEngine.Object)null)
+			{
+				((Component)value).gameObject.AddComponent<CaveGroundMobMotor>();
+			}
+		}
+	}
+}
+
+[HarmonyPatch(typeof(SpawnZone), "FindRandomPos")]
+internal static class KeepVillagersOutOfCavesPatch
+{
+	[HarmonyPriority(0)]
+	private static void Postfix(SpawnZone __instance, ref Vector3 __result)
+	{
+		if (__result == Vector3.zero || !(__instance is MobZone zone) || !CaveNetwork.IsVillagerType(zone.mobType) || (!CaveNetwork.IsInside(__result) && !CaveNetwork.IsInside(__result + Vector3.up * 0.8f)))
+		{
+			return;
+		}
+		Vector3 result = __result;
+		__result = Vector3.zero;
+		for (int i = 0; i < 16; i++)
+		{
+			Vector2 vector = UnityEngine.Random.insideUnitCircle * zone.roamDistance;
+			Vector3 origin = ((Component)zone).transform.position + new Vector3(vector.x, 0f, vector.y);
+			origin.y = 200f;
+			if (Physics.Raycast(origin, Vector3.down, out var hitInfo, 500f, (int)zone.whatIsGround, QueryTriggerInteraction.Ignore) && !CaveNetwork.IsInside(hitInfo.point) && !CaveNetwork.IsInside(hitInfo.point + Vector3.up * 0.8f))
+			{
+				__result = hitInfo.point;
+				break;
+			}
+		}
+		Plugin.Log.LogWarning((object)((__result == Vector3.zero) ? $"Rejected cave villager spawn for zone {zone.id} at {result}; no safe surface point was found." : $"Relocated cave villager spawn for zone {zone.id} from {result} to {__result}."));
+	}
+}
+
+[HarmonyPatch(typeof(GameManager), "Awake")]
+internal static class ExpandedWorldSetupPatch
+{
+	private static void Postfix(GameManager __instance)
+	{
+		RunSaveService.ResetForNewWorld();
+		CaveNetwork.Reset();
+		BiomeExpansion.Reset();
+		if (WorldGenerationRuntime.Expanded || Plugin.Settings.EnableExpandedIsland.Value)
+		{
+			float propertyRatio = 1100f;
+			float num = MapGenerator.mapChunkSize / 241f;
+			AccessTools.Field(typeof(GameManager), "mapRadius")?.SetValue(__instance, propertyRatio * num);
+		}
+	}
+}
+
+[HarmonyPatch(typeof(GameManager), "GenerateWorldRoutine")]
+internal static class WorldGenerationCompletionPatch
+{
+	private static void Postfix(ref IEnumerator __result)
+	{
+		__result = Wrap(__result);
+	}
+
+	private static IEnumerator Wrap(IEnumerator original)
+	{
+		if (!WorldGenerationRuntime.ConfigurationValid)
+		{
+			FailGeneration("World generation settings signature is invalid.");
+			yield break;
+		}
+		while (true)
+		{
+			bool moved;
+			object current = null;
+			try
+			{
+				moved = original.MoveNext();
+				if (moved)
+				{
+					current = original.Current;
+				}
+			}
+			catch (Exception ex)
+			{
+				FailGeneration("Native generation failed: " + ex.Message);
+				yield break;
+			}
+			if (!moved)
+			{
+				break;
+			}
+			yield return current;
+		}
+		if (!BuildExpansionStages())
+		{
+			WorldGenerationRuntime.CompleteGeneration(success: false);
+			yield break;
+		}
+		yield return CaveNetwork.WaitForValidation();
+		bool flag = CompleteWorldStages();
+		WorldGenerationRuntime.CompleteGeneration(flag);
+		if (flag)
+		{
+			RunSaveService.OnWorldReady();
+		}
+	}
+
+	private static void FailGeneration(string reason)
+	{
+		RunSaveService.InvalidateLiveCheckpoint(reason);
+		CaveAuditMode.WriteFailure(reason);
+		WorldGenerationRuntime.CompleteGeneration(success: false);
+	}
+
+	private static bool BuildExpansionStages()
+	{
+		try
+		{
+			BiomeExpansion.Build(GameManager.GetSeed());
+			CaveNetwork.Build();
+			return true;
+		}
+		catch (Exception ex)
+		{
+			FailGeneration("World expansion stage failed: " + ex.Message);
+			return false;
+		}
+	}
+
+	private static bool CompleteWorldStages()
+	{
+		try
+		{
+			WorldGenerationSettings active = WorldGenerationRuntime.Active;
+			if (WorldGenerationRuntime.Expanded && active.EnableBiomes && active.SnowPercent + active.SwampPercent + active.VolcanoPercent > 0 && (!BiomeExpansion.Built || !string.IsNullOrEmpty(BiomeExpansion.LastError)))
+			{
+				throw new InvalidOperationException("Requested biomes did not build successfully: " + BiomeExpansion.LastError);
+			}
+			if (CaveNetwork.TryGetSaveBlockReason(out string reason))
+			{
+				throw new InvalidOperationException(reason);
+			}
+			if (CaveNetwork.BuildResult.State != CaveBuildState.Passed && CaveNetwork.BuildResult.State != 0)
+			{
+				throw new InvalidOperationException("Cave validation is incomplete.");
+			}
+			WorldSpawnSafety.Audit();
+			TextureOverrideService.ApplyAll();
+			ArmorVisualAuditController.Begin();
+			return true;
+		}
+		catch (Exception ex)
+		{
+			FailGeneration("World completion failed: " + ex.Message);
+			return false;
+		}
+	}
+}
+
+internal sealed class CaveGolitahEncounter : MonoBehaviour
+{
+	private Vector3 arena;
+
+	private bool initialized;
+
+	private bool spawned;
+
+	private int encounterId = -1;
+
+	internal void Initialize(Vector3 position)
+	{
+		arena = position;
+		encounterId = CaveNetwork.RegisterEncounter("Central Combat Chamber", position);
+		initialized = true;
+	}
+
+	private void CreateBossStatue()
+	{
+		if ((UnityEngine.Object)(object)((Component)this).transform.Find("Golitah Boss Statue") != (UnityEngine.Object)null)
+		{
+			return;
+		}
+		GameObject val = new GameObject("Golitah Boss Statue");
+		val.transform.SetParent(((Component)this).transform, false);
+		val.transform.position = arena;
+		Material material = new Material(Shader.Find("Standard"))
+		{
+			color = new Color(0.42f, 0.035f, 0.025f)
+		};
+		Material material2 = new Material(Shader.Find("Standard"))
+		{
+			color = new Color(1f, 0.06f, 0.015f)
+		};
+		GameObject body = GameObject.CreatePrimitive(PrimitiveType.Cube);
+		((UnityEngine.Object)body).name = "Golitah Statue Body";
+		body.transform.SetParent(val.transform, false);
+		body.transform.localPosition = new Vector3(0f, 2.2f, 0f);
+		body.transform.localScale = new Vector3(3.5f, 4.4f, 2.4f);
+		body.GetComponent<Renderer>().sharedMaterial = material;
+		UnityEngine.Object.Destroy((UnityEngine.Object)(object)body.GetComponent<Collider>());
+		for (int i = -1; i <= 1; i += 2)
+		{
+			GameObject val2 = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+			((UnityEngine.Object)val2).name = "Golitah Statue Ember Eye";
+			val2.transform.SetParent(val.transform, false);
+			val2.transform.localPosition = new Vector3((float)i * 0.75f, 3.05f, -1.22f);
+			val2.transform.localScale = Vector3.one * 0.42f;
+			val2.GetComponent<Renderer>().sharedMaterial = material2;
+			UnityEngine.Object.Destroy((UnityEngine.Object)(object)val2.GetComponent<Collider>());
+		}
+		val.AddComponent<GolitahStatueMarker>();
+	}
+
+	private IEnumerator Start()
+	{
+		while (initialized && !spawned && !RunSaveService.WasRemovedAtLoad(encounterId))
+		{
+			yield return new WaitForSecondsRealtime(0.5f);
+			TrySpawn();
+		}
+	}
+
+	private void TrySpawn()
+	{
+		if (spawned || !LocalClient.serverOwner || RunSaveService.RestoreBlocked || RunSaveService.WasRemovedAtLoad(encounterId) || CaveNetwork.BuildResult.State != CaveBuildState.Passed || MobSpawner.Instance?.allMobs == null || (UnityEngine.Object)(object)MobManager.Instance == (UnityEngine.Object)null || (BiomeSpawnPolicy.Enabled && (UnityEngine.Object)(object)BiomeSpawnPolicy.CaveTarget(arena) == (UnityEngine.Object)null))
+		{
+			return;
+		}
+		MobType val = NewMonsterRegistry.Get(ReforgedMobKind.Golitah) ?? System.Linq.Enumerable.FirstOrDefault<MobType>((System.Collections.Generic.IEnumerable<MobType>)MobSpawner.Instance.allMobs, (System.Func<MobType, bool>)((MobType value) => (UnityEngine.Object)(object)value != (UnityEngine.Object)null && !value.boss && ((value.name ?? string.Empty).IndexOf("golem", StringComparison.OrdinalIgnoreCase) >= 0 || (value.name ?? string.Empty).IndexOf("chunk", StringComparison.OrdinalIgnoreCase) >= 0)));
+		if ((UnityEngine.Object)(val?.mobPrefab) == (UnityEngine.Object)null)
+		{
+			return;
+		}
+		Vector3 vector = arena + Vector3.up * 0.08f;
+		Transform val2 = System.Linq.Enumerable.FirstOrDefault<Transform>((System.Collections.Generic.IEnumerable<Transform>)System.Linq.Enumerable.OrderBy<Transform, float>(CaveNetwork.Entrances, (System.Func<Transform, float>)((Transform value) => (value.position - arena).sqrMagnitude)));
+		if ((UnityEngine.Object)val2 == (UnityEngine.Object)null || !NavMesh.SamplePosition(val2.position, out var hit, 120f, -1))
+		{
+			return;
+		}
+		int nextId = MobManager.Instance.GetNextId();
+		try
+		{
+			CaveSpawnContext.RelocatingGroundMob = true;
+			MobSpawner.Instance.ServerSpawnNewMob(nextId, val.id, hit.position);
+			if (!MobManager.Instance.mobs.TryGetValue(nextId, out var value) || (UnityEngine.Object)(object)value == (UnityEngine.Object)null)
+			{
+				return;
+			}
+			value.SetPosition(vector);
+			ServerSend.MobMove(nextId, vector);
+		}
+		finally
+		{
+			CaveSpawnContext.RelocatingGroundMob = false;
+		}
+		spawned = true;
+		((MonoBehaviour)this).StartCoroutine(AttachMarker(nextId));
+	}
+
+	private IEnumerator AttachMarker(int id)
+	{
+		yield return null;
+		if (!((MobManager.Instance?.mobs != null) && MobManager.Instance.mobs.TryGetValue(id, out var value) && (UnityEngine.Object)(object)value != (UnityEngine.Object)null))
+		{
+			spawned = false;
+			yield break;
+		}
+		value.gameObject.AddComponent<GolitahMarker>().EncounterId = encounterId;
+	}
+}
+
+internal sealed class GolitahStatueMarker : MonoBehaviour
+{
+	private Map.MapMarker marker;
+
+	private Renderer[] renderers;
+
+	private void Awake()
+	{
+		renderers = ((Component)this).GetComponentsInChildren<Renderer>(true);
+	}
+
+	private void Update()
+	{
+		if (marker == null && !((UnityEngine.Object)(object)Map.Instance == (UnityEngine.Object)null) && !((UnityEngine.Object)(object)Camera.main == (UnityEngine.Object)null) && renderers != null)
+		{
+			Plane[] planes = GeometryUtility.CalculateFrustumPlanes(Camera.main);
+			if (renderers.Any((Renderer renderer) => (UnityEngine.Object)(object)renderer != (UnityEngine.Object)null && GeometryUtility.TestPlanesAABB(planes, renderer.bounds)))
+			{
+				marker = Map.Instance.AddMarker(((Component)this).transform, (Map.MarkerType)3, (Texture)null, new Color(1f, 0.05f, 0.02f), "<size=50%>Goliath", 0.95f);
+			}
+		}
+	}
+
+	private void OnDestroy()
+	{
+		if (marker != null && !((UnityEngine.Object)(object)Map.Instance == (UnityEngine.Object)null))
+		{
+			Map.Instance.RemoveMarker(marker);
+		}
+	}
+}
