@@ -88,8 +88,8 @@ internal static class AccessoryRegistry
             item.id = nextId++;
             item.name = definition.Name;
             item.description = $"{definition.EffectText}. Right-click in your inventory to equip permanently for this run. Only one {definition.Slot.ToString().ToLowerInvariant()} can be equipped.";
-            item.type = InventoryItem.ItemType.Undefined;
-            item.tag = InventoryItem.ItemTag.Undefined;
+            item.type = InventoryItem.ItemType.Item;
+            item.tag = InventoryItem.ItemTag.None;
             item.tier = 5;
             item.stackable = false;
             item.max = 1;
@@ -260,6 +260,18 @@ internal static class AccessoryRegistry
         sprite.name = AssetPrefix + definition.Name + " Sprite";
         UnityEngine.Object.DontDestroyOnLoad(sprite);
         return sprite;
+    }
+}
+
+// A crafted or picked-up accessory is worn for the run while its slot is free.
+[HarmonyPatch(typeof(InventoryUI), nameof(InventoryUI.AddItemToInventory))]
+internal static class AccessoryEquipPatch
+{
+    private static bool Prefix(InventoryItem item, ref int __result)
+    {
+        if (!AccessoryRegistry.TryGet(item, out var accessory) || !AccessoryState.Equip(accessory)) return true;
+        __result = 0;
+        return false;
     }
 }
 

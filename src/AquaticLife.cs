@@ -26,7 +26,7 @@ namespace MuckReforged
         private void Update()
         {
             if (world != World.Instance) { world = World.Instance; Clear(); }
-            if (GameManager.state != GameManager.GameState.Normal || world?.water == null || FishingSystem.RawFish == null) return;
+            if (GameManager.state != GameManager.GameState.Playing || world?.water == null || FishingSystem.RawFish == null) return;
             if (LocalClient.serverOwner)
             {
                 if (!populated && Time.time >= nextSpawn) { nextSpawn = Time.time + 5f; Populate(); }
@@ -99,7 +99,7 @@ namespace MuckReforged
         internal static void Strike(int player, int id)
         {
             if (!LocalClient.serverOwner || instance == null || !instance.animals.TryGetValue(id, out Animal animal) || animal.Hp <= 0 || !InteractionGuard.TryPlayer(player, out PlayerManager p) || p.dead || p.disconnected) return;
-            InventoryItem held = FishingSystem.Held(player); if (held == null || (held.type != InventoryItem.ItemType.Melee && held.type != InventoryItem.ItemType.Pickaxe && held.type != InventoryItem.ItemType.Axe)) return;
+            InventoryItem held = FishingSystem.Held(player); if (held == null || (held.type != InventoryItem.ItemType.Weapon && held.type != InventoryItem.ItemType.Pickaxe && held.type != InventoryItem.ItemType.Axe)) return;
             if (Vector3.Distance(p.transform.position, animal.Position) > 5f || Physics.Linecast(p.transform.position + Vector3.up, animal.Position, GameManager.instance.whatIsGround, QueryTriggerInteraction.Ignore)) return;
             float cooldown = FishingTradeRules.AttackInterval(held.attackSpeed); if (instance.attacks.TryGetValue(player, out float previous) && Time.time - previous < cooldown) return; instance.attacks[player] = Time.time;
             animal.Hp = Math.Max(0, animal.Hp - Mathf.Clamp(held.attackDamage, 1, 60)); if (animal.Hp == 0) FishingSystem.Drop(FishingSystem.RawFish, animal.Shark ? 3 : 1, p.transform.position + Vector3.up * .5f);
@@ -113,5 +113,5 @@ namespace MuckReforged
             if (target != null) { instance.nextLocalAttack = Time.time + FishingTradeRules.AttackInterval(held.attackSpeed); FishingSystem.SendRequest(3, target.Id, Vector3.zero); }
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(UseInventory), "Use")] internal static class AquaticAttackPatch { private static void Postfix(InventoryItem ___currentItem) { if (___currentItem != null && (___currentItem.type == InventoryItem.ItemType.Melee || ___currentItem.type == InventoryItem.ItemType.Pickaxe || ___currentItem.type == InventoryItem.ItemType.Axe)) AquaticLife.TryAttack(); } }
+    [HarmonyLib.HarmonyPatch(typeof(UseInventory), "Use")] internal static class AquaticAttackPatch { private static void Postfix(InventoryItem ___currentItem) { if (___currentItem != null && (___currentItem.type == InventoryItem.ItemType.Weapon || ___currentItem.type == InventoryItem.ItemType.Pickaxe || ___currentItem.type == InventoryItem.ItemType.Axe)) AquaticLife.TryAttack(); } }
 }

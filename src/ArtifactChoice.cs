@@ -21,7 +21,7 @@ internal static class ArtifactEffectFormatter
             case "Dracula": return $"+1 max HP per kill · cap {current * 25} → {next * 25}";
             case "Janniks Frog": return $"Extra jumps: {current} → {next}";
             case "Berserk": return Bonus("Damage at 1 HP", ArtifactBalance.Berserk(current, 1f), ArtifactBalance.Berserk(next, 1f));
-            case "Crimson Dagger": return Percent("Lifesteal", ArtifactBalance.Lifesteal(current, MythicalArtifactService.HasFang()), ArtifactBalance.Lifesteal(next, MythicalArtifactService.HasFang()));
+            case "Crimson Dagger": return Percent("Lifesteal", ArtifactBalance.Lifesteal(current, MythicalArtifactService.HasFang(null)), ArtifactBalance.Lifesteal(next, MythicalArtifactService.HasFang(null)));
             case "Horseshoe": return Percent("Critical chance", ArtifactBalance.Crit(current), ArtifactBalance.Crit(next));
             case "Orange Juice": return Bonus("Attack speed", ArtifactBalance.AttackSpeed(current), ArtifactBalance.AttackSpeed(next)) + " (5%/stack; cap 300%)";
             case "Sneaker": return Bonus("Move speed", ArtifactBalance.Speed(current), ArtifactBalance.Speed(next)) + " (5%/stack; cap 200%)";
@@ -74,7 +74,7 @@ internal static class ThreeChoiceArtifactItemInteractPatch
     {
         if (!LocalClient.serverOwner || packet == null || ResourceManager.Instance?.list == null) return true;
         int resourceId;
-        try { resourceId = packet.ReadInt(); } catch { return true; }
+        try { resourceId = packet.ReadInt(false); } catch { return true; }
         if (!ResourceManager.Instance.list.TryGetValue(resourceId, out GameObject resource) || resource == null) return true;
         LootContainerInteract chest = resource.GetComponentInChildren<LootContainerInteract>(true);
         if (chest == null) return true;

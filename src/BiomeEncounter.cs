@@ -188,7 +188,7 @@ namespace MuckReforged
             if (types == null) return null;
             string word = biome == ExpansionBiome.Swamp ? "goblin" : biome == ExpansionBiome.Snow ? "wolf" : "golem";
             return types.FirstOrDefault(m => m != null && !m.boss && m.mobPrefab != null && !NewMonsterRegistry.TryGet(m.id, out _)
-                && (m.name ?? "").IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0 && m.behaviour != Hitable.Behaviour.Passive);
+                && (m.name ?? "").IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0 && m.behaviour != MobType.MobBehaviour.Passive);
         }
     }
 

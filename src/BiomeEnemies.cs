@@ -47,11 +47,11 @@ namespace MuckReforged
             }
             if (mob == null || mob.mobType == null
                 || mob.mobType.boss || mob.GetComponent<BiomeEnemyVariant>() != null
-                || mob.mobType.behaviour == MobType.MobBehaviour.None
+                || mob.mobType.behaviour == MobType.MobBehaviour.Passive
                 || CaveNetwork.IsVillagerType(mob.mobType))
                 return;
-            ExpansionBiome biome = force == ExpansionBiome.None ? BiomeExpansion.Sample(mob.transform.position) : force;
-            if (biome == ExpansionBiome.None)
+            ExpansionBiome biome = force == ExpansionBiome.Temperate ? BiomeExpansion.Sample(mob.transform.position) : force;
+            if (biome == ExpansionBiome.Temperate)
                 return;
             string name = (mob.mobType.name ?? "").ToLowerInvariant();
             if ((biome == ExpansionBiome.Snow && !name.Contains("wolf"))
@@ -153,7 +153,7 @@ namespace MuckReforged
         }
         private void LateUpdate()
         {
-            if (mob == null || !BiomeExpansion.Built || GameManager.state != GameManager.GameState.Game)
+            if (mob == null || !BiomeExpansion.Built || GameManager.state != GameManager.GameState.Playing)
                 return;
             float phase = BiomeEnvironment.Phase(mob.id);
             bool warning = BiomeRules.Warning(phase), dangerous = BiomeRules.Dangerous(phase);

@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace MuckReforged
 {
-    internal static class BiomeContentNativeAudit
+    internal static partial class BiomeContentNativeAudit
     {
         internal static bool Passed { get; private set; }
 
@@ -29,7 +29,7 @@ namespace MuckReforged
             {
                 Vector3 world = patch.transform.TransformPoint(vertices[index]) - Vector3.up * 0.075f;
                 if (world.y <= BiomeExpansion.Layout.Water + 0.6f || BiomeVisuals.IsSand(world.y)
-                    || BiomeExpansion.Sample(world) != ExpansionBiome.Plains)
+                    || BiomeExpansion.Sample(world) != ExpansionBiome.Temperate)
                 {
                     continue;
                 }

@@ -9,7 +9,7 @@ namespace MuckReforged
     internal static class BiomeVisuals
     {
         private static readonly List<UnityEngine.Object> Assets = new List<UnityEngine.Object>();
-        private static readonly Dictionary<int, Material> Materials = new Dictionary<int, Material>();
+        private static readonly Dictionary<(int, bool), Material> Materials = new Dictionary<(int, bool), Material>();
         private static Mesh crystal;
         private static Color? nativePlainsGrass;
         private static TextureData nativeGrassSource;
@@ -65,7 +65,7 @@ namespace MuckReforged
 
         internal static Material Material(Color color, bool emissive = false)
         {
-            int key = Color32Key(color) ^ (emissive ? int.MinValue : 0);
+            var key = (Color32Key(color), emissive);
             if (Materials.TryGetValue(key, out Material material))
             {
                 return material;
@@ -262,7 +262,7 @@ namespace MuckReforged
                 Vector3 local = frame.TransformPoint(vertices[index])
                     - Vector3.up * 0.075f;
                 if (local.y <= BiomeExpansion.Layout.Water + 0.6f
-                    || BiomeExpansion.Sample(local) != ExpansionBiome.Plains)
+                    || BiomeExpansion.Sample(local) != ExpansionBiome.Temperate)
                 {
                     continue;
                 }

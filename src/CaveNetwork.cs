@@ -224,7 +224,7 @@ internal static partial class CaveNetwork {
 			chestObject.name="Connected Cave Treasure "+(index+1);
 			var chest=chestObject.GetComponentInChildren<Chest>(true);
 			if(chest==null)throw new InvalidOperationException("Cave treasure prefab has no native container.");
-			int propId=CaveExpansionPlan.StableId(3,requested,index);
+			int propId=CaveExpansionPlan.StableId(3,index);
 			if(ChestManager.Instance.chests.ContainsKey(propId))throw new InvalidOperationException("Cave treasure ID collides with an existing container.");
 			ChestManager.Instance.AddChest(chest,propId);
 			OwnedChestIds.Add(propId);

@@ -105,7 +105,7 @@ namespace MuckReforged
 
     private void Update()
     {
-      if (Time.unscaledTime < this.nextCheck || GameManager.state != GameManager.GameState.STARTED)
+      if (Time.unscaledTime < this.nextCheck || GameManager.state != GameManager.GameState.Playing)
         return;
       this.nextCheck = Time.unscaledTime + 0.5f;
 

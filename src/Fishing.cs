@@ -46,7 +46,7 @@ namespace MuckReforged
             if (item != null) { ItemCatalogUtilities.EnsureCatalogContains(manager, item); return item; }
             item = ScriptableObject.CreateInstance<InventoryItem>(); ((UnityEngine.Object)item).name = asset; item.id = ItemCatalogUtilities.NextId(manager); item.name = name;
             item.amount = 1; item.max = rod ? 1 : 69; item.stackable = !rod; item.craftAmount = 1;
-            item.type = rod ? InventoryItem.ItemType.Weapon : InventoryItem.ItemType.Food; item.tag = rod ? InventoryItem.ItemTag.None : InventoryItem.ItemTag.Consumable;
+            item.type = rod ? InventoryItem.ItemType.Weapon : InventoryItem.ItemType.Food; item.tag = rod ? InventoryItem.ItemTag.None : InventoryItem.ItemTag.Food;
             item.attackTypes = new MobType.Weakness[0]; item.requirements = new InventoryItem.CraftRequirement[0]; item.attackSpeed = 1f; item.scale = rod ? 0.65f : 0.5f; item.positionOffset = new Vector3(0.1f, -0.25f, 0.5f);
             item.mesh = FishingModels.Mesh(rod); item.material = UnityEngine.Object.Instantiate(source.material); item.material.mainTexture = Texture2D.whiteTexture; item.material.color = color;
             item.sprite = (Sprite)AccessTools.Method(typeof(BedRegistry), "CreateIcon").Invoke(null, new object[] { item.mesh, item.material });
@@ -67,7 +67,7 @@ namespace MuckReforged
             if (Rod != null && RawFish != null && CookedFish != null)
             {
                 if (RawFish.id != Rod.id + 1 || CookedFish.id != RawFish.id + 1 || Rod.stackable || !RawFish.stackable || !CookedFish.stackable) errors.Add("fishing ordering/stack rules");
-                if (!RawFish.processable || RawFish.processType != InventoryItem.ProcessType.Cooked || RawFish.processedItem != CookedFish || RawFish.processTime <= 0f || RawFish.type != InventoryItem.ItemType.Food || CookedFish.type != InventoryItem.ItemType.Food || RawFish.tag != InventoryItem.ItemTag.Consumable || CookedFish.tag != InventoryItem.ItemTag.Consumable || CookedFish.heal <= 0f || CookedFish.hunger <= 0f || CookedFish.stamina <= 0f) errors.Add("fish cooking/food values");
+                if (!RawFish.processable || RawFish.processType != InventoryItem.ProcessType.Cooked || RawFish.processedItem != CookedFish || RawFish.processTime <= 0f || RawFish.type != InventoryItem.ItemType.Food || CookedFish.type != InventoryItem.ItemType.Food || RawFish.tag != InventoryItem.ItemTag.Food || CookedFish.tag != InventoryItem.ItemTag.Food || CookedFish.heal <= 0f || CookedFish.hunger <= 0f || CookedFish.stamina <= 0f) errors.Add("fish cooking/food values");
             }
             string tradeError;
             if (!FishingTradeRules.AuditRegression(out tradeError)) errors.Add(tradeError);

@@ -9,7 +9,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using BepInEx;
 using MuckReforged;
-using MuckReforged.Survival;
 
 namespace MuckReforged
 {

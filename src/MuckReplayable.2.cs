@@ -34,7 +34,7 @@ internal enum MonsterTraitMovement {
     None, Advance, Retreat }
 
 internal enum MonsterTraitShape {
-    Circle, Cone, Lane, Steps, Triple }
+    Circle, Cone, Lane, Steps, Triple, Single }
 
 internal enum BiomeMonsterRole {
     Wolf, Goblin, Golem, Dave, Caster }

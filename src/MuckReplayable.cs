@@ -150,7 +150,7 @@ namespace MuckReforged
         internal static int Replacement(int id,Vector3 point)
         {
             if(!LocalClient.serverOwner||!BiomeExpansion.Built||BiomeExpansion.Settings.GeneratorVersion<3||TryGet(id,out _)||NewMonsterRegistry.TryGet(id,out _)||CaveNetwork.IsInside(point)) return id;
-            var all=MobSpawner.Instance?.allMobs; if(all==null||id<0||id>=all.Length) return id; var source=all[id]; if(source==null||source.boss||source.behaviour==MobType.MobBehaviour.Idle||CaveNetwork.IsVillagerType(source)) return id;
+            var all=MobSpawner.Instance?.allMobs; if(all==null||id<0||id>=all.Length) return id; var source=all[id]; if(source==null||source.boss||source.behaviour==MobType.MobBehaviour.Passive||CaveNetwork.IsVillagerType(source)) return id;
             string name=source.name??""; int family= string.Equals(name,"Wolf",StringComparison.OrdinalIgnoreCase)?0:string.Equals(name,"Goblin",StringComparison.OrdinalIgnoreCase)?1:string.Equals(name,"Stone Golem",StringComparison.OrdinalIgnoreCase)?2:string.Equals(name,"lil Dave",StringComparison.OrdinalIgnoreCase)?3:name.StartsWith("Dave (",StringComparison.OrdinalIgnoreCase)?4:-1; if(family<0) return id;
             return For(BiomeExpansion.Sample(point),family)?.id??id;
         }

@@ -106,7 +106,7 @@ internal static partial class CaveNetwork
         }
 
         CreateCaveMeshObject(root, name + " Terrain Tunnel", vertices, uvs, terrainIndices, material,
-            true, terrainIndices);
+            true, walkableIndices.ToArray());
         CreateContinuousFloorRibbon(root, name, centers, width, height, material);
         for (int section = 0; section < sectionCount - 1; section++)
         {

@@ -106,13 +106,13 @@ namespace MuckReforged
         internal static bool Hostile(int id)
         {
             MobType[] mobs = MobSpawner.Instance?.allMobs;
-            return mobs != null && id >= 0 && id < mobs.Length && mobs[id] != null && mobs[id].behaviour != MobType.MobBehaviour.Neutral && !CaveNetwork.IsVillagerType(mobs[id]);
+            return mobs != null && id >= 0 && id < mobs.Length && mobs[id] != null && mobs[id].behaviour != MobType.MobBehaviour.Passive && !CaveNetwork.IsVillagerType(mobs[id]);
         }
         internal static ExpansionBiome StandingBiome(PlayerManager player)
         {
             Vector3 p = player.transform.position;
             ExpansionBiome water = CaveNetwork.IsInside(p) ? ExpansionBiome.Temperate : BiomeWater.At(new Vector3(p.x, BiomeWater.Level + 1f, p.z));
-            return water == ExpansionBiome.None ? BiomeExpansion.Sample(p) : water;
+            return water == ExpansionBiome.Temperate ? BiomeExpansion.Sample(p) : water;
         }
         internal static bool Matches(Vector3 point, PlayerManager player) => Live(player) && BiomeExpansion.Sample(point) == StandingBiome(player);
         internal static bool TryPoint(Vector3 requested, PlayerManager player, Vector3 center, float radius, out Vector3 result)
@@ -136,7 +136,7 @@ namespace MuckReforged
             if (!Hostile(id)) return id;
             MobType original = MobSpawner.Instance.allMobs[id];
             if (BiomeMonsterCatalog.TryGet(id, out BiomeMonsterDefinition monster))
-                return biome != ExpansionBiome.None ? BiomeMonsterCatalog.For(biome, (int)monster.Role)?.id ?? id : MobSpawner.Instance.allMobs.First(v => v != null && v.name == monster.SourceName && !v.name.StartsWith("MuckReplayable_BiomeMob_", StringComparison.Ordinal)).id;
+                return biome != ExpansionBiome.Temperate ? BiomeMonsterCatalog.For(biome, (int)monster.Role)?.id ?? id : MobSpawner.Instance.allMobs.First(v => v != null && v.name == monster.SourceName && !v.name.StartsWith("MuckReplayable_BiomeMob_", StringComparison.Ordinal)).id;
             if (original.boss || NewMonsterRegistry.TryGet(id, out _)) return id;
             string name = original.name ?? "";
             int role = name == "Wolf" ? 0 : name == "Goblin" ? 1 : name == "Stone Golem" ? 2 : name == "lil Dave" ? 3 : name.StartsWith("Dave (", StringComparison.OrdinalIgnoreCase) ? 4 : -1;
@@ -336,7 +336,7 @@ namespace MuckReforged
         internal static Color Vertex(ExpansionBiome biome, bool dry, Color nativeGrass, Color biomeTint, float normalY, float variation)
         {
             if (!dry) return UnityEngine.Color.clear;
-            if (biome == ExpansionBiome.None) return UnityEngine.Color.clear;
+            if (biome == ExpansionBiome.Temperate) return UnityEngine.Color.clear;
             Color color = biomeTint * ((.7f + Mathf.Max(0f, normalY) * .3f) * variation);
             color.a = biome == ExpansionBiome.Snow ? .96f : .87f;
             return color;

@@ -58,7 +58,7 @@ namespace MuckReforged
 
     private void Update()
     {
-      if (GameManager.instance == null || GameManager.state != GameManager.GameState.STARTED)
+      if (GameManager.instance == null || GameManager.state != GameManager.GameState.Playing)
         return;
 
       ReplayableEventState.EnsureWorld();
@@ -118,7 +118,7 @@ namespace MuckReforged
     private IEnumerator SpawnNightContent(int day)
     {
       yield return new WaitForSecondsRealtime(1.25f);
-      if (GameManager.instance == null || GameManager.state != GameManager.GameState.STARTED || !LocalClient.serverOwner)
+      if (GameManager.instance == null || GameManager.state != GameManager.GameState.Playing || !LocalClient.serverOwner)
         yield break;
 
       if (day == 2)
@@ -137,7 +137,7 @@ namespace MuckReforged
         return;
 
       int mobId = MobManager.Instance.GetNextId();
-      MobSpawner.Instance.ServerSpawnNewMob(mobId, villager.id, position, 1.15f, 1f, Mob.BossType.NONE, -1);
+      MobSpawner.Instance.ServerSpawnNewMob(mobId, villager.id, position, 1.15f, 1f, Mob.BossType.None, -1);
       this.merchantSpawned = true;
       Plugin.Log.LogInfo($"Travelling Merchant spawned for Night 2 at {position} (mob {mobId}).");
     }
@@ -183,7 +183,7 @@ namespace MuckReforged
             float scale = variant == CampVariant.Fortified ? 2.05f : 1.55f;
             if (variant == CampVariant.Fortified)
               ReplayableCampGuardRegistry.Register(mobId);
-            MobSpawner.Instance.ServerSpawnNewMob(mobId, goblin.id, spawnPosition, scale, 1f, Mob.BossType.NONE, -1);
+            MobSpawner.Instance.ServerSpawnNewMob(mobId, goblin.id, spawnPosition, scale, 1f, Mob.BossType.None, -1);
           }
         }
       }
@@ -320,7 +320,7 @@ namespace MuckReforged
 
     private void OnGUI()
     {
-      if (GameManager.instance == null || GameManager.state != GameManager.GameState.STARTED || DayCycle.time < 0f)
+      if (GameManager.instance == null || GameManager.state != GameManager.GameState.Playing || DayCycle.time < 0f)
         return;
 
       int day = Mathf.Max(0, GameManager.instance.currentDay);

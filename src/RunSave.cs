@@ -347,7 +347,8 @@ namespace MuckReforged
                 SaveCheckpointSafety.Request(
                     slot,
                     automatic,
-                    allowOutsidePlaying);
+                    allowOutsidePlaying,
+                    null);
                 return false;
             }
             return CommitCheckpoint(
@@ -436,7 +437,7 @@ namespace MuckReforged
                 return false;
             }
             if ((!allowOutsidePlaying
-                    && GameManager.state != GameManager.GameState.PLAYING)
+                    && GameManager.state != GameManager.GameState.Playing)
                 || (PlayerMovement.Instance == null
                     || !PlayerManagersReady()))
             {
@@ -533,6 +534,8 @@ namespace MuckReforged
             Plugin.Log.LogInfo("Saving active host world before " + reason + ".");
             if (!SaveSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, MaxWorldSlots), true, true))
             {
+                // With participants the co-op barrier now owns the checkpoint.
+                if (SaveCheckpointSafety.Active) return true;
                 // A refused or failed checkpoint must not be reported as
                 // saved; the previous checkpoint stays in place.
                 Plugin.Log.LogWarning(
@@ -933,14 +936,14 @@ namespace MuckReforged
             // Wait until the world is playing and the managers this restore
             // touches have initialized, with a timeout.
             float managersDeadline = Time.realtimeSinceStartup + 60f;
-            while ((!RestoreManagersReady() || GameManager.state != GameManager.GameState.PLAYING)
+            while ((!RestoreManagersReady() || GameManager.state != GameManager.GameState.Playing)
                 && Time.realtimeSinceStartup < managersDeadline)
             {
                 if (epoch != sessionGeneration || world == null || world != GameManager.instance) yield break;
                 yield return null;
             }
             if (epoch != sessionGeneration || world == null || world != GameManager.instance) yield break;
-            if (!RestoreManagersReady() || GameManager.state != GameManager.GameState.PLAYING)
+            if (!RestoreManagersReady() || GameManager.state != GameManager.GameState.Playing)
             {
                 Plugin.Log.LogError("Save restore timed out while waiting for world managers.");
                 ReforgedRuntime.Instance?.Notify(LocalizationService.T("load_timeout"), 4f);

@@ -198,7 +198,7 @@ namespace MuckReforged
 
         private void Update()
         {
-            if (GameManager.instance == null || GameManager.state != GameManager.GameState.Running)
+            if (GameManager.instance == null || GameManager.state != GameManager.GameState.Playing)
             {
                 visible = false;
                 return;
@@ -221,7 +221,7 @@ namespace MuckReforged
 
         private void OnGUI()
         {
-            if (!visible || GameManager.instance == null || GameManager.state != GameManager.GameState.Running)
+            if (!visible || GameManager.instance == null || GameManager.state != GameManager.GameState.Playing)
             {
                 return;
             }

@@ -11,6 +11,7 @@ namespace MuckReforged
         static void Postfix(ItemManager __instance)
         {
             ShieldRegistry.Install(__instance);
+            FishingSystem.Install(__instance); RailTransport.Install(__instance); CommunityWeapons.Install(__instance); CommunityFurniture.Install(__instance); TieredStorage.Install(__instance); AccessoryRegistry.Install(__instance); BiomeMinerals.Install(__instance);
         }
     }
 
@@ -32,6 +33,7 @@ namespace MuckReforged
             ShieldRegistry.InjectCrafting(__instance);
             BedRegistry.InjectCrafting(__instance);
             ObamiumEquipmentRegistry.InjectCrafting(__instance);
+            ContentCrafting.Inject(__instance);
         }
     }
 
@@ -43,7 +45,13 @@ namespace MuckReforged
             ShieldRegistry.InjectCrafting(__instance);
             BedRegistry.InjectCrafting(__instance);
             ObamiumEquipmentRegistry.InjectCrafting(__instance);
+            ContentCrafting.Inject(__instance);
         }
+    }
+
+    static class ContentCrafting
+    {
+        internal static void Inject(CraftingUI ui) { FishingSystem.InjectCrafting(ui); RailTransport.InjectCrafting(ui); CommunityWeapons.InjectCrafting(ui); CommunityFurniture.InjectCrafting(ui); TieredStorage.InjectCrafting(ui); AccessoryRegistry.InjectCrafting(ui); BiomeMinerals.InjectCrafting(ui); }
     }
 
     [HarmonyPatch(typeof(SpawnChestsInLocations), "SetChests")]
@@ -63,6 +71,8 @@ namespace MuckReforged
             if (Server.PacketHandlers != null)
             {
                 Server.PacketHandlers[246] = ShieldNetwork.Receive;
+                Server.PacketHandlers[220] = RailTransport.ReceiveRequest;
+                Server.PacketHandlers[236] = AccessoryNetwork.ReceiveRequest;
             }
         }
     }
@@ -75,6 +85,9 @@ namespace MuckReforged
             if (LocalClient.packetHandlers != null)
             {
                 LocalClient.packetHandlers[247] = ShieldNetwork.ReceiveVisual;
+                LocalClient.packetHandlers[221] = RailTransport.ReceiveSync;
+                LocalClient.packetHandlers[237] = AccessoryNetwork.ReceiveSync;
+                LocalClient.packetHandlers[PlayerPresentationNetwork.VisualPacketId] = PlayerPresentationNetwork.ReceiveVisual;
             }
         }
     }

@@ -43,6 +43,16 @@ internal static class ShieldNetwork
             if (visual != null) UnityEngine.Object.Destroy(visual);
         RemoteVisuals.Clear();
     }
+    private static float nextHeartbeat;
+    internal static void TickLocal()
+    {
+        if (LocalClient.instance == null || GameManager.state != GameManager.GameState.Playing) return;
+        bool equipped = ShieldRegistry.TryGetEquipped(out var item, out _, out _);
+        bool blocking = equipped && Input.GetMouseButton(1);
+        if ((!equipped && !LocalBlocking) || (blocking == LocalBlocking && Time.unscaledTime < nextHeartbeat)) return;
+        nextHeartbeat = Time.unscaledTime + 0.45f;
+        SetLocal(blocking, equipped ? item.id : -1);
+    }
     internal static void SetLocal(bool blocking, int itemId)
     {
         LocalBlocking = blocking;

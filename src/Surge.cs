@@ -78,7 +78,7 @@ namespace MuckReforged
                     "Hold RMB for {0:0}% block strength. ", definition.PassiveReduction * 300f) + string.Format(
                     "Each hit has a {0:0}% chance to triple that reduction. LMB bashes when held in the main hand.",
                     definition.SurgeChance * 100f);
-                item.type = InventoryItem.ItemType.Misc;
+                item.type = InventoryItem.ItemType.Item;
                 item.tag = InventoryItem.ItemTag.Weapon;
                 item.tier = definition.Tier;
                 item.stackable = false;

@@ -18,7 +18,7 @@ namespace MuckReforged
 
         private void Update()
         {
-            if (GameManager.instance == null || GameManager.state != GameManager.GameState.Running) return;
+            if (GameManager.instance == null || GameManager.state != GameManager.GameState.Playing) return;
             WorldContractService.Ensure(Mathf.Max(0, GameManager.instance.currentDay), GameManager.GetSeed());
             if (Time.unscaledTime >= nextInventoryCheck) { nextInventoryCheck = Time.unscaledTime + 0.5f; WorldContractService.TickInventory(); }
             WorldContractService.TickHostSync();
@@ -26,7 +26,7 @@ namespace MuckReforged
 
         private void OnGUI()
         {
-            if (GameManager.instance == null || GameManager.state != GameManager.GameState.Running || WorldContractService.Contracts.Count == 0 || HideHud()) return;
+            if (GameManager.instance == null || GameManager.state != GameManager.GameState.Playing || WorldContractService.Contracts.Count == 0 || HideHud()) return;
             ReforgedGuiTheme.Ensure();
             title ??= new GUIStyle(ReforgedGuiTheme.Heading) { fontSize = 17, wordWrap = true, normal = { textColor = new Color(1f, 0.82f, 0.48f, 1f) } };
             body ??= new GUIStyle(ReforgedGuiTheme.Muted) { fontSize = 12, wordWrap = true };

@@ -50,7 +50,7 @@ namespace MuckReforged
             item.id = ItemCatalogUtilities.NextId(manager);
             item.name = "Bed";
             item.description = "Sleep at night. When every living player is in a bed, night passes seven times faster.";
-            item.type = InventoryItem.ItemType.None;
+            item.type = InventoryItem.ItemType.Item;
             item.tag = InventoryItem.ItemTag.None;
             item.tier = 1;
             item.stackable = true;

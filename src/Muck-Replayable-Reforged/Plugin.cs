@@ -665,6 +665,7 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 		arena = position;
 		encounterId = CaveNetwork.RegisterEncounter("Central Combat Chamber", position);
 		initialized = true;
+		CreateBossStatue();
 	}
 
 	private void CreateBossStatue()
@@ -734,7 +735,7 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 		try
 		{
 			CaveSpawnContext.RelocatingGroundMob = true;
-			MobSpawner.Instance.ServerSpawnNewMob(nextId, val.id, hit.position);
+			MobSpawner.Instance.ServerSpawnNewMob(nextId, val.id, hit.position, 1f, 1f);
 			if (!MobManager.Instance.mobs.TryGetValue(nextId, out var value) || (UnityEngine.Object)(object)value == (UnityEngine.Object)null)
 			{
 				return;

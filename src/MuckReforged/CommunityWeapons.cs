@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
 namespace MuckReforged;
 
 internal static class CommunityWeapons
@@ -34,7 +39,7 @@ internal static class CommunityWeapons
  internal static void InjectCrafting(CraftingUI crafting)
  {
   if(crafting?.tabs==null||Flintlock==null||!(OtherInput.Instance?.anvil==crafting||crafting.tabs.Any(t=>(t?.items??Array.Empty<InventoryItem>()).Any(i=>i?.name=="Adamantite Sword"))))return;
-  var tab=crafting.tabs.FirstOrDefault(t=>(t?.items??Array.Empty<InventoryItem>()).Any(i=>i?.type==InventoryItem.ItemType.Sword))??crafting.tabs.FirstOrDefault(t=>t!=null);if(tab==null)return;
+  var tab=crafting.tabs.FirstOrDefault(t=>(t?.items??Array.Empty<InventoryItem>()).Any(i=>i?.type==InventoryItem.ItemType.Weapon))??crafting.tabs.FirstOrDefault(t=>t!=null);if(tab==null)return;
   foreach(InventoryItem item in new[]{Flintlock,Musket,Dynamite})if(item!=null&&!(tab.items??Array.Empty<InventoryItem>()).Any(i=>i?.id==item.id))tab.items=(tab.items??Array.Empty<InventoryItem>()).Concat(new[]{item}).ToArray();
  }
  internal static bool AuditCatalog(out string details)

@@ -57,7 +57,7 @@ namespace MuckReforged
             {
                 string asset = "MuckReplayable_TieredStorage_" + (tier + 2);
                 InventoryItem existing = manager.allItems.Values.FirstOrDefault(i =>
-                    i != null && i.name == asset);
+                    i != null && ((UnityEngine.Object)i).name == asset);
                 if (existing != null)
                 {
                     Items[tier] = existing;

@@ -119,7 +119,7 @@ namespace MuckReforged {
   [DefaultExecutionOrder(1000)] internal sealed class BiomeEquipmentController : MonoBehaviour {
     float nextAura;
     void LateUpdate() {
-      if(GameManager.state!=GameManager.GameState.IN_GAME||GameManager.instance==null){BiomeEquipmentEffects.Reset();return;}
+      if(GameManager.state!=GameManager.GameState.Playing||GameManager.instance==null){BiomeEquipmentEffects.Reset();return;}
       if(Time.time>=nextAura){nextAura=Time.time+.25f;BiomeEquipmentEffects.AuraTick();}
       BiomeEquipmentEffects.UpdateStates();
     }

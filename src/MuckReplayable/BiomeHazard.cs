@@ -37,7 +37,7 @@ namespace MuckReforged {
       BiomeVisuals.Part(captionObject.transform,"Readable Hazard Signboard",new Vector3(0,0,0.05f),new Vector3(11f,1.8f,0.08f),new Color(0.12f,0.12f,0.12f),false,false,false);
     }
     void Update() {
-      if (!BiomeExpansion.Built || GameManager.state != GameManager.GameState.IN_GAME) return;
+      if (!BiomeExpansion.Built || GameManager.state != GameManager.GameState.Playing) return;
       float phase = BiomeEnvironment.Phase(Id);
       if (lastPhase < 0 || phase < lastPhase) { Struck.Clear(); WarningObserved=0; Entered.Clear(); }
       if (BiomeRules.Warning(phase)) WarningObserved += Time.deltaTime; lastPhase = phase;
@@ -73,9 +73,9 @@ namespace MuckReforged {
       }
     }
     void Update() {
-      if (!BiomeExpansion.Built || PlayerMovement.Instance == null || GameManager.state != GameManager.GameState.IN_GAME) return;
+      if (!BiomeExpansion.Built || PlayerMovement.Instance == null || GameManager.state != GameManager.GameState.Playing) return;
       ExpansionBiome current = BiomeExpansion.Sample(PlayerMovement.Instance.transform.position);
-      if (current != previous && current != ExpansionBiome.Plains && Time.time >= nextWarning) {
+      if (current != previous && current != ExpansionBiome.Temperate && Time.time >= nextWarning) {
         nextWarning=Time.time+6f; ReforgedRuntime.Instance?.Notify(BiomeEnvironment.Advice(current),8f);
       }
       previous=current;
@@ -86,13 +86,13 @@ namespace MuckReforged {
   [HarmonyLib.HarmonyPatch(typeof(DayCycle),"Update")] internal static class BiomeAtmospherePatch {
     static bool changed; static Color previousColor; static float previousDensity;
     static void Postfix(DayCycle __instance) {
-      if (!BiomeExpansion.Built || GameManager.state!=GameManager.GameState.IN_GAME || Camera.main==null) return;
+      if (!BiomeExpansion.Built || GameManager.state!=GameManager.GameState.Playing || Camera.main==null) return;
       Apply(Camera.main.transform.position,__instance);
     }
     internal static void Apply(Vector3 point, DayCycle __instance) {
-      Vector4 weights = BiomeColorBlend.Weights(point); ExpansionBiome water=BiomeWater.At(point); if(water!=ExpansionBiome.Plains) {weights=Vector4.zero;weights[(int)water]=1;}
+      Vector4 weights = BiomeColorBlend.Weights(point); ExpansionBiome water=BiomeWater.At(point); if(water!=ExpansionBiome.Temperate) {weights=Vector4.zero;weights[(int)water]=1;}
       if (CaveNetwork.IsInside(point)) { changed = false; return; }
-      if (water != ExpansionBiome.Plains && point.y < BiomeWater.Level) {
+      if (water != ExpansionBiome.Temperate && point.y < BiomeWater.Level) {
         RenderSettings.fogColor = Color.Lerp(__instance.dayFog,__instance.nightFog,__instance.waterGraph.Evaluate((DayCycle.time+0.75f)%1f));
         RenderSettings.fogDensity=0.0035f;
       }

@@ -1,3 +1,5 @@
+using System;
+
 namespace MuckReforged;
 
 internal static class FishingTradeRules

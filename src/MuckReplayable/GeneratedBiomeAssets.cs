@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace MuckReforged;
 

@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace MuckReforged;
 
 internal static class ItemCatalogUtilities

@@ -1,3 +1,8 @@
+using System;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
 namespace MuckReforged;
 
 internal static class ItemStatDisplayService

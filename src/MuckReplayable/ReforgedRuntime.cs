@@ -283,7 +283,7 @@ namespace MuckReforged
             if (Plugin.Settings.EnableRunSaves.Value && Time.unscaledTime >= nextAutosave)
             {
                 nextAutosave = Time.unscaledTime + Mathf.Max(30, Plugin.Settings.AutosaveSeconds.Value);
-                if (GameManager.instance != null && LocalClient.serverOwner && GameManager.state == GameManager.GameState.GAME)
+                if (GameManager.instance != null && LocalClient.serverOwner && GameManager.state == GameManager.GameState.Playing)
                     RunSaveService.SaveSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, 24), true, false);
             }
             if (GameManager.instance != null && !LocalClient.serverOwner && Time.unscaledTime >= nextModifierRefresh)

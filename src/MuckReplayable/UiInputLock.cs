@@ -60,7 +60,7 @@ internal static class UiInputLock {
 
 	internal static void ApplyDefaultCursor() {
 		if (Owners.Count > 0) { Enforce(); return; }
-		bool free = GameManager.instance == null || GameManager.state != GameManager.GameState.PLAYING
+		bool free = GameManager.instance == null || GameManager.state != GameManager.GameState.Playing
 			|| PlayerInput.Instance == null || !PlayerInput.Instance.active || VanillaUiOpen();
 		Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
 		Cursor.visible = free;

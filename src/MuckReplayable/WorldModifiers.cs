@@ -290,7 +290,7 @@ internal static class WorldPopulationRuntime
                     if (generator.noiseDistribution.Evaluate((float)random.NextDouble()) <= 1f - n) continue;
 
                     int offset = Math.Max(0, Math.Min(100, generator.randPos));
-                    Vector3 point = new((float)(x - (w - 1) * 0.5f), 100f,
+                    Vector3 point = new Vector3((float)(x - (w - 1) * 0.5f), 100f,
                         (float)((h - 1) * 0.5f - z)) * generator.worldScale;
                     point.x += (float)((random.NextDouble() * 2 - 1) * offset);
                     point.z += (float)((random.NextDouble() * 2 - 1) * offset);
@@ -555,7 +555,7 @@ internal static class WorldSpawnSafety
     {
         var ray = new Ray(new Vector3(point.x, 1400f, point.z), Vector3.down);
         return terrain.Raycast(ray, out hit, 3000f) &&
-            WorldUtility.WorldHeightToBiome(hit.point.y) != WorldUtility.Biome.None;
+            WorldUtility.WorldHeightToBiome(hit.point.y) != TextureData.TerrainType.Water;
     }
 
     private static bool TryBounds(GameObject root, out Bounds bounds)

@@ -537,11 +537,11 @@ namespace MuckReforged
 
         private static string TierName(Powerup.PowerTier tier)
         {
-            if (tier == Powerup.PowerTier.Rare)
+            if (tier == Powerup.PowerTier.Blue)
             {
                 return LocalizationService.T("tier_rare");
             }
-            if (tier == Powerup.PowerTier.Common)
+            if (tier == Powerup.PowerTier.White)
             {
                 return LocalizationService.T("tier_common");
             }

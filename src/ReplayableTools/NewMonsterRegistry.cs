@@ -196,7 +196,7 @@ internal static class NewMonsterRegistry
         int alive = Mathf.Clamp(GameManager.instance?.GetPlayersAlive() ?? 1, 1, 4);
         float pressure = impossible
             ? 1.24f
-            : (GameManager.gameSettings?.difficulty == GameSettings.Difficulty.Hard ? 1.12f : 1f);
+            : (GameManager.gameSettings?.difficulty == GameSettings.Difficulty.Gamer ? 1.12f : 1f);
 
         return progress * configuredCap * (1f + (alive - 1) * .10f) * pressure;
     }

@@ -58,6 +58,8 @@ namespace MuckReforged
         {
             PlayerPresentationNetwork.TickLocal();
             PlayerPresentationNetwork.UpdateRemoteVisuals();
+            ShieldNetwork.TickLocal();
+            ShieldNetwork.UpdateRemoteVisuals();
             KeyCode key = ToggleKey;
             if (key != KeyCode.None && Input.GetKeyDown(key) && CanToggle())
             {

@@ -14,7 +14,7 @@ namespace MuckReforged
             if (Time.unscaledTime < nextCheck) return; nextCheck = Time.unscaledTime + 0.15f;
             PlayerMovement player = PlayerMovement.Instance;
             if (previousWorld != World.Instance || previousPlayer != player) { previousWorld = World.Instance; previousPlayer = player; belowSince = -1f; }
-            if (GameManager.state != GameManager.GameState.GAME || World.Instance == null || player == null || PlayerStatus.Instance == null || PlayerStatus.Instance.IsPlayerDead()) { belowSince = -1f; return; }
+            if (GameManager.state != GameManager.GameState.Playing || World.Instance == null || player == null || PlayerStatus.Instance == null || PlayerStatus.Instance.IsPlayerDead()) { belowSince = -1f; return; }
             MeshCollider terrain = TerrainColliderCache.Display?.meshCollider;
             if (terrain == null) { belowSince = -1f; return; }
             Vector3 position = player.transform.position;
@@ -22,7 +22,7 @@ namespace MuckReforged
             Ray ray = new Ray(new Vector3(position.x, terrain.bounds.max.y + 10f, position.z), Vector3.down);
             RaycastHit hit;
             if (!terrain.Raycast(ray, out hit, terrain.bounds.size.y + 20f) || CaveNetwork.IsInside(hit.point)) { belowSince = -1f; return; }
-            bool water = WorldUtility.WorldHeightToBiome(hit.point.y) == TextureData.TerrainType.WATER_DEEP;
+            bool water = WorldUtility.WorldHeightToBiome(hit.point.y) == TextureData.TerrainType.Water;
             bool cliff = !water && position.y < hit.point.y - 5.5f;
             bool lower = position.y < -220f;
             if (!cliff && !lower) { belowSince = -1f; return; }

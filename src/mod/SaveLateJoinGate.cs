@@ -30,7 +30,7 @@ namespace MuckReforged
             previousTimeScale = Time.timeScale;
             Time.timeScale = 0f;
             SaveUiInputPause.SetPaused(Blocker, true);
-            GameManager.state = GameManager.GameState.Running;
+            GameManager.state = GameManager.GameState.Playing;
             // The local freeze fence must not wait for host-originated load RPCs.
             TieredStorage.CheckpointFrozen = true;
             UiOverlayInputBlocker.SetBlocked(Blocker, true);

@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 
 namespace MuckReforged
 {
-    internal static class SaveUiInputPause
+    internal static partial class SaveUiInputPause
     {
         private static EventSystem captured;
         private static bool wasEnabled;

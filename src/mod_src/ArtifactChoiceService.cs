@@ -23,7 +23,7 @@ namespace MuckReforged
         internal static bool CanOpen(LootContainerInteract chest, int playerId)
         {
             PlayerManager player;
-            return chest != null && !SaveCheckpointSafety.MutationsBlocked && !ConsumedChests.Contains(chest.GetId()) && GameManager.state == GameManager.GameState.PLAYING &&
+            return chest != null && !SaveCheckpointSafety.MutationsBlocked && !ConsumedChests.Contains(chest.GetId()) && GameManager.state == GameManager.GameState.Playing &&
                 InteractionGuard.TryPlayer(playerId, out player) && InteractionGuard.InRange(player, chest.transform.position, 15.0f);
         }
 
@@ -105,9 +105,9 @@ namespace MuckReforged
             var all = items.Where(pair => pair.Value != null && !IsAtCap(pair.Key, playerId)).Select(pair => pair.Key).OrderBy(id => id).ToList();
             if (all.Count == 0)
                 return Array.Empty<int>();
-            var whiteIds = all.Where(id => items[id].tier == Powerup.PowerTier.WHITE).ToList();
-            var blueIds = all.Where(id => items[id].tier == Powerup.PowerTier.BLUE).ToList();
-            var orangeIds = all.Where(id => items[id].tier == Powerup.PowerTier.ORANGE).ToList();
+            var whiteIds = all.Where(id => items[id].tier == Powerup.PowerTier.White).ToList();
+            var blueIds = all.Where(id => items[id].tier == Powerup.PowerTier.Blue).ToList();
+            var orangeIds = all.Where(id => items[id].tier == Powerup.PowerTier.Orange).ToList();
 
             var random = new DeterministicRoll(GameManager.GetSeed() * 486187739 + chestId * 16777619 + 219671);
             var choices = new List<int>(Mathf.Min(count, all.Count));
@@ -365,7 +365,7 @@ namespace MuckReforged
             // A negative id is the complement of a mythical option offered by
             // an ordinary chest; the client sends the option as it was offered.
             long key = OfferKey(fromClient, chestId);
-            if (!LocalClient.serverOwner || SaveCheckpointSafety.MutationsBlocked || GameManager.state != GameManager.GameState.PLAYING ||
+            if (!LocalClient.serverOwner || SaveCheckpointSafety.MutationsBlocked || GameManager.state != GameManager.GameState.Playing ||
                 !InteractionGuard.TryPlayer(fromClient, out var playerManager))
                 return ServerOffers.ContainsKey(key) ? ReplyRetry : ReplyGone;
             PruneExpired();

@@ -21,7 +21,7 @@ internal static class VictoryContinuation
 
     internal static bool HandleDragonDestroyed(Dragon dragon)
     {
-        if (handled || dragon == null || GameManager.instance == null || GameManager.gameSettings == null || GameManager.gameSettings.gameMode != GameSettings.GameMode.Classic || !GameManager.instance.boatLeft || GameManager.state != GameManager.GameState.GAME_RUNNING) return false;
+        if (handled || dragon == null || GameManager.instance == null || GameManager.gameSettings == null || GameManager.gameSettings.gameMode != GameSettings.GameMode.Classic || !GameManager.instance.boatLeft || GameManager.state != GameManager.GameState.Playing) return false;
         handled = true;
         if (dragon.roar != null) UnityEngine.Object.Instantiate(dragon.roar, dragon.transform.position, Quaternion.identity);
         if (LocalClient.serverOwner)
@@ -48,7 +48,7 @@ internal static class VictoryContinuation
         if (GameManager.instance == null) return;
         GameManager.instance.CancelInvoke("ShowEndScreen");
         GameManager.instance.boatLeft = false;
-        GameManager.state = GameManager.GameState.GAME_RUNNING;
+        GameManager.state = GameManager.GameState.Playing;
         if (GameManager.instance.gameoverUi != null) GameManager.instance.gameoverUi.SetActive(false);
         if (Boat.Instance != null) BoatSinking?.SetValue(Boat.Instance, false);
         if (World.Instance?.water != null) World.Instance.water.position = new Vector3(World.Instance.water.position.x, waterY, World.Instance.water.position.z);

@@ -54,7 +54,7 @@ namespace MuckReforged
             nextCheck = Time.unscaledTime + 0.2f;
             PlayerMovement player = PlayerMovement.Instance;
             if (player == null || PlayerStatus.Instance == null || PlayerStatus.Instance.IsPlayerDead()) { hasSafePosition = false; return; }
-            if (GameManager.state != GameManager.GameState.Game || World.Instance == null) return;
+            if (GameManager.state != GameManager.GameState.Playing || World.Instance == null) return;
             Vector3 position = player.transform.position;
             int scene = SceneManager.GetActiveScene().handle;
             if (scene != safeScene || safeWorld != World.Instance || safePlayer != player)

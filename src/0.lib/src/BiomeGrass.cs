@@ -69,7 +69,7 @@ namespace MuckReforged
                 .First(value => value.name == "Biome Surface Snow Moss Basalt");
             Vector3[] candidates = surface.sharedMesh.vertices
                 .Select(value => surface.transform.TransformPoint(value) - Vector3.up * 0.075f)
-                .Where(value => WorldUtility.WorldHeightToBiome(value.y) == TextureData.TerrainType.plaines)
+                .Where(value => WorldUtility.WorldHeightToBiome(value.y) == TextureData.TerrainType.Grass)
                 .ToArray();
             Renderer renderer = draw.filter.GetComponent<Renderer>();
             Transform player = PlayerMovement.Instance.transform;

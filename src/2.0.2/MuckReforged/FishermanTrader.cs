@@ -57,7 +57,7 @@ namespace MuckReforged
         {
             if (world != World.Instance) { world = World.Instance; ResetWorld(); }
             DrainPending();
-            if (GameManager.state != GameManager.GameState.Game || world == null || FishingSystem.Rod == null || MobManager.Instance == null || ResourceManager.Instance == null || TradesManager.Instance == null || Time.time < nextCheck) return;
+            if (GameManager.state != GameManager.GameState.Playing || world == null || FishingSystem.Rod == null || MobManager.Instance == null || ResourceManager.Instance == null || TradesManager.Instance == null || Time.time < nextCheck) return;
             nextCheck = Time.time + 2f;
             if (LocalClient.serverOwner && !spawned) Spawn();
             Configure();
@@ -161,7 +161,7 @@ namespace MuckReforged
         internal static void Authorize(int player, int serial, int offer)
         {
             if (!LocalClient.serverOwner || Server.clients == null || !Server.clients.TryGetValue(player, out Client client) || client?.player == null) return;
-            bool present = GameManager.state == GameManager.GameState.Game && instance?.trader != null && !client.player.dead && InteractionGuard.TryPlayer(player, out PlayerManager controlled) && !controlled.disconnected && Vector3.Distance(controlled.transform.position, instance.trader.transform.position) <= 7f && MobManager.Instance?.mobs != null && MobManager.Instance.mobs.TryGetValue(mobId, out Mob fisher) && fisher != null && fisher.GetComponent<Hitable>() != null && fisher.GetComponent<Hitable>().hp > 0;
+            bool present = GameManager.state == GameManager.GameState.Playing && instance?.trader != null && !client.player.dead && InteractionGuard.TryPlayer(player, out PlayerManager controlled) && !controlled.disconnected && Vector3.Distance(controlled.transform.position, instance.trader.transform.position) <= 7f && MobManager.Instance?.mobs != null && MobManager.Instance.mobs.TryGetValue(mobId, out Mob fisher) && fisher != null && fisher.GetComponent<Hitable>() != null && fisher.GetComponent<Hitable>().hp > 0;
             if (!trades.TryGetValue(player, out FishingTradeRules.TradeGate gate)) trades[player] = gate = new FishingTradeRules.TradeGate();
             int status = gate.Decide(serial, offer, Time.unscaledTime, present) ? 1 : 0;
             if (player == LocalClient.instance.myId) Complete(serial, offer, status); else FishingSystem.Send(player, packet => { packet.Write(4); packet.Write(serial); packet.Write(offer); packet.Write(status); });

@@ -41,7 +41,7 @@ namespace MuckReforged
         }
         private void Update()
         {
-            if(!Plugin.Settings.AmbientWeatherParticles.Value||!BiomeExpansion.Built||GameManager.state!= GameManager.GameState.Game){if(holder!=null)holder.SetActive(false);return;}
+            if(!Plugin.Settings.AmbientWeatherParticles.Value||!BiomeExpansion.Built||GameManager.state!= GameManager.GameState.Playing){if(holder!=null)holder.SetActive(false);return;}
             Camera cam=Camera.main;if(cam==null)return;
             try
             {

@@ -37,7 +37,7 @@ namespace MuckReforged
         private void OnDestroy() { if (Current == this) Current = null; }
         private void Update()
         {
-            if (Current != this || !BiomeExpansion.Built || GameManager.state != GameManager.GameState.InGame) return;
+            if (Current != this || !BiomeExpansion.Built || GameManager.state != GameManager.GameState.Playing) return;
             try
             {
                 if (Time.unscaledTime >= nextLight && Plugin.Settings.NightCorrectOverlays.Value)

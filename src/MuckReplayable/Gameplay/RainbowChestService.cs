@@ -70,7 +70,7 @@ internal static class RainbowChestService
         Received.Clear(); Quotes.Clear(); Prepared.Clear();
         Committed.Clear(); Aborted.Clear(); Paid.Clear(); RainbowPriceOverlay.Dismiss();
     }
-    internal static bool LocalAlive => GameManager.instance && GameManager.state == GameManager.GameState.Game &&
+    internal static bool LocalAlive => GameManager.instance && GameManager.state == GameManager.GameState.Playing &&
         LocalClient.instance && PlayerMovement.Instance && !PlayerMovement.Instance.dead &&
         PlayerStatus.Instance && !PlayerStatus.Instance.IsPlayerDead();
 
@@ -277,7 +277,7 @@ internal static class RainbowChestService
             return;
         }
         var chest = gameObject.GetComponentInChildren<LootContainerInteract>();
-        if (!chest || !chest.GetComponent<RainbowChestMarker>() || GameManager.state != GameManager.GameState.Game ||
+        if (!chest || !chest.GetComponent<RainbowChestMarker>() || GameManager.state != GameManager.GameState.Playing ||
             !InteractionGuard.InRange(actor, chest.transform.position, 12))
         {
             Reply(player, id, -1, 0, Array.Empty<int>(), nonce);

@@ -55,7 +55,7 @@ namespace MuckReforged
     {
         static bool Prefix(InventoryCell __instance, ref bool __result)
         {
-            if (__instance.cellType != InventoryCell.CellType.CHEST)
+            if (__instance.cellType != InventoryCell.CellType.Placed)
                 return true;
 
             InventoryItem sourceItem = __instance.currentItem;
@@ -610,16 +610,16 @@ namespace MuckReforged
             PowerupInventory inv = PowerupInventory.Instance;
             if (inv == null) return true;
 
-            int critStages = MythicalCriticalMath.RollStages(inv.GetCritChance());
+            int critStages = MythicalCriticalMath.RollStages(inv.GetCritChance(null));
             float damage = UnityEngine.Random.Range(0.4f, 1.2f)
-                * inv.GetStrengthMultiplier()
+                * inv.GetStrengthMultiplier(null)
                 * (1 + critStages);
-            float lifeSteal = inv.GetLifestealMultiplier();
-            float scope = inv.GetSniperScopeMultiplier();
+            float lifeSteal = inv.GetLifestealMultiplier(null);
+            float scope = inv.GetSniperScopeMultiplier(null);
             bool scoped = scope > 1f;
             damage *= scope;
-            float lightning = inv.GetLightningMultiplier();
-            float falls = falling ? inv.GetFallWingsMultiplier() : 1f;
+            float lightning = inv.GetLightningMultiplier(null);
+            float falls = falling ? inv.GetFallWingsMultiplier(null) : 1f;
             damage *= falls * inv.GetEnforcerMultiplier(null, speedWhileShooting);
 
             __result = new PowerupCalculations.DamageResult(damage, critStages > 0, lifeSteal, scoped, lightning, falls > 1f);
@@ -634,14 +634,14 @@ namespace MuckReforged
         {
             PowerupInventory inv = PowerupInventory.Instance;
             if (inv == null) return true;
-            int critStages = MythicalCriticalMath.MaxStages(inv.GetCritChance());
-            float maxDamage = 1.2f * inv.GetStrengthMultiplier() * (1 + critStages);
-            float lifeSteal = inv.GetLifestealMultiplier();
-            float scope = inv.GetSniperScopeDamageMultiplier();
+            int critStages = MythicalCriticalMath.MaxStages(inv.GetCritChance(null));
+            float maxDamage = 1.2f * inv.GetStrengthMultiplier(null) * (1 + critStages);
+            float lifeSteal = inv.GetLifestealMultiplier(null);
+            float scope = inv.GetSniperScopeDamageMultiplier(null);
             bool scoped = scope > 1f;
             maxDamage *= scope;
-            float lightning = inv.GetLightningMultiplier();
-            float falls = inv.GetFallWingsMultiplier();
+            float lightning = inv.GetLightningMultiplier(null);
+            float falls = inv.GetFallWingsMultiplier(null);
             maxDamage *= falls;
             __result = new PowerupCalculations.DamageResult(maxDamage, critStages > 0, lifeSteal, scoped, lightning, falls > 1f);
             return false;

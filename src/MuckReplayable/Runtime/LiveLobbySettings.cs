@@ -26,7 +26,7 @@ namespace MuckReforged
 
         internal static void Publish()
         {
-            if (!IsHost || ApplyingRemote || LobbySettings.Instance == null) return;
+            if (!IsHost || ApplyingRemote || LobbySettings.Instance == null || SteamManager.Instance == null) return;
             var settings = LobbySettings.Instance;
             SteamManager.Instance.currentLobby.SetData(Key, string.Join("|", new[] {
                 settings.difficultySetting.setting.ToString(), settings.friendlyFireSetting.setting.ToString(),

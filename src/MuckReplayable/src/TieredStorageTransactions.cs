@@ -134,7 +134,7 @@ namespace MuckReforged
         {
             PruneLocal();
             var chest = OtherInput.Instance?.currentChest; var inventory = InventoryUI.Instance;
-            if (pending != null || TieredStorage.CheckpointFrozen || input == null || inventory == null || LocalClient.instance == null || PlayerMovement.Instance == null || PlayerMovement.Instance.dead || PlayerStatus.Instance == null || PlayerStatus.Instance.IsPlayerDead() || GameManager.state != GameManager.GameState.PLAYING || cell == null || !TieredStorage.IsTiered(chest) || (input.button != PointerEventData.InputButton.Left && input.button != PointerEventData.InputButton.Right)) return;
+            if (pending != null || TieredStorage.CheckpointFrozen || input == null || inventory == null || LocalClient.instance == null || PlayerMovement.Instance == null || PlayerMovement.Instance.dead || PlayerStatus.Instance == null || PlayerStatus.Instance.IsPlayerDead() || GameManager.state != GameManager.GameState.Playing || cell == null || !TieredStorage.IsTiered(chest) || (input.button != PointerEventData.InputButton.Left && input.button != PointerEventData.InputButton.Right)) return;
             TieredStorage.EnsureCapacity(chest);
             if (cell.cellId < 0 || cell.cellId >= chest.cells.Length || chest.locked[cell.cellId]) return;
             Stack before = Read(chest.cells[cell.cellId]), mouse = Read(inventory.currentMouseItem), offer = Stack.Empty;
@@ -215,7 +215,7 @@ namespace MuckReforged
             // Fail closed before authoritative array materialization for unknown/non-tiered chests.
             if (tiered) TieredStorage.EnsureCapacity(chest); bool indexValid = tiered && cell >= 0 && cell < chest.cells.Length;
             Stack actual = indexValid ? Read(chest.cells[cell]) : Stack.Empty, canonical = actual;
-            bool accepted = indexValid && GameManager.state == GameManager.GameState.PLAYING
+            bool accepted = indexValid && GameManager.state == GameManager.GameState.Playing
                 && InteractionGuard.CanUseChest(chestId, player) && InteractionGuard.TryPlayer(player, out PlayerManager playerObj)
                 && InteractionGuard.InRange(playerObj, chest.transform.position, 15)
                 && Equal(before, actual) && TieredStorage.ValidStack(before.Id, before.Amount) && TieredStorage.ValidStack(offer.Id, offer.Amount)
@@ -264,7 +264,7 @@ namespace MuckReforged
             PruneLocal(); var tx = pending; if (tx == null || !tx.HasResult) return;
             if (tx.Delivery.Amount > 0)
             {
-                if (tx.Inventory == null || tx.Inventory != InventoryUI.Instance || PlayerMovement.Instance == null || PlayerMovement.Instance.dead || PlayerStatus.Instance == null || PlayerStatus.Instance.IsPlayerDead() || GameManager.state != GameManager.GameState.PLAYING) return;
+                if (tx.Inventory == null || tx.Inventory != InventoryUI.Instance || PlayerMovement.Instance == null || PlayerMovement.Instance.dead || PlayerStatus.Instance == null || PlayerStatus.Instance.IsPlayerDead() || GameManager.state != GameManager.GameState.Playing) return;
                 var item = tx.Delivery; var mouse = Read(tx.Inventory.currentMouseItem);
                 if (tx.PreferCursor && tx.Inventory.gameObject.activeInHierarchy && (mouse.Amount == 0 || mouse.Id == item.Id))
                 {

@@ -92,7 +92,7 @@ namespace MuckReforged
                 valid &= effect;
                 report.AppendLine($"NATIVE TRAIT EFFECT: {behavior.Definition.Name}; id={trait.Id}; type={trait.Effect}; localHp={PlayerStatus.Instance.hp}; serverHp={data.currentHp}; affected={behavior.PlayersAffected}; hasteAllies={behavior.AlliesHastened}; strike={locked}; recipient={player.transform.position}; valid={effect}");
 
-                if (trait.Movement != MonsterTraitMovement.Stationary)
+                if (trait.Movement != MonsterTraitMovement.None)
                 {
                     Vector3 before = mob.transform.position;
                     behavior.TickMovement();

@@ -34,7 +34,7 @@ namespace MuckReforged
                 {
                     if (!Seen.Add(tree)) continue;
                     ExpansionBiome biome = BiomeExpansion.Sample(tree.transform.position);
-                    if (biome == ExpansionBiome.None) continue;
+                    if (biome == ExpansionBiome.Temperate) continue;
                     bool changed = false;
                     foreach (Renderer renderer in tree.GetComponentsInChildren<Renderer>(true))
                     {

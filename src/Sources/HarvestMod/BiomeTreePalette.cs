@@ -154,7 +154,7 @@ namespace MuckReforged
         }
         internal static bool Allowed(ExpansionBiome biome, string wood)
         {
-            if (!Known(wood) || biome == ExpansionBiome.None) return true;
+            if (!Known(wood) || biome == ExpansionBiome.Temperate) return true;
             if (biome == ExpansionBiome.Snow) return wood == "Fir Wood" || wood == "Birch Wood";
             if (biome == ExpansionBiome.Swamp) return wood == "Oak Wood" || wood == "Dark Oak Wood";
             return biome == ExpansionBiome.Volcano ? wood == "Dark Oak Wood" : true;

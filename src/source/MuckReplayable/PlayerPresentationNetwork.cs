@@ -27,7 +27,7 @@ namespace MuckReforged
         internal static void TickLocal()
         {
             PlayerMovement movement=PlayerMovement.Instance;
-            if(movement==null || LocalClient.instance==null || GameManager.state!=GameManager.GameState.Game) return;
+            if(movement==null || LocalClient.instance==null || GameManager.state!=GameManager.GameState.Playing) return;
             bool crouched=movement.crouching || movement.sliding;
             Vector3 velocity=movement.GetVelocity();
             bool sliding=crouched && movement.grounded && new Vector2(velocity.x,velocity.z).magnitude>3.5f;

@@ -45,7 +45,7 @@ internal static class LocalizationGameplayRegression {
             stats = ScriptableObject.CreateInstance<InventoryItem>();
             stats.name = "Wooden Chair";
             stats.description = "Crafted wooden furniture. Place freely and rotate with the building controls.";
-            stats.type = InventoryItem.ItemType.Sword;
+            stats.type = InventoryItem.ItemType.Weapon;
             stats.attackDamage = 10;
             stats.resourceDamage = 2;
             stats.attackSpeed = 1f;

@@ -143,7 +143,7 @@ internal static class ObamiumEquipmentRegistry
         {
             var items = crafting.tabs[index]?.items ?? Array.Empty<InventoryItem>();
             if ((item.type == InventoryItem.ItemType.Armor || item.tag == InventoryItem.ItemTag.Helmet) && items.Any(value => value?.type == InventoryItem.ItemType.Weapon)) return index;
-            if (item.type == InventoryItem.ItemType.Ammo && items.Any(value => value != null && (value.type == InventoryItem.ItemType.RangedWeapon || value.type == InventoryItem.ItemType.Bow))) return index;
+            if (item.type == InventoryItem.ItemType.Ammo && items.Any(value => value != null && (value.type == InventoryItem.ItemType.Ranged || value.type == InventoryItem.ItemType.Ranged))) return index;
         }
         return -1;
     }

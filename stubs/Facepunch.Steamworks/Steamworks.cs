@@ -1,0 +1,159 @@
+// Stand-in for Facepunch.Steamworks (Steam is a sign-in and lobby service, not rebuilt): local sign-in, no friends, no microphone, no achievements.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Steamworks.Data;
+
+namespace Steamworks
+{
+    public struct SteamId : IEquatable<SteamId>
+    {
+        public ulong Value;
+        public static implicit operator SteamId(ulong value) => new SteamId { Value = value };
+        public static implicit operator ulong(SteamId id) => id.Value;
+        public bool Equals(SteamId other) => Value == other.Value;
+        public override bool Equals(object obj) => obj is SteamId other && Equals(other);
+        public override int GetHashCode() => Value.GetHashCode();
+        public override string ToString() => Value.ToString();
+    }
+
+    public enum P2PSend { Unreliable = 0, Reliable = 2 }
+
+    public static class SteamClient
+    {
+        public static bool IsValid { get; private set; }
+        public static SteamId SteamId { get; private set; }
+        public static string Name { get; private set; } = string.Empty;
+        public static void Init(uint appid, bool asyncCallbacks = true) { IsValid = true; SteamId = 76561197960265729UL; Name = "Player"; }
+    }
+
+    public struct Friend
+    {
+        public SteamId Id;
+        public Friend(SteamId steamid) => Id = steamid;
+        public string Name => Id.Value == SteamClient.SteamId.Value ? SteamClient.Name : Id.Value.ToString();
+        public bool IsPlayingThisGame => false;
+        public FriendGameInfo? GameInfo => null;
+        public Task<bool> RequestInfoAsync() => Task.FromResult(false);
+    }
+
+    public struct FriendGameInfo
+    {
+        public Lobby? Lobby { get; set; }
+    }
+
+    public static class SteamFriends
+    {
+        public static IEnumerable<Friend> GetFriends() => Enumerable.Empty<Friend>();
+    }
+
+    public static class SteamMatchmaking
+    {
+        public static LobbyQuery LobbyList => default;
+        public static event Action<Lobby> OnLobbyDataChanged;
+        internal static void DataChanged(Lobby lobby) => OnLobbyDataChanged?.Invoke(lobby);
+        public static Task<Lobby?> CreateLobbyAsync(int maxMembers = 100) =>
+            Task.FromResult<Lobby?>(SteamClient.IsValid ? Lobby.Create(SteamClient.SteamId, maxMembers) : null);
+    }
+
+    public static class SteamUser
+    {
+        public static bool VoiceRecord { get; set; }
+        public static bool HasVoiceData => false;
+        public static uint SampleRate => 48000;
+        public static byte[] ReadVoiceDataBytes() => null;
+        public static int DecompressVoice(byte[] from, Stream output) => 0;
+    }
+
+    public static class SteamUserStats
+    {
+        public static IEnumerable<Achievement> Achievements => Enumerable.Empty<Achievement>();
+    }
+}
+
+namespace Steamworks.Data
+{
+    public struct Lobby
+    {
+        sealed class State
+        {
+            internal SteamId Owner;
+            internal int MaxMembers;
+            internal readonly List<SteamId> Members = new List<SteamId>();
+            internal readonly Dictionary<string, string> Data = new Dictionary<string, string>();
+            internal readonly Dictionary<(ulong, string), string> MemberData = new Dictionary<(ulong, string), string>();
+        }
+        static readonly Dictionary<ulong, State> states = new Dictionary<ulong, State>();
+        static ulong lastId = 109775240000000000UL;
+
+        public Lobby(SteamId id) => Id = id;
+        public SteamId Id { get; }
+        State Known { get { lock (states) return states.TryGetValue(Id.Value, out var s) ? s : null; } }
+        bool Owned => Known is { } s && s.Owner.Value == SteamClient.SteamId.Value;
+
+        internal static Lobby Create(SteamId owner, int maxMembers)
+        {
+            var state = new State { Owner = owner, MaxMembers = maxMembers };
+            state.Members.Add(owner);
+            lock (states) { states[++lastId] = state; return new Lobby(lastId); }
+        }
+
+        public Friend Owner => new Friend(Known?.Owner ?? default);
+        public int MemberCount => Known?.Members.Count ?? 0;
+        public int MaxMembers => Known?.MaxMembers ?? 0;
+        public bool Refresh() => Known != null;
+
+        public string GetData(string key) { var s = Known; lock (states) return s != null && s.Data.TryGetValue(key, out var v) ? v : string.Empty; }
+        public bool SetData(string key, string value)
+        {
+            if (!Owned) return false;
+            var s = Known;
+            lock (states) { if (s.Data.TryGetValue(key, out var old) && old == value) return true; s.Data[key] = value; }
+            SteamMatchmaking.DataChanged(this);
+            return true;
+        }
+
+        public string GetMemberData(Friend member, string key) { var s = Known; lock (states) return s != null && s.MemberData.TryGetValue((member.Id.Value, key), out var v) ? v : string.Empty; }
+        public void SetMemberData(string key, string value) { var s = Known; if (s != null) lock (states) s.MemberData[(SteamClient.SteamId.Value, key)] = value; }
+
+        public bool SetPublic() => Owned;
+        public bool SetFriendsOnly() => Owned;
+        public bool SetJoinable(bool b) => Owned;
+    }
+
+    public struct LobbyQuery
+    {
+        public LobbyQuery WithKeyValue(string key, string value) => this;
+        public LobbyQuery WithSlotsAvailable(int minSlots) => this;
+        public LobbyQuery WithMaxResults(int max) => this;
+        public LobbyQuery FilterDistanceWorldwide() => this;
+        public Task<Lobby[]> RequestAsync() => Task.FromResult<Lobby[]>(null);
+    }
+
+    public struct Image
+    {
+        public uint Width;
+        public uint Height;
+        public byte[] Data;
+    }
+
+    public struct Achievement
+    {
+        public Achievement(string name) => Identifier = name;
+        public string Identifier { get; }
+        public string Name => Identifier;
+        public string Description => string.Empty;
+        public bool State => false;
+        public DateTime? UnlockTime => null;
+        public Image? GetIcon() => null;
+        public Task<Image?> GetIconAsync(int timeout = 0) => Task.FromResult<Image?>(null);
+    }
+}
+
+namespace Steamworks.ServerList
+{
+    // The mod names this namespace in a using directive; a namespace exists in a referenced assembly only through a type.
+    public class Internet { }
+}
