@@ -1,6 +1,8 @@
 using BepInEx;
 using BepInEx.Logging;
+using System.Linq;
 using HarmonyLib;
+using UnityEngine;
 
 namespace MuckReforged
 {
@@ -18,7 +20,8 @@ namespace MuckReforged
             Instance = this;
             Log = Logger;
             Settings = new ReforgedSettings(Config);
-            new Harmony(Guid).PatchAll();
+            var harmony = new Harmony(Guid);
+            harmony.PatchAll();
             LocalizationService.Initialize();
             gameObject.AddComponent<ReforgedRuntime>();
             gameObject.AddComponent<ReplayableEventController>();
@@ -45,7 +48,7 @@ namespace MuckReforged
             FishermanTrader.Initialize(gameObject);
             RailTransport.Initialize(gameObject);
             CommunityWeapons.Initialize(gameObject);
-            Log.LogInfo("Muck Reforged 2.0.3 loaded.");
+            Log.LogInfo($"Muck Reforged 2.0.3 loaded: {harmony.GetPatchedMethods().Count()} methods patched, {GetComponents<MonoBehaviour>().Length} components.");
         }
 
         private void OnDestroy() => LocalizationService.Shutdown();

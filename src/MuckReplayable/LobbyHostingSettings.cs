@@ -19,6 +19,7 @@ namespace MuckReforged
         {
             if (lobby.Id.Value == 0) return;
             LobbyMetadata.Apply(lobby);
+            WorldModifierState.SetLobbyData(lobby);
             lobby.SetData("MRName", SanitizeRoomName(roomName));
             lobby.SetData("MRListed", publicListing ? "1" : "0");
             // A running world that is closed to late joins stays hidden.

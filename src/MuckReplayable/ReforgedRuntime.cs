@@ -866,11 +866,11 @@ namespace MuckReforged
             WorldModifierSettings previousModifiers = WorldModifierState.Pending.Clone();
             try
             {
+                WorldModifierState.SetPending(modifiers);
                 LobbyHostingSettings.Apply(lobby, roomName, password, publicListing);
                 if (LobbyVisuals.Instance != null) LobbyVisuals.Instance.OpenLobby(lobby);
                 WorldGenerationRuntime.SetPending(generation);
                 WorldGenerationRuntime.Publish(lobby);
-                WorldModifierState.SetPending(modifiers);
                 if (LobbySettings.Instance?.seed != null) LobbySettings.Instance.seed.text = seed;
             }
             catch (Exception exception)

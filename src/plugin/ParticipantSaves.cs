@@ -79,6 +79,7 @@ namespace MuckReforged
                 else if (peer.Value != 0UL)
                 {
                     uncertain.Add(peer.Value);
+                    SaveCheckpointSafety.AbortForRosterChange();
                     Plugin.Log.LogWarning("Participant " + peer.Value + " left without an exit checkpoint; keeping their last committed snapshot.");
                 }
             }

@@ -28,6 +28,11 @@ public partial class Map : MonoBehaviour
     public MapMarker AddMarker(Transform worldObject, MarkerType type, Texture texture, Color color, string name, float size)
     {
         GameObject go = mapMarkerPrefab != null ? Instantiate(mapMarkerPrefab) : new GameObject(name);
+        var image = go.GetComponent<RawImage>();
+        if (image != null) { if (texture != null) image.texture = texture; image.color = color; }
+        var label = go.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+        if (label != null && name != "") label.text = name;
+        go.transform.localScale *= size;
         var m = new MapMarker { worldObject = worldObject, type = type, marker = go.transform };
         mapMarkers.Add(m);
         return m;

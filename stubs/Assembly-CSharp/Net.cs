@@ -38,9 +38,24 @@ public class ServerHandle
     public static void Interact(int fromClient, Packet packet) { }
     public static void ItemDropped(int fromClient, Packet packet) { }
     public static void ItemDroppedAtPosition(int fromClient, Packet packet) { }
-    public static void ItemInteract(int fromClient, Packet packet) { }
+    public static void ItemInteract(int fromClient, Packet packet)
+    {
+        int id = packet.ReadInt();
+        if (ResourceManager.Instance != null && ResourceManager.Instance.list.TryGetValue(id, out GameObject target) && target != null)
+            target.GetComponentInChildren<Interactable>()?.ServerExecute(fromClient);
+    }
     public static void ItemPickedUp(int fromClient, Packet packet) { }
-    public static void PlayerDamageMob(int fromClient, Packet packet) { }
+    public static void PlayerDamageMob(int fromClient, Packet packet)
+    {
+        int mobId = packet.ReadInt(), damage = packet.ReadInt(); packet.ReadFloat();
+        int hitEffect = packet.ReadInt(); Vector3 pos = packet.ReadVector3(); int weaponHitType = packet.ReadInt();
+        if (MobManager.Instance == null || !MobManager.Instance.mobs.TryGetValue(mobId, out Mob mob) || mob == null) return;
+        HitableMob hitable = mob.GetComponent<HitableMob>();
+        if (hitable == null || hitable.hp <= 0) return;
+        int hpLeft = System.Math.Max(0, hitable.hp - damage);
+        hitable.Damage(hpLeft, fromClient, hitEffect, pos);
+        ServerSend.PlayerHitMob(fromClient, mobId, hpLeft, hitEffect, pos, weaponHitType);
+    }
     public static void PlayerFinishedLoading(int fromClient, Packet packet) { }
     public static void PlayerHit(int fromClient, Packet packet) { }
     public static void PlayerHitObject(int fromClient, Packet packet) { }

@@ -78,7 +78,13 @@ public class PlayerStatus : MonoBehaviour
         hp = Mathf.Max(0f, hp - (damageTaken - toShield));
         if (hp <= 0f) PlayerDied();
     }
-    public void PlayerDied() { hp = 0f; }
+    public void PlayerDied()
+    {
+        hp = 0f;
+        if (InventoryUI.Instance != null)
+            foreach (InventoryCell cell in InventoryUI.Instance.allCells)
+                if (cell != null && cell.currentItem != null) { InventoryUI.Instance.DropItemIntoWorld(cell.currentItem); cell.RemoveItem(); }
+    }
     public void Respawn() { hp = maxHp; shield = maxShield; stamina = maxStamina; hunger = maxHunger; }
     public void UpdateStats()
     {

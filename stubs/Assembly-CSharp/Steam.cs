@@ -13,7 +13,7 @@ public class SteamManager : MonoBehaviour
     public Lobby currentLobby;
     public Friend LobbyPartner;
 
-    void Awake() { Instance = this; }
+    void Awake() { Instance = this; SteamClient.Init(1625450); }
     public void Start() { if (SteamClient.IsValid) PlayerSteamId = SteamClient.SteamId; }
     public void Update() { }
     public bool ConnectedToSteam() => SteamClient.IsValid;

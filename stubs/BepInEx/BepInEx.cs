@@ -25,7 +25,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -33,9 +32,9 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException(GetType() + " has no [BepInPlugin]");
-            Info = new PluginInfo { Metadata = meta, Instance = this };
-            Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
+            Info = new PluginInfo { Metadata = meta };
+            Logger = new ManualLogSource(meta.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
         public PluginInfo Info { get; }
         public ConfigFile Config { get; }

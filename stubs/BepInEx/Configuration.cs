@@ -9,109 +9,114 @@ using System.Text.RegularExpressions;
 
 namespace BepInEx.Configuration
 {
-    public sealed record ConfigDefinition(string Section, string Key);
-
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-        { Description = description ?? string.Empty; AcceptableValues = acceptableValues; }
-        public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
+        internal readonly string Text;
+        internal readonly AcceptableValueBase AcceptableValues;
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Text = description ?? string.Empty; AcceptableValues = acceptableValues; }
     }
 
     public abstract class AcceptableValueBase
     {
-        public abstract object Clamp(object value);
-        public abstract string ToDescriptionString();
+        internal abstract object Clamp(object value);
+        internal abstract string Describe();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        readonly T min, max;
         public AcceptableValueRange(T minValue, T maxValue)
         {
             if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue must be lower than maxValue");
-            MinValue = minValue; MaxValue = maxValue;
+            min = minValue; max = maxValue;
         }
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public override object Clamp(object value) =>
-            MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override string ToDescriptionString() => $"# Acceptable value range: From {Text.Write(MinValue, typeof(T))} to {Text.Write(MaxValue, typeof(T))}";
+        internal override object Clamp(object value) => min.CompareTo(value) > 0 ? min : max.CompareTo(value) < 0 ? max : value;
+        internal override string Describe() => $"# Acceptable value range: From {Converter.Write(min)} to {Converter.Write(max)}";
     }
 
-    public abstract class ConfigEntryBase
+    interface IConfigEntry
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
-        { ConfigFile = configFile; Definition = definition; SettingType = settingType; DefaultValue = defaultValue; Description = description ?? new ConfigDescription(null); }
-        public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
-        internal string Serialized => Text.Write(BoxedValue, SettingType);
-        internal void Deserialize(string value)
-        {
-            try { BoxedValue = Text.Read(value, SettingType); }
-            catch (Exception e) when (e is FormatException or ArgumentException or InvalidCastException or OverflowException) { }
-        }
-        protected object Clamp(object value) => Description.AcceptableValues == null ? value : Description.AcceptableValues.Clamp(value);
+        string Header { get; }
+        string Serialized { get; }
+        void Deserialize(string text);
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed class ConfigEntry<T> : IConfigEntry
     {
+        readonly ConfigFile file;
+        readonly ConfigDescription description;
+        readonly T defaultValue;
         T value;
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description) => value = (T)Clamp(defaultValue);
+
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+        {
+            this.file = file; this.description = description ?? new ConfigDescription(null);
+            this.defaultValue = value = Clamp(defaultValue);
+        }
         public event EventHandler SettingChanged;
         public T Value
         {
             get => value;
             set
             {
-                var v = (T)Clamp(value);
+                var v = Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(this.value, v)) return;
                 this.value = v;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.Changed();
+                file.Changed();
             }
         }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        T Clamp(T v) => description.AcceptableValues == null ? v : (T)description.AcceptableValues.Clamp(v);
+
+        string IConfigEntry.Serialized => Converter.Write(value);
+        void IConfigEntry.Deserialize(string text)
+        {
+            try { Value = (T)Converter.Read(text, typeof(T)); }
+            catch (Exception e) when (e is FormatException or ArgumentException or InvalidCastException or OverflowException) { }
+        }
+        string IConfigEntry.Header
+        {
+            get
+            {
+                var text = new StringBuilder();
+                foreach (var line in description.Text.Split('\n', StringSplitOptions.RemoveEmptyEntries)) text.Append("## ").AppendLine(line.TrimEnd('\r'));
+                text.Append("# Setting type: ").AppendLine(typeof(T).Name).Append("# Default value: ").AppendLine(Converter.Write(defaultValue));
+                if (description.AcceptableValues != null) text.AppendLine(description.AcceptableValues.Describe());
+                return text.ToString();
+            }
+        }
     }
 
     public class ConfigFile
     {
-        readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
-        readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
+        readonly string path;
+        readonly Dictionary<(string Section, string Key), IConfigEntry> entries = new Dictionary<(string, string), IConfigEntry>();
+        readonly Dictionary<(string Section, string Key), string> orphans = new Dictionary<(string, string), string>();
         bool loading;
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
-            ConfigFilePath = Path.GetFullPath(configPath);
-            if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
+            path = Path.GetFullPath(configPath);
+            if (File.Exists(path)) Reload();
         }
-        public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            var definition = new ConfigDefinition(section, key);
             lock (entries)
             {
-                if (entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
-                var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-                entries[definition] = entry;
-                if (orphans.Remove(definition, out var saved)) { loading = true; try { entry.Deserialize(saved); } finally { loading = false; } }
-                if (SaveOnConfigSet) Save();
+                if (entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
+                var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
+                entries[(section, key)] = entry;
+                if (orphans.Remove((section, key), out var saved)) { loading = true; try { ((IConfigEntry)entry).Deserialize(saved); } finally { loading = false; } }
+                Save();
                 return entry;
             }
         }
 
-        internal void Changed() { if (SaveOnConfigSet && !loading) Save(); }
+        internal void Changed() { if (!loading) Save(); }
 
         public void Reload()
         {
@@ -122,17 +127,17 @@ namespace BepInEx.Configuration
                 {
                     orphans.Clear();
                     string section = string.Empty;
-                    foreach (var raw in File.ReadAllLines(ConfigFilePath))
+                    foreach (var raw in File.ReadAllLines(path))
                     {
                         var line = raw.Trim();
                         if (line.Length == 0 || line.StartsWith('#')) continue;
                         if (line.StartsWith('[') && line.EndsWith(']')) { section = line[1..^1].Trim(); continue; }
                         int eq = line.IndexOf('=');
                         if (eq < 0) continue;
-                        var definition = new ConfigDefinition(section, line[..eq].Trim());
+                        var id = (section, line[..eq].Trim());
                         var value = line[(eq + 1)..].Trim();
-                        if (entries.TryGetValue(definition, out var entry)) entry.Deserialize(value);
-                        else orphans[definition] = value;
+                        if (entries.TryGetValue(id, out var entry)) entry.Deserialize(value);
+                        else orphans[id] = value;
                     }
                 }
                 finally { loading = false; }
@@ -144,33 +149,22 @@ namespace BepInEx.Configuration
             lock (entries)
             {
                 var text = new StringBuilder();
-                var rows = entries.Values.Select(e => (e.Definition, Value: e.Serialized, Entry: e))
-                    .Concat(orphans.Select(o => (Definition: o.Key, o.Value, Entry: (ConfigEntryBase)null)));
-                foreach (var group in rows.GroupBy(r => r.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+                var rows = entries.Select(e => (Id: e.Key, e.Value.Serialized, Header: e.Value.Header))
+                    .Concat(orphans.Select(o => (Id: o.Key, Serialized: o.Value, Header: string.Empty)));
+                foreach (var group in rows.GroupBy(r => r.Id.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
                 {
                     text.Append('[').Append(group.Key).AppendLine("]").AppendLine();
-                    foreach (var (definition, value, entry) in group)
-                    {
-                        if (entry != null)
-                        {
-                            foreach (var line in entry.Description.Description.Split('\n', StringSplitOptions.RemoveEmptyEntries))
-                                text.Append("## ").AppendLine(line.TrimEnd('\r'));
-                            text.Append("# Setting type: ").AppendLine(entry.SettingType.Name);
-                            text.Append("# Default value: ").AppendLine(Text.Write(entry.DefaultValue, entry.SettingType));
-                            if (entry.Description.AcceptableValues != null) text.AppendLine(entry.Description.AcceptableValues.ToDescriptionString());
-                        }
-                        text.Append(definition.Key).Append(" = ").AppendLine(value).AppendLine();
-                    }
+                    foreach (var row in group) text.Append(row.Header).Append(row.Id.Key).Append(" = ").AppendLine(row.Serialized).AppendLine();
                 }
-                Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-                File.WriteAllText(ConfigFilePath, text.ToString());
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, text.ToString());
             }
         }
     }
 
-    static class Text
+    static class Converter
     {
-        internal static string Write(object value, Type type) => value switch
+        internal static string Write(object value) => value switch
         {
             null => string.Empty,
             string s => s.Replace("\\", @"\\").Replace("\n", @"\n").Replace("\r", @"\r"),

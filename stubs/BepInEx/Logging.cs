@@ -4,27 +4,18 @@ using System.IO;
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
-
     public class ManualLogSource
-    {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
-        public string SourceName { get; }
-        public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-    }
-
-    public static class Logger
     {
         static readonly object gate = new object();
         static string openedPath;
-        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+        readonly string source;
+        public ManualLogSource(string sourceName) => source = sourceName;
+        public void LogError(object data) => Write("Error", data);
+        public void LogWarning(object data) => Write("Warning", data);
+        public void LogInfo(object data) => Write("Info", data);
+        public void LogDebug(object data) => Write("Debug", data);
 
-        internal static void Write(LogLevel level, string source, object data)
+        void Write(string level, object data)
         {
             string line = $"[{level,-7}:{source,10}] {data}";
             lock (gate)

@@ -8,25 +8,21 @@ using Steamworks.Data;
 
 namespace Steamworks
 {
-    public struct SteamId : IEquatable<SteamId>
+    public struct SteamId
     {
         public ulong Value;
         public static implicit operator SteamId(ulong value) => new SteamId { Value = value };
-        public static implicit operator ulong(SteamId id) => id.Value;
-        public bool Equals(SteamId other) => Value == other.Value;
-        public override bool Equals(object obj) => obj is SteamId other && Equals(other);
-        public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value.ToString();
     }
 
-    public enum P2PSend { Unreliable = 0, Reliable = 2 }
+    public enum P2PSend { Unreliable }
 
     public static class SteamClient
     {
         public static bool IsValid { get; private set; }
         public static SteamId SteamId { get; private set; }
         public static string Name { get; private set; } = string.Empty;
-        public static void Init(uint appid, bool asyncCallbacks = true) { IsValid = true; SteamId = 76561197960265729UL; Name = "Player"; }
+        public static void Init(uint appid) { IsValid = true; SteamId = 76561197960265729UL; Name = "Player"; }
     }
 
     public struct Friend
@@ -41,7 +37,7 @@ namespace Steamworks
 
     public struct FriendGameInfo
     {
-        public Lobby? Lobby { get; set; }
+        public Lobby? Lobby { get; }
     }
 
     public static class SteamFriends
@@ -64,7 +60,7 @@ namespace Steamworks
         public static bool HasVoiceData => false;
         public static uint SampleRate => 48000;
         public static byte[] ReadVoiceDataBytes() => null;
-        public static int DecompressVoice(byte[] from, Stream output) => 0;
+        public static int DecompressVoice(byte[] from, Stream output) { output.Write(from, 0, from.Length); return from.Length; }
     }
 
     public static class SteamUserStats

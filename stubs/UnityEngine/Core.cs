@@ -18,17 +18,18 @@ namespace UnityEngine
         internal readonly MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new();
         internal object waitOn;
+        internal int frame;
         internal bool done;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
         internal bool Ready(bool endOfFrame, bool fixedStep) => waitOn switch
         {
-            null => !endOfFrame && !fixedStep,
             WaitForEndOfFrame => endOfFrame,
             WaitForFixedUpdate => fixedStep,
-            WaitForSeconds w => !endOfFrame && !fixedStep && Time.time >= w.until,
-            WaitForSecondsRealtime w => !endOfFrame && !fixedStep && Time.realtimeSinceStartup >= w.until,
             Coroutine c => c.done,
-            _ => !endOfFrame && !fixedStep
+            _ when endOfFrame || fixedStep || Time.frameCount <= frame => false,
+            WaitForSeconds w => Time.time >= w.until,
+            WaitForSecondsRealtime w => Time.realtimeSinceStartup >= w.until,
+            _ => true
         };
         internal void Step()
         {
@@ -40,7 +41,7 @@ namespace UnityEngine
                 catch (Exception ex) { Debug.LogException(ex); done = true; return; }
                 if (!more) { stack.Pop(); if (stack.Count == 0) done = true; waitOn = null; continue; }
                 if (e.Current is IEnumerator inner) { stack.Push(inner); continue; }
-                waitOn = e.Current;
+                waitOn = e.Current; frame = Time.frameCount;
                 if (waitOn is Coroutine c && c.done) continue;
                 return;
             }

@@ -156,7 +156,7 @@ namespace UnityEngine
         public static void EndScrollView() { }
         public static void BeginGroup(Rect position) { }
         public static void EndGroup() { }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style) => clientRect;
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style) { func?.Invoke(id); return clientRect; }
         public static void DragWindow(Rect position) { }
     }
 

@@ -86,7 +86,6 @@ namespace UnityEngine
         public float yMax { get => y + height; set => height = value - y; }
         public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
         public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
-        public Vector2 center => new(x + width / 2, y + height / 2);
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
         public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;

@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public partial class Object
     {
-        internal static readonly List<Object> live = new();
+        internal static readonly HashSet<Object> live = new();
         static int nextId;
         readonly int id = ++nextId;
         internal bool destroyed;
@@ -26,8 +26,7 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !Dead(o);
 
         public static void Destroy(Object obj, float t = 0f) { if (!Dead(obj)) EngineLoop.destroyQueue.Add((obj, Time.time + t)); }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { if (!Dead(obj)) obj.DestroyNow(); }
+        public static void DestroyImmediate(Object obj) { if (!Dead(obj)) obj.DestroyNow(); }
         internal virtual void DestroyNow() { destroyed = true; live.Remove(this); }
         public static void DontDestroyOnLoad(Object target)
         {
@@ -58,6 +57,7 @@ namespace UnityEngine
             {
                 var copy = (Object)original.MemberwiseClone();
                 typeof(Object).GetField(nameof(id), BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(copy, ++nextId);
+                GameObject.CopyFields(original, copy, new());
                 live.Add(copy); copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -68,7 +68,7 @@ namespace UnityEngine
             if (stays) pose = (srcGo.transform.position, srcGo.transform.rotation);
             if (parent != null) t.SetParent(parent, false);
             if (pose is var (p, r)) t.SetPositionAndRotation(p, r);
-            foreach (var c in map.Values.OfType<Component>()) GameObject.CopyFields(c, map);
+            foreach (var (s, c) in map) if (s is Component) GameObject.CopyFields(s, c, map);
             go.scene = parent != null ? parent.gameObject.scene : SceneManager.GetActiveScene();
             go.Activate();
             return original is GameObject ? go : map[original];
@@ -191,17 +191,42 @@ namespace UnityEngine
             return go;
         }
         static readonly HashSet<Type> engineBases = new() { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
-        internal static void CopyFields(Component dst, Dictionary<Object, Object> map)
+        internal static void CopyFields(object src, object dst, Dictionary<Object, Object> map)
         {
-            var src = map.First(kv => ReferenceEquals(kv.Value, dst)).Key;
-            for (var t = src.GetType(); t != null && !engineBases.Contains(t); t = t.BaseType)
+            for (var t = src.GetType(); !engineBases.Contains(t); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    var v = f.GetValue(src);
-                    if (v is Object o && map.TryGetValue(o, out var m)) v = m;
-                    f.SetValue(dst, v);
-                }
+                    if (t.Assembly == typeof(Object).Assembly || !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && f.IsPublic && Serializable(f.FieldType))
+                        f.SetValue(dst, Copy(f.GetValue(src), map, 0));
             if (src is Behaviour sb) ((Behaviour)dst).enabledField = sb.enabledField;
+        }
+        static bool Serializable(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
+            || (t.IsArray ? Serializable(t.GetElementType()) : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? Serializable(t.GetGenericArguments()[0])
+            : t.IsValueType && t.Assembly == typeof(Object).Assembly || t.IsDefined(typeof(SerializableAttribute), false) && !t.IsGenericType && t.Namespace?.StartsWith("System") != true);
+        static readonly MethodInfo memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        static object Copy(object v, Dictionary<Object, Object> map, int depth)
+        {
+            var t = v?.GetType();
+            switch (v)
+            {
+                case null or string: return v;
+                case Object o: return map.TryGetValue(o, out var m) ? m : o;
+                case Array a:
+                    var arr = (Array)a.Clone();
+                    if (!t.GetElementType().IsPrimitive) for (var i = 0; i < arr.Length; i++) arr.SetValue(Copy(arr.GetValue(i), map, depth + 1), i);
+                    return arr;
+                case IList l when t.IsGenericType:
+                    var list = (IList)Activator.CreateInstance(t);
+                    foreach (var e in l) list.Add(Copy(e, map, depth + 1));
+                    return list;
+                case IDictionary d:
+                    var dict = (IDictionary)Activator.CreateInstance(t, true);
+                    foreach (DictionaryEntry e in d) dict[e.Key] = Copy(e.Value, map, depth + 1);
+                    return dict;
+            }
+            if (t.IsPrimitive || t.IsEnum || depth > 8 || !t.IsDefined(typeof(SerializableAttribute), false) || t.Namespace?.StartsWith("System") == true) return v;
+            var c = memberwise.Invoke(v, null);
+            foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)) f.SetValue(c, Copy(f.GetValue(v), map, depth + 1));
+            return c;
         }
     }
 

@@ -44,15 +44,7 @@ namespace UnityEngine
         {
             get
             {
-                Bounds local = LocalBounds; Vector3 c = local.center, e = local.extents;
-                Vector3 min = new(float.MaxValue, float.MaxValue, float.MaxValue), max = -min;
-                for (int i = 0; i < 8; i++)
-                {
-                    var p = transform.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
-                    min = new Vector3(Math.Min(min.x, p.x), Math.Min(min.y, p.y), Math.Min(min.z, p.z));
-                    max = new Vector3(Math.Max(max.x, p.x), Math.Max(max.y, p.y), Math.Max(max.z, p.z));
-                }
-                return new Bounds((min + max) * 0.5f, max - min);
+                return transform.TransformBounds(LocalBounds);
             }
         }
         public Vector3 ClosestPoint(Vector3 position) { var b = bounds; Vector3 n = b.min, x = b.max; return new Vector3(Math.Clamp(position.x, n.x, x.x), Math.Clamp(position.y, n.y, x.y), Math.Clamp(position.z, n.z, x.z)); }

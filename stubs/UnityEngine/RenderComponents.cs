@@ -50,15 +50,7 @@ namespace UnityEngine
             {
                 var mesh = BoundsMesh;
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                Bounds local = mesh.bounds; Vector3 c = local.center, e = local.extents;
-                Vector3 min = new(float.MaxValue, float.MaxValue, float.MaxValue), max = -min;
-                for (int i = 0; i < 8; i++)
-                {
-                    var p = transform.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
-                    min = new Vector3(Math.Min(min.x, p.x), Math.Min(min.y, p.y), Math.Min(min.z, p.z));
-                    max = new Vector3(Math.Max(max.x, p.x), Math.Max(max.y, p.y), Math.Max(max.z, p.z));
-                }
-                return new Bounds((min + max) * 0.5f, max - min);
+                return transform.TransformBounds(mesh.bounds);
             }
         }
         public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);

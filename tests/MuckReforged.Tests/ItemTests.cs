@@ -1,0 +1,537 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using UnityEngine;
+using Xunit;
+
+namespace MuckReforged.Tests;
+
+// The vanilla items the mod's installers look up, registered the way the game does (ItemManager.Awake → InitAllItems),
+// plus a local host session and the workbench/anvil crafting menus.
+sealed class ItemShop : IDisposable
+{
+    readonly GameObject root, prefabs;
+    readonly List<InventoryItem> items = new();
+    readonly long logStart;
+    internal ItemManager Manager;
+    internal CraftingUI Workbench, Anvil;
+    internal InventoryUI Inventory;
+    internal PlayerManager Local;
+
+    internal ItemShop(params string[] without)
+    {
+        _ = Started.Plugin;
+        logStart = new FileInfo(LogPath).Length;
+        root = new GameObject("Item Test Root");
+        prefabs = new GameObject("Item Test Prefabs");
+        prefabs.SetActive(false);
+        foreach (var name in new[] { "Wood", "Flax Fibers", "Rock", "Iron bar", "Mithril bar", "Adamantite bar", "Gold bar", "Obamium bar", "Chunkium bar",
+            "Birch Wood", "Fir Wood", "Oak Wood", "Dark Oak Wood", "Bark", "Rope", "Mithril Ore", "AncientCore", "Fireball", "Lightningball",
+            "Wyvern Claws", "Waterball", "Wood Wall" })
+            Add(name);
+        Add("Coal", tag: InventoryItem.ItemTag.Fuel).fuel = ScriptableObject.CreateInstance<ItemFuel>();
+        Add("Workbench", InventoryItem.ItemType.Station); Add("Anvil", InventoryItem.ItemType.Station);
+        Add("Wood Axe", InventoryItem.ItemType.Axe); Add("Wood Pickaxe", InventoryItem.ItemType.Pickaxe); Add("Hammer", InventoryItem.ItemType.Tool);
+        foreach (var sword in new[] { "Gold Sword", "Steel Sword", "Mithril Sword", "Adamantite Sword", "Obamium Sword", "Chiefs Spear", "Gronks Sword", "Wyvern Dagger" })
+            Add(sword, InventoryItem.ItemType.Weapon);
+        Add("Adamantite Axe", InventoryItem.ItemType.Axe); Add("Adamantite Pickaxe", InventoryItem.ItemType.Pickaxe); Add("Shovel", InventoryItem.ItemType.Shovel);
+        Add("Oak Bow", InventoryItem.ItemType.Ranged).bowComponent = ScriptableObject.CreateInstance<BowComponent>();
+        Add("Adamantite Arrow", InventoryItem.ItemType.Ammo, InventoryItem.ItemTag.Arrow);
+        Add("Apple", InventoryItem.ItemType.Food, InventoryItem.ItemTag.Food);
+        var tags = new[] { InventoryItem.ItemTag.Helmet, InventoryItem.ItemTag.Chestplate, InventoryItem.ItemTag.Greaves, InventoryItem.ItemTag.Boots };
+        var parts = new[] { "Helmet", "Chestplate", "Pants", "Boots" };
+        foreach (var (metal, armor) in new[] { ("Mithril", 6), ("Adamantite", 10), ("Chunkium", 12) })
+            for (int i = 0; i < 4; i++)
+            {
+                var piece = Add(metal + " " + parts[i], InventoryItem.ItemType.Armor, tags[i]);
+                piece.armor = armor; piece.armorComponent = ScriptableObject.CreateInstance<ArmorComponent>();
+            }
+        var floor = Add("Wood Floor");
+        floor.buildable = true;
+        floor.prefab = Prefab("Wood Floor", typeof(HitableResource), typeof(BoxCollider), typeof(MeshFilter), typeof(MeshRenderer));
+        var chest = Add("Chest");
+        chest.prefab = Prefab("Chest", typeof(Chest), typeof(HitableResource), typeof(BoxCollider));
+        new GameObject("Interact", typeof(ChestInteract), typeof(BoxCollider)).transform.SetParent(chest.prefab.transform, false);
+        items.RemoveAll(item => without.Contains(item.name));
+
+        var managerObject = Child("Items");
+        managerObject.SetActive(false);
+        Manager = managerObject.AddComponent<ItemManager>();
+        Manager.allScriptableItems = items.ToArray();
+        Manager.dropItem = Prefab("Drop Item", typeof(Item), typeof(MeshFilter), typeof(MeshRenderer));
+        managerObject.SetActive(true);
+        Workbench = Crafting("Workbench UI", new[] { "Wood Axe", "Wood Pickaxe" }, new[] { "Wood Floor", "Wood Wall", "Workbench", "Chest" });
+        Anvil = Crafting("Anvil UI", new[] { "Gold Sword", "Mithril Sword", "Adamantite Sword" }, new[] { "Mithril Helmet", "Adamantite Helmet" }, new[] { "Adamantite Pickaxe", "Adamantite Axe" });
+    }
+
+    InventoryItem Add(string name, InventoryItem.ItemType type = InventoryItem.ItemType.Item, InventoryItem.ItemTag tag = InventoryItem.ItemTag.None)
+    {
+        var item = ScriptableObject.CreateInstance<InventoryItem>();
+        ((UnityEngine.Object)item).name = name;
+        item.name = name; item.type = type; item.tag = tag; item.amount = 1; item.max = 69; item.stackable = true;
+        item.material = new Material(Shader.Find("Standard")) { name = name };
+        item.mesh = new Mesh { name = name };
+        items.Add(item);
+        return item;
+    }
+
+    GameObject Prefab(string name, params Type[] components)
+    {
+        var prefab = new GameObject(name, components);
+        prefab.transform.SetParent(prefabs.transform, false);
+        return prefab;
+    }
+
+    GameObject Child(string name)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(root.transform, false);
+        return child;
+    }
+
+    CraftingUI Crafting(string name, params string[][] tabs)
+    {
+        var ui = Child(name).AddComponent<CraftingUI>();
+        ui.tabs = tabs.Select(names => new CraftingUI.Tab { items = names.Select(Item).ToArray() }).ToArray();
+        ui.UpdateCraftables();
+        return ui;
+    }
+
+    internal InventoryItem Item(string name) => Manager.allItems.Values.FirstOrDefault(item => item.name == name);
+
+    internal static InventoryItem[] Offered(CraftingUI ui) => ui.tabs.SelectMany(tab => tab.items).ToArray();
+
+    // The local player as host: client, server record, scene player, inventory, hotbar and status.
+    internal ItemShop Host(int id = 0)
+    {
+        LocalClient.serverOwner = true;
+        Child("Client").AddComponent<LocalClient>().myId = id;
+        Child("Game").AddComponent<GameManager>();
+        GameManager.state = GameManager.GameState.Playing;
+        Server.clients = new Dictionary<int, Client>();
+        Local = Player(id);
+        var ui = Child("Inventory").AddComponent<InventoryUI>();
+        ui.hotkeysTransform = Child("Hotkeys").transform;
+        ui.inventoryParent = Child("Cells").transform;
+        InventoryCell Cell(Transform parent, int index)
+        {
+            var cell = new GameObject("Cell " + index).AddComponent<InventoryCell>();
+            cell.transform.SetParent(parent, false);
+            return cell;
+        }
+        ui.hotkeyCells = Enumerable.Range(0, 4).Select(i => Cell(ui.hotkeysTransform, i)).ToArray();
+        ui.allCells = Enumerable.Range(0, 8).Select(i => Cell(ui.inventoryParent, i)).ToArray();
+        ui.leftHand = Child("Left Hand").AddComponent<InventoryCell>();
+        ui.FillCellList();
+        Inventory = ui;
+        Child("Hotbar").AddComponent<Hotbar>();
+        Child("Status").AddComponent<PlayerStatus>();
+        return this;
+    }
+
+    internal PlayerManager Player(int id)
+    {
+        Server.clients[id] = new Client(id) { player = new Player { id = id } };
+        var player = Child("Player " + id).AddComponent<PlayerManager>();
+        player.id = id;
+        GameManager.players[id] = player;
+        return player;
+    }
+
+    internal InventoryItem Give(string name, int amount)
+    {
+        var item = UnityEngine.Object.Instantiate(Item(name));
+        item.amount = amount;
+        Inventory.AddItemToInventory(item);
+        return item;
+    }
+
+    static string LogPath => Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
+
+    internal string Log()
+    {
+        using var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        stream.Position = logStart;
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    public void Dispose()
+    {
+        UnityEngine.Object.DestroyImmediate(root);
+        UnityEngine.Object.DestroyImmediate(prefabs);
+        LocalClient.serverOwner = false;
+        LocalClient.instance = null;
+        GameManager.instance = null;
+        GameManager.state = GameManager.GameState.Loading;
+        GameManager.players.Clear();
+        Server.clients = new Dictionary<int, Client>();
+        InventoryUI.Instance = null; Hotbar.Instance = null; PlayerStatus.Instance = null;
+        UnityEngine.Input.SetKey((KeyCode)324, false);
+    }
+}
+
+public class ItemTests
+{
+    // A hit in a new frame, with the shield surge roll forced on or off.
+    static int Hit(Player player, int damage, bool surge = false)
+    {
+        EngineLoop.Frame();
+        SurgeRoll(surge);
+        player.currentHp = 100;
+        return player.Damage(damage);
+    }
+
+    // Seeds the engine random so the next roll does (or does not) land in a shield's 12% surge.
+    static void SurgeRoll(bool surge)
+    {
+        for (int seed = 1; ; seed++)
+        {
+            UnityEngine.Random.InitState(seed);
+            if (UnityEngine.Random.value < 0.12f != surge) continue;
+            UnityEngine.Random.InitState(seed);
+            return;
+        }
+    }
+
+    static Packet Written(params object[] values)
+    {
+        var packet = new Packet();
+        foreach (var value in values)
+            switch (value)
+            {
+                case bool b: packet.Write(b); break;
+                case int i: packet.Write(i); break;
+                case float f: packet.Write(f); break;
+            }
+        return packet;
+    }
+
+    [Fact]
+    public void InitAllItemsInstallsEveryContentLineAndCraftingMenusOfferIt()
+    {
+        using var shop = new ItemShop();
+        foreach (var name in new[] { "Wood Shield", "Chunkium Shield", "Bed", "Charcoal", "Fishing Rod", "Raw Fish", "Cooked Fish", "Rail", "Minecart",
+            "Flintlock", "Musket", "Dynamite", "Wooden Chair", "Iron Storage Chest", "Ring Of Power", "Obamium Axe", "Rimeiron Sword" })
+            Assert.True(shop.Item(name) != null, name);
+        var bench = ItemShop.Offered(shop.Workbench).Select(item => item.name).ToArray();
+        var anvil = ItemShop.Offered(shop.Anvil).Select(item => item.name).ToArray();
+        foreach (var name in new[] { "Wood Shield", "Bed", "Fishing Rod", "Rail", "Minecart", "Iron Storage Chest" }) Assert.Contains(name, bench);
+        foreach (var name in new[] { "Steel Shield", "Flintlock", "Dynamite", "Necklace Of Deflection", "Obamium Pickaxe" }) Assert.Contains(name, anvil);
+        Assert.Contains("Registered 7 craftable shields", shop.Log());
+    }
+
+    [Fact]
+    public void HoldingRightMouseWithAShieldBlocksDamage()
+    {
+        using var shop = new ItemShop().Host(1);
+        var player = Server.clients[1].player;
+        shop.Inventory.leftHand.currentItem = shop.Item("Steel Shield");
+        UnityEngine.Input.SetKey((KeyCode)324, true);
+        EngineLoop.Frame();
+        Assert.True(ShieldNetwork.LocalBlocking);
+        Assert.Equal(15, Hit(player, 20));
+        UnityEngine.Input.SetKey((KeyCode)324, false);
+        EngineLoop.Frame();
+        Assert.False(ShieldNetwork.LocalBlocking);
+        Assert.Equal(18, Hit(player, 20));
+        shop.Inventory.leftHand.currentItem = null;
+        EngineLoop.Frame(1.2f);
+        Assert.Equal(20, Hit(player, 20));
+    }
+
+    [Fact]
+    public void ShieldStatePacketFromAClientReducesThatPlayersDamage()
+    {
+        using var shop = new ItemShop().Host(1);
+        var remote = shop.Player(2);
+        var player = Server.clients[2].player;
+        Server.InitializeServerPackets();
+        Server.PacketHandlers[246](2, Written(true, shop.Item("Steel Shield").id));
+        Assert.Equal(6, Hit(player, 20, surge: true));
+        Server.PacketHandlers[246](2, Written(true, shop.Item("Wood").id));
+        Assert.Equal(15, Hit(player, 20));
+        EngineLoop.Frame(0.6f);
+        Server.PacketHandlers[246](2, Written(true, shop.Item("Wood").id));
+        Assert.Equal(20, Hit(player, 20));
+        Server.PacketHandlers[246](2, Written(false, shop.Item("Wood Shield").id));
+        Assert.Equal(19, Hit(player, 20));
+        remote.dead = true;
+        Server.PacketHandlers[246](2, Written(true, shop.Item("Wood Shield").id));
+        Assert.Equal(20, Hit(player, 20));
+        Assert.Equal(40f, DamageReductionRules.Percent(30, 10, 120));
+    }
+
+    [Fact]
+    public void EveryLivePlayerSleepingAtNightRunsTheDaySevenTimesFasterUntilDamageWakesThem()
+    {
+        using var shop = new ItemShop().Host(1);
+        var resources = new GameObject("Beds").AddComponent<ResourceManager>();
+        var builder = resources.gameObject.AddComponent<BuildManager>();
+        var day = resources.gameObject.AddComponent<DayCycle>();
+        var settings = GameManager.gameSettings;
+        GameManager.gameSettings = null;
+        try
+        {
+            var bed = builder.BuildItem(1, BedRegistry.Item.id, 77, Vector3.zero, 0);
+            bed.GetComponentInChildren<HitableResource>(true).SetId(77);
+            resources.list[77] = bed;
+            var interact = bed.GetComponentInChildren<BedInteract>();
+            float Advance() { float before = DayCycle.time; Time.deltaTime = 1f; day.Update(); return (DayCycle.time - before) * 540f; }
+
+            DayCycle.time = 0.3f;
+            Assert.Equal("Bed\n<size=50%>(Can only sleep at night)</size>", interact.GetName());
+            interact.Interact();
+            Assert.False(SleepService.LocalSleeping);
+            DayCycle.time = 0.6f;
+            Assert.StartsWith("Sleep\n", interact.GetName());
+            Assert.Equal(1f, Advance(), 3);
+            interact.Interact();
+            Assert.True(SleepService.LocalSleeping);
+            Assert.Equal(7f, Advance(), 3);
+            PlayerStatus.Instance.HandleDamage(5);
+            Assert.False(SleepService.LocalSleeping);
+            Assert.Equal(1f, Advance(), 3);
+        }
+        finally
+        {
+            GameManager.gameSettings = settings;
+            UnityEngine.Object.DestroyImmediate(resources.gameObject);
+            SleepService.Reset();
+        }
+    }
+
+    [Fact]
+    public void FishingRodIsAWorkbenchRecipeAndRawFishCooksIntoCookedFish()
+    {
+        using var shop = new ItemShop();
+        var rod = shop.Item("Fishing Rod");
+        Assert.Same(shop.Item("Workbench"), rod.stationRequirement);
+        Assert.Equal(new[] { "Wood:10", "Flax Fibers:5" }, rod.requirements.Select(r => r.item.name + ":" + r.amount));
+        Assert.Equal(new[] { rod.id + 1, rod.id + 2 }, new[] { shop.Item("Raw Fish").id, shop.Item("Cooked Fish").id });
+        Assert.Same(shop.Item("Cooked Fish"), shop.Item("Raw Fish").processedItem);
+        Assert.Equal(InventoryItem.ProcessType.Cooked, shop.Item("Raw Fish").processType);
+        Assert.True(FishingSystem.AuditCatalog(out string details), details);
+    }
+
+    [Fact]
+    public void FishingBiteWindowAndTraderPacingFollowTheirRules()
+    {
+        Assert.True(FishingTradeRules.Window(10f, 0.2f, 5f, out float bite, out float end));
+        Assert.Equal(14.9f, bite, 3);
+        Assert.Equal(18.65f, end, 3);
+        Assert.Equal(0.5f, FishingTradeRules.AttackInterval(2f));
+        Assert.Equal(10f, FishingTradeRules.AttackInterval(float.NaN));
+    }
+
+    [Fact]
+    public void BlackPowderWeaponsAreAnvilRecipesAndNeedRope()
+    {
+        using (var shop = new ItemShop())
+        {
+            var flintlock = shop.Item("Flintlock"); var musket = shop.Item("Musket"); var dynamite = shop.Item("Dynamite");
+            Assert.Equal((65, 45f, 1), (flintlock.attackDamage, flintlock.attackRange, flintlock.craftAmount));
+            Assert.Equal((110, 85f), (musket.attackDamage, musket.attackRange));
+            Assert.Equal(3, dynamite.craftAmount);
+            Assert.True(dynamite.stackable);
+            Assert.Same(shop.Item("Anvil"), musket.stationRequirement);
+            Assert.Equal(5, DynamiteGoblins.DropCount(2));
+        }
+        using var bare = new ItemShop("Rope");
+        var error = Assert.Throws<InvalidOperationException>(() => bare.Manager.InitAllItems());
+        Assert.Equal("Community weapons require vanilla Iron bar, Wood, Coal, Rope and Anvil.", error.Message);
+    }
+
+    [Fact]
+    public void RailPacketFromAClientDrivesTheCartThatPlayerRides()
+    {
+        using var shop = new ItemShop().Host(1);
+        shop.Player(2);
+        var builder = new GameObject("Rail Builder").AddComponent<BuildManager>();
+        var built = builder.BuildItem(2, RailTransport.CartItem.id, 91, Vector3.zero, 0);
+        try
+        {
+            built.GetComponent<HitableResource>().SetId(91);
+            var cart = built.GetComponent<RailPiece>();
+            Assert.Contains(cart, RailTransport.Pieces);
+            cart.Rider = 2;
+            Server.InitializeServerPackets();
+            Server.PacketHandlers[220](2, Written(91, 2, 0.5f));
+            Assert.Equal(0.5f, cart.Throttle);
+            Server.PacketHandlers[220](1, Written(91, 2, -1f));
+            Assert.Equal(0.5f, cart.Throttle);
+            Server.PacketHandlers[220](2, Written(91, 3, 0f));
+            Assert.Equal(0f, cart.Throttle);
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(built);
+            UnityEngine.Object.DestroyImmediate(builder.gameObject);
+        }
+    }
+
+    [Fact]
+    public void RailGhostSnapsToTheEndOfAnAlignedRail()
+    {
+        using var shop = new ItemShop();
+        var builder = new GameObject("Rail Builder").AddComponent<BuildManager>();
+        var rail = builder.BuildItem(0, RailTransport.RailItem.id, 92, Vector3.zero, 0);
+        var ghost = new GameObject("Ghost");
+        try
+        {
+            Assert.Equal(4, RailTransport.RailItem.craftAmount);
+            builder.ghostItem = ghost;
+            HarmonyLib.AccessTools.Field(typeof(BuildManager), "currentItem").SetValue(builder, RailTransport.RailItem);
+            var newest = HarmonyLib.AccessTools.Method(typeof(BuildManager), "NewestBuild");
+            ghost.transform.position = new Vector3(0f, 0f, 4.5f);
+            newest.Invoke(builder, null);
+            Assert.Equal(new Vector3(0f, 0f, 4f), ghost.transform.position);
+            ghost.transform.position = new Vector3(0f, 0f, 6f);
+            newest.Invoke(builder, null);
+            Assert.Equal(new Vector3(0f, 0f, 6f), ghost.transform.position);
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(rail);
+            UnityEngine.Object.DestroyImmediate(ghost);
+            UnityEngine.Object.DestroyImmediate(builder.gameObject);
+        }
+    }
+
+    [Fact]
+    public void TieredStorageChestsHoldTwoThreeAndFourPages()
+    {
+        using var shop = new ItemShop();
+        var sizes = new[] { "Iron Storage Chest", "Mithril Storage Chest", "Adamantite Storage Chest" }
+            .Select(name => shop.Item(name).prefab.GetComponentInChildren<Chest>(true)).Select(chest => (chest.chestSize, chest.cells.Length));
+        Assert.Equal(new[] { (42, 42), (63, 63), (84, 84) }, sizes);
+        Assert.Same(shop.Item("Mithril bar"), shop.Item("Mithril Storage Chest").requirements[1].item);
+    }
+
+    [Theory]
+    [InlineData(63, 3, 2, 20, 62)]
+    [InlineData(42, 2, 2, 0, -1)]
+    [InlineData(42, 2, 0, 21, -1)]
+    [InlineData(84, 4, 3, 20, 83)]
+    [InlineData(21, 1, -1, 0, -1)]
+    [InlineData(0, 0, 0, 0, -1)]
+    public void TieredStoragePagesMapToCells(int capacity, int pages, int page, int local, int cell)
+    {
+        Assert.Equal(cell, TieredStorage.CellIndex(page, local, capacity));
+        Assert.Equal(pages, TieredStorage.PageCount(capacity));
+    }
+
+    [Fact]
+    public void PickingUpAnAccessoryWearsItWhileItsSlotIsFree()
+    {
+        using var shop = new ItemShop().Host(1);
+        AccessoryState.Reset();
+        try
+        {
+            Assert.Equal(0, shop.Inventory.AddItemToInventory(shop.Item("Ring Of Power")));
+            Assert.Equal("Ring Of Power", AccessoryState.Ring);
+            Assert.Equal(1f, AccessoryState.Value(AccessoryEffect.Strength));
+            Assert.All(shop.Inventory.cells, cell => Assert.Null(cell.currentItem));
+            shop.Inventory.AddItemToInventory(shop.Item("Ring Of Speed"));
+            Assert.Equal("Ring Of Power", AccessoryState.Ring);
+            Assert.Contains(shop.Inventory.cells, cell => cell.currentItem?.name == "Ring Of Speed");
+            shop.Inventory.AddItemToInventory(shop.Item("Necklace Of Deflection"));
+            Assert.Equal("Necklace Of Deflection", AccessoryState.Necklace);
+            Assert.Equal(0.5f, AccessoryState.Value(AccessoryEffect.Deflection));
+            shop.Give("Wood", 5);
+            Assert.Contains(shop.Inventory.cells, cell => cell.currentItem?.name == "Wood");
+        }
+        finally { AccessoryState.Reset(); }
+    }
+
+    [Fact]
+    public void SavedAccessoryNamesFromOlderVersionsImportIntoTheirSlots()
+    {
+        try
+        {
+            AccessoryState.Import("Ruby Ring", "Guardian Necklace");
+            Assert.Equal(("Ring Of Power", "Necklace Of Deflection"), (AccessoryState.Ring, AccessoryState.Necklace));
+            AccessoryState.Import("Guardian Necklace", "Ring Of Haste");
+            Assert.Equal(((string)null, (string)null), (AccessoryState.Ring, AccessoryState.Necklace));
+        }
+        finally { AccessoryState.Reset(); }
+    }
+
+    [Fact]
+    public void ObamiumLineIsForgedAtTheAnvilAndNeedsItsBaseMaterials()
+    {
+        using (var shop = new ItemShop())
+        {
+            var axe = shop.Item("Obamium Axe");
+            Assert.Equal((55, 65, 1.05f, 5), (axe.attackDamage, axe.resourceDamage, axe.attackSpeed, axe.tier));
+            Assert.Same(shop.Item("Anvil"), axe.stationRequirement);
+            Assert.Equal(90, shop.Item("Obamium Arrow").attackDamage);
+            var sword = shop.Item("Obamium Sword");
+            Assert.True(sword.craftable);
+            Assert.Same(shop.Item("Anvil"), sword.stationRequirement);
+            Assert.Contains("Registered the complete Obamium equipment line", shop.Log());
+        }
+        using var bare = new ItemShop("Bark");
+        Assert.Null(bare.Item("Obamium Axe"));
+        Assert.Contains("Could not install the complete Obamium equipment set: base materials were unavailable.", bare.Log());
+    }
+
+    [Fact]
+    public void ItemBalanceAppliesAtInitAndHeldWeaponsAddTheirBonuses()
+    {
+        using var shop = new ItemShop().Host(1);
+        var spear = shop.Item("Chiefs Spear"); var apple = shop.Item("Apple");
+        Assert.Equal((0.9f, 140), (spear.attackSpeed, spear.attackDamage));
+        Assert.Equal((4f, 12f, 4f), (apple.heal, apple.hunger, apple.stamina));
+        Assert.Same(shop.Item("Charcoal"), shop.Item("Wood").processedItem);
+        Assert.Same(shop.Item("Coal").material, shop.Item("Charcoal").material);
+        Assert.Contains("Wood now smelts into Coal-equivalent fuel.", shop.Log());
+        var powerups = new GameObject("Powerups").AddComponent<PowerupInventory>();
+        try
+        {
+            float crit = powerups.GetCritChance(), speed = powerups.GetSpeedMultiplier();
+            Hotbar.Instance.currentItem = shop.Item("Gronks Sword");
+            Assert.Equal(crit + 0.1f, powerups.GetCritChance(), 4);
+            Hotbar.Instance.currentItem = shop.Item("Wyvern Dagger");
+            Assert.Equal(speed * 1.25f, powerups.GetSpeedMultiplier(), 4);
+        }
+        finally { UnityEngine.Object.DestroyImmediate(powerups.gameObject); }
+    }
+
+    [Fact]
+    public void HammerUpgradesAndRepairsYourBuildForItsMaterials()
+    {
+        using var shop = new ItemShop().Host(1);
+        var resources = new GameObject("Builds").AddComponent<ResourceManager>();
+        var wall = new GameObject("Wall");
+        var hitable = wall.AddComponent<HitableResource>();
+        hitable.SetId(400); hitable.maxHp = hitable.hp = 100;
+        resources.builds[400] = wall;
+        StructureUpgradeService.Reset();
+        try
+        {
+            Hotbar.Instance.currentItem = shop.Item("Hammer");
+            shop.Give("Wood", 10);
+            hitable.Hit(10, 0f, 0, Vector3.zero, 0);
+            Assert.Contains("Need 15 Wood.", shop.Log());
+            Assert.Equal(100, hitable.hp);
+            shop.Give("Wood", 5);
+            hitable.Hit(10, 0f, 0, Vector3.zero, 0);
+            Assert.Contains("Structure upgraded to tier 1.", shop.Log());
+            Assert.Equal((150, 150), (hitable.maxHp, hitable.hp));
+            Assert.DoesNotContain(shop.Inventory.cells, cell => cell.currentItem?.name == "Wood");
+            hitable.hp = 90;
+            shop.Give("Wood", 3);
+            hitable.Hit(10, 0f, 0, Vector3.zero, 0);
+            Assert.Contains("Structure repaired.", shop.Log());
+            Assert.Equal(150, hitable.hp);
+        }
+        finally
+        {
+            StructureUpgradeService.Reset();
+            UnityEngine.Object.DestroyImmediate(wall);
+            UnityEngine.Object.DestroyImmediate(resources.gameObject);
+        }
+    }
+}
