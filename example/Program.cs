@@ -13,7 +13,6 @@ public static class Host
     public static BaseUnityPlugin Start(string root)
     {
         Paths.SetRoot(root);
-        Application.persistentDataPath = Path.Combine(root, "save");
         var assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "MuckReforged.dll"));
         var type = assembly.GetTypes().First(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
         var manager = new GameObject("BepInEx_Manager");

@@ -55,10 +55,8 @@ namespace UnityEngine
     {
         public static GUIContent none => new GUIContent("");
         public string text { get; set; }
-        public Texture image { get; set; }
         public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(string text, Texture image) : this(text) { this.image = image; }
     }
 
     public class GUIStyle
@@ -180,9 +178,7 @@ namespace UnityEngine
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
         public static void EndArea() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;

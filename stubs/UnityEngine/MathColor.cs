@@ -84,7 +84,6 @@ namespace UnityEngine
         public float yMin { get => y; set { var m = yMax; y = value; height = m - y; } }
         public float xMax { get => x + width; set => width = value - x; }
         public float yMax { get => y + height; set => height = value - y; }
-        public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
         public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
         public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;

@@ -22,7 +22,6 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
         public static event Action quitting;
         public static bool runInBackground;
-        public static string persistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-data");
         public static SystemLanguage systemLanguage = (SystemLanguage)10;
         public static int? quitCode { get; private set; }
         public static void Quit(int exitCode = 0)
@@ -63,13 +62,12 @@ namespace UnityEngine
 }
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public partial struct Scene
     {
         internal string sceneName;
         public int handle;
-        public string name => sceneName;
         public bool IsValid() => handle != 0;
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
@@ -101,8 +99,4 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(scene, mode);
         }
     }
-}
-namespace UnityEngine.Serialization
-{
-    [AttributeUsage(AttributeTargets.Field)] public class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
 }

@@ -100,7 +100,6 @@ namespace UnityEngine
             Create(typeof(Transform));
             foreach (var t in components) AddComponent(t);
         }
-        public GameObject gameObject => this;
         public Transform transform => (Transform)components[0];
         public bool activeSelf => active;
         public bool CompareTag(string t) => tag == t;

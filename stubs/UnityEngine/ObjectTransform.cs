@@ -90,7 +90,6 @@ namespace UnityEngine
         public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
         public Matrix4x4 worldToLocalMatrix => Matrix4x4.TRS(position, rotation, lossyScale).inverse;
         public void Rotate(float x, float y, float z) => localRotation *= Quaternion.Euler(x, y, z);
-        public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 p) { var d = p - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, Vector3.up); }
     }
 }

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
     [Flags] public enum RigidbodyConstraints { FreezeRotationX = 16, FreezeRotationZ = 64, FreezeRotation = 112 }
 
     public partial struct RaycastHit
@@ -13,7 +13,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public int triangleIndex { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics

@@ -168,7 +168,6 @@ namespace UnityEngine
     public sealed partial class Mesh : Object
     {
         Vector3[] verts = Array.Empty<Vector3>();
-        internal MeshFilter owner;
         List<(int[] indices, MeshTopology topology)> subs = new() { (Array.Empty<int>(), MeshTopology.Triangles) };
         public Mesh() { }
         Vector3[] norms = Array.Empty<Vector3>(); Vector4[] tans = Array.Empty<Vector4>(); Vector2[] uvs = Array.Empty<Vector2>(); Color[] cols = Array.Empty<Color>();
@@ -195,7 +194,6 @@ namespace UnityEngine
             get => subs.Count;
             set { subs = subs.Take(value).ToList(); while (subs.Count < value) subs.Add((Array.Empty<int>(), MeshTopology.Triangles)); }
         }
-        internal Mesh Copy() => new Mesh { name = name, verts = verts, norms = norms, tans = tans, uvs = uvs, cols = cols, weights = weights, poses = poses, bounds = bounds, indexFormat = indexFormat, subs = new(subs) };
         public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();

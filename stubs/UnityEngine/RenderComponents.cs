@@ -84,16 +84,6 @@ namespace UnityEngine
     {
         Mesh shared;
         public Mesh sharedMesh { get => shared; set => shared = value; }
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared != null && shared.owner != this) { shared = shared.Copy(); shared.name += " Instance"; }
-                if (shared == null) shared = new Mesh();
-                shared.owner = this; return shared;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public partial class Camera : Behaviour

@@ -14,7 +14,7 @@ namespace TMPro
     public enum TextAlignmentOptions { Center = 514, MidlineLeft = 4097, Midline = 4098 }
     public enum TextOverflowModes { Overflow, Ellipsis, Truncate = 3 }
     public enum TMP_TextElementType { Character }
-    public enum AtlasPopulationMode { Static, Dynamic }
+    public enum AtlasPopulationMode { Static }
 
     public class TMP_TextElement
     {

@@ -19,7 +19,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> calls = new();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
     }
 }
 
@@ -124,7 +123,7 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left, Right }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
     }
@@ -184,8 +183,6 @@ namespace UnityEngine.UI
         public Text() { font = GUI.skin.font; }
         public string text { get; set; } = "";
         public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
@@ -233,7 +230,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public float matchWidthOrHeight { get; set; }
