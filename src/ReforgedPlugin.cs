@@ -1,6 +1,6 @@
+using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
-using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 

@@ -129,11 +129,9 @@ static class BiomeWorld
         return go;
     }
 
-    // Builds the biome layer on a flat 640 m island at height 10 over water at 0.
-    internal static Scope Build(int seed = Seed)
+    // The native catalogue, mobs, managers and ore templates the biome layer clones.
+    internal static void Natives()
     {
-        var scope = new Scope();
-        if (GameManager.instance == null) Made("Biome test GameManager").AddComponent<GameManager>();
         var items = InstalledCatalog();
         Spawner();
         var resources = Made("Biome test managers");
@@ -144,6 +142,25 @@ static class BiomeWorld
         int id = 900000;
         foreach (var drop in new[] { "Coal", "Iron Ore", "Mithril Ore", "Adamantite Ore" })
             ResourceManager.Instance.AddObject(id++, Ore(items, drop, id * 3f));
+    }
+
+    // Builds the biome layer on the island.
+    internal static Scope Build(int seed = Seed)
+    {
+        var scope = new Scope();
+        if (GameManager.instance == null) Made("Biome test GameManager").AddComponent<GameManager>();
+        Natives();
+        Island();
+        WorldGenerationRuntime.SetPending(WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal));
+        WorldGenerationRuntime.Activate();
+        WorldGenerationRuntime.CancelGeneration();
+        BiomeExpansion.Build(seed);
+        return scope;
+    }
+
+    // A flat 640 m terrain (collider, mesh, renderer) at height 10 over water at 0.
+    internal static void Island()
+    {
         var world = Made("Biome test World").AddComponent<World>();
         World.Instance = world;
         world.water = new GameObject("Water").transform;
@@ -172,11 +189,7 @@ static class BiomeWorld
         display.meshCollider.sharedMesh = mesh;
         display.meshFilter = terrain.AddComponent<MeshFilter>();
         display.meshFilter.sharedMesh = mesh;
-        WorldGenerationRuntime.SetPending(WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal));
-        WorldGenerationRuntime.Activate();
-        WorldGenerationRuntime.CancelGeneration();
-        BiomeExpansion.Build(seed);
-        return scope;
+        terrain.AddComponent<MeshRenderer>().sharedMaterial = Material("Terrain");
     }
 
     // Removes everything the test world made and the singletons left pointing at it.

@@ -16,15 +16,25 @@ sealed class GeneratedWorld : IDisposable
     readonly int mapSize = MapGenerator.mapChunkSize;
     readonly GameSettings gameSettings = GameManager.gameSettings;
     readonly long logStart;
+    readonly BiomeWorld.Scope biomeIsland;
     internal readonly GameManager Manager;
 
-    internal GeneratedWorld(WorldGenerationSettings settings, int seed = 1234)
+    // With biomeIsland, BiomeWorld's flat island and native catalogue stand in for the terrain and managers.
+    internal GeneratedWorld(WorldGenerationSettings settings, int seed = 1234, bool biomeIsland = false)
     {
         _ = Started.Plugin;
         root = new GameObject("Test World");
         logStart = new FileInfo(LogPath).Length;
         GameManager.gameSettings = new GameSettings { Seed = seed };
         WorldGenerationRuntime.SetPending(settings);
+        if (biomeIsland)
+        {
+            this.biomeIsland = new BiomeWorld.Scope();
+            Manager = Add<GameManager>();
+            BiomeWorld.Natives();
+            BiomeWorld.Island();
+            return;
+        }
         Add<ResourceManager>(); Add<ChestManager>(); Add<ItemManager>();
         var water = new GameObject("Water");
         water.transform.SetParent(root.transform);
@@ -69,6 +79,7 @@ sealed class GeneratedWorld : IDisposable
 
     public void Dispose()
     {
+        biomeIsland?.Dispose();
         CaveNetwork.Reset();
         BiomeExpansion.Reset();
         UnityEngine.Object.DestroyImmediate(root);
@@ -83,18 +94,10 @@ sealed class GeneratedWorld : IDisposable
 
 public class WorldGenerationTests
 {
-    static WorldGenerationSettings CavesOnly()
-    {
-        var settings = WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal);
-        settings.EnableBiomes = false;
-        return settings;
-    }
-
     [Fact]
     public void GenerationRoutineRunsBiomeAndCaveStagesToCompletion()
     {
-        using var world = new GeneratedWorld(CavesOnly());
-        int biomeBuilds = BiomeExpansion.BuildCalls;
+        using var world = new GeneratedWorld(WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal), biomeIsland: true);
         Assert.True(WorldGenerationRuntime.Building);
         Assert.Equal(297, MapGenerator.mapChunkSize);
         Assert.Equal(1100f * 297 / 241, (float)AccessTools.Field(typeof(GameManager), "mapRadius").GetValue(world.Manager), 3);
@@ -102,8 +105,8 @@ public class WorldGenerationTests
         GeneratedWorld.Drive(world.Manager.GenerateWorldRoutine());
 
         string log = world.Log();
-        Assert.Equal(biomeBuilds + 1, BiomeExpansion.BuildCalls);
-        Assert.False(BiomeExpansion.Built);
+        Assert.True(BiomeExpansion.Built, BiomeExpansion.LastError);
+        Assert.Contains("Biome audit: built=True", log);
         Assert.Equal(CaveBuildState.Failed, CaveNetwork.BuildResult.State);
         Assert.Contains("Connected caves failed: Only 0/3 safe entrances fit this terrain.", log);
         Assert.Contains("World completion failed: Connected caves: Failed; ", log);
