@@ -195,19 +195,6 @@ public class ItemTests
         }
     }
 
-    static Packet Written(params object[] values)
-    {
-        var packet = new Packet();
-        foreach (var value in values)
-            switch (value)
-            {
-                case bool b: packet.Write(b); break;
-                case int i: packet.Write(i); break;
-                case float f: packet.Write(f); break;
-            }
-        return packet;
-    }
-
     [Fact]
     public void InitAllItemsInstallsEveryContentLineAndCraftingMenusOfferIt()
     {
@@ -248,17 +235,17 @@ public class ItemTests
         var remote = shop.Player(2);
         var player = Server.clients[2].player;
         Server.InitializeServerPackets();
-        Server.PacketHandlers[246](2, Written(true, shop.Item("Steel Shield").id));
+        Server.PacketHandlers[246](2, Started.Written(true, shop.Item("Steel Shield").id));
         Assert.Equal(6, Hit(player, 20, surge: true));
-        Server.PacketHandlers[246](2, Written(true, shop.Item("Wood").id));
+        Server.PacketHandlers[246](2, Started.Written(true, shop.Item("Wood").id));
         Assert.Equal(15, Hit(player, 20));
         EngineLoop.Frame(0.6f);
-        Server.PacketHandlers[246](2, Written(true, shop.Item("Wood").id));
+        Server.PacketHandlers[246](2, Started.Written(true, shop.Item("Wood").id));
         Assert.Equal(20, Hit(player, 20));
-        Server.PacketHandlers[246](2, Written(false, shop.Item("Wood Shield").id));
+        Server.PacketHandlers[246](2, Started.Written(false, shop.Item("Wood Shield").id));
         Assert.Equal(19, Hit(player, 20));
         remote.dead = true;
-        Server.PacketHandlers[246](2, Written(true, shop.Item("Wood Shield").id));
+        Server.PacketHandlers[246](2, Started.Written(true, shop.Item("Wood Shield").id));
         Assert.Equal(20, Hit(player, 20));
         Assert.Equal(40f, DamageReductionRules.Percent(30, 10, 120));
     }
@@ -357,11 +344,11 @@ public class ItemTests
             Assert.Contains(cart, RailTransport.Pieces);
             cart.Rider = 2;
             Server.InitializeServerPackets();
-            Server.PacketHandlers[220](2, Written(91, 2, 0.5f));
+            Server.PacketHandlers[220](2, Started.Written(91, 2, 0.5f));
             Assert.Equal(0.5f, cart.Throttle);
-            Server.PacketHandlers[220](1, Written(91, 2, -1f));
+            Server.PacketHandlers[220](1, Started.Written(91, 2, -1f));
             Assert.Equal(0.5f, cart.Throttle);
-            Server.PacketHandlers[220](2, Written(91, 3, 0f));
+            Server.PacketHandlers[220](2, Started.Written(91, 3, 0f));
             Assert.Equal(0f, cart.Throttle);
         }
         finally

@@ -289,14 +289,14 @@ public class SaveTests
         Server.PacketHandlers[9001] = (from, packet) => replayed.Add(packet.ReadInt());
         Assert.False(RunSaveService.SaveSlot(10, false));
         string token = (string)HarmonyLib.AccessTools.Field(typeof(SaveCheckpointSafety), "token").GetValue(null);
-        Server.PacketHandlers[SaveCheckpointSafety.AckId](1, Written(token, 0, ""));
+        Server.PacketHandlers[SaveCheckpointSafety.AckId](1, Started.Written(token, 0, ""));
         Host.Frames(1);
-        Server.PacketHandlers[9001](1, Written(77));
+        Server.PacketHandlers[9001](1, Started.Written(77));
         Assert.Empty(replayed);
         var snapshot = new PlayerRunSave { Hp = 55f, PendingContractCoins = 9 };
         string log = SaveWorld.Logged(() =>
         {
-            Server.PacketHandlers[SaveCheckpointSafety.AckId](1, Written(token, 1, ParticipantSaves.Encode(snapshot)));
+            Server.PacketHandlers[SaveCheckpointSafety.AckId](1, Started.Written(token, 1, ParticipantSaves.Encode(snapshot)));
             Host.Frames(1);
         });
         Assert.Contains("Saved run slot 10", log);
@@ -360,11 +360,11 @@ public class SaveTests
         LocalClient.InitializeClientData();
         var replayed = new List<int>();
         LocalClient.packetHandlers[9002] = packet => replayed.Add(packet.ReadInt());
-        var bootstrap = Written(1, 0, "Host", Vector3.one, new Vector3(5, 10, 5), 0f, 4, 0.3f, snapshot);
+        var bootstrap = Started.Written(1, 0, "Host", Vector3.one, new Vector3(5, 10, 5), 0f, 4, 0.3f, snapshot);
         LocalClient.packetHandlers[LateJoinService.BootstrapPacketId](bootstrap);
         Assert.Equal(0f, Time.timeScale);
         Assert.True(SaveLateJoinGate.Active);
-        LocalClient.packetHandlers[9002](Written(88));
+        LocalClient.packetHandlers[9002](Started.Written(88));
         Assert.Empty(replayed);
         string log = SaveWorld.Logged(() => Host.Frames(3));
         Assert.Contains("Applied late-join world snapshot: day 4", log);
@@ -372,20 +372,6 @@ public class SaveTests
         Assert.Equal(1f, Time.timeScale);
         Assert.Equal(GameManager.GameState.Playing, GameManager.state);
         Assert.Equal(new[] { 88 }, replayed);
-    }
-
-    static Packet Written(params object[] values)
-    {
-        var packet = new Packet();
-        foreach (object value in values)
-            switch (value)
-            {
-                case int number: packet.Write(number); break;
-                case float real: packet.Write(real); break;
-                case string text: packet.Write(text); break;
-                case Vector3 vector: packet.Write(vector); break;
-            }
-        return new Packet(packet.ToArray());
     }
 
     static InventoryItem Instantiate(InventoryItem source, int amount)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using MuckReforged;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,4 +20,20 @@ static class Started
     });
 
     internal static Plugin Plugin => plugin.Value;
+
+    // A packet holding the values, as a registered handler reads it.
+    internal static Packet Written(params object[] values)
+    {
+        var packet = new Packet();
+        foreach (object value in values)
+            switch (value)
+            {
+                case bool flag: packet.Write(flag); break;
+                case int number: packet.Write(number); break;
+                case float real: packet.Write(real); break;
+                case string text: packet.Write(text); break;
+                case Vector3 vector: packet.Write(vector); break;
+            }
+        return new Packet(packet.ToArray());
+    }
 }
