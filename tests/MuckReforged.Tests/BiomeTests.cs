@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
@@ -13,6 +11,7 @@ static class BiomeWorld
 {
     internal const int Seed = 424242;
     static GameObject root;
+    static ItemShop shop;
     static readonly System.Collections.Generic.List<GameObject> made = new();
 
     internal static GameObject Made(string name) { var go = new GameObject(name); made.Add(go); return go; }
@@ -29,68 +28,8 @@ static class BiomeWorld
 
     internal static Material Material(string name) => new Material(Shader.Find("Standard")) { name = name };
 
-    static InventoryItem Item(string name, InventoryItem.ItemType type = InventoryItem.ItemType.Item, InventoryItem.ItemTag tag = InventoryItem.ItemTag.None, int damage = 0, int armor = 0)
-    {
-        var item = ScriptableObject.CreateInstance<InventoryItem>();
-        ((UnityEngine.Object)item).name = name;
-        item.name = name; item.type = type; item.tag = tag; item.attackDamage = damage; item.resourceDamage = damage; item.armor = armor;
-        item.stackable = type == InventoryItem.ItemType.Item; item.max = item.stackable ? 69 : 1; item.amount = 1;
-        item.material = Material(name + " Material");
-        item.mesh = new Mesh { name = name };
-        if (tag is InventoryItem.ItemTag.Helmet or InventoryItem.ItemTag.Chestplate or InventoryItem.ItemTag.Greaves or InventoryItem.ItemTag.Boots)
-        { item.type = InventoryItem.ItemType.Armor; item.armorComponent = ScriptableObject.CreateInstance<ArmorComponent>(); }
-        return item;
-    }
-
-    static GameObject Prefab(string name, bool chest)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(Templates, false);
-        go.AddComponent<MeshFilter>().sharedMesh = new Mesh();
-        go.AddComponent<MeshRenderer>().sharedMaterial = Material(name);
-        go.AddComponent<BoxCollider>();
-        if (chest) { go.AddComponent<HitableChest>(); go.AddComponent<Chest>(); go.AddComponent<ChestInteract>(); }
-        else go.AddComponent<HitableResource>();
-        return go;
-    }
-
-    // The vanilla catalogue every installer of the InitAllItems postfix needs.
-    internal static ItemManager Catalog()
-    {
-        var w = InventoryItem.ItemType.Weapon;
-        var items = new[]
-        {
-            Item("Wood"), Item("Birch Wood"), Item("Fir Wood"), Item("Oak Wood"), Item("Dark Oak Wood"), Item("Flax Fibers"), Item("Rope"), Item("Coal"), Item("Coin"),
-            Item("Bread"), Item("Red Apple"), Item("Torch"), Item("Rock"), Item("Iron Ore"), Item("Gold Ore"), Item("Mithril Ore"), Item("Adamantite Ore"),
-            Item("Iron bar"), Item("Gold bar"), Item("Mithril bar"), Item("Adamantite bar"), Item("Obamium bar"), Item("Chunkium bar"),
-            Item("Workbench", InventoryItem.ItemType.Station), Item("Anvil", InventoryItem.ItemType.Station), Item("Furnace", InventoryItem.ItemType.Station), Item("Cauldron", InventoryItem.ItemType.Station),
-            Item("Wood Axe", InventoryItem.ItemType.Axe, damage: 5), Item("Gold Sword", w, damage: 20), Item("Steel Sword", w, damage: 25),
-            Item("Mithril Sword", w, damage: 40), Item("Adamantite Sword", w, damage: 60), Item("Obamium Sword", w, damage: 80),
-            Item("Mithril Helmet", tag: InventoryItem.ItemTag.Helmet, armor: 4), Item("Mithril Chestplate", tag: InventoryItem.ItemTag.Chestplate, armor: 6),
-            Item("Mithril Pants", tag: InventoryItem.ItemTag.Greaves, armor: 5), Item("Mithril Boots", tag: InventoryItem.ItemTag.Boots, armor: 3),
-            Item("Adamantite Helmet", tag: InventoryItem.ItemTag.Helmet, armor: 8), Item("Adamantite Chestplate", tag: InventoryItem.ItemTag.Chestplate, armor: 12),
-            Item("Adamantite Pants", tag: InventoryItem.ItemTag.Greaves, armor: 10), Item("Adamantite Boots", tag: InventoryItem.ItemTag.Boots, armor: 6),
-            Item("Chunkium Helmet", tag: InventoryItem.ItemTag.Helmet, armor: 10),
-            Item("Wood Floor", InventoryItem.ItemType.Placeable), Item("Chest", InventoryItem.ItemType.Placeable),
-        };
-        items.First(i => i.name == "Wood Floor").prefab = Prefab("Wood Floor", false);
-        items.First(i => i.name == "Chest").prefab = Prefab("Chest", true);
-        var go = Made("Biome test ItemManager");
-        go.SetActive(false);
-        var manager = go.AddComponent<ItemManager>();
-        manager.allScriptableItems = items;
-        manager.dropItem = Made("Drop");
-        return manager;
-    }
-
-    // Catalogue installed through the patched ItemManager.InitAllItems, as the game's Awake does.
-    internal static ItemManager InstalledCatalog()
-    {
-        var manager = Catalog();
-        ItemManager.Instance = manager;
-        manager.InitAllItems();
-        return manager;
-    }
+    // ItemShop's vanilla catalogue, installed through the patched ItemManager.InitAllItems as the game's Awake does.
+    internal static ItemManager InstalledCatalog() => (shop = new ItemShop()).Manager;
 
     static MobType Mob(string name, MobType.MobBehaviour behaviour = MobType.MobBehaviour.Normal)
     {
@@ -203,6 +142,7 @@ static class BiomeWorld
             foreach (var go in made) if (go != null) UnityEngine.Object.DestroyImmediate(go);
             made.Clear();
             if (root != null) { UnityEngine.Object.DestroyImmediate(root); root = null; }
+            shop?.Dispose(); shop = null;
             if (GameManager.instance == null) GameManager.instance = null;
             if (ItemManager.Instance == null) ItemManager.Instance = null;
             if (MobSpawner.Instance == null) MobSpawner.Instance = null;
@@ -226,16 +166,12 @@ static class BiomeWorld
 
     internal static PlayerManager Player(int id, Vector3 at)
     {
-        var go = Made("Biome test player " + id);
-        go.transform.position = at;
-        var manager = go.AddComponent<PlayerManager>();
-        manager.id = id;
-        GameManager.players[id] = manager;
-        Server.clients[id] = new Client(id) { player = new Player { id = id, currentHp = 100 } };
+        var manager = shop.Player(id);
+        manager.transform.position = at;
         return manager;
     }
 
-    internal static string Log() => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
+    internal static string Log() => ItemShop.LogSince(0);
 }
 
 public class BiomeTests

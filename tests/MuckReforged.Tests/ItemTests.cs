@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MuckReforged.Tests;
 
-// The vanilla items the mod's installers look up, registered the way the game does (ItemManager.Awake → InitAllItems),
+// The vanilla items the mod's installers and the biome layer look up, registered the way the game does (ItemManager.Awake → InitAllItems),
 // plus a local host session and the workbench/anvil crafting menus.
 sealed class ItemShop : IDisposable
 {
@@ -29,31 +29,33 @@ sealed class ItemShop : IDisposable
         prefabs.SetActive(false);
         foreach (var name in new[] { "Wood", "Flax Fibers", "Rock", "Iron bar", "Mithril bar", "Adamantite bar", "Gold bar", "Obamium bar", "Chunkium bar",
             "Birch Wood", "Fir Wood", "Oak Wood", "Dark Oak Wood", "Bark", "Rope", "Mithril Ore", "AncientCore", "Fireball", "Lightningball",
-            "Wyvern Claws", "Waterball", "Wood Wall" })
+            "Wyvern Claws", "Waterball", "Wood Wall", "Coin", "Bread", "Red Apple", "Torch", "Iron Ore", "Gold Ore", "Adamantite Ore" })
             Add(name);
         Add("Coal", tag: InventoryItem.ItemTag.Fuel).fuel = ScriptableObject.CreateInstance<ItemFuel>();
         Add("Workbench", InventoryItem.ItemType.Station); Add("Anvil", InventoryItem.ItemType.Station);
         Add("Wood Axe", InventoryItem.ItemType.Axe); Add("Wood Pickaxe", InventoryItem.ItemType.Pickaxe); Add("Hammer", InventoryItem.ItemType.Tool);
-        foreach (var sword in new[] { "Gold Sword", "Steel Sword", "Mithril Sword", "Adamantite Sword", "Obamium Sword", "Chiefs Spear", "Gronks Sword", "Wyvern Dagger" })
-            Add(sword, InventoryItem.ItemType.Weapon);
+        foreach (var (sword, damage) in new[] { ("Gold Sword", 20), ("Steel Sword", 25), ("Mithril Sword", 40), ("Adamantite Sword", 60), ("Obamium Sword", 80), ("Chiefs Spear", 0), ("Gronks Sword", 0), ("Wyvern Dagger", 0) })
+        {
+            var weapon = Add(sword, InventoryItem.ItemType.Weapon);
+            weapon.attackDamage = weapon.resourceDamage = damage;
+        }
         Add("Adamantite Axe", InventoryItem.ItemType.Axe); Add("Adamantite Pickaxe", InventoryItem.ItemType.Pickaxe); Add("Shovel", InventoryItem.ItemType.Shovel);
         Add("Oak Bow", InventoryItem.ItemType.Ranged).bowComponent = ScriptableObject.CreateInstance<BowComponent>();
         Add("Adamantite Arrow", InventoryItem.ItemType.Ammo, InventoryItem.ItemTag.Arrow);
         Add("Apple", InventoryItem.ItemType.Food, InventoryItem.ItemTag.Food);
         var tags = new[] { InventoryItem.ItemTag.Helmet, InventoryItem.ItemTag.Chestplate, InventoryItem.ItemTag.Greaves, InventoryItem.ItemTag.Boots };
         var parts = new[] { "Helmet", "Chestplate", "Pants", "Boots" };
-        foreach (var (metal, armor) in new[] { ("Mithril", 6), ("Adamantite", 10), ("Chunkium", 12) })
+        foreach (var (metal, armor) in new[] { ("Mithril", new[] { 4, 6, 5, 3 }), ("Adamantite", new[] { 8, 12, 10, 6 }), ("Chunkium", new[] { 12, 12, 12, 12 }) })
             for (int i = 0; i < 4; i++)
             {
                 var piece = Add(metal + " " + parts[i], InventoryItem.ItemType.Armor, tags[i]);
-                piece.armor = armor; piece.armorComponent = ScriptableObject.CreateInstance<ArmorComponent>();
+                piece.armor = armor[i]; piece.armorComponent = ScriptableObject.CreateInstance<ArmorComponent>();
             }
         var floor = Add("Wood Floor");
         floor.buildable = true;
         floor.prefab = Prefab("Wood Floor", typeof(HitableResource), typeof(BoxCollider), typeof(MeshFilter), typeof(MeshRenderer));
         var chest = Add("Chest");
-        chest.prefab = Prefab("Chest", typeof(Chest), typeof(HitableResource), typeof(BoxCollider));
-        new GameObject("Interact", typeof(ChestInteract), typeof(BoxCollider)).transform.SetParent(chest.prefab.transform, false);
+        chest.prefab = Prefab("Chest", typeof(Chest), typeof(ChestInteract), typeof(HitableResource), typeof(BoxCollider));
         items.RemoveAll(item => without.Contains(item.name));
 
         var managerObject = Child("Items");
@@ -148,12 +150,15 @@ sealed class ItemShop : IDisposable
         return item;
     }
 
-    static string LogPath => Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
+    internal static string LogPath => Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
 
-    internal string Log()
+    internal string Log() => LogSince(logStart);
+
+    // Text the plugin logged after the given length of the log file.
+    internal static string LogSince(long start)
     {
         using var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        stream.Position = logStart;
+        stream.Position = start;
         return new StreamReader(stream).ReadToEnd();
     }
 
@@ -387,13 +392,16 @@ public class ItemTests
     }
 
     [Fact]
-    public void TieredStorageChestsHoldTwoThreeAndFourPages()
+    public void TieredStorageChestsHoldTwoThreeAndFourPagesAndInstallOnce()
     {
         using var shop = new ItemShop();
         var sizes = new[] { "Iron Storage Chest", "Mithril Storage Chest", "Adamantite Storage Chest" }
             .Select(name => shop.Item(name).prefab.GetComponentInChildren<Chest>(true)).Select(chest => (chest.chestSize, chest.cells.Length));
         Assert.Equal(new[] { (42, 42), (63, 63), (84, 84) }, sizes);
         Assert.Same(shop.Item("Mithril bar"), shop.Item("Mithril Storage Chest").requirements[1].item);
+        var installed = TieredStorage.Items.ToArray();
+        shop.Manager.InitAllItems();
+        Assert.Equal(installed, TieredStorage.Items);
     }
 
     [Theory]

@@ -68,12 +68,9 @@ sealed class SaveWorld : IDisposable
     // Text the plugin logged while the action ran.
     internal static string Logged(Action action)
     {
-        string path = Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
-        long start = File.Exists(path) ? new FileInfo(path).Length : 0;
+        long start = File.Exists(ItemShop.LogPath) ? new FileInfo(ItemShop.LogPath).Length : 0;
         action();
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        stream.Seek(start, SeekOrigin.Begin);
-        return new StreamReader(stream).ReadToEnd();
+        return ItemShop.LogSince(start);
     }
 
     public void Dispose()

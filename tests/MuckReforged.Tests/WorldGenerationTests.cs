@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -24,7 +23,7 @@ sealed class GeneratedWorld : IDisposable
     {
         _ = Started.Plugin;
         root = new GameObject("Test World");
-        logStart = new FileInfo(LogPath).Length;
+        logStart = new FileInfo(ItemShop.LogPath).Length;
         GameManager.gameSettings = new GameSettings { Seed = seed };
         WorldGenerationRuntime.SetPending(settings);
         if (biomeIsland)
@@ -60,13 +59,7 @@ sealed class GeneratedWorld : IDisposable
         return go.AddComponent<T>();
     }
 
-    static string LogPath => Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
-
-    internal string Log()
-    {
-        using var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = logStart };
-        return new StreamReader(stream).ReadToEnd();
-    }
+    internal string Log() => ItemShop.LogSince(logStart);
 
     internal static void Drive(IEnumerator routine)
     {
