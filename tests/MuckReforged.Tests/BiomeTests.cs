@@ -363,6 +363,20 @@ public class BiomeTests
     }
 
     [Fact]
+    public void SceneryMaterialsAreSharedPerColourAndGlow()
+    {
+        _ = Started.Plugin;
+        try
+        {
+            var red = BiomeVisuals.Material(new Color(1f, 0f, 0f));
+            Assert.Same(red, BiomeVisuals.Material(new Color(1f, 0f, 0f)));
+            Assert.NotSame(red, BiomeVisuals.Material(new Color(127 / 255f, 0f, 0f), true));
+            Assert.NotSame(red, BiomeVisuals.Material(new Color(1f, 0f, 0f), true));
+        }
+        finally { BiomeVisuals.Reset(); }
+    }
+
+    [Fact]
     public void NativeWolvesInSnowBecomeFrostVariantsButGoblinsDoNot()
     {
         using var world = BiomeWorld.Build();

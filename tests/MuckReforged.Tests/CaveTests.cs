@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -97,5 +100,23 @@ public class CaveTests
             Assert.Equal(new[] { 7.9f, 12.1f }, chests.Select(x => (float)System.Math.Round(x, 1)));
         }
         finally { LocalClient.serverOwner = owner; }
+    }
+
+    [Fact]
+    public void CurvedTunnelCollidesOnlyWithItsWalkableFloor()
+    {
+        _ = Started.Plugin;
+        var root = new GameObject("Curved tunnel test");
+        try
+        {
+            var slots = Activator.CreateInstance(typeof(List<>).MakeGenericType(typeof(CaveNetwork).GetNestedType("OreSlotCandidate", BindingFlags.NonPublic)));
+            var centers = Enumerable.Range(0, 6).Select(i => new Vector3(Mathf.Sin(i * .4f) * 10f, -100f, i * 8f)).ToArray();
+            AccessTools.Method(typeof(CaveNetwork), "CreateCurvedTunnelMesh").Invoke(null, new object[] { root.transform, "Test", centers, 8f, 6f, null, slots });
+            var tunnel = root.transform.Find("Test Terrain Tunnel");
+            int ring = tunnel.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 2;
+            int collision = tunnel.GetComponent<MeshCollider>().sharedMesh.triangles.Length;
+            Assert.InRange(collision, 1, ring - 1);
+        }
+        finally { UnityEngine.Object.DestroyImmediate(root); CaveNetwork.Reset(); }
     }
 }
