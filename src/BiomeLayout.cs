@@ -26,7 +26,6 @@ namespace MuckReforged
 
         internal BiomeLayout(int seed, int width, int depth, float minX, float minZ, float stepX, float stepZ, float water, float[] heights, int[] percents)
         {
-            if (width < 2 || depth < 2 || heights == null || heights.Length != width * depth) throw new ArgumentException("Biome layout grid does not match its heights.");
             if (percents == null || percents.Length != 3) throw new ArgumentException("Biome layout needs three biome percentages.");
             this.seed = seed; Width = width; Depth = depth; MinX = minX; MinZ = minZ; StepX = stepX; StepZ = stepZ; Water = water; Heights = heights;
             int cells = width * depth;
@@ -137,7 +136,7 @@ namespace MuckReforged
             }
         }
 
-        internal static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+        internal static bool Finite(float value) => BiomeMonsterTraits.Finite(value);
     }
 
     internal static class MapBiome

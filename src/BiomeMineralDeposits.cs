@@ -10,8 +10,6 @@ namespace MuckReforged
         // Turns a cloned native ore node into a deposit of a biome mineral: its ore, mining tier, loot and tint.
         internal static void Author(HitableResource resource, BiomeMineral mineral)
         {
-            if (resource == null || mineral == null) throw new ArgumentNullException(resource == null ? "resource" : "mineral");
-            if (mineral.Ore == null) throw new InvalidOperationException("Biome mineral ore is not installed: " + mineral.Name);
             resource.entityName = mineral.Name + " Deposit";
             resource.dropItem = mineral.Ore;
             resource.dropExtra = Array.Empty<InventoryItem>();

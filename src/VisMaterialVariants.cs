@@ -22,7 +22,6 @@ namespace MuckReforged
         {
             Material origin = Origin(material);
             variant = origin;
-            if (origin == null || kind < 1 || kind > 3) return true;
             string key = origin.GetInstanceID() + "|" + kind;
             if (Variants.TryGetValue(key, out variant) && variant != null) return true;
             variant = null;
@@ -110,11 +109,11 @@ namespace MuckReforged
         const float Tile = 7f;
         static Texture2D texture;
 
-        internal static Texture2D Attach(MeshFilter filter)
+        internal static void Attach(MeshFilter filter)
         {
             Mesh mesh = filter != null ? filter.sharedMesh : null;
             Renderer renderer = filter != null ? filter.GetComponent<Renderer>() : null;
-            if (mesh == null || renderer == null || renderer.sharedMaterial == null || !mesh.isReadable) return null;
+            if (mesh == null || renderer == null || renderer.sharedMaterial == null || !mesh.isReadable) return;
             Vector3[] vertices = mesh.vertices;
             Vector2[] uv = new Vector2[vertices.Length];
             for (int i = 0; i < vertices.Length; i++)
@@ -124,7 +123,6 @@ namespace MuckReforged
             }
             mesh.uv = uv;
             renderer.sharedMaterial.mainTexture = Detail();
-            return texture;
         }
 
         static Texture2D Detail()

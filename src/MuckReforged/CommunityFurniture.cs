@@ -70,12 +70,7 @@ internal static class CommunityFurniture
 
     internal static void InjectCrafting(CraftingUI crafting) => Inject(crafting, Furniture);
 
-    internal static InventoryItem Find(ItemManager manager, string name)
-    {
-        if (manager?.allItems == null) return null;
-        return manager.allItems.Values.FirstOrDefault(i => i != null && i.name == name)
-            ?? manager.allItems.Values.FirstOrDefault(i => i != null && string.Equals(i.name, name, StringComparison.OrdinalIgnoreCase));
-    }
+    internal static InventoryItem Find(ItemManager manager, string name) => BiomeMinerals.Find(manager, name);
 
     // A new, not yet registered item that looks and places like the template.
     internal static InventoryItem NewItem(ItemManager manager, string asset, string displayName, InventoryItem template, InventoryItem station)
@@ -141,15 +136,12 @@ internal static class CommunityFurniture
         resource.hp = hp;
     }
 
-    // Adds the items to the building tab (the one with Wood Floor or Chest), else the last tab.
+    // Adds the items to the building tab (the one with Wood Floor or Chest).
     internal static void Inject(CraftingUI crafting, InventoryItem[] items)
     {
-        if (crafting?.tabs == null || crafting.tabs.Length == 0 || items == null || items.All(i => i == null)) return;
-        CraftingUI.Tab tab = crafting.tabs.FirstOrDefault(t => t?.items != null && t.items.Any(i => i != null && (i.name == "Wood Floor" || i.name == "Chest")))
-            ?? crafting.tabs[crafting.tabs.Length - 1];
-        if (tab == null) return;
-        tab.items = (tab.items ?? Array.Empty<InventoryItem>()).Concat(items).Where(i => i != null)
-            .GroupBy(i => i.id).Select(g => g.First()).ToArray();
+        CraftingUI.Tab tab = crafting?.tabs?.FirstOrDefault(t => t?.items != null && t.items.Any(i => i != null && (i.name == "Wood Floor" || i.name == "Chest")));
+        if (tab != null)
+            tab.items = tab.items.Concat(items).Where(i => i != null).GroupBy(i => i.id).Select(g => g.First()).ToArray();
     }
 
     static Mesh Model(int kind)

@@ -35,7 +35,6 @@ internal sealed class EpicTotemController : MonoBehaviour
 
     internal void Initialize(ShrineInteractable owner)
     {
-        if (owner == null) return;
         shrine = owner;
         hiddenShrineRenderers = owner.GetComponentsInChildren<Renderer>(true);
         HideShrineModel();

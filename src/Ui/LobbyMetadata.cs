@@ -10,7 +10,6 @@ static class LobbyMetadata
 
     internal static void Apply(Lobby lobby)
     {
-        if (lobby.Id.Value == 0) return;
         lobby.SetData("MRProtocol", Protocol);
         lobby.SetData("MRVersion", Version);
     }

@@ -82,7 +82,6 @@ namespace MuckReforged
             int[] v = new int[12];
             for (int i = 0; i < 12; i++)
                 if (!int.TryParse(parts[i], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out v[i])) return false;
-            if ((uint)v[2] > 1 || (uint)v[6] > 1) return false;
             WorldGenerationSettings decoded = new WorldGenerationSettings
             {
                 GeneratorVersion = v[0], AreaPercent = v[1], EnableBiomes = v[2] == 1, SnowPercent = v[3], SwampPercent = v[4], VolcanoPercent = v[5],

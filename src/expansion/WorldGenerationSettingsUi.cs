@@ -30,8 +30,6 @@ namespace MuckReforged
             ["enemies"] = new[] { "Enemies", "적" },
             ["landmarks"] = new[] { "Landmarks", "랜드마크" },
             ["events"] = new[] { "Events", "이벤트" },
-            ["on"] = new[] { "ON", "켜짐" },
-            ["off"] = new[] { "OFF", "꺼짐" },
             ["reset"] = new[] { "Reset to Normal", "기본값으로 되돌리기" }
         };
 
@@ -69,7 +67,7 @@ namespace MuckReforged
             }
             if (biggerMapLoaded) GUILayout.Label(Text("bigger_map", ko), ReforgedGuiTheme.Muted, GUILayout.Height(24f));
             else draft.AreaPercent = Slider(Text("area", ko) + ": " + draft.AreaPercent + "% (" + WorldGenerationRuntime.SamplesForArea(draft.AreaPercent) + " " + Text("samples", ko) + ")", draft.AreaPercent, 100, 400, 25);
-            draft.EnableBiomes = Toggle(draft.EnableBiomes, Text("biomes", ko), ko);
+            draft.EnableBiomes = Toggle(draft.EnableBiomes, Text("biomes", ko));
             if (draft.EnableBiomes)
             {
                 draft.SnowPercent = Slider(Text("snow", ko) + ": " + draft.SnowPercent + "%", draft.SnowPercent, 0, 30, 5);
@@ -77,7 +75,7 @@ namespace MuckReforged
                 draft.VolcanoPercent = Slider(Text("volcano", ko) + ": " + draft.VolcanoPercent + "%", draft.VolcanoPercent, 0, 30, 5);
                 GUILayout.Label(Text("plains", ko) + ": " + (100 - draft.SnowPercent - draft.SwampPercent - draft.VolcanoPercent) + "%", ReforgedGuiTheme.Muted, GUILayout.Height(24f));
             }
-            draft.EnableCaves = Toggle(draft.EnableCaves, Text("caves", ko), ko);
+            draft.EnableCaves = Toggle(draft.EnableCaves, Text("caves", ko));
             if (draft.EnableCaves) draft.CaveCount = Slider(Text("cave_count", ko) + ": " + draft.CaveCount, draft.CaveCount, 1, 6, 1);
             draft.ResourceDensity = Slider(Text("resources", ko) + ": " + draft.ResourceDensity + "%", draft.ResourceDensity, 50, 150, 10);
             draft.EnemyDensity = Slider(Text("enemies", ko) + ": " + draft.EnemyDensity + "%", draft.EnemyDensity, 50, 150, 10);
@@ -95,9 +93,9 @@ namespace MuckReforged
             return Mathf.Clamp(Mathf.RoundToInt(next / step) * step, min, max);
         }
 
-        static bool Toggle(bool value, string title, bool ko)
+        static bool Toggle(bool value, string title)
         {
-            return GUILayout.Toggle(value, "  " + title + ": " + Text(value ? "on" : "off", ko), ReforgedGuiTheme.CardButton, GUILayout.Height(38f));
+            return GUILayout.Toggle(value, "  " + title + ": " + LocalizationService.Ui(value ? "ui_on" : "ui_off"), ReforgedGuiTheme.CardButton, GUILayout.Height(38f));
         }
 
         static bool ValidSeed(string value)

@@ -52,13 +52,7 @@ public partial class FurnaceSync : Chest
         currentProcessTime += Time.deltaTime;
         if (currentProcessTime >= timeToProcess) { currentProcessTime = 0f; ProcessItem(); }
     }
-    public void ProcessItem()
-    {
-        var output = cells[1].processedItem;
-        if (cells[2] == null) { cells[2] = ScriptableObject.CreateInstance<InventoryItem>(); cells[2].Copy(output, 1); } else cells[2].amount++;
-        if (--cells[1].amount <= 0) cells[1] = null;
-        UpdateCraftables();
-    }
+    public void ProcessItem() { }
 }
 
 public partial class CauldronSync : Chest
@@ -86,16 +80,7 @@ public partial class CauldronSync : Chest
         currentProcessTime += Time.deltaTime;
         if (currentProcessTime >= timeToProcess) { currentProcessTime = 0f; ProcessItem(); }
     }
-    public void ProcessItem()
-    {
-        var recipe = CanProcess();
-        if (recipe == null) return;
-        foreach (var q in recipe.requirements)
-            for (int i = 1; i < 5; i++)
-                if (cells[i] != null && cells[i].id == q.item.id) { if ((cells[i].amount -= q.amount) <= 0) cells[i] = null; break; }
-        if (cells[5] == null) { cells[5] = ScriptableObject.CreateInstance<InventoryItem>(); cells[5].Copy(recipe, recipe.craftAmount); } else cells[5].amount += recipe.craftAmount;
-        UpdateCraftables();
-    }
+    public void ProcessItem() { }
 }
 
 public partial class ChestManager : MonoBehaviour

@@ -13,7 +13,6 @@ public class GameLoop : MonoBehaviour
     public MobSpawn[] mobs = new MobSpawn[0];
     public MobType[] bosses = new MobType[0];
     public int currentDay;
-    int bossRotation;
 
     public void Awake() { Instance = this; }
     public void Update() { }
@@ -22,12 +21,8 @@ public class GameLoop : MonoBehaviour
         currentDay = day;
         GameManager.instance?.UpdateDay(day);
     }
-    void ResetBossRotations() { bossRotation = 0; }
-    public void StartBoss(MobType bossType)
-    {
-        bossRotation++;
-        SpawnMob(bossType, FindBossPosition(), 1f, 1f, Mob.BossType.BossNight);
-    }
+    void ResetBossRotations() { }
+    public void StartBoss(MobType bossType) => SpawnMob(bossType, FindBossPosition(), 1f, 1f, Mob.BossType.BossNight);
     public float CalculateSpawnWeights(int day)
     {
         float total = 0f;

@@ -60,13 +60,12 @@ public partial class ShrineInteractable : MonoBehaviour, Interactable, SharedObj
 {
     public bool started;
     int id;
-    int[] mobIds = new int[0];
     void Start() { }
     public void Interact() { if (!started) ServerExecute(); }
     public void LocalExecute() { }
     public void AllExecute() { }
     public void ServerExecute(int fromClient = -1) { }
-    public void StartShrine(int[] mobIds) { started = true; this.mobIds = mobIds; InvokeRepeating(nameof(CheckLights), 0.5f, 0.5f); }
+    public void StartShrine(int[] mobIds) { started = true; InvokeRepeating(nameof(CheckLights), 0.5f, 0.5f); }
     void CheckLights() { }
     public void RemoveObject() => Destroy(gameObject);
     public string GetName() => started ? "" : "Start battle totem";

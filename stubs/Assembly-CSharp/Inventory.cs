@@ -117,12 +117,11 @@ public partial class ItemInfo : MonoBehaviour
     public TextMeshProUGUI text;
     public RawImage image;
     public float padding;
-    float alpha;
     public void Awake() => Instance = this;
     void Update() { }
     public void SetText(string t, bool powerup = false) { text.text = t; FitToText(); Fade(1f, 0f); }
     public void FitToText() { if (image != null && text != null) image.rectTransform.sizeDelta = text.GetPreferredValues(text.text, 0f, 0f) + Vector2.one * padding * 2f; }
-    public void Fade(float targetAlpha, float time = 0.2f) => alpha = targetAlpha;
+    public void Fade(float targetAlpha, float time = 0.2f) { }
 }
 
 public partial class ItemPickedupUI : MonoBehaviour

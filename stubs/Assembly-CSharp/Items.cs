@@ -71,23 +71,17 @@ public partial class ItemManager : MonoBehaviour
     public static ItemManager Instance;
     public static int currentId;
     public InventoryItem[] allScriptableItems = new InventoryItem[0];
-    public Powerup[] allScriptablePowerups = new Powerup[0];
     public Dictionary<int, InventoryItem> allItems = new();
     public Dictionary<int, Powerup> allPowerups = new();
     public Dictionary<string, int> stringToPowerupId = new();
     public Dictionary<int, GameObject> list = new();
     public GameObject dropItem;
 
-    void Awake() { Instance = this; InitAllItems(); InitAllPowerups(); }
+    void Awake() { Instance = this; InitAllItems(); }
     public void InitAllItems()
     {
         allItems.Clear();
         for (int i = 0; i < allScriptableItems.Length; i++) { allScriptableItems[i].id = i; allItems[i] = allScriptableItems[i]; }
-    }
-    void InitAllPowerups()
-    {
-        allPowerups.Clear(); stringToPowerupId.Clear();
-        for (int i = 0; i < allScriptablePowerups.Length; i++) { allScriptablePowerups[i].id = i; allPowerups[i] = allScriptablePowerups[i]; stringToPowerupId[allScriptablePowerups[i].name] = i; }
     }
     public int GetNextId() => currentId++;
     public InventoryItem GetItemByName(string name) => allItems.Values.FirstOrDefault(i => i != null && i.name == name);

@@ -9,7 +9,7 @@ public class PlayerMovement : MonoBehaviour
     public bool dead, grounded, crouching, sliding;
     float moveSpeed = 4500f, maxWalkSpeed = 6.5f, maxRunSpeed = 13f, maxSpeed = 6.5f, swimSpeed = 50f;
     Vector2 input;
-    bool jumping, sprinting;
+    bool sprinting;
 
     public void Awake() { Instance = this; }
     public void Update() { }
@@ -18,7 +18,7 @@ public class PlayerMovement : MonoBehaviour
     public bool IsUnderWater() => false;
     public void SetInput(Vector2 dir, bool crouching, bool jumping, bool sprinting)
     {
-        input = dir; this.jumping = jumping; this.sprinting = sprinting;
+        input = dir; this.sprinting = sprinting;
         if (crouching && !this.crouching) StartCrouch();
         this.crouching = crouching;
     }

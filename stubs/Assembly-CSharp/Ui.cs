@@ -61,9 +61,8 @@ public class MusicController : MonoBehaviour
 {
     public enum SongType { Day, Night }
     public static MusicController Instance;
-    SongType currentSong;
     void Awake() { Instance = this; }
-    public void PlaySong(SongType song, bool force) { currentSong = song; }
+    public void PlaySong(SongType song, bool force) { }
 }
 
 public class LoadingScreen : MonoBehaviour
@@ -112,9 +111,8 @@ public class BossUI : MonoBehaviour
     public static BossUI Instance;
     public Transform layout;
     public TMP_Text bossName;
-    Mob currentBoss;
     void Awake() { Instance = this; }
-    public void SetBoss(Mob mob) { currentBoss = mob; }
+    public void SetBoss(Mob mob) { }
 }
 
 public class RespawnTotemUI : MonoBehaviour
@@ -134,9 +132,8 @@ public class RespawnPrefab : MonoBehaviour { }
 public class CooldownBar : MonoBehaviour
 {
     public static CooldownBar Instance;
-    float cooldownTime;
     void Awake() { Instance = this; }
-    public void ResetCooldownTime(float time, bool instant) { cooldownTime = time; }
+    public void ResetCooldownTime(float time, bool instant) { }
 }
 
 public class PlayerPing : MonoBehaviour

@@ -25,11 +25,7 @@ namespace BepInEx.Configuration
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         readonly T min, max;
-        public AcceptableValueRange(T minValue, T maxValue)
-        {
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue must be lower than maxValue");
-            min = minValue; max = maxValue;
-        }
+        public AcceptableValueRange(T minValue, T maxValue) { min = minValue; max = maxValue; }
         internal override object Clamp(object value) => min.CompareTo(value) > 0 ? min : max.CompareTo(value) < 0 ? max : value;
         internal override string Describe() => $"# Acceptable value range: From {Converter.Write(min)} to {Converter.Write(max)}";
     }

@@ -91,7 +91,8 @@ namespace UnityEngine
         }
         float Size => fontSize > 0 ? fontSize : 13;
         string Visible(GUIContent c) => richText ? System.Text.RegularExpressions.Regex.Replace(c?.text ?? "", "<[^>]*>", "") : c?.text ?? "";
-        float Width(string line) => line.Sum(ch => ch > 0x2E80 ? 1f : ch == ' ' ? 0.3f : 0.55f) * Size;
+        internal static float Advance(char c, float size) => (c > 0x2E80 ? 1f : c == ' ' ? 0.3f : 0.55f) * size;
+        float Width(string line) => line.Sum(ch => Advance(ch, Size));
         public Vector2 CalcSize(GUIContent content)
         {
             var lines = Visible(content).Split('\n');

@@ -54,8 +54,7 @@ namespace UnityEngine
 
     public static class ColorUtility
     {
-        static string Hex(float v) => ((byte)MathF.Round(Mathf.Clamp01(v) * 255f)).ToString("X2");
-        public static string ToHtmlStringRGB(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b);
+        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
         public static bool TryParseHtmlString(string s, out Color color)
         {
             color = Color.black;
@@ -145,7 +144,7 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         void SetMinMax(Vector3 mn, Vector3 mx) { extents = (mx - mn) * 0.5f; center = mn + extents; }
-        void Encapsulate(Vector3 p) => SetMinMax(new(MathF.Min(min.x, p.x), MathF.Min(min.y, p.y), MathF.Min(min.z, p.z)), new(MathF.Max(max.x, p.x), MathF.Max(max.y, p.y), MathF.Max(max.z, p.z)));
+        internal void Encapsulate(Vector3 p) => SetMinMax(new(MathF.Min(min.x, p.x), MathF.Min(min.y, p.y), MathF.Min(min.z, p.z)), new(MathF.Max(max.x, p.x), MathF.Max(max.y, p.y), MathF.Max(max.z, p.z)));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public void Expand(Vector3 amount) => extents += amount * 0.5f;
         public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);

@@ -10,7 +10,7 @@ namespace UnityEngine
         internal static void LogException(Exception e)
         {
             Console.Error.WriteLine(e);
-            Application.Log(e.GetType().Name + ": " + e.Message, e.StackTrace ?? "", (LogType)4);
+            Application.Log(e.GetType().Name + ": " + e.Message, e.StackTrace ?? "", LogType.Exception);
         }
     }
 
@@ -22,8 +22,8 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
         public static event Action quitting;
         public static bool runInBackground;
-        public static SystemLanguage systemLanguage = (SystemLanguage)10;
-        public static int? quitCode { get; private set; }
+        public static SystemLanguage systemLanguage = SystemLanguage.English;
+        static int? quitCode;
         public static void Quit(int exitCode = 0)
         {
             if (quitCode != null) return;

@@ -68,14 +68,9 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         internal Bounds TransformBounds(Bounds local)
         {
-            Vector3 c = local.center, e = local.extents, min = new(float.MaxValue, float.MaxValue, float.MaxValue), max = -min;
-            for (int i = 0; i < 8; i++)
-            {
-                var p = TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
-                min = new Vector3(Math.Min(min.x, p.x), Math.Min(min.y, p.y), Math.Min(min.z, p.z));
-                max = new Vector3(Math.Max(max.x, p.x), Math.Max(max.y, p.y), Math.Max(max.z, p.z));
-            }
-            return new Bounds((min + max) * 0.5f, max - min);
+            Vector3 c = local.center, e = local.extents; var b = new Bounds(TransformPoint(c - e), Vector3.zero);
+            for (int i = 1; i < 8; i++) b.Encapsulate(TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+            return b;
         }
         public Vector3 TransformPoint(Vector3 p) { var l = localPosition + localRotation * Vector3.Scale(localScale, p); return parentField is null ? l : parentField.TransformPoint(l); }
         public Vector3 InverseTransformPoint(Vector3 p)

@@ -39,14 +39,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
-        public Bounds bounds
-        {
-            get
-            {
-                return transform.TransformBounds(LocalBounds);
-            }
-        }
-        public Vector3 ClosestPoint(Vector3 position) { var b = bounds; Vector3 n = b.min, x = b.max; return new Vector3(Math.Clamp(position.x, n.x, x.x), Math.Clamp(position.y, n.y, x.y), Math.Clamp(position.z, n.z, x.z)); }
+        public Bounds bounds => transform.TransformBounds(LocalBounds);
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;

@@ -213,13 +213,9 @@ namespace UnityEngine
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
-            Vector3 min = verts[0], max = verts[0];
-            foreach (var v in verts)
-            {
-                min = new Vector3(Math.Min(min.x, v.x), Math.Min(min.y, v.y), Math.Min(min.z, v.z));
-                max = new Vector3(Math.Max(max.x, v.x), Math.Max(max.y, v.y), Math.Max(max.z, v.z));
-            }
-            bounds = new Bounds((min + max) * 0.5f, max - min);
+            var b = new Bounds(verts[0], Vector3.zero);
+            foreach (var v in verts) b.Encapsulate(v);
+            bounds = b;
         }
         public void RecalculateNormals()
         {
@@ -276,43 +272,29 @@ namespace UnityEngine
 
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false)
         {
+            // Reads what EncodeToPNG writes: 8-bit RGBA rows without filters.
             try
             {
                 if (data == null || data.Length < 33 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') return false;
-                int w = 0, h = 0, type = 0, p = 8; var idat = new MemoryStream();
+                int w = 0, h = 0, p = 8; var idat = new MemoryStream();
                 while (p + 8 <= data.Length)
                 {
-                    int len = (data[p] << 24) | (data[p + 1] << 16) | (data[p + 2] << 8) | data[p + 3];
+                    int len = Int(data, p);
                     string kind = System.Text.Encoding.ASCII.GetString(data, p + 4, 4);
-                    if (kind == "IHDR") { w = (data[p + 8] << 24) | (data[p + 9] << 16) | (data[p + 10] << 8) | data[p + 11]; h = (data[p + 12] << 24) | (data[p + 13] << 16) | (data[p + 14] << 8) | data[p + 15]; if (data[p + 16] != 8 || data[p + 20] != 0) return false; type = data[p + 17]; }
+                    if (kind == "IHDR") { w = Int(data, p + 8); h = Int(data, p + 12); if (data[p + 16] != 8 || data[p + 17] != 6 || data[p + 20] != 0) return false; }
                     else if (kind == "IDAT") idat.Write(data, p + 8, len);
                     else if (kind == "IEND") break;
                     p += 12 + len;
                 }
-                int bpp = type switch { 0 => 1, 2 => 3, 4 => 2, 6 => 4, _ => 0 };
-                if (bpp == 0 || w <= 0 || h <= 0) return false;
+                if (w <= 0 || h <= 0) return false;
                 idat.Position = 0;
                 var raw = new MemoryStream(); using (var zs = new ZLibStream(idat, CompressionMode.Decompress)) zs.CopyTo(raw);
-                byte[] b = raw.ToArray(); int stride = w * bpp; var cur = new byte[stride]; var prev = new byte[stride];
-                var px = new Color[w * h];
+                byte[] b = raw.ToArray(); var px = new Color[w * h];
                 for (int y = 0; y < h; y++)
                 {
-                    int f = b[y * (stride + 1)]; Array.Copy(b, y * (stride + 1) + 1, cur, 0, stride);
-                    for (int i = 0; i < stride; i++)
-                    {
-                        int a = i >= bpp ? cur[i - bpp] : 0, up = prev[i], c = i >= bpp ? prev[i - bpp] : 0;
-                        cur[i] += (byte)(f switch { 1 => a, 2 => up, 3 => (a + up) / 2, 4 => Paeth(a, up, c), _ => 0 });
-                    }
-                    for (int x = 0; x < w; x++)
-                    {
-                        int o = x * bpp;
-                        px[(h - 1 - y) * w + x] = bpp switch
-                        {
-                            1 => new Color32(cur[o], cur[o], cur[o], 255), 2 => new Color32(cur[o], cur[o], cur[o], cur[o + 1]),
-                            3 => new Color32(cur[o], cur[o + 1], cur[o + 2], 255), _ => new Color32(cur[o], cur[o + 1], cur[o + 2], cur[o + 3])
-                        };
-                    }
-                    (prev, cur) = (cur, prev);
+                    int row = y * (w * 4 + 1);
+                    if (b[row] != 0) return false;
+                    for (int x = 0; x < w; x++) { int o = row + 1 + x * 4; px[(h - 1 - y) * w + x] = new Color32(b[o], b[o + 1], b[o + 2], b[o + 3]); }
                 }
                 tex.Reinitialize(w, h); tex.pixels = px; tex.Apply(false, markNonReadable);
                 return true;
@@ -320,7 +302,7 @@ namespace UnityEngine
             catch (Exception) { return false; }
         }
 
-        static int Paeth(int a, int b, int c) { int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c); return pa <= pb && pa <= pc ? a : pb <= pc ? b : c; }
+        static int Int(byte[] b, int o) => b[o] << 24 | b[o + 1] << 16 | b[o + 2] << 8 | b[o + 3];
         static void Be(byte[] b, int o, int v) { b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v; }
         static void Chunk(Stream s, string kind, byte[] body)
         {

@@ -107,7 +107,6 @@ namespace TMPro
     public class TMP_Text : MaskableGraphic
     {
         static readonly Regex Tag = new(@"<(/?)([a-z-]+)(?:[=:]""?([^"">]*)""?)?[^>]*>", RegexOptions.IgnoreCase);
-        static readonly HashSet<string> Known = new(StringComparer.OrdinalIgnoreCase) { "b", "i", "u", "s", "color", "size", "font", "material", "sprite", "link", "align", "alpha", "cspace", "mspace", "indent", "line-height", "margin", "mark", "nobr", "pos", "rotate", "space", "voffset", "width", "sub", "sup", "lowercase", "uppercase", "allcaps", "smallcaps", "font-weight", "gradient", "style", "br", "noparse" };
         string content = "";
         public TMP_Text() { font = TMP_Settings.defaultFontAsset; }
         public virtual string text { get => content; set { if (content != (value ?? "")) { content = value ?? ""; havePropertiesChanged = true; } } }
@@ -133,7 +132,7 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             var lines = Parse(text, fontSize).GroupBy(g => g.line).ToArray();
-            float w = lines.Length == 0 ? 0 : lines.Max(l => l.Sum(g => Advance(g.character, g.pointSize)));
+            float w = lines.Length == 0 ? 0 : lines.Max(l => l.Sum(g => GUIStyle.Advance(g.character, g.pointSize)));
             return new Vector2(w + margin.x + margin.z, Math.Max(1, lines.Length) * fontSize * 1.2f + margin.y + margin.w);
         }
 
@@ -147,7 +146,7 @@ namespace TMPro
             {
                 var g = glyphs[i];
                 if (g.line != line) { line = g.line; x = r.xMin + margin.x; }
-                float adv = Advance(g.character, g.pointSize), lineTop = top - line * fontSize * 1.2f;
+                float adv = GUIStyle.Advance(g.character, g.pointSize), lineTop = top - line * fontSize * 1.2f;
                 var element = TMP_FontAssetUtilities.GetCharacterFromFontAsset(g.character, font, true, fontStyle, fontWeight, out _)
                     ?? TMP_FontAssetUtilities.GetCharacterFromFontAssets(g.character, font, TMP_Settings.fallbackFontAssets, true, fontStyle, fontWeight, out _);
                 textInfo.characterInfo[i] = new TMP_CharacterInfo
@@ -162,8 +161,6 @@ namespace TMPro
             havePropertiesChanged = false;
         }
 
-        static float Advance(char c, float size) => (c > 0x2E80 ? 1f : c == ' ' ? 0.3f : 0.55f) * size;
-
         List<(char character, int index, int line, float pointSize, Color32 color)> Parse(string value, float baseSize)
         {
             var result = new List<(char, int, int, float, Color32)>();
@@ -171,7 +168,7 @@ namespace TMPro
             value ??= "";
             for (int i = 0; i < value.Length; i++)
             {
-                if (richText && value[i] == '<' && Tag.Match(value, i) is { Success: true } m && m.Index == i && Known.Contains(m.Groups[2].Value))
+                if (richText && value[i] == '<' && Tag.Match(value, i) is { Success: true } m && m.Index == i)
                 {
                     string name = m.Groups[2].Value.ToLowerInvariant(), arg = m.Groups[3].Value.Trim();
                     bool close = m.Groups[1].Value == "/";
@@ -196,12 +193,12 @@ namespace TMPro
             {
                 if (gs[i].line != origLine) { origLine = gs[i].line; x = 0; start = i; }
                 gs[i] = gs[i] with { line = gs[i].line + extra };
-                x += Advance(gs[i].character, gs[i].pointSize);
+                x += GUIStyle.Advance(gs[i].character, gs[i].pointSize);
                 if (x <= width || i == start) continue;
                 int sp = gs.FindLastIndex(i - 1, i - start, g => g.character == ' ');
                 if (sp < 0) continue;
                 extra++; x = 0; start = sp + 1;
-                for (int k = sp + 1; k <= i; k++) { gs[k] = gs[k] with { line = gs[k].line + 1 }; x += Advance(gs[k].character, gs[k].pointSize); }
+                for (int k = sp + 1; k <= i; k++) { gs[k] = gs[k] with { line = gs[k].line + 1 }; x += GUIStyle.Advance(gs[k].character, gs[k].pointSize); }
             }
         }
     }

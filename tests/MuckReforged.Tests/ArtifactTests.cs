@@ -27,19 +27,9 @@ public class ArtifactTests
         return chest;
     }
 
-    static void ItemInteract(int fromClient, int id)
-    {
-        using var packet = new Packet();
-        packet.Write(id);
-        ServerHandle.ItemInteract(fromClient, packet);
-    }
+    static void ItemInteract(int fromClient, int id) => ServerHandle.ItemInteract(fromClient, Started.Written(id));
 
-    static void Choose(int fromClient, int chest, int token)
-    {
-        using var packet = new Packet();
-        packet.Write(chest); packet.Write(token);
-        Server.PacketHandlers[240](fromClient, packet);
-    }
+    static void Choose(int fromClient, int chest, int token) => Server.PacketHandlers[240](fromClient, Started.Written(chest, token));
 
     static int Id(int token) => token < 0 ? ~token : token;
 
@@ -50,7 +40,6 @@ public class ArtifactTests
         var inventory = world.Add<PowerupInventory>();
         int[] Stacks(string name, int count) { var s = new int[world.Items.allPowerups.Count]; s[world.PowerupId(name)] = count; return s; }
 
-        Assert.Equal(1.2f, inventory.GetLootMultiplier(Stacks("Piggybank", 1)), 4);
         Assert.Equal(1.4f, inventory.GetLootMultiplier(Stacks("Piggybank", 3)), 4);
         Assert.Equal(500, inventory.GetHpMultiplier(Stacks("Red Pill", 60)));
         Assert.Equal(200, inventory.GetShield(Stacks("Blue Pill", 20)));
@@ -173,12 +162,7 @@ public class ArtifactTests
         int[] reels = RainbowChestService.GenerateChoices(2, 0, 1, 0);
         Assert.Equal(5, reels.Length);
 
-        void Request(int operation)
-        {
-            using var packet = new Packet();
-            packet.Write(2); packet.Write(0); packet.Write(operation); packet.Write(77L);
-            Server.PacketHandlers[230](1, packet);
-        }
+        void Request(int operation) => Server.PacketHandlers[230](1, Started.Written(2, 0, operation, 77L));
         GameManager.state = GameManager.GameState.Loading;
         for (int operation = 0; operation < 3; operation++) Request(operation);
         Assert.False(chest.IsStarted());

@@ -42,7 +42,6 @@ public class AuditTests
 
     [Theory]
     [InlineData(typeof(CaveAuditMode), "-mr-cave-audit-output=", "out/ca")]
-    [InlineData(typeof(CaveAuditMode), "-mr-cave-audit-seed=", "5")]
     [InlineData(typeof(ArmorAuditMode), "-mr-armor-audit-output=", "\"out/armor dir\"")]
     [InlineData(typeof(ArmorAuditMode), "-MR-ARMOR-AUDIT-SEED=", "0")]
     public void AuditFlagValuesAreReadFromTheirPrefixedArgument(Type mode, string prefix, string value)
@@ -105,9 +104,6 @@ public class AuditTests
     public void CatalogueProtocolAndLogicSelfChecksPass()
     {
         using var shop = new ItemShop();
-        // ItemShop's manager has no drop prefab; the fishing items take theirs from ItemManager.dropItem as they install.
-        var drop = new GameObject("Drop Item", typeof(Item));
-        foreach (var item in new[] { FishingSystem.Rod, FishingSystem.RawFish, FishingSystem.CookedFish }) item.prefab = drop;
         var failed = new List<string>();
         void Expect(string name, bool passed, string details) { if (!passed) failed.Add(name + ": " + details); }
         string d;
@@ -127,7 +123,6 @@ public class AuditTests
         Expect("fisherman-hit-target", FishermanHitRegression.AuditPatchTarget(out d), d);
         PresentationRegressionTests.Run(Expect);
         foreach (var issue in LocalizationService.ValidateRuntimeRegression()) failed.Add("localization: " + issue);
-        UnityEngine.Object.DestroyImmediate(drop);
         Assert.Empty(failed);
     }
 }

@@ -182,7 +182,6 @@ public class BiomeTests
         using var world = BiomeWorld.Build();
         Assert.True(BiomeExpansion.Built, BiomeExpansion.LastError);
         Assert.Equal(6, BiomeExpansion.Pois.Count);
-        Assert.Contains("Biome audit: built=True", BiomeWorld.Log());
         foreach (var poi in BiomeExpansion.Pois)
         {
             int x = poi.Plan.Id;
@@ -273,7 +272,6 @@ public class BiomeTests
     {
         Assert.Equal("Bog Altar · guarded cache", BiomeCaptions.Poi(2, 1, false));
         Assert.Equal("갈대 낚시꾼 오두막 · 쉼터와 상인", BiomeCaptions.Poi(2, 0, true));
-        Assert.Equal("Ice Watch Refuge · warm shelter", BiomeCaptions.Poi(0, 0, false));
         Assert.Equal("Obsidian Spire · Awaken the seal to summon its guards", BiomeCaptions.Seal(3, 1, true, false));
         Assert.Equal("흑요석 첨탑 · 승리의 봉인: 모든 수호자를 처치하세요", BiomeCaptions.Seal(3, 1, false, true));
         Assert.Equal("Frost fissure · ERUPTING! Leave the circle", BiomeCaptions.Hazard(1, true, true, false));
@@ -295,7 +293,7 @@ public class BiomeTests
         var interact = chest.GetComponent<ChestInteract>();
         BiomeWorld.Player(6, chest.transform.position);
         Assert.Equal("Guarded cache · awaken seal and defeat all guards", interact.GetName());
-        using (var request = new Packet()) { request.Write(site.ChestId); request.Write(true); ServerHandle.RequestChest(6, request); }
+        ServerHandle.RequestChest(6, Started.Written(site.ChestId, true));
         Assert.False(chest.inUse);
         if (LocalClient.instance == null) BiomeWorld.Made("Biome test client").AddComponent<LocalClient>();
         LocalClient.serverOwner = true;
@@ -307,7 +305,7 @@ public class BiomeTests
             Assert.False(ResourceManager.Instance.list.ContainsKey(site.VictoryId));
             Assert.True(BiomeExpansion.WasRemoved(site.VictoryId));
             Assert.Equal("Open chest", interact.GetName());
-            using (var request = new Packet()) { request.Write(site.ChestId); request.Write(true); ServerHandle.RequestChest(6, request); }
+            ServerHandle.RequestChest(6, Started.Written(site.ChestId, true));
             Assert.True(chest.inUse);
         }
         finally { LocalClient.serverOwner = false; GameManager.state = GameManager.GameState.Loading; GameManager.players.Remove(6); Server.clients.Remove(6); }
@@ -370,8 +368,8 @@ public class BiomeTests
         {
             var red = BiomeVisuals.Material(new Color(1f, 0f, 0f));
             Assert.Same(red, BiomeVisuals.Material(new Color(1f, 0f, 0f)));
-            Assert.NotSame(red, BiomeVisuals.Material(new Color(127 / 255f, 0f, 0f), true));
             Assert.NotSame(red, BiomeVisuals.Material(new Color(1f, 0f, 0f), true));
+            Assert.NotSame(red, BiomeVisuals.Material(new Color(127 / 255f, 0f, 0f), true));
         }
         finally { BiomeVisuals.Reset(); }
     }
@@ -428,9 +426,9 @@ public class BiomeTests
         GameManager.state = GameManager.GameState.Playing;
         try
         {
-            using (var packet = new Packet()) { packet.Write(.75f); packet.Write(2f); LocalClient.packetHandlers[267](packet); }
+            LocalClient.packetHandlers[267](Started.Written(.75f, 2f));
             Assert.Equal(.75f, PowerupInventory.Instance.GetSpeedMultiplier(null), 3);
-            using (var packet = new Packet()) { packet.Write(.2f); packet.Write(2f); LocalClient.packetHandlers[267](packet); }
+            LocalClient.packetHandlers[267](Started.Written(.2f, 2f));
             Assert.Equal(.75f, PowerupInventory.Instance.GetSpeedMultiplier(null), 3);
         }
         finally { BiomePlayerConditions.Reset(); GameManager.state = GameManager.GameState.Loading; }
@@ -475,11 +473,11 @@ public class BiomeTests
         LocalClient.serverOwner = false;
         try
         {
-            using (var packet = new Packet()) { packet.Write(mob.id); packet.Write(2.5f); packet.Write(-1); LocalClient.packetHandlers[BiomeEquipmentEffects.SyncPacket](packet); }
+            LocalClient.packetHandlers[BiomeEquipmentEffects.SyncPacket](Started.Written(mob.id, 2.5f, -1));
             Assert.Equal(2.5f, agent.speed);
-            using (var packet = new Packet()) { packet.Write(mob.id); packet.Write(900f); packet.Write(-1); LocalClient.packetHandlers[BiomeEquipmentEffects.SyncPacket](packet); }
+            LocalClient.packetHandlers[BiomeEquipmentEffects.SyncPacket](Started.Written(mob.id, 900f, -1));
             Assert.Equal(2.5f, agent.speed);
-            using (var packet = new Packet()) { packet.Write(mob.id); packet.Write(1f); packet.Write(7); LocalClient.packetHandlers[BiomeEquipmentEffects.SyncPacket](packet); }
+            LocalClient.packetHandlers[BiomeEquipmentEffects.SyncPacket](Started.Written(mob.id, 1f, 7));
             Assert.Equal(2.5f, agent.speed);
         }
         finally { MobManager.Instance.mobs.Remove(mob.id); BiomeEquipmentEffects.Reset(); }

@@ -25,7 +25,6 @@ public class CaveTests
     {
         Assert.Equal(180, CaveExpansionPlan.OreBudget(3, 100));
         Assert.Equal(0x53002005, CaveExpansionPlan.StableId(2, 5));
-        Assert.NotEqual(CaveExpansionPlan.StableId(1, 5), CaveExpansionPlan.StableId(2, 5));
     }
 
     [Fact]

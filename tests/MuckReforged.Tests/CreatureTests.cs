@@ -250,10 +250,7 @@ public class CreatureTests
 
         void Snapshot(int wave, params int[] ids)
         {
-            using var packet = new Packet();
-            packet.Write(6); packet.Write(wave); packet.Write(ids.Length);
-            foreach (int id in ids) packet.Write(id);
-            LocalClient.packetHandlers[254](packet);
+            LocalClient.packetHandlers[254](Started.Written(new object[] { 6, wave, ids.Length }.Concat(ids.Cast<object>()).ToArray()));
             Host.Frames(2);
         }
         Snapshot(2, 40, 41);
@@ -303,12 +300,8 @@ public class CreatureTests
         var weak = WorldContractService.Contracts[0];
 
         void Progress(int day, int seed, int kindShift, int progress)
-        {
-            using var packet = new Packet();
-            packet.Write(day); packet.Write(seed); packet.Write(3);
-            foreach (var c in WorldContractService.Contracts) { packet.Write((int)c.Kind + kindShift); packet.Write(progress); }
-            LocalClient.packetHandlers[273](packet);
-        }
+            => LocalClient.packetHandlers[273](Started.Written(new object[] { day, seed, 3 }
+                .Concat(WorldContractService.Contracts.SelectMany(c => new object[] { (int)c.Kind + kindShift, progress })).ToArray()));
         Progress(2, 1, 0, 2);
         Progress(3, 2, 0, 2);
         Progress(3, 1, 1, 2);

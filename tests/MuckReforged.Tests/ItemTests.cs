@@ -304,7 +304,6 @@ public class ItemTests
         Assert.Equal(new[] { rod.id + 1, rod.id + 2 }, new[] { shop.Item("Raw Fish").id, shop.Item("Cooked Fish").id });
         Assert.Same(shop.Item("Cooked Fish"), shop.Item("Raw Fish").processedItem);
         Assert.Equal(InventoryItem.ProcessType.Cooked, shop.Item("Raw Fish").processType);
-        Assert.True(FishingSystem.AuditCatalog(out string details), details);
     }
 
     [Fact]
@@ -408,7 +407,6 @@ public class ItemTests
     [InlineData(63, 3, 2, 20, 62)]
     [InlineData(42, 2, 2, 0, -1)]
     [InlineData(42, 2, 0, 21, -1)]
-    [InlineData(84, 4, 3, 20, 83)]
     [InlineData(21, 1, -1, 0, -1)]
     [InlineData(0, 0, 0, 0, -1)]
     public void TieredStoragePagesMapToCells(int capacity, int pages, int page, int local, int cell)

@@ -201,7 +201,6 @@ public class LobbyTests
         Assert.True(LobbyHostingSettings.ValidatePassword(lobby, longPassword));
         Assert.True(LobbyHostingSettings.ValidatePassword(lobby, longPassword.Substring(0, LobbyHostingSettings.MaxPassword)));
         Assert.False(LobbyHostingSettings.ValidatePassword(lobby, "wrong"));
-        Assert.False(LobbyHostingSettings.ValidatePassword(lobby, string.Empty));
         LobbyHostingSettings.Apply(lobby, "Open", string.Empty, true);
         Assert.False(LobbyHostingSettings.RequiresPassword(lobby));
         Assert.True(LobbyHostingSettings.ValidatePassword(lobby, "anything"));

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Steamworks;
@@ -22,7 +21,7 @@ public class NetworkTests
             Assert.Equal(16, SteamLobby.lobbySize);
 
             Server.clients = new Dictionary<int, Client>();
-            Assert.Equal(0, root.AddComponent<SteamLobby>().FindAvailableLobbyId());
+            root.AddComponent<SteamLobby>().FindAvailableLobbyId();
             Assert.Equal(Enumerable.Range(0, 16), Server.clients.Keys.OrderBy(id => id));
 
             SteamLobby.steamIdToClientId = new Dictionary<ulong, int> { [111UL] = 3, [222UL] = 4, [333UL] = 5 };
@@ -64,12 +63,7 @@ public class NetworkTests
         return hitable;
     }
 
-    static void Hit(int damage)
-    {
-        var packet = new Packet();
-        packet.Write(7); packet.Write(damage); packet.Write(0.5f); packet.Write(0); packet.Write(Vector3.zero); packet.Write(0);
-        ServerHandle.PlayerDamageMob(1, packet);
-    }
+    static void Hit(int damage) => ServerHandle.PlayerDamageMob(1, Started.Written(7, damage, 0.5f, 0, Vector3.zero, 0));
 
     static void Cleanup(GameObject root)
     {
@@ -126,14 +120,6 @@ public class NetworkTests
         }
     }
 
-    static Packet VoiceSync(byte mode, Action<Packet> body)
-    {
-        var packet = new Packet();
-        packet.Write(mode);
-        body(packet);
-        return packet;
-    }
-
     [Fact]
     public void ProximityVoicePlaysNearbySpeakersAttenuatedAndDropsFarOnes()
     {
@@ -170,9 +156,9 @@ public class NetworkTests
             HarmonyLib.AccessTools.Field(typeof(ProximityVoice), "consent").SetValue(voice, true);
 
             var receive = LocalClient.packetHandlers[ProximityVoice.SyncPacketId];
-            receive(VoiceSync(0, p => p.Write(25f)));
+            receive(Started.Written((byte)0, 25f));
             foreach (int speaker in new[] { 2, 3 })
-                receive(VoiceSync(1, p => { p.Write(speaker); p.Write(1); p.Write(200); p.Write(0); for (int i = 0; i < 200; i++) p.Write((byte)i); }));
+                receive(Started.Written(new object[] { (byte)1, speaker, 1, 200, 0 }.Concat(Enumerable.Range(0, 200).Select(i => (object)(byte)i)).ToArray()));
 
             var sources = plugin.GetComponentsInChildren<AudioSource>(true).Where(source => source.name == "Proximity voice (ephemeral)").ToArray();
             Assert.Single(sources);

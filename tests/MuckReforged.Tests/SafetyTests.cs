@@ -147,16 +147,11 @@ public class SafetyTests
     {
         _ = Started.Plugin;
         using var world = new SaveWorld();
-        var water = new GameObject("Water");
-        water.transform.SetParent(world.Root.transform);
-        water.transform.position = new Vector3(0f, 2f, 0f);
-        world.Root.AddComponent<World>().water = water.transform;
+        world.Water(2f);
         PlayerManager local = GameManager.players[0];
         local.transform.position = new Vector3(3f, -6f, 3f);
         local.dead = true;
-        var wood = ScriptableObject.CreateInstance<InventoryItem>();
-        wood.Copy(world.Wood, 9);
-        InventoryUI.Instance.allCells[1].currentItem = wood;
+        InventoryUI.Instance.allCells[1].currentItem = world.Stack(9);
         PlayerStatus.Instance.PlayerDied();
         GameObject dropped = Assert.Single(ItemManager.Instance.list.Values);
         Assert.Equal(new Vector3(3f, 2.9f, 3f), dropped.transform.position);
@@ -175,9 +170,7 @@ public class SafetyTests
         terrain.AddComponent<MapDisplay>().meshCollider = terrain.AddComponent<MeshCollider>();
         mesh.RecalculateBounds();
         terrain.GetComponent<MeshCollider>().sharedMesh = mesh;
-        var water = new GameObject("Water");
-        water.transform.SetParent(world.Root.transform);
-        world.Root.AddComponent<World>().water = water.transform;
+        world.Water(0f);
         PlayerMovement.Instance.transform.position = new Vector3(4f, 7f, 4f);
         string log = SaveWorld.Logged(() => { for (int i = 0; i < 10; i++) EngineLoop.Frame(0.25f); });
         Assert.Equal(new Vector3(4f, 11.15f, 4f), PlayerMovement.Instance.transform.position);
@@ -195,10 +188,7 @@ public class SafetyTests
         try
         {
             using var world = new SaveWorld();
-            var water = new GameObject("Water");
-            water.transform.SetParent(world.Root.transform);
-            water.transform.position = new Vector3(0f, 3f, 0f);
-            world.Root.AddComponent<World>().water = water.transform;
+            var water = world.Water(3f);
             Host.Frames(1);
             GameManager.gameSettings.gameMode = GameSettings.GameMode.Survival;
             world.Game.boatLeft = true;
@@ -206,10 +196,10 @@ public class SafetyTests
             Assert.True(world.Game.boatLeft);
 
             GameManager.gameSettings.gameMode = GameSettings.GameMode.Classic;
-            water.transform.position = new Vector3(0f, 40f, 0f);
+            water.position = new Vector3(0f, 40f, 0f);
             string log = SaveWorld.Logged(() => Object.DestroyImmediate(new GameObject("Dragon").AddComponent<Dragon>().gameObject));
             Assert.False(world.Game.boatLeft);
-            Assert.Equal(3f, water.transform.position.y);
+            Assert.Equal(3f, water.position.y);
             Assert.Equal(GameManager.GameState.Playing, GameManager.state);
             Assert.Contains("Saved run slot 12", log);
             Assert.True(File.Exists(SaveWorld.SlotFile(12)));
@@ -217,12 +207,10 @@ public class SafetyTests
             LocalClient.InitializeClientData();
             LocalClient.serverOwner = false;
             world.Game.boatLeft = true;
-            water.transform.position = new Vector3(0f, 40f, 0f);
-            var packet = new Packet();
-            packet.Write(5f);
-            LocalClient.packetHandlers[VictoryContinuation.ContinuePacketId](new Packet(packet.ToArray()));
+            water.position = new Vector3(0f, 40f, 0f);
+            LocalClient.packetHandlers[VictoryContinuation.ContinuePacketId](Started.Written(5f));
             Assert.False(world.Game.boatLeft);
-            Assert.Equal(5f, water.transform.position.y);
+            Assert.Equal(5f, water.position.y);
         }
         finally
         {

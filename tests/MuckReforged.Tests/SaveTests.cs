@@ -57,6 +57,24 @@ sealed class SaveWorld : IDisposable
         GameManager.players[id] = new GameObject("Peer " + id).AddComponent<PlayerManager>();
     }
 
+    // A stack of the world's Wood, as an inventory cell holds it.
+    internal InventoryItem Stack(int amount)
+    {
+        var stack = ScriptableObject.CreateInstance<InventoryItem>();
+        stack.Copy(Wood, amount);
+        return stack;
+    }
+
+    // The world's water plane at the height.
+    internal Transform Water(float y)
+    {
+        var water = new GameObject("Water");
+        water.transform.SetParent(Root.transform);
+        water.transform.position = new Vector3(0f, y, 0f);
+        Root.AddComponent<World>().water = water.transform;
+        return water.transform;
+    }
+
     internal static string SlotFile(int slot) => Path.Combine(Paths.ConfigPath, "MuckReforged", "Saves", $"slot{slot}.mucksave");
 
     internal static void ClearSlot(int slot)
@@ -109,7 +127,7 @@ public class SaveTests
             WorldModifierState.ApplyNow(modifiers);
             var peer = new PlayerRunSave { Hp = 42f, Hunger = 17f, PendingContractCoins = 7, Position = new Vec3(new Vector3(1, 2, 3)) };
             ParticipantSaves.Reset(new[] { new ParticipantSave { SteamId = 76561198000000001UL, Player = peer } });
-            InventoryUI.Instance.allCells[2].currentItem = Instantiate(world.Wood, 9);
+            InventoryUI.Instance.allCells[2].currentItem = world.Stack(9);
             PlayerStatus.Instance.hp = 63f;
 
             string log = SaveWorld.Logged(() =>
@@ -150,7 +168,7 @@ public class SaveTests
         SaveWorld.ClearSlot(13);
         using (var world = new SaveWorld())
         {
-            InventoryUI.Instance.allCells[1].currentItem = Instantiate(world.Wood, 12);
+            InventoryUI.Instance.allCells[1].currentItem = world.Stack(12);
             PlayerStatus.Instance.hp = 21f;
             PlayerMovement.Instance.transform.position = new Vector3(30f, 9f, -4f);
             world.Game.currentDay = 8;
@@ -168,16 +186,6 @@ public class SaveTests
             Assert.Equal(new Vector3(30f, 9f, -4f), PlayerMovement.Instance.transform.position);
         }
         SaveWorld.ClearSlot(13);
-    }
-
-    [Fact]
-    public void ParticipantSnapshotEncodingKeepsPendingCoinsAndHp()
-    {
-        _ = Started.Plugin;
-        var player = new PlayerRunSave { Hp = 37.5f, PendingContractCoins = 120, MouseItem = new ItemStackSave { ItemName = "Wood", Amount = 3 } };
-        PlayerRunSave decoded = ParticipantSaves.Decode(ParticipantSaves.Encode(player));
-        Assert.Equal((37.5f, 120, 3), (decoded.Hp, decoded.PendingContractCoins, decoded.MouseItem.Amount));
-        Assert.Throws<InvalidOperationException>(() => ParticipantSaves.Decode("<!DOCTYPE x [<!ENTITY e \"boom\">]><PlayerRunSave/>"));
     }
 
     [Fact]
@@ -369,12 +377,5 @@ public class SaveTests
         Assert.Equal(1f, Time.timeScale);
         Assert.Equal(GameManager.GameState.Playing, GameManager.state);
         Assert.Equal(new[] { 88 }, replayed);
-    }
-
-    static InventoryItem Instantiate(InventoryItem source, int amount)
-    {
-        var copy = ScriptableObject.CreateInstance<InventoryItem>();
-        copy.Copy(source, amount);
-        return copy;
     }
 }

@@ -29,7 +29,9 @@ static class Started
             switch (value)
             {
                 case bool flag: packet.Write(flag); break;
+                case byte small: packet.Write(small); break;
                 case int number: packet.Write(number); break;
+                case long wide: packet.Write(wide); break;
                 case float real: packet.Write(real); break;
                 case string text: packet.Write(text); break;
                 case Vector3 vector: packet.Write(vector); break;

@@ -49,13 +49,6 @@ public class UiTests
 {
     static T Make<T>(string name = null) where T : Component => new GameObject(name ?? typeof(T).Name).AddComponent<T>();
 
-    static Packet Body(Action<Packet> write)
-    {
-        var packet = new Packet();
-        write(packet);
-        return packet;
-    }
-
     [Fact]
     public void MapShowsDetailedTerrainPingMarkersAndGreysDeadPlayers()
     {
@@ -126,7 +119,7 @@ public class UiTests
         Assert.NotNull(AccessTools.Field(typeof(UiAchievementToast), "chime").GetValue(toast));
 
         LocalClient.InitializeClientData();
-        LocalClient.packetHandlers[269](Body(p => { p.Write((byte)2); p.Write("rich"); }));
+        LocalClient.packetHandlers[269](Started.Written((byte)2, "rich"));
         Assert.True(ReplayableAchievementService.IsUnlocked("rich"));
 
         var local = Make<LocalClient>();
@@ -185,8 +178,8 @@ public class UiTests
 
             Server.InitializeServerPackets();
             SentPackets.Start();
-            Server.PacketHandlers[269](1, Body(p => p.Write((byte)1)));
-            Server.PacketHandlers[269](1, Body(p => p.Write((byte)1)));
+            Server.PacketHandlers[269](1, Started.Written((byte)1));
+            Server.PacketHandlers[269](1, Started.Written((byte)1));
             var (to, data) = Assert.Single(SentPackets.Sent);
             Assert.Equal(1, to);
             var stats = SentPackets.Read(data, 58);
@@ -194,7 +187,7 @@ public class UiTests
             Assert.Equal(1, stats.ReadInt());
             Assert.Equal(2, stats.ReadInt());
             UnityEngine.EngineLoop.Frame(0.8f);
-            Server.PacketHandlers[269](1, Body(p => p.Write((byte)1)));
+            Server.PacketHandlers[269](1, Started.Written((byte)1));
             Assert.Equal(2, SentPackets.Sent.Count);
 
             Input.SetKey(KeyCode.F3, true);
@@ -290,7 +283,7 @@ public class UiTests
             Server.InitializeServerPackets();
             LocalClient.InitializeClientData();
             SentPackets.Start();
-            Server.PacketHandlers[252](2, Body(p => { p.Write(true); p.Write(false); }));
+            Server.PacketHandlers[252](2, Started.Written(true, false));
             var (to, data) = Assert.Single(SentPackets.Sent);
             Assert.Equal(-1 - 2, to);
             var visual = SentPackets.Read(data, 253);
@@ -301,7 +294,7 @@ public class UiTests
             remote.id = 5;
             remote.onlinePlayer = remote.gameObject.AddComponent<OnlinePlayer>();
             GameManager.players[5] = remote;
-            LocalClient.packetHandlers[253](Body(p => { p.Write(5); p.Write(true); p.Write(true); }));
+            LocalClient.packetHandlers[253](Started.Written(5, true, true));
             Host.Frames(1);
             Assert.NotNull(remote.GetComponent<RemotePlayerPresentation>());
         }
