@@ -21,7 +21,7 @@ public partial class Mob : MonoBehaviour
     public bool IsAttacking() => attacking;
     public bool IsBuff() => multiplier > 1f;
     public void SetSpeed(float speedMultiplier) { if (agent != null && mobType != null) agent.speed = mobType.speed * speedMultiplier; }
-    void Awake() { hitable = GetComponent<HitableMob>(); agent = GetComponent<NavMeshAgent>(); }
+    protected void Awake() { hitable = GetComponent<HitableMob>(); agent = GetComponent<NavMeshAgent>(); }
     void Start() { ready = true; }
     public void Attack(int targetPlayerId, int attackAnimationIndex) { this.targetPlayerId = targetPlayerId; attacking = true; }
     void Animate() { }
@@ -128,5 +128,5 @@ public partial class Dragon : MonoBehaviour
 public partial class BobMob : Mob
 {
     public ProjectileController projectileController;
-    void Awake() { }
+    new void Awake() => base.Awake();
 }

@@ -148,7 +148,7 @@ public class CreatureTests
     }
 
     [Fact]
-    public void GoldenGoblinKillDropsDayScaledGoldAndChiefsTurnElite()
+    public void GoldenGoblinKillDropsDayScaledGoldChiefsTurnEliteAndBobFiresVolleys()
     {
         using var world = new T3World(day: 1);
         var spawner = world.Spawner("Goblin Chief");
@@ -166,6 +166,14 @@ public class CreatureTests
         Assert.True(chief.multiplier >= 1.6f);
         Assert.Equal(160, hitable.maxHp);
         Assert.Equal(160, hitable.hp);
+
+        var bob = world.Add<BobMob>(b => { b.gameObject.AddComponent<HitableMob>(); b.projectileController = b.gameObject.AddComponent<ProjectileController>(); });
+        var nextVolley = HarmonyLib.AccessTools.Field(typeof(ReplayableBobPatterns), "nextVolley");
+        EngineLoop.Frame(17f);
+        Assert.True((float)nextVolley.GetValue(bob.GetComponent<ReplayableBobPatterns>()) <= Time.time);
+        bob.target = chief.transform;
+        EngineLoop.Frame();
+        Assert.InRange((float)nextVolley.GetValue(bob.GetComponent<ReplayableBobPatterns>()) - Time.time, 18f, 24f);
     }
 
     [Fact]
