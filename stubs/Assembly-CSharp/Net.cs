@@ -27,7 +27,7 @@ public class LocalClient : MonoBehaviour
     public int myId;
     public SteamId serverHost;
     void Awake() { instance = this; }
-    public static void InitializeClientData() { packetHandlers = new Dictionary<int, PacketHandler>(); }
+    public static void InitializeClientData() { packetHandlers = new Dictionary<int, PacketHandler> { [58] = ClientHandle.ReceiveStats }; }
     public void Disconnect() { serverOwner = false; }
 }
 
@@ -73,6 +73,16 @@ public class ClientHandle
     public static void PickupItem(Packet packet) { }
     public static void PlayerHit(Packet packet) { }
     public static void PlayerHitObject(Packet packet) { }
+    public static void ReceiveStats(Packet packet)
+    {
+        var stats = new Dictionary<string, int>[packet.ReadInt()];
+        for (int i = 0; i < stats.Length; i++)
+        {
+            stats[i] = new Dictionary<string, int> { ["Id"] = packet.ReadInt() };
+            foreach (string stat in Player.allStats) stats[i][stat] = packet.ReadInt();
+        }
+        GameManager.instance.stats = stats;
+    }
 }
 
 public class ServerSend

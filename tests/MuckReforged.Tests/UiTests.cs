@@ -153,7 +153,7 @@ public class UiTests
     }
 
     [Fact]
-    public void RunStatisticsToggleOnF3AndHostAnswersEachClientOncePerWindow()
+    public void RunStatisticsToggleOnF3AndHostAnswersEachClientOncePerWindowWithTheRowsItShows()
     {
         _ = Started.Plugin;
         var world = Make<GameManager>();
@@ -189,6 +189,13 @@ public class UiTests
             UnityEngine.EngineLoop.Frame(0.8f);
             Server.PacketHandlers[269](1, Started.Written((byte)1));
             Assert.Equal(2, SentPackets.Sent.Count);
+
+            LocalClient.serverOwner = false;
+            Assert.Equal(LocalizationService.Ui("ui_statistics_syncing"), Assert.Single((List<string>)AccessTools.Method(typeof(RunStatisticsOverlay), "Rows").Invoke(null, null)));
+            LocalClient.InitializeClientData();
+            LocalClient.packetHandlers[58](SentPackets.Read(data, 58));
+            rows = (List<string>)AccessTools.Method(typeof(RunStatisticsOverlay), "Rows").Invoke(null, null);
+            Assert.Equal(LocalizationService.Ui("ui_stats_row", LocalizationService.Ui("ui_stats_player_fallback", 1), 0, 0, 0, 0, 0, 2, 0), Assert.Single(rows));
 
             Input.SetKey(KeyCode.F3, true);
             Host.Frames(1);
