@@ -1,4 +1,4 @@
-// Stand-in for Facepunch.Steamworks (Steam is a sign-in and lobby service, not rebuilt): local sign-in, no friends, no microphone, no achievements.
+// Stand-in for Facepunch.Steamworks (Steam is a sign-in and lobby service, not rebuilt): local sign-in, lobbies kept in memory, no friends, no microphone, no achievements.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +22,9 @@ namespace Steamworks
         public static bool IsValid { get; private set; }
         public static SteamId SteamId { get; private set; }
         public static string Name { get; private set; } = string.Empty;
-        public static void Init(uint appid) { IsValid = true; SteamId = 76561197960265729UL; Name = "Player"; }
+        public static void Init(uint appid) => SignIn(76561197960265729UL, "Player");
+        // The host's part: signs in as an account, so that another account's lobbies can be hosted and found.
+        public static void SignIn(SteamId account, string name) { IsValid = true; SteamId = account; Name = name; }
     }
 
     public struct Friend
@@ -77,6 +79,7 @@ namespace Steamworks.Data
         {
             internal SteamId Owner;
             internal int MaxMembers;
+            internal bool Public, Joinable = true;
             internal readonly List<SteamId> Members = new List<SteamId>();
             internal readonly Dictionary<string, string> Data = new Dictionary<string, string>();
             internal readonly Dictionary<(ulong, string), string> MemberData = new Dictionary<(ulong, string), string>();
@@ -94,6 +97,15 @@ namespace Steamworks.Data
             var state = new State { Owner = owner, MaxMembers = maxMembers };
             state.Members.Add(owner);
             lock (states) { states[++lastId] = state; return new Lobby(lastId); }
+        }
+
+        // The joinable public lobbies holding every key/value, with the free slots asked, at most max of them.
+        internal static Lobby[] Find((string key, string value)[] filters, int slots, int max)
+        {
+            lock (states)
+                return states.Where(p => p.Value.Public && p.Value.Joinable && p.Value.MaxMembers - p.Value.Members.Count >= slots
+                        && filters.All(f => p.Value.Data.TryGetValue(f.key, out var v) && v == f.value))
+                    .Take(max > 0 ? max : int.MaxValue).Select(p => new Lobby(p.Key)).ToArray();
         }
 
         public Friend Owner => new Friend(Known?.Owner ?? default);
@@ -114,18 +126,20 @@ namespace Steamworks.Data
         public string GetMemberData(Friend member, string key) { var s = Known; lock (states) return s != null && s.MemberData.TryGetValue((member.Id.Value, key), out var v) ? v : string.Empty; }
         public void SetMemberData(string key, string value) { var s = Known; if (s != null) lock (states) s.MemberData[(SteamClient.SteamId.Value, key)] = value; }
 
-        public bool SetPublic() => Owned;
-        public bool SetFriendsOnly() => Owned;
-        public bool SetJoinable(bool b) => Owned;
+        public bool SetPublic() { if (Owned) Known.Public = true; return Owned; }
+        public bool SetFriendsOnly() { if (Owned) Known.Public = false; return Owned; }
+        public bool SetJoinable(bool b) { if (Owned) Known.Joinable = b; return Owned; }
     }
 
     public struct LobbyQuery
     {
-        public LobbyQuery WithKeyValue(string key, string value) => this;
-        public LobbyQuery WithSlotsAvailable(int minSlots) => this;
-        public LobbyQuery WithMaxResults(int max) => this;
+        (string key, string value)[] filters;
+        int slots, max;
+        public LobbyQuery WithKeyValue(string key, string value) { var q = this; q.filters = [.. filters ?? [], (key, value)]; return q; }
+        public LobbyQuery WithSlotsAvailable(int minSlots) { var q = this; q.slots = minSlots; return q; }
+        public LobbyQuery WithMaxResults(int max) { var q = this; q.max = max; return q; }
         public LobbyQuery FilterDistanceWorldwide() => this;
-        public Task<Lobby[]> RequestAsync() => Task.FromResult<Lobby[]>(null);
+        public Task<Lobby[]> RequestAsync() => Task.FromResult(Lobby.Find(filters ?? [], slots, max));
     }
 
     public struct Image

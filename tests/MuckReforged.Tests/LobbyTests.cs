@@ -71,14 +71,22 @@ public class LobbyTests
     static T Field<T>(object target, string name) => (T)AccessTools.Field(target.GetType(), name).GetValue(target);
 
     [Fact]
-    public void HubWindowOpensItsLobbyAndWorldPanelsAndEscapeClosesIt()
+    public void HubWindowListsAnotherAccountsReforgedLobbyOpensItsWorldPanelAndEscapeClosesIt()
     {
         using var menu = new LobbyMenu();
+        SteamClient.SignIn(76561197960265730UL, "Other");
+        Lobby reforged = SteamMatchmaking.CreateLobbyAsync(4).Result.Value, plain = SteamMatchmaking.CreateLobbyAsync(4).Result.Value;
+        LobbyHostingSettings.Apply(reforged, "Other's World", string.Empty, true);
+        plain.SetPublic();
+        SteamClient.Init(1625450);
         var runtime = ReforgedRuntime.Instance;
         runtime.OpenPanel(Panel.Join);
         Host.Frames(2);
         Assert.True(UiInputLock.IsHeld("reforged-runtime"));
         Assert.Equal(0, Field<int>(runtime, "tab"));
+        var listed = Field<Lobby[]>(runtime, "lobbies").Select(lobby => lobby.Id.Value);
+        Assert.Contains(reforged.Id.Value, listed);
+        Assert.DoesNotContain(plain.Id.Value, listed);
         runtime.OpenPanel(Panel.Worlds);
         Host.Frames(2);
         Assert.Equal(2, Field<int>(runtime, "tab"));
