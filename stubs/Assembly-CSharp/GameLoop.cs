@@ -78,5 +78,6 @@ public class DayCycle : MonoBehaviour
         float length = GameManager.gameSettings?.DayLength() ?? 540;
         time = (time + Time.deltaTime * timeSpeed / length) % 1f;
         totalTime += Time.deltaTime;
+        RenderSettings.fogColor = Color.Lerp(dayFog, nightFog, .5f - .5f * Mathf.Sin(time * 2f * Mathf.PI));
     }
 }

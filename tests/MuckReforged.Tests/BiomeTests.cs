@@ -331,23 +331,34 @@ public class BiomeTests
     }
 
     [Fact]
-    public void SnowFogBlendsTowardsFrostAndThickens()
+    public void SnowFogBlendsTowardsFrostThickensAndStaysAFixedBlendFrameAfterFrame()
     {
         using var world = BiomeWorld.Build();
-        var cycle = new GameObject("Biome test day").AddComponent<DayCycle>();
-        Color native = new Color(.2f, .3f, .4f);
-        RenderSettings.fogColor = native;
+        var cycle = BiomeWorld.Made("Biome test day").AddComponent<DayCycle>();
+        Color native = new Color(.2f, .3f, .4f), expected = Color.Lerp(native, new Color(.65f, .78f, .88f), .45f);
+        RenderSettings.fogColor = cycle.dayFog = cycle.nightFog = native;
         RenderSettings.fogDensity = .002f;
         try
         {
             BiomeAtmospherePatch.Apply(BiomeWorld.Center(ExpansionBiome.Snow), cycle);
-            Color expected = Color.Lerp(native, new Color(.65f, .78f, .88f), .45f);
             Assert.Equal(expected.r, RenderSettings.fogColor.r, 3);
             Assert.Equal(expected.b, RenderSettings.fogColor.b, 3);
             Assert.Equal(.0026f, RenderSettings.fogDensity, 5);
         }
-        finally { BiomeAtmospherePatch.Reset(); UnityEngine.Object.DestroyImmediate(cycle.gameObject); }
+        finally { BiomeAtmospherePatch.Reset(); }
         Assert.Equal(.002f, RenderSettings.fogDensity, 5);
+
+        var camera = BiomeWorld.Made("Biome test camera");
+        camera.tag = "MainCamera";
+        camera.AddComponent<Camera>().transform.position = BiomeWorld.Center(ExpansionBiome.Snow);
+        GameManager.state = GameManager.GameState.Playing;
+        try
+        {
+            Host.Frames(30);
+            Assert.Equal(expected.r, RenderSettings.fogColor.r, 3);
+            Assert.Equal(expected.b, RenderSettings.fogColor.b, 3);
+        }
+        finally { BiomeAtmospherePatch.Reset(); }
     }
 
     [Fact]
