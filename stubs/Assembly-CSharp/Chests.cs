@@ -97,6 +97,7 @@ public partial class ChestManager : MonoBehaviour
         if (!chests.TryGetValue(chestId, out var c)) return;
         if (itemId < 0 || amount <= 0) c.cells[cellId] = null;
         else { var item = ScriptableObject.CreateInstance<InventoryItem>(); item.Copy(ItemManager.Instance.allItems[itemId], amount); c.cells[cellId] = item; }
+        c.locked[cellId] = false;
         c.UpdateCraftables();
     }
 }

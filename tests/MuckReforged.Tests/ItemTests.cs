@@ -391,9 +391,9 @@ public class ItemTests
     }
 
     [Fact]
-    public void TieredStorageChestsHoldTwoThreeAndFourPagesAndInstallOnce()
+    public void TieredStorageChestsHoldTwoThreeAndFourPagesInstallOnceAndAClientDepositsAndTakesBack()
     {
-        using var shop = new ItemShop();
+        using var shop = new ItemShop().Host(1);
         var sizes = new[] { "Iron Storage Chest", "Mithril Storage Chest", "Adamantite Storage Chest" }
             .Select(name => shop.Item(name).prefab.GetComponentInChildren<Chest>(true)).Select(chest => (chest.chestSize, chest.cells.Length));
         Assert.Equal(new[] { (42, 42), (63, 63), (84, 84) }, sizes);
@@ -401,6 +401,47 @@ public class ItemTests
         var installed = TieredStorage.Items.ToArray();
         shop.Manager.InitAllItems();
         Assert.Equal(installed, TieredStorage.Items);
+
+        // A client deposits Wood into a Mithril Storage Chest, the host accepts; then it takes the Wood back.
+        var scene = new GameObject("Storage test scene");
+        var chest = UnityEngine.Object.Instantiate(shop.Item("Mithril Storage Chest").prefab, scene.transform).GetComponentInChildren<Chest>();
+        try
+        {
+            LocalClient.serverOwner = false;
+            LocalClient.InitializeClientData();
+            scene.AddComponent<ChestManager>().AddChest(chest, 40);
+            scene.AddComponent<PlayerMovement>();
+            var input = scene.AddComponent<OtherInput>();
+            input.chest = scene.AddComponent<ChestUI>();
+            input.chest.cells = Enumerable.Range(0, 21).Select(i => new GameObject("Cell " + i).AddComponent<InventoryCell>()).ToArray();
+            foreach (var cell in input.chest.cells) cell.transform.SetParent(scene.transform);
+            input.currentChest = chest;
+            input.chest.CopyChest(chest);
+            var wood = shop.Item("Wood");
+            shop.Inventory.currentMouseItem = UnityEngine.Object.Instantiate(wood);
+            shop.Inventory.currentMouseItem.amount = 10;
+            SentPackets.Start();
+            long Click() { input.chest.cells[0].OnPointerDown(new UnityEngine.EventSystems.PointerEventData()); return SentPackets.Read(SentPackets.Sent[^1].data, 260).ReadLong(); }
+
+            long deposit = Click();
+            Assert.False(input.chest.cells[0].gameObject.activeSelf);
+            LocalClient.packetHandlers[261](Started.Written(deposit, 40, 0, 1, wood.id, 10));
+            LocalClient.packetHandlers[263](Started.Written(deposit));
+            Assert.True(input.chest.cells[0].gameObject.activeSelf);
+            Assert.Equal(10, chest.cells[0].amount);
+            Assert.True(scene.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Next").interactable);
+
+            long take = Click();
+            LocalClient.packetHandlers[261](Started.Written(take, 40, 0, 1, -1, 0));
+            LocalClient.packetHandlers[263](Started.Written(take));
+            Assert.Null(chest.cells[0]);
+            Assert.Equal((wood.id, 10), (shop.Inventory.currentMouseItem.id, shop.Inventory.currentMouseItem.amount));
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(scene);
+            ChestManager.Instance = null; OtherInput.Instance = null; PlayerMovement.Instance = null;
+        }
     }
 
     [Theory]
