@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public abstract partial class Hitable : MonoBehaviour
+public abstract partial class Hitable : MonoBehaviour, SharedObject
 {
     public int hp = 100, maxHp = 100;
     public string entityName;

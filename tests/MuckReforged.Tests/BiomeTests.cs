@@ -46,6 +46,15 @@ static class BiomeWorld
         return type;
     }
 
+    // A native tree prefab, as the resource generator holds it.
+    internal static GameObject Tree(string name)
+    {
+        var prefab = new GameObject(name);
+        prefab.transform.SetParent(Templates, false);
+        prefab.AddComponent<HitableTree>();
+        return prefab;
+    }
+
     // MobSpawner with the vanilla mobs; its patched Awake installs the biome monster catalogue.
     internal static MobSpawner Spawner()
     {
@@ -212,7 +221,7 @@ public class BiomeTests
     }
 
     [Fact]
-    public void ColourWeightsArePurePlainsOffBiomeAndBlendAtBorders()
+    public void ColourWeightsArePurePlainsOffBiomeAndBlendAtBordersAndSnowTreesBecomeFirs()
     {
         using var world = BiomeWorld.Build();
         Vector3 snow = BiomeWorld.Center(ExpansionBiome.Snow);
@@ -230,6 +239,18 @@ public class BiomeTests
         Assert.Equal(0f, BiomeColorBlend.Surface(new Vector3(0f, 10f, 0f), Color.green, 1f, 1f).a);
         Color grass = BiomeColorBlend.Grass(snow, new Color(.4f, .7f, .3f, .5f));
         Assert.Equal(new Color(.80f, .88f, .90f, .5f), grass);
+
+        var generator = BiomeWorld.Made("Biome test trees").AddComponent<ResourceGenerator>();
+        generator.resourcePrefabs = new[] { "Oak Tree", "Fir Tree", "Birch Tree" }.Select(name => new StructureSpawner.WeightedSpawn { prefab = BiomeWorld.Tree(name) }).ToArray();
+        int id = Enumerable.Range(880000, 8).First(i => (BiomeLayout.Hash(BiomeExpansion.Seed, i, 812) & 1) == 0);
+        var oak = UnityEngine.Object.Instantiate(generator.resourcePrefabs[0].prefab, snow, Quaternion.identity);
+        oak.GetComponent<HitableTree>().SetId(id);
+        ResourceManager.Instance.AddObject(id, oak);
+        GameManager.state = GameManager.GameState.Playing;
+        EngineLoop.Frame(.6f);
+        Assert.Equal("Fir Tree (Snow native tree)", ResourceManager.Instance.list[id].name);
+        Assert.Equal(id, ResourceManager.Instance.list[id].GetComponent<HitableTree>().GetId());
+        UnityEngine.Object.DestroyImmediate(ResourceManager.Instance.list[id]);
     }
 
     [Theory]
