@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace MuckReforged;
 
@@ -263,14 +264,15 @@ internal static class AccessoryRegistry
     }
 }
 
-// A crafted or picked-up accessory is worn for the run while its slot is free.
-[HarmonyPatch(typeof(InventoryUI), nameof(InventoryUI.AddItemToInventory))]
+// A right-click on an accessory in the inventory wears it for the run while its slot is free.
+[HarmonyPatch(typeof(InventoryCell), nameof(InventoryCell.OnPointerDown))]
 internal static class AccessoryEquipPatch
 {
-    private static bool Prefix(InventoryItem item, ref int __result)
+    private static bool Prefix(InventoryCell __instance, PointerEventData eventData)
     {
-        if (!AccessoryRegistry.TryGet(item, out var accessory) || !AccessoryState.Equip(accessory)) return true;
-        __result = 0;
+        if (eventData.button != PointerEventData.InputButton.Right || __instance.cellType != InventoryCell.CellType.Inventory
+            || !AccessoryRegistry.TryGet(__instance.currentItem, out var accessory)) return true;
+        if (AccessoryState.Equip(accessory)) __instance.RemoveItem();
         return false;
     }
 }

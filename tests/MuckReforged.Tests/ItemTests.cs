@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace MuckReforged.Tests;
@@ -416,24 +417,36 @@ public class ItemTests
     }
 
     [Fact]
-    public void PickingUpAnAccessoryWearsItWhileItsSlotIsFree()
+    public void AnAccessoryIsWornByARightClickInTheInventory()
     {
         using var shop = new ItemShop().Host(1);
         AccessoryState.Reset();
         try
         {
-            Assert.Equal(0, shop.Inventory.AddItemToInventory(shop.Item("Ring Of Power")));
-            Assert.Equal("Ring Of Power", AccessoryState.Ring);
-            Assert.Equal(1f, AccessoryState.Value(AccessoryEffect.Strength));
-            Assert.All(shop.Inventory.cells, cell => Assert.Null(cell.currentItem));
-            shop.Inventory.AddItemToInventory(shop.Item("Ring Of Speed"));
-            Assert.Equal("Ring Of Power", AccessoryState.Ring);
-            Assert.Contains(shop.Inventory.cells, cell => cell.currentItem?.name == "Ring Of Speed");
-            shop.Inventory.AddItemToInventory(shop.Item("Necklace Of Deflection"));
-            Assert.Equal("Necklace Of Deflection", AccessoryState.Necklace);
-            Assert.Equal(0.5f, AccessoryState.Value(AccessoryEffect.Deflection));
-            shop.Give("Wood", 5);
-            Assert.Contains(shop.Inventory.cells, cell => cell.currentItem?.name == "Wood");
+            InventoryCell Holding(string name) => shop.Inventory.cells.FirstOrDefault(cell => cell.currentItem?.name == name);
+            var right = new PointerEventData { button = PointerEventData.InputButton.Right };
+            var left = new PointerEventData { button = PointerEventData.InputButton.Left };
+            shop.Give("Ring Of Speed", 1);
+            var cell = Holding("Ring Of Speed");
+            Assert.NotNull(cell);
+            Assert.Null(AccessoryState.Ring);
+            cell.OnPointerDown(right);
+            Assert.Equal("Ring Of Speed", AccessoryState.Ring);
+            Assert.Equal(0.5f, AccessoryState.Value(AccessoryEffect.Swiftness));
+            Assert.Null(cell.currentItem);
+            Assert.Null(shop.Inventory.currentMouseItem);
+            shop.Give("Ring Of Power", 1);
+            cell = Holding("Ring Of Power");
+            cell.OnPointerDown(right);
+            Assert.Equal("Ring Of Speed", AccessoryState.Ring);
+            Assert.Equal("Ring Of Power", cell.currentItem?.name);
+            Assert.Null(shop.Inventory.currentMouseItem);
+            cell.OnPointerDown(left);
+            Assert.Null(cell.currentItem);
+            Assert.Equal("Ring Of Power", shop.Inventory.currentMouseItem?.name);
+            shop.Inventory.cells[^1].OnPointerDown(left);
+            Assert.Equal("Ring Of Power", shop.Inventory.cells[^1].currentItem?.name);
+            Assert.Equal("Ring Of Speed", AccessoryState.Ring);
         }
         finally { AccessoryState.Reset(); }
     }
