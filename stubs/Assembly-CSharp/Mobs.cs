@@ -84,7 +84,8 @@ public partial class MobServerEnemy : MobServer
 {
     protected virtual void TryAttack() { }
     protected virtual void AttackBehaviour() { }
-    protected Vector3 FindNextPosition() => default;
+    // Where the mob heads: its target.
+    protected Vector3 FindNextPosition() { var target = GetComponent<Mob>()?.target; return target != null ? target.position : default; }
 }
 
 public partial class MobServerEnemyMeleeAndRanged : MobServerEnemy

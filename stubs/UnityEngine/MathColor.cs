@@ -171,7 +171,7 @@ namespace UnityEngine
     {
         public int value;
         static readonly string[] names = new string[32];
-        static LayerMask() { names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI"; }
+        static LayerMask() { names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI"; names[8] = "Ground"; names[9] = "Interact"; }
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new() { value = v };
         public static int NameToLayer(string n) => Array.IndexOf(names, n);

@@ -8,9 +8,13 @@ namespace UnityEngine
     {
         internal Transform parentField;
         internal readonly List<Transform> children = new();
-        public Vector3 localPosition;
-        public Quaternion localRotation = Quaternion.identity;
-        public Vector3 localScale = Vector3.one;
+        // Raised by every change of any transform, so that physics knows when its world-space data is stale.
+        internal static int version;
+        Vector3 localPositionField, localScaleField = Vector3.one;
+        Quaternion localRotationField = Quaternion.identity;
+        public Vector3 localPosition { get => localPositionField; set { localPositionField = value; version++; } }
+        public Quaternion localRotation { get => localRotationField; set { localRotationField = value; version++; } }
+        public Vector3 localScale { get => localScaleField; set { localScaleField = value; version++; } }
         internal void TakeOver(Transform old)
         {
             localPosition = old.localPosition; localRotation = old.localRotation; localScale = old.localScale;
@@ -27,7 +31,7 @@ namespace UnityEngine
             var wasActive = gameObject.activeInHierarchy;
             Vector3 pos = position, scale = lossyScale; var rot = rotation;
             parentField?.children.Remove(this);
-            parentField = p;
+            parentField = p; version++;
             p?.children.Add(this);
             if (p is not null) gameObject.scene = p.gameObject.scene;
             if (worldPositionStays)

@@ -167,8 +167,8 @@ namespace UnityEngine
 
     public sealed partial class Mesh : Object
     {
-        Vector3[] verts = Array.Empty<Vector3>();
-        List<(int[] indices, MeshTopology topology)> subs = new() { (Array.Empty<int>(), MeshTopology.Triangles) };
+        internal Vector3[] verts = Array.Empty<Vector3>();
+        internal List<(int[] indices, MeshTopology topology)> subs = new() { (Array.Empty<int>(), MeshTopology.Triangles) };
         public Mesh() { }
         Vector3[] norms = Array.Empty<Vector3>(); Vector4[] tans = Array.Empty<Vector4>(); Vector2[] uvs = Array.Empty<Vector2>(); Color[] cols = Array.Empty<Color>();
         BoneWeight[] weights = Array.Empty<BoneWeight>(); Matrix4x4[] poses = Array.Empty<Matrix4x4>();
@@ -187,7 +187,7 @@ namespace UnityEngine
         public int[] triangles
         {
             get => subs.Where(s => s.topology == MeshTopology.Triangles).SelectMany(s => s.indices).ToArray();
-            set => subs = new() { ((int[])(value ?? Array.Empty<int>()).Clone(), MeshTopology.Triangles) };
+            set { subs = new() { ((int[])(value ?? Array.Empty<int>()).Clone(), MeshTopology.Triangles) }; RecalculateBounds(); }
         }
         public int subMeshCount
         {

@@ -15,23 +15,24 @@ sealed class GeneratedWorld : IDisposable
     readonly int mapSize = MapGenerator.mapChunkSize;
     readonly GameSettings gameSettings = GameManager.gameSettings;
     readonly long logStart;
-    readonly BiomeWorld.Scope biomeIsland;
+    readonly BiomeWorld.Scope scene;
     internal readonly GameManager Manager;
 
-    // With biomeIsland, BiomeWorld's flat island and native catalogue stand in for the terrain and managers.
-    internal GeneratedWorld(WorldGenerationSettings settings, int seed = 1234, bool biomeIsland = false)
+    // With scene, the world holds what the game's scene does: BiomeWorld's native catalogue and managers, the terrain
+    // scaled to the map on the Ground layer, mineable ores, a native cave with its chest spawner and the player prefab.
+    internal GeneratedWorld(WorldGenerationSettings settings, int seed = 1234, bool scene = false)
     {
         _ = Started.Plugin;
         root = new GameObject("Test World");
         logStart = new FileInfo(ItemShop.LogPath).Length;
         GameManager.gameSettings = new GameSettings { Seed = seed };
         WorldGenerationRuntime.SetPending(settings);
-        if (biomeIsland)
+        if (scene)
         {
-            this.biomeIsland = new BiomeWorld.Scope();
+            this.scene = new BiomeWorld.Scope();
             Manager = Add<GameManager>();
             BiomeWorld.Natives();
-            BiomeWorld.Island();
+            Scene();
             return;
         }
         Add<ResourceManager>(); Add<ChestManager>(); Add<ItemManager>();
@@ -50,6 +51,77 @@ sealed class GeneratedWorld : IDisposable
         display.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
         display.meshCollider = display.gameObject.AddComponent<MeshCollider>();
         display.meshCollider.sharedMesh = mesh;
+    }
+
+    void Scene()
+    {
+        var water = new GameObject("Water");
+        water.transform.SetParent(root.transform);
+        Add<World>().water = water.transform;
+        int ground = LayerMask.NameToLayer("Ground");
+        Manager.whatIsGround = 1 << ground;
+        var generator = Add<MapGenerator>();
+        generator.terrainData.heightMultiplier = 10f;
+        generator.terrainData.heightCurve = new AnimationCurve(new Keyframe(0f, -0.2f), new Keyframe(1f, 1f));
+        generator.textureData = new TextureData { layers = new[] { new TextureData.Layer { type = TextureData.TerrainType.Water }, new TextureData.Layer { type = TextureData.TerrainType.Grass, startHeight = .2f } } };
+        generator.GenerateMap();
+        Mesh mesh = MeshGenerator.GenerateTerrainMesh(generator.heightMap, 10f, generator.terrainData.heightCurve, 1).CreateMesh();
+        var display = Add<MapDisplay>();
+        display.gameObject.layer = ground;
+        display.transform.localScale = Vector3.one * (1100f / 120f);
+        display.meshFilter = display.gameObject.AddComponent<MeshFilter>();
+        display.meshFilter.sharedMesh = mesh;
+        display.gameObject.AddComponent<MeshRenderer>().sharedMaterial = BiomeWorld.Material("Terrain");
+        display.meshCollider = display.gameObject.AddComponent<MeshCollider>();
+        display.meshCollider.sharedMesh = mesh;
+
+        var items = ItemManager.Instance.allItems.Values;
+        for (int i = 0; i < 24; i++)
+        {
+            string drop = new[] { "Coal", "Iron Ore", "Mithril Ore", "Adamantite Ore" }[i % 4];
+            var ore = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            ore.name = drop + " Rock";
+            ore.transform.SetParent(root.transform);
+            Physics.Raycast(new Vector3(Mathf.Cos(i * .9f) * 300f, 500f, Mathf.Sin(i * .9f) * 300f), Vector3.down, out RaycastHit surface, 1000f);
+            ore.transform.position = surface.point;
+            var resource = ore.AddComponent<HitableResource>();
+            resource.dropItem = items.First(item => item.name == drop);
+            resource.SetId(7000 + i);
+            ResourceManager.Instance.AddObject(7000 + i, ore);
+        }
+
+        var prefabs = new GameObject("Prefabs");
+        prefabs.transform.SetParent(root.transform);
+        prefabs.SetActive(false);
+        var chest = new GameObject("Cave Chest");
+        chest.transform.SetParent(prefabs.transform);
+        chest.AddComponent<Chest>();
+        var loot = ScriptableObject.CreateInstance<LootDrop>();
+        loot.loot = new[] { new LootDrop.LootItems { item = items.First(item => item.name == "Coin"), amountMin = 5, amountMax = 10 } };
+        var cave = Add<Cave>();
+        cave.transform.position = new Vector3(-900f, 0f, -900f);
+        cave.chestSpawner = cave.gameObject.AddComponent<SpawnChestsInLocations>();
+        cave.chestSpawner.chest = chest;
+        cave.chestSpawner.lootTables = new[] { new SpawnChestsInLocations.WeightedTables { table = loot, weight = 1f } };
+
+        var player = new GameObject("Player");
+        player.transform.SetParent(prefabs.transform);
+        player.AddComponent<PlayerMovement>();
+        var body = player.AddComponent<CapsuleCollider>();
+        body.radius = .38f;
+        body.height = 2.67f;
+        Manager.localPlayerPrefab = player;
+    }
+
+    // Runs the generation as the engine does, a coroutine of the GameManager over frames, until it ends.
+    internal void Generate()
+    {
+        Manager.StartCoroutine(Manager.GenerateWorldRoutine());
+        for (int frame = 0; frame < 2 || WorldGenerationRuntime.Building; frame++)
+        {
+            Assert.True(frame < 5_000, "generation routine never ended");
+            Host.Frames(1);
+        }
     }
 
     internal T Add<T>() where T : Component
@@ -72,7 +144,7 @@ sealed class GeneratedWorld : IDisposable
 
     public void Dispose()
     {
-        biomeIsland?.Dispose();
+        scene?.Dispose();
         CaveNetwork.Reset();
         BiomeExpansion.Reset();
         UnityEngine.Object.DestroyImmediate(root);
@@ -88,24 +160,32 @@ sealed class GeneratedWorld : IDisposable
 public class WorldGenerationTests
 {
     [Fact]
-    public void GenerationRoutineRunsBiomeAndCaveStagesToCompletion()
+    public void GenerationRoutineBuildsBiomesAndValidatedCavesWhereGolitahWakes()
     {
-        using var world = new GeneratedWorld(WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal), biomeIsland: true);
+        using var world = new GeneratedWorld(WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal), scene: true);
         Assert.True(WorldGenerationRuntime.Building);
         Assert.Equal(297, MapGenerator.mapChunkSize);
         Assert.Equal(1100f * 297 / 241, (float)AccessTools.Field(typeof(GameManager), "mapRadius").GetValue(world.Manager), 3);
 
-        GeneratedWorld.Drive(world.Manager.GenerateWorldRoutine());
+        world.Generate();
 
         string log = world.Log();
         Assert.True(BiomeExpansion.Built, BiomeExpansion.LastError);
         Assert.Contains("Biome audit: built=True", log);
-        Assert.Equal(CaveBuildState.Failed, CaveNetwork.BuildResult.State);
-        Assert.Contains("Connected caves failed: Only 0/3 safe entrances fit this terrain.", log);
-        Assert.Contains("World completion failed: Connected caves: Failed; ", log);
-        Assert.False(WorldGenerationRuntime.Building);
-        Assert.True(WorldGenerationRuntime.Failed);
-        Assert.Contains("World generation failed; saving is blocked for this world.", log);
+        Assert.Contains("Carved 3 cave mouths with split meshes", log);
+        Assert.Contains("Cave validation: status=Passed, entrances=3/3", log);
+        Assert.Equal(CaveBuildState.Passed, CaveNetwork.BuildResult.State);
+        Assert.False(WorldGenerationRuntime.Failed);
+        Assert.False(CaveNetwork.TryGetSaveBlockReason(out _));
+
+        Vector3 arena = UnityEngine.Object.FindObjectOfType<GolitahStatueMarker>().transform.position;
+        Assert.True(CaveNetwork.IsInside(arena));
+        Assert.False(CaveNetwork.IsInside(arena + Vector3.up * 300f));
+        LocalClient.serverOwner = true;
+        BiomeWorld.Player(1, arena);
+        Host.Frames(60);
+        var golitah = MobManager.Instance.mobs.Values.Single(mob => mob.GetComponent<GolitahMarker>() != null);
+        Assert.True(Vector3.Distance(arena, golitah.transform.position) < 1f);
     }
 
     [Fact]
