@@ -106,7 +106,7 @@ static class BiomeWorld
         return scope;
     }
 
-    // A flat 640 m terrain (collider, mesh, renderer) at height 10 over water at 0.
+    // A flat 640 m terrain (collider, mesh, renderer) on the Ground layer at height 10 over water at 0.
     internal static void Island()
     {
         var world = Made("Biome test World").AddComponent<World>();
@@ -122,6 +122,8 @@ static class BiomeWorld
         generator.terrainData = new TerrainData { heightMultiplier = 10f, heightCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)) };
         generator.textureData = new TextureData { layers = new[] { new TextureData.Layer { type = TextureData.TerrainType.Water }, new TextureData.Layer { type = TextureData.TerrainType.Grass, startHeight = .2f } } };
         var terrain = Made("Terrain");
+        terrain.layer = LayerMask.NameToLayer("Ground");
+        if (GameManager.instance != null) GameManager.instance.whatIsGround = 1 << terrain.layer;
         terrain.transform.localScale = new Vector3(5f, 1f, 5f);
         var display = terrain.AddComponent<MapDisplay>();
         var vertices = new Vector3[3 * 3];
