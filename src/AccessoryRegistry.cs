@@ -89,8 +89,8 @@ internal static class AccessoryRegistry
             item.id = nextId++;
             item.name = definition.Name;
             item.description = $"{definition.EffectText}. Right-click in your inventory to equip permanently for this run. Only one {definition.Slot.ToString().ToLowerInvariant()} can be equipped.";
-            item.type = InventoryItem.ItemType.Item;
-            item.tag = InventoryItem.ItemTag.None;
+            item.type = InventoryItem.ItemType.Undefined;
+            item.tag = InventoryItem.ItemTag.Undefined;
             item.tier = 5;
             item.stackable = false;
             item.max = 1;

@@ -6,8 +6,8 @@ using UnityEngine;
 
 public partial class InventoryItem : ScriptableObject
 {
-    public enum ItemType { Item, Weapon, Ranged, Tool, Hoe, Axe, Pickaxe, Shovel, Food, Armor, Placeable, Station, Shield, Container, Ammo, Blueprint }
-    public enum ItemTag { None, Food, Helmet, Chestplate, Greaves, Boots, Fuel, Arrow, Weapon }
+    public enum ItemType { Item, Weapon, Ranged, Tool, Hoe, Axe, Pickaxe, Shovel, Food, Armor, Placeable, Station, Shield, Container, Ammo, Blueprint, Undefined }
+    public enum ItemTag { None, Food, Helmet, Chestplate, Greaves, Boots, Fuel, Arrow, Weapon, Undefined }
     public enum ItemRarity { Common, Uncommon, Rare, Epic, Legendary, Upgraded }
     public enum ProcessType { Smelt, Cooked }
     [Serializable] public class CraftRequirement { public InventoryItem item; public int amount; }
