@@ -121,7 +121,7 @@ namespace MuckReforged
       if (GameManager.instance == null || GameManager.state != GameManager.GameState.Playing || !LocalClient.serverOwner)
         yield break;
 
-      if (day == 2)
+      if (day == 2 && !this.merchantSpawned)
         this.SpawnTravellingMerchant();
 
       if (day == 2)

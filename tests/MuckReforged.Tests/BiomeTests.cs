@@ -61,7 +61,7 @@ static class BiomeWorld
         var go = Made("Biome test MobSpawner");
         go.SetActive(false);
         var spawner = go.AddComponent<MobSpawner>();
-        spawner.allMobs = new[] { Mob("Cow", MobType.MobBehaviour.Passive), Mob("Wolf"), Mob("Goblin"), Mob("Stone Golem"), Mob("lil Dave"), Mob("Dave (Water)"), Mob("Dave (Fire)") };
+        spawner.allMobs = new[] { Mob("Cow", MobType.MobBehaviour.Passive), Mob("Wolf"), Mob("Goblin"), Mob("Stone Golem"), Mob("lil Dave"), Mob("Dave (Water)"), Mob("Dave (Fire)"), Mob("Woodman", MobType.MobBehaviour.Passive) };
         for (int i = 0; i < spawner.allMobs.Length; i++) spawner.allMobs[i].id = i;
         go.SetActive(true);
         if (MobManager.Instance == null) MobManager.Instance = Made("Biome test MobManager").AddComponent<MobManager>();
@@ -106,8 +106,8 @@ static class BiomeWorld
         return scope;
     }
 
-    // A flat 640 m terrain (collider, mesh, renderer) on the Ground layer at height 10 over water at 0.
-    internal static void Island()
+    // A 640 m terrain (collider, mesh, renderer) on the Ground layer, flat at height 10 over water at 0; its outer 40 m slope to the shore height, flat by default.
+    internal static void Island(float height = 10f, float shore = 10f)
     {
         var world = Made("Biome test World").AddComponent<World>();
         World.Instance = world;
@@ -121,17 +121,18 @@ static class BiomeWorld
         for (int x = 0; x < 129; x++) for (int z = 0; z < 129; z++) generator.heightMap[x, z] = 1f;
         generator.terrainData = new TerrainData { heightMultiplier = 10f, heightCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)) };
         generator.textureData = new TextureData { layers = new[] { new TextureData.Layer { type = TextureData.TerrainType.Water }, new TextureData.Layer { type = TextureData.TerrainType.Grass, startHeight = .2f } } };
-        var terrain = Made("Terrain");
+        var terrain = world.worldMesh = Made("Terrain");
         terrain.layer = LayerMask.NameToLayer("Ground");
         if (GameManager.instance != null) GameManager.instance.whatIsGround = 1 << terrain.layer;
         terrain.transform.localScale = new Vector3(5f, 1f, 5f);
         var display = terrain.AddComponent<MapDisplay>();
-        var vertices = new Vector3[3 * 3];
-        var triangles = new int[2 * 2 * 6];
-        for (int z = 0, t = 0; z < 3; z++) for (int x = 0; x < 3; x++)
+        float[] grid = { -64f, -56f, 56f, 64f };
+        var vertices = new Vector3[4 * 4];
+        var triangles = new int[3 * 3 * 6];
+        for (int z = 0, t = 0; z < 4; z++) for (int x = 0; x < 4; x++)
         {
-            vertices[z * 3 + x] = new Vector3(-64f + x * 64f, 10f, -64f + z * 64f);
-            if (x < 2 && z < 2) { int i = z * 3 + x; triangles[t++] = i; triangles[t++] = i + 3; triangles[t++] = i + 1; triangles[t++] = i + 1; triangles[t++] = i + 3; triangles[t++] = i + 4; }
+            vertices[z * 4 + x] = new Vector3(grid[x], x % 3 == 0 || z % 3 == 0 ? shore : height, grid[z]);
+            if (x < 3 && z < 3) { int i = z * 4 + x; triangles[t++] = i; triangles[t++] = i + 4; triangles[t++] = i + 1; triangles[t++] = i + 1; triangles[t++] = i + 4; triangles[t++] = i + 5; }
         }
         var mesh = new Mesh { vertices = vertices, triangles = triangles };
         mesh.RecalculateNormals();

@@ -177,10 +177,12 @@ public class CreatureTests
     }
 
     [Fact]
-    public void HostBloodMoonCommandRaisesNightSpawnMultipliersAndClientsAreRefused()
+    public void HostCommandsRaiseBloodMoonAndSummonTheMerchantNightTwoCampsAndWyvernsStayOnLand()
     {
-        using var world = new T3World(day: 1);
-        var spawner = world.Spawner();
+        using var island = new BiomeWorld.Scope();
+        using var world = new T3World(seed: 1315, day: 1);
+        BiomeWorld.Island();
+        var spawner = world.Spawner("Woodman");
         var chat = world.Add<ChatBox>(c => c.messages = c.gameObject.AddComponent<TextMeshProUGUI>());
         DayCycle.time = 0.6f;
         Host.Frames(1);
@@ -203,6 +205,27 @@ public class CreatureTests
         DayCycle.time = 0.2f;
         Host.Frames(1);
         Assert.False(ReplayableEventState.BloodMoonActive);
+
+        chat.SendMessage("/merchant");
+        var merchant = world.Root(MobManager.Instance.mobs.Values.Single(m => m.mobType.name == "Woodman").gameObject);
+        Host.Frames(1);
+        Assert.NotNull(merchant.GetComponent<ReplayableMerchantMarker>());
+        Assert.Equal(10.05f, merchant.transform.position.y, 3);
+
+        int wyvern = MobManager.Instance.GetNextId();
+        spawner.ServerSpawnNewMob(wyvern, T3World.Type(spawner, "Wyvern").id, new Vector3(3f, -20f, 3f));
+        Assert.Equal(11.2f, world.Root(MobManager.Instance.mobs[wyvern].gameObject).transform.position.y, 3);
+
+        world.Game.currentDay = 2;
+        DayCycle.time = 0.6f;
+        Host.Frames(1);
+        EngineLoop.Frame(1.3f);
+        EngineLoop.Frame(1.3f);
+        var guards = MobManager.Instance.mobs.Values.Where(m => ReplayableEventState.IsCampGuardPosition(m.transform.position)).ToArray();
+        foreach (var guard in guards) world.Root(guard.gameObject);
+        Assert.Equal(1, MobManager.Instance.mobs.Values.Count(m => m.mobType.name == "Woodman"));
+        Assert.Equal(3, ReplayableEventState.CampPositions.Count);
+        Assert.Equal(6, guards.Count(m => m.mobType.name == "Goblin" && m.transform.position.y > 10f));
     }
 
     [Fact]

@@ -296,7 +296,7 @@ public class ItemTests
     }
 
     [Fact]
-    public void FishingRodIsAWorkbenchRecipeAndRawFishCooksIntoCookedFish()
+    public void FishingRodIsAWorkbenchRecipeRawFishCooksAndTheHostSpawnsTheFishermanOnABank()
     {
         using var shop = new ItemShop();
         var rod = shop.Item("Fishing Rod");
@@ -305,6 +305,22 @@ public class ItemTests
         Assert.Equal(new[] { rod.id + 1, rod.id + 2 }, new[] { shop.Item("Raw Fish").id, shop.Item("Cooked Fish").id });
         Assert.Same(shop.Item("Cooked Fish"), shop.Item("Raw Fish").processedItem);
         Assert.Equal(InventoryItem.ProcessType.Cooked, shop.Item("Raw Fish").processType);
+
+        using var world = new BiomeWorld.Scope();
+        BiomeWorld.Made("Game").AddComponent<GameManager>();
+        BiomeWorld.Spawner();
+        var managers = BiomeWorld.Made("Managers");
+        ResourceManager.Instance = managers.AddComponent<ResourceManager>();
+        TradesManager.Instance = managers.AddComponent<TradesManager>();
+        BiomeWorld.Island(3f, -5f);
+        LocalClient.serverOwner = true;
+        GameManager.state = GameManager.GameState.Playing;
+        Host.Frames(1);
+        var fisherman = MobManager.Instance.mobs.Values.Single(FishermanTrader.IsFisherman).gameObject;
+        Vector3 bank = fisherman.transform.position;
+        UnityEngine.Object.DestroyImmediate(fisherman);
+        Assert.InRange(bank.y, 0.6f, 3f);
+        Assert.True(Mathf.Max(Mathf.Abs(bank.x), Mathf.Abs(bank.z)) > 280f);
     }
 
     [Fact]
