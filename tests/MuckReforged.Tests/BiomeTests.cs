@@ -40,6 +40,7 @@ static class BiomeWorld
         prefab.AddComponent<NavMeshAgent>();
         prefab.AddComponent<Mob>();
         prefab.AddComponent<HitableMob>();
+        prefab.AddComponent<CapsuleCollider>().center = Vector3.up;
         new GameObject("Body").transform.SetParent(prefab.transform, false);
         prefab.transform.GetChild(0).gameObject.AddComponent<SkinnedMeshRenderer>().sharedMaterial = Material(name);
         type.mobPrefab = prefab;

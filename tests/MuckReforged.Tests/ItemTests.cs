@@ -318,9 +318,10 @@ public class ItemTests
     }
 
     [Fact]
-    public void BlackPowderWeaponsAreAnvilRecipesAndNeedRope()
+    public void BlackPowderWeaponsAreAnvilRecipesNeedRopeAndHitWhatIsInFront()
     {
-        using (var shop = new ItemShop())
+        using (var shop = new ItemShop().Host(1))
+        using (new BiomeWorld.Scope())
         {
             var flintlock = shop.Item("Flintlock"); var musket = shop.Item("Musket"); var dynamite = shop.Item("Dynamite");
             Assert.Equal((65, 45f, 1), (flintlock.attackDamage, flintlock.attackRange, flintlock.craftAmount));
@@ -329,6 +330,22 @@ public class ItemTests
             Assert.True(dynamite.stackable);
             Assert.Same(shop.Item("Anvil"), musket.stationRequirement);
             Assert.Equal(5, DynamiteGoblins.DropCount(2));
+
+            BiomeWorld.Island();
+            BiomeWorld.Spawner().ServerSpawnNewMob(50, 1, new Vector3(0f, 10f, 6f));
+            var wolf = MobManager.Instance.mobs[50].GetComponent<HitableMob>();
+            wolf.hp = 300;
+            shop.Player(2).transform.position = new Vector3(0f, 10f, 0f);
+            Server.InitializeServerPackets();
+            ServerHandle.WeaponInHand(2, Started.Written(musket.id));
+            Server.PacketHandlers[226](2, Started.Written(musket.id, 1, Vector3.forward));
+            Assert.Equal(190, wolf.hp);
+            EngineLoop.Frame(3.5f);
+            ServerHandle.WeaponInHand(2, Started.Written(dynamite.id));
+            Server.PacketHandlers[226](2, Started.Written(dynamite.id, 2, Vector3.back));
+            var charge = UnityEngine.Object.FindObjectOfType<CommunityDynamiteCharge>();
+            Host.Frames(120);
+            Assert.Equal(10.12f, charge.transform.position.y, 3);
         }
         using var bare = new ItemShop("Rope");
         var error = Assert.Throws<InvalidOperationException>(() => bare.Manager.InitAllItems());
@@ -336,19 +353,25 @@ public class ItemTests
     }
 
     [Fact]
-    public void RailPacketFromAClientDrivesTheCartThatPlayerRides()
+    public void RailPacketFromAClientBesideTheCartBoardsItAndDrivesIt()
     {
         using var shop = new ItemShop().Host(1);
+        using var island = new BiomeWorld.Scope();
+        BiomeWorld.Island();
         shop.Player(2);
+        Server.clients[2].player.pos = new Vector3(1.4f, 10f, 0f);
         var builder = new GameObject("Rail Builder").AddComponent<BuildManager>();
-        var built = builder.BuildItem(2, RailTransport.CartItem.id, 91, Vector3.zero, 0);
+        var rail = builder.BuildItem(2, RailTransport.RailItem.id, 90, new Vector3(0f, 10f, 0f), 0);
+        var built = builder.BuildItem(2, RailTransport.CartItem.id, 91, new Vector3(0f, 10f, 0f), 0);
         try
         {
             built.GetComponent<HitableResource>().SetId(91);
             var cart = built.GetComponent<RailPiece>();
             Assert.Contains(cart, RailTransport.Pieces);
-            cart.Rider = 2;
             Server.InitializeServerPackets();
+            Server.PacketHandlers[220](2, Started.Written(91, 0, 0f));
+            Assert.Equal(2, cart.Rider);
+            Assert.Equal(new Vector3(0f, 10.25f, 0f), cart.transform.position);
             Server.PacketHandlers[220](2, Started.Written(91, 2, 0.5f));
             Assert.Equal(0.5f, cart.Throttle);
             Server.PacketHandlers[220](1, Started.Written(91, 2, -1f));
@@ -358,6 +381,7 @@ public class ItemTests
         }
         finally
         {
+            UnityEngine.Object.DestroyImmediate(rail);
             UnityEngine.Object.DestroyImmediate(built);
             UnityEngine.Object.DestroyImmediate(builder.gameObject);
         }

@@ -189,15 +189,38 @@ public class WorldGenerationTests
     }
 
     [Fact]
-    public void LegacyWorldCompletesAndRunsTheSpawnSafetyAudit()
+    public void LegacyWorldRunsTheSpawnSafetyAuditAndAnExpandedForestStandsOnTheTerrain()
     {
-        using var world = new GeneratedWorld(WorldGenerationSettings.Legacy());
-        Assert.Equal(241, MapGenerator.mapChunkSize);
-        GeneratedWorld.Drive(world.Manager.GenerateWorldRoutine());
-        Assert.Equal(CaveBuildState.Disabled, CaveNetwork.BuildResult.State);
-        Assert.False(WorldGenerationRuntime.Building);
-        Assert.False(WorldGenerationRuntime.Failed);
-        Assert.Contains("World spawn safety audit: 0 structures checked, 0 slope/spacing corrections, 0 tipped structures repaired", world.Log());
+        using (var world = new GeneratedWorld(WorldGenerationSettings.Legacy()))
+        {
+            Assert.Equal(241, MapGenerator.mapChunkSize);
+            GeneratedWorld.Drive(world.Manager.GenerateWorldRoutine());
+            Assert.Equal(CaveBuildState.Disabled, CaveNetwork.BuildResult.State);
+            Assert.False(WorldGenerationRuntime.Building);
+            Assert.False(WorldGenerationRuntime.Failed);
+            Assert.Contains("World spawn safety audit: 0 structures checked, 0 slope/spacing corrections, 0 tipped structures repaired", world.Log());
+        }
+        using (var world = new GeneratedWorld(WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal)))
+        {
+            Assert.True(WorldGenerationRuntime.Expanded);
+            var forest = world.Add<ResourceGenerator>();
+            forest.mapGenerator = MapGenerator.Instance;
+            forest.drawChunks = forest.gameObject.AddComponent<DrawChunks>();
+            forest.noiseData = new NoiseData();
+            forest.noiseDistribution = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f));
+            forest.minSpawnHeight = .3f; forest.maxSpawnHeight = 1f; forest.spawnThreshold = .6f; forest.minSpawnAmount = 50;
+            forest.resourcePrefabs = new[] { new StructureSpawner.WeightedSpawn { prefab = world.Add<HitableTree>().gameObject } };
+            forest.GenerateForest();
+            var trees = forest.resources.SelectMany(chunk => chunk).ToArray();
+            Assert.NotEmpty(trees);
+            Assert.Equal(trees.Length, forest.drawChunks.totalTrees);
+            foreach (var tree in trees)
+            {
+                Assert.True(Physics.Raycast(tree.transform.position + Vector3.up, Vector3.down, out RaycastHit ground, 2f));
+                Assert.Equal(ground.point.y, tree.transform.position.y, 2);
+                UnityEngine.Object.DestroyImmediate(tree);
+            }
+        }
     }
 
     [Fact]
