@@ -224,7 +224,7 @@ namespace UnityEngine
         {
             distance = -1; normal = default; triangle = -1;
             if (Gap(o) <= 0) return false;
-            distance = Physics.FirstContact(t => Gap(o + d * t) - 1e-4f, max);
+            distance = Physics.Advance(t => Gap(o + d * t) - 1e-4f, max);
             if (distance < 0) return false;
             var before = o + d * Math.Max(0, distance - 1e-3f);
             normal = (before - Closest(before)).normalized;
@@ -246,7 +246,7 @@ namespace UnityEngine
         internal bool Touches(Vector3 a, Vector3 b, float radius) => Distance(a, b, out _, out _, radius) <= radius;
         // The first distance along direction at which the capsule a-b of this radius touches the shape, or -1.
         internal virtual float Contact(Vector3 a, Vector3 b, float radius, Vector3 direction, float max)
-            => Physics.FirstContact(s => Distance(a + direction * s, b + direction * s, out _, out _) - radius, max);
+            => Physics.Advance(s => Distance(a + direction * s, b + direction * s, out _, out _) - radius, max);
     }
 
     public partial class BoxCollider : Collider
