@@ -308,13 +308,13 @@ public class BiomeTests
     }
 
     [Fact]
-    public void GuardedChestStaysLockedUntilTheVictorySealIsConsumed()
+    public void AwakeningSealSpawnsGuardsOnTheGroundAndTheirDeathsUnlockTheChest()
     {
         using var world = BiomeWorld.Build();
         var site = BiomeExpansion.Pois.First(p => p.Type == 1);
         Chest chest = ChestManager.Instance.chests[site.ChestId];
         var interact = chest.GetComponent<ChestInteract>();
-        BiomeWorld.Player(6, chest.transform.position);
+        BiomeWorld.Player(6, ResourceManager.Instance.list[site.StartId].transform.position);
         Assert.Equal("Guarded cache · awaken seal and defeat all guards", interact.GetName());
         ServerHandle.RequestChest(6, Started.Written(site.ChestId, true));
         Assert.False(chest.inUse);
@@ -323,7 +323,15 @@ public class BiomeTests
         GameManager.state = GameManager.GameState.Playing;
         try
         {
-            typeof(BiomeEncounter).GetField("active", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(site.Encounter, true);
+            ServerHandle.ItemInteract(6, Started.Written(site.StartId));
+            Assert.False(ResourceManager.Instance.list.ContainsKey(site.StartId));
+            int count = BiomeRules.Guards(BiomeExpansion.Settings.EnemyDensity);
+            Mob[] guards = Enumerable.Range(site.Plan.Id + 48, count).Select(id => MobManager.Instance.mobs[id]).ToArray();
+            Assert.Equal(count, site.Encounter.ActiveGuardCount);
+            Assert.All(guards, g => Assert.True(g.agent.isOnNavMesh));
+            EngineLoop.Frame(.6f);
+            Assert.True(ResourceManager.Instance.list.ContainsKey(site.VictoryId));
+            foreach (Mob guard in guards) ServerHandle.PlayerDamageMob(6, Started.Written(guard.id, 1000, 0f, 0, guard.transform.position, 0));
             EngineLoop.Frame(.6f);
             Assert.False(ResourceManager.Instance.list.ContainsKey(site.VictoryId));
             Assert.True(BiomeExpansion.WasRemoved(site.VictoryId));
@@ -422,6 +430,17 @@ public class BiomeTests
         Assert.Equal(ExpansionBiome.Snow, frost.GetComponent<BiomeEnemyVariant>().Biome);
         Assert.Contains(frost.GetComponentsInChildren<Transform>(true), t => t.name.Contains("Frost Wolf Mane"));
         Assert.Null(plain.GetComponent<BiomeEnemyVariant>());
+        frost.target = BiomeWorld.Player(7, snow + Vector3.forward * 20f).transform;
+        float native = frost.agent.speed;
+        LocalClient.serverOwner = true;
+        GameManager.state = GameManager.GameState.Playing;
+        try
+        {
+            EngineLoop.Frame(.1f);
+            Assert.True(frost.agent.isOnNavMesh);
+            Assert.Equal(native * BiomeRules.EnemySpeed(ExpansionBiome.Snow, BiomeEnvironment.Phase(frost.id), false), frost.agent.speed, 3);
+        }
+        finally { LocalClient.serverOwner = false; GameManager.state = GameManager.GameState.Loading; GameManager.players.Remove(7); Server.clients.Remove(7); }
         MobManager.Instance.mobs.Remove(770001); MobManager.Instance.mobs.Remove(770002);
     }
 
@@ -442,8 +461,14 @@ public class BiomeTests
             Assert.Equal(BiomeMonsterCatalog.For(ExpansionBiome.Swamp, 0).id, BiomeMonsterCatalog.Replacement(wolf, BiomeWorld.Center(ExpansionBiome.Swamp)));
             Assert.Equal(wolf, BiomeMonsterCatalog.Replacement(wolf, new Vector3(0f, 10f, 0f)));
             Assert.Equal(cow, BiomeMonsterCatalog.Replacement(cow, BiomeWorld.Center(ExpansionBiome.Snow)));
+            var player = BiomeWorld.Player(8, BiomeWorld.Center(ExpansionBiome.Snow));
+            spawner.ServerSpawnNewMob(770020, wolf, player.transform.position + Vector3.right * 30f);
+            Mob placed = MobManager.Instance.mobs[770020];
+            Assert.Same(BiomeMonsterCatalog.For(ExpansionBiome.Snow, 0), placed.mobType);
+            Assert.True(placed.agent.isOnNavMesh);
+            Assert.Equal(ExpansionBiome.Snow, BiomeExpansion.Sample(placed.transform.position));
         }
-        finally { LocalClient.serverOwner = false; }
+        finally { LocalClient.serverOwner = false; MobManager.Instance.mobs.Remove(770020); GameManager.players.Remove(8); Server.clients.Remove(8); }
         var trait = BiomeMonsterTraits.Get(ExpansionBiome.Snow, BiomeMonsterRole.Goblin);
         Assert.Equal((2, 2.5f, 1.5f, 13f, .75f, 2f), (trait.Id, trait.Radius, trait.Windup, trait.Cooldown, trait.Slow, trait.Duration));
         Assert.True(BiomeMonsterTraits.Contains(trait, 2, 0, 0, 1, 0));
