@@ -11,7 +11,7 @@ namespace MuckReforged
         internal const string MapSizeKey = "MRMapSize";
 
         internal static WorldGenerationSettings Active { get; private set; } = WorldGenerationSettings.Legacy();
-        internal static WorldGenerationSettings Pending { get; private set; } = WorldGenerationSettings.Legacy();
+        internal static WorldGenerationSettings Pending { get; private set; } = WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal);
         internal static bool Expanded { get; private set; }
         internal static bool Building { get; private set; }
         internal static bool Failed { get; private set; }
