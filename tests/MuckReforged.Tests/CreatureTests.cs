@@ -42,6 +42,7 @@ internal sealed class T3World : IDisposable
         Add<ResourceManager>();
         Add<MobManager>();
         Add<LocalClient>().myId = 0;
+        WorldGenerationRuntime.SetPending(WorldGenerationSettings.Legacy());
         Game = Add<GameManager>();
         GameManager.state = GameManager.GameState.Playing;
         Game.currentDay = day;

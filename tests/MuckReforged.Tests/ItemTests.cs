@@ -111,6 +111,7 @@ sealed class ItemShop : IDisposable
     {
         LocalClient.serverOwner = true;
         Child("Client").AddComponent<LocalClient>().myId = id;
+        WorldGenerationRuntime.SetPending(WorldGenerationSettings.Legacy());
         Child("Game").AddComponent<GameManager>();
         GameManager.state = GameManager.GameState.Playing;
         Server.clients = new Dictionary<int, Client>();
