@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class Player
 {
-    public static string[] allStats = { "Chests", "Powerups", "DamageTaken" };
+    public static string[] allStats = { "Kills", "DamageDone", "DamageTaken", "Deaths", "Revives", "Chests", "Powerups" };
     public int id;
     public string username;
     public Color color;

@@ -165,16 +165,18 @@ public class UiTests
             GameManager.state = GameManager.GameState.Playing;
             LocalClient.serverOwner = true;
             var ann = new Player { id = 1, username = "Ann" };
-            ann.stats["Kills"] = 3;
-            ann.stats["Chests"] = 2;
+            var bo = new Player { id = 2, username = "Bo" };
+            string[] names = { "Kills", "DamageDone", "DamageTaken", "Deaths", "Revives", "Chests", "Powerups" };
+            for (int i = 0; i < names.Length; i++) { ann.stats[names[i]] = i + 1; bo.stats[names[i]] = 10 * (i + 1); }
             Server.clients[1] = new Client(1) { player = ann };
+            Server.clients[2] = new Client(2) { player = bo };
             Input.SetKey(KeyCode.F3, true);
             Host.Frames(1);
             Input.SetKey(KeyCode.F3, false);
             Host.Frames(1);
             Assert.True((bool)visible.GetValue(overlay));
             var rows = (List<string>)AccessTools.Method(typeof(RunStatisticsOverlay), "Rows").Invoke(null, null);
-            Assert.Contains(LocalizationService.Ui("ui_stats_row", "Ann", 3, 0, 0, 0, 0, 2, 0), rows);
+            Assert.Contains(LocalizationService.Ui("ui_stats_row", "Ann", 1, 2, 3, 4, 5, 6, 7), rows);
 
             Server.InitializeServerPackets();
             SentPackets.Start();
@@ -182,10 +184,6 @@ public class UiTests
             Server.PacketHandlers[269](1, Started.Written((byte)1));
             var (to, data) = Assert.Single(SentPackets.Sent);
             Assert.Equal(1, to);
-            var stats = SentPackets.Read(data, 58);
-            Assert.Equal(1, stats.ReadInt());
-            Assert.Equal(1, stats.ReadInt());
-            Assert.Equal(2, stats.ReadInt());
             UnityEngine.EngineLoop.Frame(0.8f);
             Server.PacketHandlers[269](1, Started.Written((byte)1));
             Assert.Equal(2, SentPackets.Sent.Count);
@@ -195,7 +193,8 @@ public class UiTests
             LocalClient.InitializeClientData();
             LocalClient.packetHandlers[58](SentPackets.Read(data, 58));
             rows = (List<string>)AccessTools.Method(typeof(RunStatisticsOverlay), "Rows").Invoke(null, null);
-            Assert.Equal(LocalizationService.Ui("ui_stats_row", LocalizationService.Ui("ui_stats_player_fallback", 1), 0, 0, 0, 0, 0, 2, 0), Assert.Single(rows));
+            Assert.Equal(new[] { LocalizationService.Ui("ui_stats_row", LocalizationService.Ui("ui_stats_player_fallback", 1), 1, 2, 3, 4, 5, 6, 7),
+                LocalizationService.Ui("ui_stats_row", LocalizationService.Ui("ui_stats_player_fallback", 2), 10, 20, 30, 40, 50, 60, 70) }, rows.Order());
 
             Input.SetKey(KeyCode.F3, true);
             Host.Frames(1);
@@ -207,6 +206,7 @@ public class UiTests
             Input.SetKey(KeyCode.F3, false);
             LocalClient.serverOwner = wasOwner;
             Server.clients.Remove(1);
+            Server.clients.Remove(2);
             GameManager.state = GameManager.GameState.Loading;
             UnityEngine.Object.Destroy(world.gameObject);
             Host.Frames(1);
