@@ -1,4 +1,4 @@
-// Stand-in for Facepunch.Steamworks (Steam is a sign-in and lobby service, not rebuilt): local sign-in, lobbies kept in memory, no friends, no microphone, no achievements.
+// Stand-in for Facepunch.Steamworks (Steam is a sign-in and lobby service, not rebuilt): local sign-in, lobbies kept in memory, the other signed-in accounts as friends, no microphone, no achievements.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,7 +24,8 @@ namespace Steamworks
         public static string Name { get; private set; } = string.Empty;
         public static void Init(uint appid) => SignIn(76561197960265729UL, "Player");
         // The host's part: signs in as an account, so that another account's lobbies can be hosted and found.
-        public static void SignIn(SteamId account, string name) { IsValid = true; SteamId = account; Name = name; }
+        public static void SignIn(SteamId account, string name) { IsValid = true; SteamId = account; Name = name; Accounts.Add(account.Value); }
+        internal static readonly HashSet<ulong> Accounts = new HashSet<ulong>();
     }
 
     public struct Friend
@@ -32,19 +33,22 @@ namespace Steamworks
         public SteamId Id;
         public Friend(SteamId steamid) => Id = steamid;
         public string Name => Id.Value == SteamClient.SteamId.Value ? SteamClient.Name : Id.Value.ToString();
-        public bool IsPlayingThisGame => false;
-        public FriendGameInfo? GameInfo => null;
-        public Task<bool> RequestInfoAsync() => Task.FromResult(false);
+        // A friend in a lobby is playing this game, in that lobby.
+        public bool IsPlayingThisGame => GameInfo != null;
+        public FriendGameInfo? GameInfo => Lobby.Of(Id) is Lobby lobby ? new FriendGameInfo(lobby) : null;
+        public Task<bool> RequestInfoAsync() => Task.FromResult(true);
     }
 
     public struct FriendGameInfo
     {
+        internal FriendGameInfo(Lobby lobby) => Lobby = lobby;
         public Lobby? Lobby { get; }
     }
 
     public static class SteamFriends
     {
-        public static IEnumerable<Friend> GetFriends() => Enumerable.Empty<Friend>();
+        // The other accounts that have signed in.
+        public static IEnumerable<Friend> GetFriends() => SteamClient.Accounts.Where(id => id != SteamClient.SteamId.Value).Select(id => new Friend(id)).ToArray();
     }
 
     public static class SteamMatchmaking
@@ -97,6 +101,14 @@ namespace Steamworks.Data
             var state = new State { Owner = owner, MaxMembers = maxMembers };
             state.Members.Add(owner);
             lock (states) { states[++lastId] = state; return new Lobby(lastId); }
+        }
+
+        // The lobby a member last entered, if any.
+        internal static Lobby? Of(SteamId member)
+        {
+            lock (states)
+                foreach (var p in states.Reverse()) if (p.Value.Members.Any(m => m.Value == member.Value)) return new Lobby(p.Key);
+            return null;
         }
 
         // The joinable public lobbies holding every key/value, with the free slots asked, at most max of them.

@@ -71,13 +71,19 @@ public class LobbyTests
     static T Field<T>(object target, string name) => (T)AccessTools.Field(target.GetType(), name).GetValue(target);
 
     [Fact]
-    public void HubWindowListsAnotherAccountsReforgedLobbyOpensItsWorldPanelAndEscapeClosesIt()
+    public void HubWindowListsOtherAccountsReforgedPublicAndFriendsLobbiesOpensItsWorldPanelEscapeClosesItAndJoinsAFriend()
     {
         using var menu = new LobbyMenu();
         SteamClient.SignIn(76561197960265730UL, "Other");
         Lobby reforged = SteamMatchmaking.CreateLobbyAsync(4).Result.Value, plain = SteamMatchmaking.CreateLobbyAsync(4).Result.Value;
         LobbyHostingSettings.Apply(reforged, "Other's World", string.Empty, true);
         plain.SetPublic();
+        SteamClient.SignIn(76561197960265731UL, "Friend");
+        Lobby friends = SteamMatchmaking.CreateLobbyAsync(4).Result.Value;
+        LobbyHostingSettings.Apply(friends, "Friend's World", string.Empty, false);
+        SteamClient.SignIn(76561197960265732UL, "Plain friend");
+        Lobby plainFriends = SteamMatchmaking.CreateLobbyAsync(4).Result.Value;
+        plainFriends.SetFriendsOnly();
         SteamClient.Init(1625450);
         var runtime = ReforgedRuntime.Instance;
         runtime.OpenPanel(Panel.Join);
@@ -95,6 +101,16 @@ public class LobbyTests
         Host.Frames(1);
         Input.SetKey(KeyCode.Escape, false);
         Assert.False(UiInputLock.IsHeld("reforged-runtime"));
+
+        runtime.OpenPanel(1);
+        Host.Frames(2);
+        listed = Field<Lobby[]>(runtime, "lobbies").Select(lobby => lobby.Id.Value);
+        Assert.Contains(friends.Id.Value, listed);
+        Assert.DoesNotContain(plainFriends.Id.Value, listed);
+        AccessTools.Method(typeof(ReforgedRuntime), "RequestJoinLobby").Invoke(runtime, new object[] { friends });
+        Assert.Equal(friends.Id.Value, menu.Steam.currentLobby.Id.Value);
+        Assert.False(UiInputLock.IsHeld("reforged-runtime"));
+        menu.AssertNoExceptions();
     }
 
     static Button MenuButton(Transform parent, string name, string label)
