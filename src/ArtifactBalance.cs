@@ -206,7 +206,7 @@ namespace MuckReforged
         private static bool Prefix(int[] playerPowerups, ref float __result)
         {
             float value = ArtifactBalance.Defense(ArtifactBalance.Stacks(playerPowerups, "Danis Milk")) +
-                MythicalArtifactService.AuxiliaryDefense(playerPowerups);
+                MythicalArtifactService.AuxiliaryDefense(playerPowerups) + AccessoryState.Value(AccessoryEffect.Defense, playerPowerups);
             __result = Mathf.Min(MythicalArtifactService.DefenseCap(playerPowerups), value);
             return false;
         }
@@ -239,7 +239,9 @@ namespace MuckReforged
             float value = ArtifactBalance.AttackSpeed(ArtifactBalance.Stacks(playerPowerups, "Orange Juice")) *
                 MythicalArtifactService.AttackSpeedBonus(playerPowerups) * adrenaline *
                 ArtifactBalance.JuiceSpeedMultiplier(__instance) * MythicalArtifactService.AuxiliaryAttackSpeed(playerPowerups);
-            __result = value;
+            float haste = AccessoryState.Value(AccessoryEffect.Haste, playerPowerups);
+            __result = Mathf.Min(AccessoryCombatRules.AttacksPerSecond(haste > 0f, ArtifactBalance.JuiceSpeedMultiplier(__instance) > 1f),
+                value * (1f + haste));
             return false;
         }
     }
@@ -275,6 +277,7 @@ namespace MuckReforged
             __result = ArtifactBalance.Resource(ArtifactBalance.Stacks(playerPowerups, "Checkered Shirt")) *
                 MythicalArtifactService.AuxiliaryEconomy(playerPowerups);
             if (WorldModifierState.Active.ResourceBounty) __result *= 2f;
+            if (AccessoryCombatRules.Harvesting) __result *= 1f + AccessoryState.Value(AccessoryEffect.Fortune, playerPowerups);
             if (GameManager.gameSettings != null && GameManager.gameSettings.gameMode == GameSettings.GameMode.HARDCORE)
                 __result += 1.25f;
             return false;

@@ -82,7 +82,8 @@ static class BalancedSpeedArtifactPatch {
         float armor = PlayerStatus.Instance?.currentSpeedArmorMultiplier ?? 1f;
         float baseMultiplier = ArtifactBalance.Speed(ArtifactBalance.Stacks(playerPowerups, "Sneaker"))
             * adrenalineMultiplier * armor
-            * MythicalArtifactService.AuxiliaryMoveSpeed(playerPowerups);
+            * MythicalArtifactService.AuxiliaryMoveSpeed(playerPowerups)
+            * (1f + AccessoryState.Value(AccessoryEffect.Swiftness, playerPowerups));
         MythicalArtifactService.Stacks(playerPowerups, "Sneaker");
         __result = UnityEngine.Mathf.Min(2f, baseMultiplier);
         return false;

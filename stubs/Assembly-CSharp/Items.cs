@@ -126,5 +126,6 @@ public partial class Item : MonoBehaviour
 
 public static partial class LootExtra
 {
-    public static void CheckDrop() { }
+    // A harvest's extra drops roll against the local resource multiplier; this answers that multiplier.
+    public static float CheckDrop() => PowerupInventory.Instance.GetResourceMultiplier();
 }

@@ -498,7 +498,7 @@ public class ItemTests
     }
 
     [Fact]
-    public void AnAccessoryIsWornByARightClickInTheInventory()
+    public void AnAccessoryIsWornByARightClickInTheInventoryAndChangesItsStat()
     {
         using var shop = new ItemShop().Host(1);
         AccessoryState.Reset();
@@ -507,29 +507,45 @@ public class ItemTests
             InventoryCell Holding(string name) => shop.Inventory.cells.FirstOrDefault(cell => cell.currentItem?.name == name);
             var right = new PointerEventData { button = PointerEventData.InputButton.Right };
             var left = new PointerEventData { button = PointerEventData.InputButton.Left };
+            var powerups = shop.Local.gameObject.AddComponent<PowerupInventory>();
+            float speed = powerups.GetSpeedMultiplier(), attack = powerups.GetAttackSpeedMultiplier(),
+                defense = powerups.GetDefenseMultiplier(), resource = powerups.GetResourceMultiplier();
             shop.Give("Ring Of Speed", 1);
             var cell = Holding("Ring Of Speed");
             Assert.NotNull(cell);
             Assert.Null(AccessoryState.Ring);
+            Assert.Equal(speed, powerups.GetSpeedMultiplier());
             cell.OnPointerDown(right);
             Assert.Equal("Ring Of Speed", AccessoryState.Ring);
-            Assert.Equal(0.5f, AccessoryState.Value(AccessoryEffect.Swiftness));
+            Assert.Equal(speed * 1.5f, powerups.GetSpeedMultiplier());
             Assert.Null(cell.currentItem);
             Assert.Null(shop.Inventory.currentMouseItem);
-            shop.Give("Ring Of Power", 1);
-            cell = Holding("Ring Of Power");
+            shop.Give("Ring Of Haste", 1);
+            cell = Holding("Ring Of Haste");
             cell.OnPointerDown(right);
             Assert.Equal("Ring Of Speed", AccessoryState.Ring);
-            Assert.Equal("Ring Of Power", cell.currentItem?.name);
+            Assert.Equal(attack, powerups.GetAttackSpeedMultiplier());
+            Assert.Equal("Ring Of Haste", cell.currentItem?.name);
             Assert.Null(shop.Inventory.currentMouseItem);
             cell.OnPointerDown(left);
             Assert.Null(cell.currentItem);
-            Assert.Equal("Ring Of Power", shop.Inventory.currentMouseItem?.name);
+            Assert.Equal("Ring Of Haste", shop.Inventory.currentMouseItem?.name);
             shop.Inventory.cells[^1].OnPointerDown(left);
-            Assert.Equal("Ring Of Power", shop.Inventory.cells[^1].currentItem?.name);
+            Assert.Equal("Ring Of Haste", shop.Inventory.cells[^1].currentItem?.name);
             Assert.Equal("Ring Of Speed", AccessoryState.Ring);
+            shop.Give("Necklace Of Greed", 1);
+            Assert.Equal(resource, LootExtra.CheckDrop());
+            Holding("Necklace Of Greed").OnPointerDown(right);
+            Assert.Equal((resource * 1.5f, resource), (LootExtra.CheckDrop(), powerups.GetResourceMultiplier()));
+            // The host reads a client's rings as packet 236 sets them.
+            Server.InitializeServerPackets(); shop.Player(2); shop.Player(3);
+            Server.PacketHandlers[236](2, Started.Written("Ring Of Haste", ""));
+            Server.PacketHandlers[236](3, Started.Written("Ring Of Defense", ""));
+            Assert.Equal(attack * 1.5f, powerups.GetAttackSpeedMultiplier(Server.clients[2].player.powerups));
+            Assert.Equal(defense + 10f, powerups.GetDefenseMultiplier(Server.clients[3].player.powerups));
+            Assert.Equal(defense, powerups.GetDefenseMultiplier(Server.clients[2].player.powerups));
         }
-        finally { AccessoryState.Reset(); }
+        finally { AccessoryState.Reset(); AccessoryNetwork.Reset(); PowerupInventory.Instance = null; }
     }
 
     [Fact]
