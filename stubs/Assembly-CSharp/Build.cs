@@ -16,7 +16,11 @@ public partial class BuildManager : MonoBehaviour
     {
         var item = ItemManager.Instance.allItems[itemID];
         var rotation = Quaternion.Euler(0f, yRotation, 0f);
-        return item.prefab != null ? Instantiate(item.prefab, position, rotation) : new GameObject(item.name) { transform = { position = position, rotation = rotation } };
+        var built = item.prefab != null ? Instantiate(item.prefab, position, rotation) : new GameObject(item.name) { transform = { position = position, rotation = rotation } };
+        built.GetComponentInChildren<Hitable>(true)?.SetId(objectId);
+        ResourceManager.Instance.AddObject(objectId, built);
+        ResourceManager.Instance.builds[objectId] = built;
+        return built;
     }
 }
 

@@ -377,11 +377,11 @@ public class ItemTests
         shop.Player(2);
         Server.clients[2].player.pos = new Vector3(1.4f, 10f, 0f);
         var builder = new GameObject("Rail Builder").AddComponent<BuildManager>();
+        builder.gameObject.AddComponent<ResourceManager>();
         var rail = builder.BuildItem(2, RailTransport.RailItem.id, 90, new Vector3(0f, 10f, 0f), 0);
         var built = builder.BuildItem(2, RailTransport.CartItem.id, 91, new Vector3(0f, 10f, 0f), 0);
         try
         {
-            built.GetComponent<HitableResource>().SetId(91);
             var cart = built.GetComponent<RailPiece>();
             Assert.Contains(cart, RailTransport.Pieces);
             Server.InitializeServerPackets();
@@ -390,6 +390,9 @@ public class ItemTests
             Assert.Equal(new Vector3(0f, 10.25f, 0f), cart.transform.position);
             Server.PacketHandlers[220](2, Started.Written(91, 2, 0.5f));
             Assert.Equal(0.5f, cart.Throttle);
+            Host.Frames(12);
+            Assert.InRange(cart.transform.position.z, .1f, 1f);
+            Assert.Equal(cart.transform.position + Vector3.up * 1.7f, Server.clients[2].player.pos);
             Server.PacketHandlers[220](1, Started.Written(91, 2, -1f));
             Assert.Equal(0.5f, cart.Throttle);
             Server.PacketHandlers[220](2, Started.Written(91, 3, 0f));
@@ -408,6 +411,7 @@ public class ItemTests
     {
         using var shop = new ItemShop();
         var builder = new GameObject("Rail Builder").AddComponent<BuildManager>();
+        builder.gameObject.AddComponent<ResourceManager>();
         var rail = builder.BuildItem(0, RailTransport.RailItem.id, 92, Vector3.zero, 0);
         var ghost = new GameObject("Ghost");
         try
