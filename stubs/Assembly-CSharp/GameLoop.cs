@@ -72,12 +72,15 @@ public class DayCycle : MonoBehaviour
     public Color dayFog, nightFog;
     public AnimationCurve waterGraph;
     public Light sunLight, moonLight;
+    float fogDensity;
 
+    void Awake() => fogDensity = RenderSettings.fogDensity;
     public void Update()
     {
         float length = GameManager.gameSettings?.DayLength() ?? 540;
         time = (time + Time.deltaTime * timeSpeed / length) % 1f;
         totalTime += Time.deltaTime;
         RenderSettings.fogColor = Color.Lerp(dayFog, nightFog, .5f - .5f * Mathf.Sin(time * 2f * Mathf.PI));
+        RenderSettings.fogDensity = fogDensity;
     }
 }

@@ -364,34 +364,25 @@ public class BiomeTests
     }
 
     [Fact]
-    public void SnowFogBlendsTowardsFrostThickensAndStaysAFixedBlendFrameAfterFrame()
+    public void SnowFogBlendsTowardsFrostThickensFrameAfterFrameAndIsNativeAgainOnThePlains()
     {
         using var world = BiomeWorld.Build();
-        var cycle = BiomeWorld.Made("Biome test day").AddComponent<DayCycle>();
         Color native = new Color(.2f, .3f, .4f), expected = Color.Lerp(native, new Color(.65f, .78f, .88f), .45f);
-        RenderSettings.fogColor = cycle.dayFog = cycle.nightFog = native;
         RenderSettings.fogDensity = .002f;
-        try
-        {
-            BiomeAtmospherePatch.Apply(BiomeWorld.Center(ExpansionBiome.Snow), cycle);
-            Assert.Equal(expected.r, RenderSettings.fogColor.r, 3);
-            Assert.Equal(expected.b, RenderSettings.fogColor.b, 3);
-            Assert.Equal(.0026f, RenderSettings.fogDensity, 5);
-        }
-        finally { BiomeAtmospherePatch.Reset(); }
-        Assert.Equal(.002f, RenderSettings.fogDensity, 5);
-
+        var cycle = BiomeWorld.Made("Biome test day").AddComponent<DayCycle>();
+        cycle.dayFog = cycle.nightFog = native;
         var camera = BiomeWorld.Made("Biome test camera");
         camera.tag = "MainCamera";
         camera.AddComponent<Camera>().transform.position = BiomeWorld.Center(ExpansionBiome.Snow);
         GameManager.state = GameManager.GameState.Playing;
-        try
-        {
-            Host.Frames(30);
-            Assert.Equal(expected.r, RenderSettings.fogColor.r, 3);
-            Assert.Equal(expected.b, RenderSettings.fogColor.b, 3);
-        }
-        finally { BiomeAtmospherePatch.Reset(); }
+        Host.Frames(30);
+        Assert.Equal(expected.r, RenderSettings.fogColor.r, 3);
+        Assert.Equal(expected.b, RenderSettings.fogColor.b, 3);
+        Assert.Equal(.0026f, RenderSettings.fogDensity, 5);
+        camera.transform.position = new Vector3(0f, 10f, 0f);
+        Host.Frames(1);
+        Assert.Equal(native.r, RenderSettings.fogColor.r, 3);
+        Assert.Equal(.002f, RenderSettings.fogDensity, 5);
     }
 
     [Fact]
