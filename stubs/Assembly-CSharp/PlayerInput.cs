@@ -15,7 +15,7 @@ public class PlayerMovement : MonoBehaviour
     public void Update() { }
     public Rigidbody GetRb() => GetComponent<Rigidbody>();
     public Vector3 GetVelocity() => GetRb() != null ? GetRb().velocity : Vector3.zero;
-    public bool IsUnderWater() => false;
+    public bool IsUnderWater() => World.Instance != null && transform.position.y < World.Instance.water.position.y;
     public void SetInput(Vector2 dir, bool crouching, bool jumping, bool sprinting)
     {
         input = dir; this.sprinting = sprinting;

@@ -186,6 +186,13 @@ public class WorldGenerationTests
         Host.Frames(60);
         var golitah = MobManager.Instance.mobs.Values.Single(mob => mob.GetComponent<GolitahMarker>() != null);
         Assert.True(Vector3.Distance(arena, golitah.transform.position) < 1f);
+        var local = BiomeWorld.Made("Local player").AddComponent<PlayerMovement>();
+        local.transform.position = arena;
+        Host.Frames(1);
+        Assert.False(local.IsUnderWater());
+        local.transform.position = new Vector3(0f, -5f, 1500f);
+        Host.Frames(1);
+        Assert.True(local.IsUnderWater());
     }
 
     [Fact]
