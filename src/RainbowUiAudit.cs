@@ -227,6 +227,7 @@ namespace MuckReforged {
                 RainbowChestService.Pending=id;
                 HarmonyLib.AccessTools.Field(typeof(RainbowChestService),"accepting").SetValue(null,true);
                 HarmonyLib.AccessTools.Field(typeof(RainbowChestService),"activeNonce").SetValue(null,nonce);
+                HarmonyLib.AccessTools.Method(typeof(RainbowChestService),"CaptureAttempt").Invoke(null,null);
                 RepeatResponse(id,cost,1000,[]);
                 Check("late-quote-cannot-cancel-purchase",RainbowChestService.Pending==id &&
                     (bool)HarmonyLib.AccessTools.Field(typeof(RainbowChestService),"accepting").GetValue(null),"Quote replay ignored during payment.");

@@ -54,7 +54,7 @@ public class AuditTests
     }
 
     [Fact]
-    public void RainbowAuditOutsideAHostWritesItsFailedHostCheck()
+    public void RainbowAuditOutsideAHostWritesItsFailedHostCheckAndOnTheHostKeepsALatePurchase()
     {
         _ = Started.Plugin;
         bool wasOwner = LocalClient.serverOwner;
@@ -67,6 +67,24 @@ public class AuditTests
             Assert.False(RainbowUiAudit.Run().MoveNext());
             var line = Assert.Single(File.ReadAllLines(report));
             Assert.StartsWith("FAIL | real-host | ", line);
+
+            // On the host, with a rainbow chest (id 2 at seed 0) under its body, the audit's in-flight purchase survives a late quote and the old discard time.
+            using var world = new T3World(seed: 0);
+            world.Join(0, Vector3.zero);
+            var player = GameManager.players[0].gameObject;
+            player.AddComponent<PlayerMovement>(); player.AddComponent<PlayerStatus>();
+            world.Add<PowerupInventory>();
+            world.Add<InventoryUI>(ui => { ui.inventoryParent = ui.transform; world.Add<InventoryCell>().transform.SetParent(ui.transform); });
+            var chest = world.Add<LootContainerInteract>();
+            chest.transform.SetParent(world.Add<Animator>().transform);
+            chest.SetId(2);
+            ResourceManager.Instance.AddObject(2, chest.transform.parent.gameObject);
+            var results = (List<string>)AccessTools.Field(typeof(RainbowUiAudit), "Results").GetValue(null);
+            var audit = RainbowUiAudit.Run();
+            while (!results.Any(result => result.Contains("| late-purchase-not-forgotten |")) && audit.MoveNext()) Host.Frames(1);
+            ((IDisposable)audit).Dispose();
+            Assert.Contains("PASS | late-quote-cannot-cancel-purchase | Quote replay ignored during payment.", results);
+            Assert.Contains("PASS | late-purchase-not-forgotten | purchase survives the former 15-second discard threshold", results);
         }
         finally
         {
