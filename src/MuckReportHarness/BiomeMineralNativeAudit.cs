@@ -16,10 +16,10 @@ namespace MuckReforged
             Passed = false;
             bool pass = true;
             var items = ItemManager.Instance;
-            var allBiomeMinerals = items.allItems.Values.Where(value => value != null && value.name.StartsWith("MuckReplayable_BiomeMineral_", StringComparison.Ordinal)).ToArray();
+            var allBiomeMinerals = items.allItems.Values.Where(value => value != null && ((UnityEngine.Object)value).name.StartsWith("MuckReplayable_BiomeMineral_", StringComparison.Ordinal)).ToArray();
             pass &= allBiomeMinerals.Length == 63 && allBiomeMinerals.Select(value => value.id).Distinct().Count() == 63;
             BiomeMinerals.Install(items);
-            pass &= items.allItems.Values.Count(value => value != null && value.name.StartsWith("MuckReplayable_BiomeMineral_", StringComparison.Ordinal)) == 63;
+            pass &= items.allItems.Values.Count(value => value != null && ((UnityEngine.Object)value).name.StartsWith("MuckReplayable_BiomeMineral_", StringComparison.Ordinal)) == 63;
             InventoryItem reference = BiomeMinerals.Find(items, "Mithril Sword"), epic = BiomeMinerals.Find(items, "Adamantite Sword");
             foreach (BiomeMineral mineral in BiomeMinerals.Definitions)
             {
