@@ -496,10 +496,10 @@ public class BiomeTests
     }
 
     [Fact]
-    public void CatalogueGainsNineBiomeMetalsWithGearBetweenMithrilAndAdamantite()
+    public void CatalogueGainsNineBiomeMetalsWithGearBetweenMithrilAndAdamantiteThatTheMineralAuditPasses()
     {
-        using var scope = new BiomeWorld.Scope();
-        var manager = BiomeWorld.InstalledCatalog();
+        using var world = BiomeWorld.Build();
+        var manager = ItemManager.Instance;
         Assert.Equal(9, BiomeMinerals.Definitions.Length);
         foreach (var mineral in BiomeMinerals.Definitions)
         {
@@ -517,6 +517,21 @@ public class BiomeTests
         Assert.Equal((4, 1f), (pyro.MiningTier, pyro.Power));
         Assert.Equal("Rimeiron Pants", rime.Armor[2].name);
         Assert.Null(BiomeMinerals.For(manager.GetItemByName("Mithril Sword")));
+
+        // The world audit's mineral check (J55) on this world, with the host's player, client, hotbar and anvil.
+        BiomeWorld.Player(0, BiomeWorld.Center(ExpansionBiome.Snow)).gameObject.AddComponent<PlayerMovement>();
+        var host = BiomeWorld.Made("Biome test host");
+        host.AddComponent<LocalClient>(); host.AddComponent<Hotbar>(); host.AddComponent<PowerupInventory>();
+        host.AddComponent<OtherInput>().anvil = UnityEngine.Object.FindObjectsOfType<CraftingUI>().First(ui => ui.name == "Anvil UI");
+        LocalClient.serverOwner = true;
+        GameManager.state = GameManager.GameState.Playing;
+        try
+        {
+            Started.Plugin.StartCoroutine(BiomeMineralNativeAudit.Run(host.AddComponent<Camera>(), new System.Text.StringBuilder(), (file, name) => true));
+            for (int frame = 0; frame < 40 && !BiomeMineralNativeAudit.Passed; frame++) EngineLoop.Frame(.1f);
+            Assert.True(BiomeMineralNativeAudit.Passed);
+        }
+        finally { LocalClient.serverOwner = false; GameManager.state = GameManager.GameState.Loading; GameManager.players.Remove(0); Server.clients.Remove(0); }
     }
 
     [Fact]

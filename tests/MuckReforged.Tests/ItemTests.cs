@@ -76,6 +76,7 @@ sealed class ItemShop : IDisposable
         item.name = name; item.type = type; item.tag = tag; item.amount = 1; item.max = 69; item.stackable = true;
         item.material = new Material(Shader.Find("Standard")) { name = name };
         item.mesh = new Mesh { name = name };
+        item.sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
         items.Add(item);
         return item;
     }
