@@ -1,5 +1,6 @@
 // Stand-in for the Muck game: terrain generation (height map, mesh, colours, chunks, grass).
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public partial class NoiseData
@@ -199,7 +200,20 @@ public partial class DrawGrass : MonoBehaviour
     public Transform target;
     Vector3 currentGridPos;
     public void Awake() { }
-    void UpdateGrass() => currentGridPos = target != null ? target.position : Vector3.zero;
+    // One point per blade on the ground at grass height, on a grid around the target, drawn as a single point mesh.
+    void UpdateGrass()
+    {
+        currentGridPos = target != null ? target.position : Vector3.zero;
+        var points = new List<Vector3>();
+        for (int x = -16; x <= 16; x++)
+            for (int z = -16; z <= 16; z++)
+                if (Physics.Raycast(currentGridPos + new Vector3(x * 1.5f, 300f, z * 1.5f), Vector3.down, out RaycastHit hit, 600f, 1 << LayerMask.NameToLayer("Ground"))
+                    && WorldUtility.WorldHeightToBiome(hit.point.y) == TextureData.TerrainType.Grass)
+                    points.Add(filter.transform.InverseTransformPoint(hit.point));
+        mesh = new Mesh { vertices = points.ToArray(), normals = points.ConvertAll(_ => Vector3.up).ToArray(), uv = new Vector2[points.Count], colors = points.ConvertAll(_ => Color.white).ToArray() };
+        mesh.SetIndices(Enumerable.Range(0, points.Count).ToArray(), MeshTopology.Points, 0);
+        filter.sharedMesh = mesh;
+    }
     void ClearMesh() { }
 }
 
