@@ -22,10 +22,9 @@ public class Player
 
     public int Damage(int damageDone)
     {
-        int dealt = Mathf.Clamp(damageDone, 0, currentHp);
-        currentHp -= dealt;
+        currentHp = Mathf.Max(0, currentHp - Mathf.Max(0, damageDone));
         if (currentHp <= 0) dead = true;
-        return dealt;
+        return currentHp;
     }
     public void UpdateArmor(int armorSlot, int itemId)
     {

@@ -355,10 +355,16 @@ public class BiomeTests
         LocalClient.serverOwner = true;
         try
         {
-            Assert.Equal(94, BiomeEnvironment.Damage(player, ExpansionBiome.Swamp, player.transform.position));
-            Assert.Equal(89, BiomeEnvironment.Damage(player, ExpansionBiome.Snow, player.transform.position));
-            Assert.Equal(81, BiomeEnvironment.Damage(player, ExpansionBiome.Volcano, player.transform.position));
-            Assert.Equal(81, Server.clients[5].player.currentHp);
+            Player record = Server.clients[5].player;
+            int taken = record.stats["DamageTaken"];
+            Assert.Equal(6, BiomeEnvironment.Damage(player, ExpansionBiome.Swamp, player.transform.position));
+            Assert.Equal(5, BiomeEnvironment.Damage(player, ExpansionBiome.Snow, player.transform.position));
+            Assert.Equal(8, BiomeEnvironment.Damage(player, ExpansionBiome.Volcano, player.transform.position));
+            Assert.Equal(81, record.currentHp);
+            Assert.Equal(taken + 19, record.stats["DamageTaken"]);
+            record.currentHp = 3;
+            Assert.Equal(3, BiomeEnvironment.Damage(player, ExpansionBiome.Volcano, player.transform.position));
+            Assert.True(record.dead);
         }
         finally { LocalClient.serverOwner = false; GameManager.players.Remove(5); Server.clients.Remove(5); }
     }

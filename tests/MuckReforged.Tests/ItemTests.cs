@@ -188,7 +188,7 @@ public class ItemTests
         EngineLoop.Frame();
         SurgeRoll(surge);
         player.currentHp = 100;
-        return player.Damage(damage);
+        return 100 - player.Damage(damage);
     }
 
     // Seeds the engine random so the next roll does (or does not) land in a shield's 12% surge.
