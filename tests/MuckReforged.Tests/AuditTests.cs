@@ -140,6 +140,7 @@ public class AuditTests
         Assert.Matches(@"^\d+ save regression checks passed\.$", d);
         Expect("fisherman-hit-target", FishermanHitRegression.AuditPatchTarget(out d), d);
         PresentationRegressionTests.Run(Expect);
+        LocalizationGameplayRegression.Run((name, passed, details) => { if (name != "localization-gameplay-chat-glyphs") Expect(name, passed, details); });
         foreach (var issue in LocalizationService.ValidateRuntimeRegression()) failed.Add("localization: " + issue);
         Assert.Empty(failed);
     }

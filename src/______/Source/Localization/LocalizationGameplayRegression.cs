@@ -23,7 +23,8 @@ internal static class LocalizationGameplayRegression {
         InventoryItem stats = null;
         Powerup ordinaryStats = null;
         MethodInfo languageSetter = typeof(LocalizationService).GetProperty("LanguageIndex", BindingFlags.Static | BindingFlags.NonPublic)?.GetSetMethod(true);
-        Action<string> setLanguage = code => languageSetter.Invoke(null, new object[] { Array.IndexOf(LocalizationService.Codes, code) });
+        MethodInfo revisionSetter = typeof(LocalizationService).GetProperty("Revision", BindingFlags.Static | BindingFlags.NonPublic)?.GetSetMethod(true);
+        Action<string> setLanguage = code => { languageSetter.Invoke(null, new object[] { Array.IndexOf(LocalizationService.Codes, code) }); revisionSetter.Invoke(null, new object[] { LocalizationService.Revision + 1 }); };
         try {
             if (languageSetter == null) { throw new InvalidOperationException("LanguageIndex setter unavailable"); }
             if (TMP_Settings.defaultFontAsset == null) { throw new InvalidOperationException("Run after TMP's default font has loaded"); }
