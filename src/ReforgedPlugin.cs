@@ -1,8 +1,6 @@
-using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace MuckReforged
 {
@@ -20,8 +18,7 @@ namespace MuckReforged
             Instance = this;
             Log = Logger;
             Settings = new ReforgedSettings(Config);
-            var harmony = new Harmony(Guid);
-            harmony.PatchAll();
+            new Harmony(Guid).PatchAll();
             LocalizationService.Initialize();
             gameObject.AddComponent<ReforgedRuntime>();
             gameObject.AddComponent<ReplayableEventController>();
@@ -48,7 +45,7 @@ namespace MuckReforged
             FishermanTrader.Initialize(gameObject);
             RailTransport.Initialize(gameObject);
             CommunityWeapons.Initialize(gameObject);
-            Log.LogInfo($"Muck Reforged 2.0.3 loaded: {harmony.GetPatchedMethods().Count()} methods patched, {GetComponents<MonoBehaviour>().Length} components.");
+            Log.LogInfo("Muck Reforged 2.0.3 loaded.");
         }
 
         private void OnDestroy() => LocalizationService.Shutdown();
