@@ -85,6 +85,8 @@ internal static class ThreeChoiceArtifactItemInteractPatch
             Plugin.Log.LogWarning($"Artifact choice unavailable for chest {chest.GetId()}; using vanilla reward fallback.");
             return true;
         }
+        if (MythicalArtifactService.IsMythicalChest(chest) && chest.GetComponent<FreeMythicalChestMarker>() == null)
+            ReplayableAchievementService.RecordMythicalChestOpened(fromClient);
         if (fromClient == LocalClient.instance?.myId) ArtifactChoiceOverlay.Show(chest);
 
         // ItemInteract owns the entire chest reward. Do not run the vanilla

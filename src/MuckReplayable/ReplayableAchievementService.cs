@@ -75,7 +75,9 @@ namespace MuckReforged
             UiAchievementToast.Show(definition);
         }
 
-        internal static void RecordMythicalChestOpened() => UiNetwork.GrantAchievement(ServerExecuteClient, "rich");
+        internal static void RecordMythicalChestOpened() => RecordMythicalChestOpened(ServerExecuteClient);
+
+        internal static void RecordMythicalChestOpened(int client) => UiNetwork.GrantAchievement(client, "rich");
 
         internal static void RecordGolitahDefeated() => Unlock("golitah");
 

@@ -137,7 +137,11 @@ public class ArtifactTests
 
         int[] offered = ArtifactChoiceService.GenerateChoices(mythical, 1);
         Assert.Subset(MythicalArtifactService.GetMythicalChoiceIds().ToHashSet(), offered.ToHashSet());
+        PlayerPrefs.SetInt("MuckReplayable.Achievement.rich", 0);
+        SentPackets.Start();
         ItemInteract(1, 10);
+        Assert.False(ReplayableAchievementService.IsUnlocked("rich"));
+        Assert.Contains(SentPackets.Sent, s => s.to == 1 && new Packet(s.data) is var grant && grant.ReadInt() == 269 && grant.ReadByte() == 2 && grant.ReadString() == "rich");
         Choose(1, 10, offered[0]);
         Assert.Equal(5, client.powerups[offered[0]]);
 
