@@ -35,8 +35,9 @@ namespace MuckReforged {
             if (animator != null && animator.runtimeAnimatorController != null) {
                 var copy = map[animator.transform].gameObject.AddComponent<Animator>(); copy.avatar = animator.avatar; copy.runtimeAnimatorController = animator.runtimeAnimatorController; copy.applyRootMotion = false;
                 copy.cullingMode = AnimatorCullingMode.AlwaysAnimate;
+                copy.Rebind();
                 foreach (var parameter in copy.parameters) if (parameter.name == "Grounded" && parameter.type == AnimatorControllerParameterType.Bool) copy.SetBool(parameter.name, true);
-                copy.Rebind(); copy.Update(0.1f);
+                copy.Update(0.1f);
             }
             Texture = new RenderTexture(480, 600, 24, RenderTextureFormat.ARGB32) { name = "Replayable Character Preview RT", antiAliasing = 2 }; Texture.Create();
             var cameraObject = new GameObject("Replayable Character Preview Camera"); cameraObject.transform.SetParent(Root.transform, false); Camera = cameraObject.AddComponent<Camera>(); Camera.enabled = false;
