@@ -156,17 +156,21 @@ namespace MuckReforged {
             }
             if (name.EndsWith("Helmet", StringComparison.OrdinalIgnoreCase)) {
                 item.armor = name.StartsWith("Mithril", StringComparison.OrdinalIgnoreCase) ? 6 :
-                             name.StartsWith("Adamantite", StringComparison.OrdinalIgnoreCase) ? 8 : 9;
+                             name.StartsWith("Adamantite", StringComparison.OrdinalIgnoreCase) ? 8 :
+                             name.StartsWith("Obamium", StringComparison.OrdinalIgnoreCase) ? 9 : item.armor;
             } else if (name.EndsWith("Chestplate", StringComparison.OrdinalIgnoreCase)) {
                 item.armor = name.StartsWith("Mithril", StringComparison.OrdinalIgnoreCase) ? 14 :
-                             name.StartsWith("Adamantite", StringComparison.OrdinalIgnoreCase) ? 18 : 20;
+                             name.StartsWith("Adamantite", StringComparison.OrdinalIgnoreCase) ? 18 :
+                             name.StartsWith("Obamium", StringComparison.OrdinalIgnoreCase) ? 20 : item.armor;
             } else if (name.EndsWith("Pants", StringComparison.OrdinalIgnoreCase) ||
                        name.EndsWith("Leggings", StringComparison.OrdinalIgnoreCase)) {
                 item.armor = name.StartsWith("Mithril", StringComparison.OrdinalIgnoreCase) ? 11 :
-                             name.StartsWith("Adamantite", StringComparison.OrdinalIgnoreCase) ? 14 : 16;
+                             name.StartsWith("Adamantite", StringComparison.OrdinalIgnoreCase) ? 14 :
+                             name.StartsWith("Obamium", StringComparison.OrdinalIgnoreCase) ? 16 : item.armor;
             } else if (name.EndsWith("Boots", StringComparison.OrdinalIgnoreCase)) {
                 item.armor = name.StartsWith("Mithril", StringComparison.OrdinalIgnoreCase) ? 4 :
-                             name.StartsWith("Adamantite", StringComparison.OrdinalIgnoreCase) ? 6 : 7;
+                             name.StartsWith("Adamantite", StringComparison.OrdinalIgnoreCase) ? 6 :
+                             name.StartsWith("Obamium", StringComparison.OrdinalIgnoreCase) ? 7 : item.armor;
             }
         }
 
