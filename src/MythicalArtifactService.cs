@@ -146,10 +146,14 @@ namespace MuckReforged
                 UnityEngine.Object.FindObjectsOfType<LootContainerInteract>()
                     .FirstOrDefault(value => value != null &&
                         value.GetComponent<FreeMythicalChestMarker>() == null &&
+                        value.GetComponent<FreePowerupChestMarker>() == null &&
+                        value.GetComponent<MythicalChestMarker>() == null &&
                         value.GetComponent<RainbowChestMarker>() == null) ??
                 Resources.FindObjectsOfTypeAll<LootContainerInteract>()
                     .FirstOrDefault(value => value != null &&
                         value.GetComponent<FreeMythicalChestMarker>() == null &&
+                        value.GetComponent<FreePowerupChestMarker>() == null &&
+                        value.GetComponent<MythicalChestMarker>() == null &&
                         value.GetComponent<RainbowChestMarker>() == null);
             if (target != null) return target;
             GameObject source =

@@ -83,7 +83,10 @@ public class CaveTests
             coin.name = "Coin"; coin.id = 9000;
             ItemManager.Instance.allItems[coin.id] = coin;
             world.Manager.currentDay = 5;
-            world.Add<LootContainerInteract>();
+            var camp = world.Add<LootContainerInteract>();
+            camp.gameObject.AddComponent<FreePowerupChestMarker>();
+            ResourceManager.Instance.AddObject(ResourceManager.Instance.GetNextId(), camp.gameObject);
+            world.Add<LootContainerInteract>().gameObject.SetActive(false);
             var golitah = world.Add<Mob>();
             golitah.transform.position = new Vector3(10f, 5f, 20f);
             var hitable = golitah.gameObject.AddComponent<HitableMob>();
@@ -97,6 +100,8 @@ public class CaveTests
             var chests = ResourceManager.Instance.list.Values.Where(go => go != null && go.name == "Golitah Free Mythical Chest")
                 .Select(go => go.transform.position.x).OrderBy(x => x).ToArray();
             Assert.Equal(new[] { 7.9f, 12.1f }, chests.Select(x => (float)System.Math.Round(x, 1)));
+            Assert.All(ResourceManager.Instance.list.Values.Where(go => go != null && go.name == "Golitah Free Mythical Chest"),
+                go => Assert.True(MythicalArtifactService.IsMythicalChest(go.GetComponent<LootContainerInteract>())));
         }
         finally { LocalClient.serverOwner = owner; }
     }
