@@ -135,6 +135,8 @@ namespace MuckReforged
                 data.armor = mineral.Armor.Select(v => v.id).ToArray();
                 PlayerMovement.Instance.transform.position = mob.transform.position +
                     Vector3.forward * 2 + Vector3.up * 2;
+                player.transform.position = PlayerMovement.Instance.transform.position;
+                Physics.SyncTransforms();
                 behavior.Resolve(mob.transform.position);
                 BiomePlayerConditions.TickAt(Time.time + 1.01f);
                 valid &= PlayerStatus.Instance.hp == 100 && data.currentHp == 100 &&
