@@ -74,7 +74,7 @@ namespace MuckReforged
             try
             {
                 updates.Replay();
-                if (!Current) return;
+                if (!Current) { Reset(); return; }
                 Reset();
                 expected.StartGame();
             }

@@ -378,4 +378,21 @@ public class SaveTests
         Assert.Equal(GameManager.GameState.Playing, GameManager.state);
         Assert.Equal(new[] { 88 }, replayed);
     }
+
+    [Fact]
+    public void LateJoinerThawsWhenTheWorldEndsDuringReplay()
+    {
+        _ = Started.Plugin;
+        using var world = new SaveWorld();
+        string snapshot = RunSaveService.CaptureWorldSnapshotBase64();
+        LocalClient.serverOwner = false;
+        GameManager.state = GameManager.GameState.Loading;
+        LocalClient.InitializeClientData();
+        LocalClient.packetHandlers[9002] = _ => UnityEngine.Object.DestroyImmediate(world.Game);
+        LocalClient.packetHandlers[LateJoinService.BootstrapPacketId](Started.Written(1, 0, "Host", Vector3.one, new Vector3(5, 10, 5), 0f, 4, 0.3f, snapshot));
+        LocalClient.packetHandlers[9002](Started.Written(88));
+        Host.Frames(3);
+        Assert.False(SaveLateJoinGate.Active);
+        Assert.Equal(1f, Time.timeScale);
+    }
 }
