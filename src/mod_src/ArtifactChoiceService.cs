@@ -310,6 +310,8 @@ namespace MuckReforged
             if (position == Vector3.zero && GameManager.players != null && GameManager.players.TryGetValue(offer.PlayerId, out var playerManager) && playerManager != null)
                 position = playerManager.transform.position + Vector3.up * 1.2f;
             int lootId = ItemManager.Instance.GetNextId();
+            if (offer.Mythical || token < 0)
+                MythicalArtifactService.RegisterDrop(lootId, powerupId, true);
             ItemManager.Instance.DropPowerupAtPosition(powerupId, position, lootId);
             ServerSend.DropPowerupAtPosition(powerupId, lootId, position);
             Plugin.Log.LogInfo($"Artifact offer chest={offer.ChestId}, player={offer.PlayerId} refunded as powerup {powerupId} ({reason}).");

@@ -105,6 +105,15 @@ public class ArtifactTests
         Assert.Equal(0, client.powerups.Sum());
         var refund = world.Items.list.Values.Select(go => world.Root(go).GetComponent<Item>()?.powerup).Where(p => p != null);
         Assert.Equal(Id(offered[0]), Assert.Single(refund).id);
+
+        var mythical = Chest(world, 10, 200);
+        int[] mythicalOffer = ArtifactChoiceService.GenerateChoices(mythical, 1);
+        ItemInteract(1, 10);
+        Time.unscaledTime += 1801f;
+        Choose(1, 10, mythicalOffer[0]);
+        int lootId = world.Items.list.Keys.Max();
+        Assert.Equal(Id(mythicalOffer[0]), world.Root(world.Items.list[lootId]).GetComponent<Item>().powerup.id);
+        Assert.True(MythicalArtifactService.IsMythicalDrop(lootId, Id(mythicalOffer[0])));
     }
 
     [Fact]
