@@ -83,6 +83,7 @@ namespace MuckReforged
             variant = Mathf.Max(0, variant);
             if (merchant && hasMerchantPosition) { position = merchantPosition; return true; }
             if (!merchant && variant < campPositions.Count) { position = campPositions[variant]; return true; }
+            if (!merchant && !hasMerchantPosition) TryGetEventPosition(true, out _);
             if (!merchant)
                 for (int missing = campPositions.Count; missing < variant; missing++)
                     if (!TryGetEventPosition(false, missing, out _)) { position = Vector3.zero; return false; }
