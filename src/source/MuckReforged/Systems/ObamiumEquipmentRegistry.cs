@@ -137,7 +137,7 @@ internal static class ObamiumEquipmentRegistry
             if (item.IsArmour() && items.Any(value => value != null && value.IsArmour() && value.tag == item.tag)) return index;
             if (item.tag == InventoryItem.ItemTag.Helmet && items.Any(value => value?.tag == InventoryItem.ItemTag.Helmet)) return index;
             if (item.type == InventoryItem.ItemType.Armor && items.Any(value => value?.type == InventoryItem.ItemType.Armor)) return index;
-            if (item.type != InventoryItem.ItemType.Tool && item.type != InventoryItem.ItemType.Armor && items.Any(value => value?.type == item.type)) return index;
+            if (item.type != InventoryItem.ItemType.Armor && items.Any(value => value?.type == item.type)) return index;
         }
         for (int index = 0; index < crafting.tabs.Length; index++)
         {
