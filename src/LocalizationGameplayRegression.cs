@@ -52,19 +52,19 @@ internal static class LocalizationGameplayRegression {
             stats.attackSpeed = 1f;
             string english = "<color=#FA11BB><link=\"mod:help\">" + stats.name + "</link></color>\n<size=50%><i>" + stats.description + "</i></size>";
             tooltip.SetText(english, false);
-            record("tooltip-ko", ((TMP_Text)tooltipText).text.Contains("나무 의자") && ((TMP_Text)tooltipText).text.Contains("나무로 만든 가구"), "Real ItemInfo.SetText with Korean tooltip postfix");
+            record("tooltip-ko", tooltipText.text.Contains("나무 의자") && tooltipText.text.Contains("나무로 만든 가구"), "Real ItemInfo.SetText with Korean tooltip postfix");
             ItemStatDisplayService.Apply(stats);
             string source = english + "\n<size=85%><color=#FFFFFF>" + ItemStatDisplayService.Format(stats) + "</color></size><size=0>MR_ITEM_STATS</size>";
             record("tooltip-source", LocalizationService.SourceText(tooltipText) == source, "Production item decorator retains English source plus stats");
             setLanguage("en");
             LocalizationService.TranslateLabel(tooltipText, null);
-            record("tooltip-en-roundtrip", ((TMP_Text)tooltipText).text == source, "Exact source, third-party link/color tags and stat marker restored");
+            record("tooltip-en-roundtrip", tooltipText.text == source, "Exact source, third-party link/color tags and stat marker restored");
             setLanguage("ko");
             LocalizationService.TranslateLabel(tooltipText, null);
-            record("tooltip-ko-roundtrip", ((TMP_Text)tooltipText).text.Contains("나무 의자") && ((TMP_Text)tooltipText).text.Contains("<link=\"mod:help\">") && Regex.Matches(((TMP_Text)tooltipText).text, "MR_ITEM_STATS").Count == 1, "Korean restored; decorator not duplicated");
+            record("tooltip-ko-roundtrip", tooltipText.text.Contains("나무 의자") && tooltipText.text.Contains("<link=\"mod:help\">") && Regex.Matches(tooltipText.text, "MR_ITEM_STATS").Count == 1, "Korean restored; decorator not duplicated");
 
             tooltip.SetText("<color=#123456><link=\"other:mod\">Untranslated Custom Effect</link></color>", false);
-            record("tooltip-foreign", ((TMP_Text)tooltipText).text == "<color=#123456><link=\"other:mod\">Untranslated Custom Effect</link></color>" && LocalizationService.SourceText(tooltipText) == "<color=#123456><link=\"other:mod\">Untranslated Custom Effect</link></color>", "A new foreign producer's text is preserved, not replaced by cached source");
+            record("tooltip-foreign", tooltipText.text == "<color=#123456><link=\"other:mod\">Untranslated Custom Effect</link></color>" && LocalizationService.SourceText(tooltipText) == "<color=#123456><link=\"other:mod\">Untranslated Custom Effect</link></color>", "A new foreign producer's text is preserved, not replaced by cached source");
 
             foreach (string language in new[] { "ko", "en" }) {
                 setLanguage(language);
@@ -95,7 +95,7 @@ internal static class LocalizationGameplayRegression {
                     setLanguage(language);
                     int copies = MythicalArtifactService.Count(active.id);
                     hover.OnPointerEnter(null);
-                    string content = ((TMP_Text)tooltipText).text;
+                    string content = tooltipText.text;
                     string stackLine = (language == "ko" ? "중첩: " : "Stacks: ") + copies;
                     // A number-only matcher would let 11 satisfy stacks 1.  The
                     // terminator rejects a longer number.
@@ -110,7 +110,7 @@ internal static class LocalizationGameplayRegression {
                 string decorated = "<color=#ff2020>" + "신화" + "</color> " + MythicalArtifactService.DisplayName("Dracula") + "\n" + "중첩: 1" + "\n" + MythicalArtifactService.DescriptionForStacks("Dracula", 1, 1);
                 tooltip.SetText(decorated, false);
                 typeof(PowerupStatTooltipPatch).GetMethod("Postfix", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { hover, null });
-                record("mythical-footer-postfix", ((TMP_Text)tooltipText).text == decorated && NoFooter(((TMP_Text)tooltipText).text), "Exact production postfix passed; full mythical hover NOT exercised (no owned mythical)");
+                record("mythical-footer-postfix", tooltipText.text == decorated && NoFooter(tooltipText.text), "Exact production postfix passed; full mythical hover NOT exercised (no owned mythical)");
             }
         } catch (Exception ex) {
             record("exception", false, ex.GetBaseException().ToString());
