@@ -105,9 +105,9 @@ namespace MuckReforged
 
     private void Update()
     {
-      if (Time.unscaledTime < this.nextCheck || GameManager.state != GameManager.GameState.Playing)
+      if (Time.unscaledTime < nextCheck || GameManager.state != GameManager.GameState.Playing)
         return;
-      this.nextCheck = Time.unscaledTime + 0.5f;
+      nextCheck = Time.unscaledTime + 0.5f;
 
       EpicBattleTotemMapRegistry.Install(ItemManager.Instance);
       if (InventoryUI.Instance?.cells == null || !InventoryUI.Instance.cells.Any(cell =>
