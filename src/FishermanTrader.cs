@@ -123,11 +123,11 @@ namespace MuckReforged
                 trader = existing != null ? existing : button.AddComponent<TraderInteract>();
                 WoodmanBehaviour old = mob.GetComponent<WoodmanBehaviour>();
                 if (old != null) { old.enabled = false; UnityEngine.Object.Destroy(old); }
-                foreach (MobServer home in mob.GetComponents<MobServer>()) { home.enabled = false; UnityEngine.Object.Destroy(home); }
+                foreach (MobServer server in mob.GetComponents<MobServer>()) { server.enabled = false; UnityEngine.Object.Destroy(server); }
                 if (mob.agent != null && mob.agent.isOnNavMesh) mob.agent.isStopped = true;
                 mob.ready = false;
-                int generated = trader.GetId(); GameObject existingId;
-                if (ResourceManager.Instance.list.TryGetValue(generated, out existingId) && existingId == trader.gameObject) ResourceManager.Instance.list.Remove(generated);
+                int generated = trader.GetId(); GameObject generatedOccupant;
+                if (ResourceManager.Instance.list.TryGetValue(generated, out generatedOccupant) && generatedOccupant == trader.gameObject) ResourceManager.Instance.list.Remove(generated);
                 trader.SetId(requested); ResourceManager.Instance.AddObject(requested, trader.gameObject);
                 trader.SetType(WoodmanBehaviour.WoodmanType.Fisher, new ConsistentRandom(GameManager.GetSeed() ^ requested));
                 Buy.Clear(); Sell.Clear();
@@ -138,8 +138,8 @@ namespace MuckReforged
                 AccessTools.Field(typeof(TraderInteract), "buy").SetValue(trader, Buy);
                 AccessTools.Field(typeof(TraderInteract), "sell").SetValue(trader, Sell);
                 mob.gameObject.name = "Fisherman";
-                GameObject item = FishingModels.Visual("Fisherman's Rod", FishingSystem.Rod.mesh, FishingSystem.Rod.material, mob.transform);
-                item.transform.localPosition = new Vector3(.65f, 0f, 0f);
+                GameObject rodVisual = FishingModels.Visual("Fisherman's Rod", FishingSystem.Rod.mesh, FishingSystem.Rod.material, mob.transform);
+                rodVisual.transform.localPosition = new Vector3(.65f, 0f, 0f);
             }
             if (marker == null && Map.Instance != null) marker = Map.Instance.AddMarker(mob.transform, Map.MarkerType.Trader, null, Color.cyan, "Fisherman", .8f);
         }
