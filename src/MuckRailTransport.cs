@@ -14,7 +14,7 @@ internal static class RailTransport
     private static readonly Dictionary<int,float> Requests = new();
     private static float nextSync,nextIdleSync,nextInput;
     private static bool inputWasBlocked;
-    private static ResourceManager world;
+    private static ResourceManager resources;
     internal static InventoryItem RailItem { get; private set; }
     internal static InventoryItem CartItem { get; private set; }
     internal static RailPiece LocalCart
@@ -114,8 +114,8 @@ internal static class RailTransport
             interaction.AddComponent<RailCartInteract>();
         }
         item.prefab = prefab;
-        foreach (Object asset2 in new Object[]{item,item.mesh,item.material,item.sprite})
-            Object.DontDestroyOnLoad(asset2);
+        foreach (Object owned in new Object[]{item,item.mesh,item.material,item.sprite})
+            Object.DontDestroyOnLoad(owned);
         ItemCatalogUtilities.Register(manager,item);
         return item;
     }
@@ -263,7 +263,7 @@ internal static class RailTransport
             Handle(LocalClient.instance.myId,cartId,action,throttle);
             return;
         }
-        using Packet packet = new((int)RequestPacketId);
+        using Packet packet = new(RequestPacketId);
         packet.Write(cartId);
         packet.Write(action);
         packet.Write(throttle);
@@ -377,7 +377,7 @@ internal static class RailTransport
 
     private static void Broadcast(RailPiece cart)
     {
-        using Packet p = new((int)SyncPacketId);
+        using Packet p = new(SyncPacketId);
         p.Write(cart.Id);
         p.Write(cart.Rider);
         p.Write(cart.transform.position);
@@ -413,14 +413,14 @@ internal static class RailTransport
 
     internal static void Tick()
     {
-        if (world != ResourceManager.Instance)
+        if (resources != ResourceManager.Instance)
         {
-            world = ResourceManager.Instance;
+            resources = ResourceManager.Instance;
             Requests.Clear();
             nextInput = nextIdleSync = nextSync = 0;
-            Pieces.RemoveWhere(p => p == null || world == null || world.builds == null || !world.builds.TryGetValue(p.Id,out GameObject obj) || obj != p.gameObject);
+            Pieces.RemoveWhere(p => p == null || resources == null || resources.builds == null || !resources.builds.TryGetValue(p.Id,out GameObject build) || build != p.gameObject);
         }
-        if (world == null || GameManager.instance == null)
+        if (resources == null || GameManager.instance == null)
             return;
         RailPiece local = LocalCart;
         bool blocked = ControlsBlocked();
@@ -469,7 +469,7 @@ internal static class RailTransport
 
     internal static void Removed(RailPiece cart)
     {
-        if (cart.Cart && cart.Rider >= 0 && LocalClient.serverOwner && world != null)
+        if (cart.Cart && cart.Rider >= 0 && LocalClient.serverOwner && resources != null)
         {
             Release(cart,ExitPoint(cart,out Vector3 safe) ? safe : cart.BoardPoint);
             Broadcast(cart);
