@@ -81,13 +81,13 @@ namespace MuckReforged
         }
         internal static string KoreanText(string original)
         {
-            foreach(var me in Definitions)
+            foreach(var mineral in Definitions)
             {
-                var effect=me.Effect(false);
-                if(original=="While held. "+effect) return "손에 들고 있을 때: "+me.Effect(true);
-                if(original=="Requires all four matching armor pieces. "+effect) return "동일 광물의 방어구 4부위 착용 시: "+me.Effect(true);
-                if(original=="Full set: "+effect) return "세트 효과: "+me.Effect(true);
-                if(original=="Biome-exclusive ore. Smelt in a Furnace to make "+me.Name+" bars.") return "바이옴 전용 광석입니다. 용광로에서 제련하면 "+me.Korean+" 주괴가 됩니다.";
+                var effect=mineral.Effect(false);
+                if(original=="While held. "+effect) return "손에 들고 있을 때: "+mineral.Effect(true);
+                if(original=="Requires all four matching armor pieces. "+effect) return "동일 광물의 방어구 4부위 착용 시: "+mineral.Effect(true);
+                if(original=="Full set: "+effect) return "세트 효과: "+mineral.Effect(true);
+                if(original=="Biome-exclusive ore. Smelt in a Furnace to make "+mineral.Name+" bars.") return "바이옴 전용 광석입니다. 용광로에서 제련하면 "+mineral.Korean+" 주괴가 됩니다.";
             }
             if(original=="Smelted biome metal. Craft its sword and four-piece armor set at an Anvil.") return "바이옴 금속 주괴입니다. 모루에서 검과 방어구 4부위를 제작하세요.";
             return original;
