@@ -41,12 +41,12 @@ namespace MuckReforged
                 else
                 {
                     if (ItemManager.Instance?.allItems == null
-                        || !ItemManager.Instance.allItems.TryGetValue(itemId, out InventoryItem webItem)
-                        || webItem == null)
+                        || !ItemManager.Instance.allItems.TryGetValue(itemId, out InventoryItem item)
+                        || item == null)
                     {
                         return false;
                     }
-                    int maxAmount = webItem.stackable ? webItem.max : 1;
+                    int maxAmount = item.stackable ? item.max : 1;
                     amount = Mathf.Clamp(amount, 1, Mathf.Max(1, maxAmount));
                 }
 
@@ -166,12 +166,12 @@ namespace MuckReforged
                 var weaponType = (PlayerStatus.WeaponHitType)packet.ReadInt();
 
                 if (ResourceManager.Instance?.list == null
-                    || !ResourceManager.Instance.list.TryGetValue(resource, out GameObject obj)
-                    || obj == null)
+                    || !ResourceManager.Instance.list.TryGetValue(resource, out GameObject target)
+                    || target == null)
                 {
                     return false;
                 }
-                var hitable = obj.GetComponent<Hitable>();
+                var hitable = target.GetComponent<Hitable>();
                 if (hitable == null)
                 {
                     return false;
@@ -554,14 +554,14 @@ namespace MuckReforged
                     return false;
                 }
 
-                int remainingAmount = Mathf.Max(1, requirement.amount);
+                int requiredAmount = Mathf.Max(1, requirement.amount);
                 int sourceCell = -1;
                 for (int sourceSlot = 1; sourceSlot <= 4; sourceSlot++)
                 {
                     InventoryItem source = __instance.cells[sourceSlot];
                     plannedSourceAmounts.TryGetValue(sourceSlot, out int plannedAmount);
                     if (source != null && source.id == requirement.item.id
-                        && source.amount - plannedAmount >= remainingAmount)
+                        && source.amount - plannedAmount >= requiredAmount)
                     {
                         sourceCell = sourceSlot;
                         break;
@@ -573,8 +573,8 @@ namespace MuckReforged
                 }
 
                 plannedSourceAmounts.TryGetValue(sourceCell, out int planned);
-                plannedSourceAmounts[sourceCell] = planned + remainingAmount;
-                sourceDeductions.Add(new KeyValuePair<int, int>(sourceCell, remainingAmount));
+                plannedSourceAmounts[sourceCell] = planned + requiredAmount;
+                sourceDeductions.Add(new KeyValuePair<int, int>(sourceCell, requiredAmount));
             }
 
             foreach (KeyValuePair<int, int> deduction in sourceDeductions)
