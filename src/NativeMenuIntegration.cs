@@ -123,7 +123,7 @@ internal static class NativeMenuIntegration
         }
 
         ConfigureMainButton(template, LocalizationService.Ui("ui_worlds"), () => ReforgedRuntime.Instance.OpenPanel(Panel.Worlds), "ui_worlds");
-        Button worldsButton = allTransforms.FirstOrDefault(value => value.name.IndexOf("Achievement", System.StringComparison.OrdinalIgnoreCase) >= 0)?.GetComponent<Button>()
+        Button achievementsButton = allTransforms.FirstOrDefault(value => value.name.IndexOf("Achievement", System.StringComparison.OrdinalIgnoreCase) >= 0)?.GetComponent<Button>()
             ?? allTransforms.Select(value => value.GetComponent<Button>()).FirstOrDefault(value =>
             {
                 TMP_Text label = value != null ? value.GetComponentInChildren<TMP_Text>(true) : null;
@@ -144,15 +144,15 @@ internal static class NativeMenuIntegration
             }
         }
 
-        if (worldsButton != null)
+        if (achievementsButton != null)
         {
-            SetSingleButtonLabel(worldsButton, LocalizationService.T("achievements"), "achievements");
-            if (vanillaAchievementsButton != worldsButton)
+            SetSingleButtonLabel(achievementsButton, LocalizationService.T("achievements"), "achievements");
+            if (vanillaAchievementsButton != achievementsButton)
             {
-                vanillaAchievementsButton = worldsButton;
-                vanillaAchievementsClick = worldsButton.onClick;
-                worldsButton.onClick = new Button.ButtonClickedEvent();
-                worldsButton.onClick.AddListener(ReplayableAchievementOverlay.Open);
+                vanillaAchievementsButton = achievementsButton;
+                vanillaAchievementsClick = achievementsButton.onClick;
+                achievementsButton.onClick = new Button.ButtonClickedEvent();
+                achievementsButton.onClick.AddListener(ReplayableAchievementOverlay.Open);
             }
         }
 
@@ -169,21 +169,21 @@ internal static class NativeMenuIntegration
             }
         }
 
-        Button existing = legacyJoin != null ? legacyJoin.GetComponent<Button>() : null;
+        Button joinButton = legacyJoin != null ? legacyJoin.GetComponent<Button>() : null;
         JoinLobbyBtn legacyJoinBtn = legacyJoin != null ? legacyJoin.GetComponent<JoinLobbyBtn>() ?? legacyJoin.GetComponentInParent<JoinLobbyBtn>() : allTransforms.Select(value => value.GetComponent<JoinLobbyBtn>()).FirstOrDefault(value => value != null);
         if (legacyJoinBtn?.inputField != null) legacyJoinBtn.inputField.gameObject.SetActive(false);
         HideLegacyJoinInput(root, legacyJoin);
 
-        if (existing != null)
+        if (joinButton != null)
         {
-            ConfigureMainButton(existing, LocalizationService.T("join"), () => ReforgedRuntime.Instance.OpenPanel(Panel.Join), "join");
+            ConfigureMainButton(joinButton, LocalizationService.T("join"), () => ReforgedRuntime.Instance.OpenPanel(Panel.Join), "join");
         }
         else
         {
             RectTransform templateRect = template.transform as RectTransform;
             Vector2 start = templateRect != null ? templateRect.anchoredPosition : new Vector2(165f, -36f);
             float spacing = Mathf.Clamp((templateRect != null ? Mathf.Max(templateRect.rect.height, templateRect.sizeDelta.y) : 70f) + 16f, 72f, 96f);
-            existing = CreateMainButton(root, template, HubButtonName, LocalizationService.T("join"), start + (Vector2.down * spacing),
+            joinButton = CreateMainButton(root, template, HubButtonName, LocalizationService.T("join"), start + (Vector2.down * spacing),
                 () => ReforgedRuntime.Instance.OpenPanel(Panel.Join), "join");
         }
 
@@ -192,13 +192,13 @@ internal static class NativeMenuIntegration
             legacyJoin.gameObject.SetActive(false);
         }
 
-        Button worldsLeft = FindDirectButtonByLabel(root, "Worlds", "월드");
-        if (existing != null && worldsLeft != null && existing.transform.parent == root)
+        Button worldsButton = FindDirectButtonByLabel(root, "Worlds", "월드");
+        if (joinButton != null && worldsButton != null && joinButton.transform.parent == root)
         {
-            existing.transform.SetSiblingIndex(worldsLeft.transform.GetSiblingIndex() + 1);
+            joinButton.transform.SetSiblingIndex(worldsButton.transform.GetSiblingIndex() + 1);
         }
 
-        mainJoinButton = existing;
+        mainJoinButton = joinButton;
         mainMenuButtonsRoot = root;
         NormalizeMainMenuOrder(root);
         HideDuplicateMainMenuButtons(root);
@@ -533,7 +533,7 @@ internal static class NativeMenuIntegration
             pauseHubButton.gameObject.name = PauseHubButtonName;
         }
 
-        Button pauseSettingsTemplate = pauseTransform.GetComponentsInChildren<Button>(true)
+        Button settingsButton = pauseTransform.GetComponentsInChildren<Button>(true)
             .FirstOrDefault(value => value.name.IndexOf("Settings", System.StringComparison.OrdinalIgnoreCase) >= 0);
 
         Transform existingAchievementsTransform = pauseTransform.Find(PauseAchievementsButtonName);
@@ -545,7 +545,7 @@ internal static class NativeMenuIntegration
         }
 
         pauseResumeButton = resume;
-        pauseSettingsButton = pauseSettingsTemplate;
+        pauseSettingsButton = settingsButton;
         pauseLeaveButton = leave;
 
         pauseHubLabel = pauseHubButton.GetComponentInChildren<TMP_Text>(true);
@@ -564,7 +564,7 @@ internal static class NativeMenuIntegration
         pauseAchievementsButton.gameObject.SetActive(true);
 
         resume.transform.SetAsLastSibling();
-        if (pauseSettingsTemplate != null) pauseSettingsTemplate.transform.SetAsLastSibling();
+        if (settingsButton != null) settingsButton.transform.SetAsLastSibling();
         pauseAchievementsButton.transform.SetAsLastSibling();
         pauseHubButton.transform.SetAsLastSibling();
         leave.transform.SetAsLastSibling();
