@@ -134,7 +134,7 @@ namespace MuckReforged {
             if(!LocalClient.serverOwner){File.WriteAllLines(Path.Combine(ArmorAuditMode.OutputDirectory,"rainbow-ui-tests.txt"),RainbowUiAudit.Results);yield break;}
             var cells=InventoryUI.Instance.cells.ToArray();var originalItems=cells.Select(cell=>cell.currentItem).ToArray();
             bool originalCreative=Plugin.Settings.EnableCreativeOverhaul.Value;bool originalInfinite=WorldModifierState.Active.InfiniteCoins;
-            var originalActive=new Dictionary<LootContainerInteract,Vector3>();
+            var originalPositions=new Dictionary<LootContainerInteract,Vector3>();
             int width=Screen.width,height=Screen.height;bool wasFullScreen=Screen.fullScreen;
             int player=LocalClient.instance.myId;
 
@@ -164,7 +164,7 @@ namespace MuckReforged {
                 var chest=UnityEngine.Object.FindObjectsOfType<RainbowChestMarker>().Select(m=>m.GetComponent<LootContainerInteract>()).FirstOrDefault(value=>value!=null && !Opened(value.GetId()));
                 Check("natural-rainbow-chest",chest!=null,"not a preview-only chest");if(chest==null)yield break;
                 int id=chest.GetId();var gameplayPlayer=GameManager.players[player];
-                originalActive[chest]=chest.transform.position;
+                originalPositions[chest]=chest.transform.position;
                 chest.transform.position=gameplayPlayer.transform.position+Vector3.forward*2f;
                 Vector3 nearPosition=chest.transform.position;chest.transform.position+=Vector3.forward*100f;
                 RainbowChestService.Request(chest);
@@ -204,14 +204,14 @@ namespace MuckReforged {
                     camera.targetTexture=null;texture.Release();UnityEngine.Object.Destroy(texture);
                     UnityEngine.Object.Destroy(camera.gameObject);
                 }
-                int expectedChests=ChestCount(player);bool expectedRenderer=chest.gameObject.activeSelf;
+                int expectedChests=ChestCount(player);bool expectedActiveSelf=chest.gameObject.activeSelf;
                 SetTestEconomy(false);
                 RainbowChestService.Accept(id);Check("accept-without-quote-rejected",!Opened(id) && !HasOffer(player,id) && ActualCoins()==1000 && RainbowChestService.Pending==-1,"commit requires an existing host quote");
                 chest.Interact();int cost=QuoteValue("cost");
-                Check("quote-no-spend-no-consume",RainbowPriceOverlay.Visible && QuoteValue("id")==id && QuoteValue("wallet")==1000 && cost>=0 && cost<=1000 && ActualCoins()==1000 && !Opened(id) && !HasOffer(player,id) && ChestCount(player)==expectedChests && chest.gameObject.activeSelf==expectedRenderer && RainbowChestService.Pending==-1,"wallet=1000; quote="+cost+"; no offer, chest count or opened-state change");
+                Check("quote-no-spend-no-consume",RainbowPriceOverlay.Visible && QuoteValue("id")==id && QuoteValue("wallet")==1000 && cost>=0 && cost<=1000 && ActualCoins()==1000 && !Opened(id) && !HasOffer(player,id) && ChestCount(player)==expectedChests && chest.gameObject.activeSelf==expectedActiveSelf && RainbowChestService.Pending==-1,"wallet=1000; quote="+cost+"; no offer, chest count or opened-state change");
                 yield return new WaitForEndOfFrame();Capture("price-quote.png",Screen.width,Screen.height);
                 SetTestEconomy(false);RainbowPriceOverlay.Dismiss();
-                Check("cancel-no-spend-no-consume",!RainbowPriceOverlay.Visible && ActualCoins()==1000 && !Opened(id) && !HasOffer(player,id) && ChestCount(player)==expectedChests && chest.gameObject.activeSelf==expectedRenderer,"dismissed quote; chest and wallet retained");
+                Check("cancel-no-spend-no-consume",!RainbowPriceOverlay.Visible && ActualCoins()==1000 && !Opened(id) && !HasOffer(player,id) && ChestCount(player)==expectedChests && chest.gameObject.activeSelf==expectedActiveSelf,"dismissed quote; chest and wallet retained");
                 // A repeated request with the same player and chest reads
                 // that player's saved quote.
                 RainbowChestService.Request(chest);
@@ -261,18 +261,18 @@ namespace MuckReforged {
                 var slotAudio=RainbowUiAudit.Overlay.GetComponent<RainbowSlotAudio>();
                 Check("slot-audio-events",slotAudio.TickCount>10 && slotAudio.StopCount==5 && slotAudio.Finished,"ticks="+slotAudio.TickCount+"; stops="+slotAudio.StopCount+"; finish="+slotAudio.Finished);
                 slotAudio.ExportAuditPreview(Path.Combine(ArmorAuditMode.OutputDirectory,"slot-sound-preview.wav"));
-                int redShadowToken=tokens.FirstOrDefault(t=>t>=0);if(!tokens.Contains(redShadowToken))redShadowToken=tokens[0];int redWhite=RainbowUiAudit.BaseId(redShadowToken);
-                int oldRedWhite=ArtifactChoiceService.CurrentStacks(redWhite);int oldRedWhiteInventory=Server.clients[player].player.powerups[redWhite];
-                ArtifactChoiceService.SubmitChoice(id,redShadowToken);
-                int afterRedWhite=ArtifactChoiceService.CurrentStacks(redWhite);
-                int expectedStacks=redShadowToken>=0?1:5;
-                ArtifactChoiceService.SubmitChoice(id,redShadowToken);
-                Check("exactly-one-reward",afterRedWhite==oldRedWhite+expectedStacks && ArtifactChoiceService.CurrentStacks(redWhite)==afterRedWhite && Server.clients[player].player.powerups[redWhite]==oldRedWhiteInventory+expectedStacks && !HasOffer(player,id),"token="+redShadowToken+"; base="+redWhite+": "+oldRedWhite+"->"+afterRedWhite+"; repeated submission rejected");
+                int rewardToken=tokens.FirstOrDefault(t=>t>=0);if(!tokens.Contains(rewardToken))rewardToken=tokens[0];int rewardBase=RainbowUiAudit.BaseId(rewardToken);
+                int oldRewardStacks=ArtifactChoiceService.CurrentStacks(rewardBase);int oldRewardInventory=Server.clients[player].player.powerups[rewardBase];
+                ArtifactChoiceService.SubmitChoice(id,rewardToken);
+                int afterRewardStacks=ArtifactChoiceService.CurrentStacks(rewardBase);
+                int expectedStacks=rewardToken>=0?1:5;
+                ArtifactChoiceService.SubmitChoice(id,rewardToken);
+                Check("exactly-one-reward",afterRewardStacks==oldRewardStacks+expectedStacks && ArtifactChoiceService.CurrentStacks(rewardBase)==afterRewardStacks && Server.clients[player].player.powerups[rewardBase]==oldRewardInventory+expectedStacks && !HasOffer(player,id),"token="+rewardToken+"; base="+rewardBase+": "+oldRewardStacks+"->"+afterRewardStacks+"; repeated submission rejected");
                 ArtifactChoiceOverlay.CloseAuditPreview();Check("input-restored",!Cursor.visible && Cursor.lockState==CursorLockMode.Locked,"input="+PlayerInput.Instance.active+"; cursor="+Cursor.lockState);
                 var zero=UnityEngine.Object.FindObjectsOfType<RainbowChestMarker>().Select(m=>m.GetComponent<LootContainerInteract>()).FirstOrDefault(value=>value!=null && !Opened(value.GetId()));
                 if(zero==null)Check("zero-wallet-real-open",false,"second chest unavailable"); else{
                     cells[0].currentItem=null;
-                    originalActive[zero]=zero.transform.position;
+                    originalPositions[zero]=zero.transform.position;
                     zero.transform.position=gameplayPlayer.transform.position+Vector3.forward*2f;
                     SetTestEconomy(false);
                     RainbowChestService.Request(zero);
@@ -289,7 +289,7 @@ namespace MuckReforged {
                     Check("real-red-grant-once",false,"third unopened chest unavailable");
                 }
                 else{
-                    originalActive[infinite]=infinite.transform.position;
+                    originalPositions[infinite]=infinite.transform.position;
                     infinite.transform.position=gameplayPlayer.transform.position+Vector3.forward*2f;
                     coin.amount=137;
                     cells[0].currentItem=coin;
@@ -335,7 +335,7 @@ namespace MuckReforged {
                 ArtifactChoiceOverlay.CloseAuditPreview();RainbowPriceOverlay.Dismiss();
                 Plugin.Settings.EnableCreativeOverhaul.Value=originalCreative;WorldModifierState.Active.InfiniteCoins=originalInfinite;
                 Check("economy-flags-restored",Plugin.Settings.EnableCreativeOverhaul.Value==originalCreative&&WorldModifierState.Active.InfiniteCoins==originalInfinite,"restored original flags on current live Active instance");
-                foreach(var item in originalActive)if(item.Key!=null)item.Key.transform.position=item.Value;
+                foreach(var moved in originalPositions)if(moved.Key!=null)moved.Key.transform.position=moved.Value;
                 for(int slot=0;slot<cells.Length;slot++){cells[slot].currentItem=originalItems[slot];cells[slot].UpdateCell();}
                 UnityEngine.Object.Destroy(coin);
                 Server.clients[player].player.powerups=originalPowerups;powerupField.SetValue(PowerupInventory.Instance,originalInstancePowerups);
