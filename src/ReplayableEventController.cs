@@ -50,10 +50,10 @@ namespace MuckReforged
 
     internal bool ForceMerchant()
     {
-      if (!LocalClient.serverOwner || this.merchantSpawned)
+      if (!LocalClient.serverOwner || merchantSpawned)
         return false;
-      this.SpawnTravellingMerchant();
-      return this.merchantSpawned;
+      SpawnTravellingMerchant();
+      return merchantSpawned;
     }
 
     private void Update()
@@ -63,56 +63,56 @@ namespace MuckReforged
 
       ReplayableEventState.EnsureWorld();
       int seed = GameManager.GetSeed();
-      if (seed != this.spawnedSeed)
+      if (seed != spawnedSeed)
       {
-        this.spawnedSeed = seed;
-        this.spawnedNights.Clear();
-        this.merchantSpawned = false;
+        spawnedSeed = seed;
+        spawnedNights.Clear();
+        merchantSpawned = false;
         forcedBloodMoon = false;
-        this.forcedNightWasActive = false;
+        forcedNightWasActive = false;
         ReplayableMerchantMarker.Reset();
         ReplayableCampGuardRegistry.Reset();
         EpicBattleTotemMapRuntime.Reset();
-        foreach (GameObject visual in this.localCampVisuals)
+        foreach (GameObject visual in localCampVisuals)
         {
           if (visual != null)
             UnityEngine.Object.Destroy(visual);
         }
-        this.localCampVisuals.Clear();
+        localCampVisuals.Clear();
       }
 
       int day = Mathf.Max(0, GameManager.instance.currentDay);
       bool night = DayCycle.time > 0.5f && DayCycle.time < 0.995f;
       bool bloodMoon = night && (forcedBloodMoon || ReplayableEventState.IsBloodMoon(day));
       ReplayableEventState.UpdateLighting(bloodMoon);
-      if (!night && this.forcedNightWasActive)
+      if (!night && forcedNightWasActive)
         forcedBloodMoon = false;
-      this.forcedNightWasActive = bloodMoon && forcedBloodMoon;
+      forcedNightWasActive = bloodMoon && forcedBloodMoon;
 
-      if (night && day >= 2 && this.localCampVisuals.Count < CampCount)
+      if (night && day >= 2 && localCampVisuals.Count < CampCount)
       {
-        for (int i = this.localCampVisuals.Count; i < CampCount; i++)
+        for (int i = localCampVisuals.Count; i < CampCount; i++)
         {
           if (!ReplayableEventState.TryGetEventPosition(false, i, out Vector3 position))
             break;
           var campRoot = new GameObject("Replayable Random Enemy Camp Visual " + (i + 1));
           campRoot.transform.position = position;
           CreateCampVisual(campRoot.transform, (CampVariant)i);
-          this.localCampVisuals.Add(campRoot);
+          localCampVisuals.Add(campRoot);
         }
       }
 
       if (LocalClient.serverOwner && night)
       {
-        if (!this.lastNight || day != this.lastDay)
+        if (!lastNight || day != lastDay)
         {
-          if (this.spawnedNights.Add(day))
-            base.StartCoroutine(this.SpawnNightContent(day));
+          if (spawnedNights.Add(day))
+            StartCoroutine(SpawnNightContent(day));
         }
       }
 
-      this.lastNight = night;
-      this.lastDay = day;
+      lastNight = night;
+      lastDay = day;
     }
 
     private IEnumerator SpawnNightContent(int day)
@@ -121,11 +121,11 @@ namespace MuckReforged
       if (GameManager.instance == null || GameManager.state != GameManager.GameState.Playing || !LocalClient.serverOwner)
         yield break;
 
-      if (day == 2 && !this.merchantSpawned)
-        this.SpawnTravellingMerchant();
+      if (day == 2 && !merchantSpawned)
+        SpawnTravellingMerchant();
 
       if (day == 2)
-        this.SpawnEnemyCamp();
+        SpawnEnemyCamp();
     }
 
     private void SpawnTravellingMerchant()
@@ -138,7 +138,7 @@ namespace MuckReforged
 
       int mobId = MobManager.Instance.GetNextId();
       MobSpawner.Instance.ServerSpawnNewMob(mobId, villager.id, position, 1.15f, 1f, Mob.BossType.None, -1);
-      this.merchantSpawned = true;
+      merchantSpawned = true;
       Plugin.Log.LogInfo($"Travelling Merchant spawned for Night 2 at {position} (mob {mobId}).");
     }
 
@@ -152,7 +152,7 @@ namespace MuckReforged
       {
         if (!ReplayableEventState.TryGetEventPosition(false, i, out Vector3 position))
           continue;
-        this.SpawnEnemyCampAt(position, (CampVariant)i);
+        SpawnEnemyCampAt(position, (CampVariant)i);
         spawned++;
       }
       Plugin.Log.LogInfo($"Random enemy camps spawned: {spawned}/{CampCount} (normal, abandoned, fortified).");
@@ -331,27 +331,27 @@ namespace MuckReforged
         return;
 
       ReforgedGuiTheme.Ensure();
-      this.title = this.title ?? new GUIStyle(ReforgedGuiTheme.Heading)
+      title = title ?? new GUIStyle(ReforgedGuiTheme.Heading)
       {
         alignment = TextAnchor.MiddleCenter,
         fontSize = 23
       };
-      this.title.normal.textColor = new Color(1f, 0.42f, 0.55f, 1f);
-      this.subtitle = this.subtitle ?? new GUIStyle(ReforgedGuiTheme.Muted)
+      title.normal.textColor = new Color(1f, 0.42f, 0.55f, 1f);
+      subtitle = subtitle ?? new GUIStyle(ReforgedGuiTheme.Muted)
       {
         alignment = TextAnchor.MiddleCenter,
         fontSize = 14
       };
-      this.subtitle.normal.textColor = new Color(1f, 0.83f, 0.86f, 1f);
+      subtitle.normal.textColor = new Color(1f, 0.83f, 0.86f, 1f);
 
       float width = Mathf.Min(460f, Screen.width - 32f);
       var rect = new Rect((Screen.width - width) * 0.5f, 18f, width, 74f);
       GUI.Box(rect, GUIContent.none, ReforgedGuiTheme.Window);
       GUI.Label(new Rect(rect.x + 12f, rect.y + 7f, rect.width - 24f, 30f),
-          active ? LocalizationService.Ui("ui_blood_moon") : LocalizationService.Ui("ui_blood_moon_tonight"), this.title);
+          active ? LocalizationService.Ui("ui_blood_moon") : LocalizationService.Ui("ui_blood_moon_tonight"), title);
       GUI.Label(new Rect(rect.x + 12f, rect.y + 40f, rect.width - 24f, 24f),
           active ? LocalizationService.Ui("ui_blood_moon_active_hint") : LocalizationService.Ui("ui_blood_moon_prepare_hint"),
-          this.subtitle);
+          subtitle);
     }
   }
 
@@ -397,12 +397,12 @@ namespace MuckReforged
 
     private void Update()
     {
-      if (++this.frames < 5 || !LocalClient.serverOwner)
+      if (++frames < 5 || !LocalClient.serverOwner)
         return;
 
       // Healthy villagers have a positive maxHp, so only reject obviously
       // corrupted snapshots here.  Do not use hp == maxHp: villagers can be hurt.
-      HitableMob hitable = base.GetComponent<HitableMob>();
+      HitableMob hitable = GetComponent<HitableMob>();
       if (hitable == null || hitable.maxHp <= 0)
         return;
       if (hitable.hp <= 0)
@@ -420,11 +420,11 @@ namespace MuckReforged
     private IEnumerator Start()
     {
       yield return null;
-      if (this.transform.Find("Blood Moon Purple Skull") != null)
+      if (transform.Find("Blood Moon Purple Skull") != null)
         yield break;
 
-      Renderer[] renderers = this.GetComponentsInChildren<Renderer>(true);
-      Bounds bounds = renderers.Length > 0 ? renderers[0].bounds : new Bounds(this.transform.position, Vector3.one);
+      Renderer[] renderers = GetComponentsInChildren<Renderer>(true);
+      Bounds bounds = renderers.Length > 0 ? renderers[0].bounds : new Bounds(transform.position, Vector3.one);
       foreach (Renderer renderer in renderers)
       {
         if (renderer != null)
@@ -433,7 +433,7 @@ namespace MuckReforged
 
       GameObject skull = GameObject.CreatePrimitive(PrimitiveType.Sphere);
       skull.name = "Blood Moon Purple Skull";
-      skull.transform.SetParent(this.transform, false);
+      skull.transform.SetParent(transform, false);
       skull.transform.position = bounds.center + Vector3.up * (bounds.extents.y + 0.18f);
       skull.transform.localScale = Vector3.one * Mathf.Clamp(bounds.size.x * 0.22f, 0.16f, 0.38f);
       var material = new Material(Shader.Find("Standard"))
