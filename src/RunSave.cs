@@ -736,22 +736,22 @@ namespace MuckReforged
             if (ItemManager.Instance?.list == null) return;
             foreach (KeyValuePair<int, GameObject> pair in ItemManager.Instance.list.OrderBy(pair => pair.Key))
             {
-                Item component = pair.Value != null ? pair.Value.GetComponent<Item>() : null;
-                if (component?.item != null)
+                Item drop = pair.Value != null ? pair.Value.GetComponent<Item>() : null;
+                if (drop?.item != null)
                     output.Add(new WorldItemRunSave
                     {
-                        ObjectId = pair.Key, ItemId = component.item.id, ItemName = component.item.name,
-                        Amount = component.item.amount, FuelUses = component.item.fuel != null ? component.item.fuel.currentUses : -1,
+                        ObjectId = pair.Key, ItemId = drop.item.id, ItemName = drop.item.name,
+                        Amount = drop.item.amount, FuelUses = drop.item.fuel != null ? drop.item.fuel.currentUses : -1,
                         Position = new Vec3(pair.Value.transform.position)
                     });
-                else if (component?.powerup != null)
+                else if (drop?.powerup != null)
                     output.Add(new WorldItemRunSave
                     {
                         ObjectId = pair.Key, IsPowerup = true,
-                        PowerupId = component.powerup.id,
+                        PowerupId = drop.powerup.id,
                         Mythical = MythicalArtifactService.IsMythicalDrop(
                             pair.Key,
-                            component.powerup.id),
+                            drop.powerup.id),
                         Amount = 1,
                         Position = new Vec3(pair.Value.transform.position)
                     });
@@ -1242,11 +1242,11 @@ namespace MuckReforged
                     {
                         GameObject spawned = ItemManager.Instance.list[record.ObjectId];
                         Item spawnedItem = spawned?.GetComponent<Item>();
-                        InventoryItem fuel = spawnedItem?.item;
-                        if (fuel?.fuel == null)
+                        InventoryItem droppedItem = spawnedItem?.item;
+                        if (droppedItem?.fuel == null)
                             throw new InvalidDataException(
                                 "Restored dropped fuel did not initialize.");
-                        fuel.fuel.currentUses = record.FuelUses;
+                        droppedItem.fuel.currentUses = record.FuelUses;
                     }
                 }
             }
@@ -1680,7 +1680,7 @@ namespace MuckReforged
         {
             details = "Player managers not ready";
             if (!ArmorAuditMode.Enabled || !RestoreManagersReady()) return false;
-            RunSaveData originalSn = Capture();
+            RunSaveData original = Capture();
             try
             {
                 InventoryItem source = ItemManager.Instance.allItems.Values
@@ -1724,7 +1724,7 @@ namespace MuckReforged
                 details = ex.ToString();
                 return false;
             }
-            finally { RestorePlayer(originalSn.Player); }
+            finally { RestorePlayer(original.Player); }
         }
 
         private static int ResolveAutosaveSlot(int requested)
