@@ -86,13 +86,13 @@ internal static class ShieldNetwork
 
     private static void SetServer(int playerId, bool blocking, int itemId, bool broadcast)
     {
-        var item = ShieldRegistry.TryGet(itemId, out _);
+        bool isShield = ShieldRegistry.TryGet(itemId, out _);
         float changedAt = States.TryGetValue(playerId, out var previous) && previous.ItemId == itemId ? previous.ChangedAt : Time.unscaledTime;
-        if (!item) States.Remove(playerId);
+        if (!isShield) States.Remove(playerId);
         else States[playerId] = new ShieldState { ItemId = itemId, Blocking = blocking, UpdatedAt = Time.unscaledTime, ChangedAt = changedAt };
         if (LocalClient.instance != null && playerId != LocalClient.instance.myId)
         {
-            if (!item) RemoteStates.Remove(playerId);
+            if (!isShield) RemoteStates.Remove(playerId);
             else RemoteStates[playerId] = new ShieldState { ItemId = itemId, Blocking = blocking, UpdatedAt = Time.unscaledTime };
         }
         if (!broadcast || SendDirect == null || LocalClient.instance == null || Server.clients == null || NetworkController.Instance == null) return;
