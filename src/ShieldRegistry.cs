@@ -199,7 +199,7 @@ namespace MuckReforged
 
         internal static bool EnsureCraftingInjected()
         {
-            bool shield = false, craftSurvival = false;
+            bool woodShieldAtWorkbench = false, goldShieldAtAnvil = false;
             foreach (CraftingUI crafting in Resources.FindObjectsOfTypeAll<CraftingUI>()
                 .Where(value => value != null))
             {
@@ -209,13 +209,13 @@ namespace MuckReforged
                 {
                     InventoryItem[] items = (tab?.items ?? Array.Empty<InventoryItem>())
                         .Where(item => item != null).ToArray();
-                    shield |= items.Any(item => item.name == "Wood Shield") && items.Any(item =>
+                    woodShieldAtWorkbench |= items.Any(item => item.name == "Wood Shield") && items.Any(item =>
                         item.name == "Wood Axe" || item.name.EndsWith("Pickaxe", StringComparison.OrdinalIgnoreCase));
-                    craftSurvival |= items.Any(item => item.name == "Gold Shield") && items.Any(item =>
+                    goldShieldAtAnvil |= items.Any(item => item.name == "Gold Shield") && items.Any(item =>
                         item.type == InventoryItem.ItemType.Weapon);
                 }
             }
-            return shield && craftSurvival && BedRegistry.IsCraftingReady();
+            return woodShieldAtWorkbench && goldShieldAtAnvil && BedRegistry.IsCraftingReady();
         }
 
         internal static void InjectStructureChestLoot(SpawnChestsInLocations spawner)
