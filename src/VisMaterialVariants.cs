@@ -91,11 +91,11 @@ namespace MuckReforged
             foreach (KeyValuePair<string, Material> pair in Variants)
                 if (pair.Value != null) { Origins.Remove(pair.Value); UnityEngine.Object.Destroy(pair.Value); }
             Variants.Clear();
-            List<string> world = new List<string>();
+            List<string> worldKeys = new List<string>();
             foreach (KeyValuePair<string, Texture2D> pair in Textures)
                 if (!pair.Key.EndsWith("|11", StringComparison.Ordinal) && !pair.Key.EndsWith("|12", StringComparison.Ordinal) && !pair.Key.EndsWith("|13", StringComparison.Ordinal))
-                    world.Add(pair.Key);
-            foreach (string key in world) { if (Textures[key] != null) UnityEngine.Object.Destroy(Textures[key]); Textures.Remove(key); }
+                    worldKeys.Add(pair.Key);
+            foreach (string key in worldKeys) { if (Textures[key] != null) UnityEngine.Object.Destroy(Textures[key]); Textures.Remove(key); }
             buildFrame = -1;
         }
 
