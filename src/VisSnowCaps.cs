@@ -35,7 +35,7 @@ namespace MuckReforged
             return material;
         }
 
-        static int Q(float value)
+        static int Quantize(float value)
         {
             return Mathf.RoundToInt(value * 20f);
         }
@@ -43,7 +43,7 @@ namespace MuckReforged
         internal static bool TryGet(VisAssets.MeshData data, Vector3 up, int level, bool allowBuild, out Mesh cap)
         {
             up = up.sqrMagnitude < 0.000001f ? Vector3.up : up.normalized;
-            int qx = Q(up.x), qy = Q(up.y), qz = Q(up.z);
+            int qx = Quantize(up.x), qy = Quantize(up.y), qz = Quantize(up.z);
             string key = data.Id + "|" + qx + "," + qy + "," + qz + "|" + level;
             if (Caps.TryGetValue(key, out cap))
                 return true;
@@ -70,8 +70,7 @@ namespace MuckReforged
             float thick = Mathf.Clamp(extent * 0.006f, 0.025f, 0.12f) * (level >= 2 ? 1.45f : level == 1 ? 1.10f : 0.80f);
             float coverage = level >= 2 ? 0.34f : level == 1 ? 0.42f : 0.55f;
 
-            Vector3 right0 = Vector3.Cross(up, Mathf.Abs(up.y) < 0.90f ? Vector3.up : Vector3.right);
-            Vector3 right = right0.normalized;
+            Vector3 right = Vector3.Cross(up, Mathf.Abs(up.y) < 0.90f ? Vector3.up : Vector3.right).normalized;
             Vector3 forward = Vector3.Cross(right, up);
 
             float[] minR = new float[faceCount];
@@ -229,13 +228,13 @@ namespace MuckReforged
                     originR < minR[other] || originR > maxR[other] ||
                     originF < minF[other] || originF > maxF[other])
                     continue;
-                if (Ray(origin, up, vertices[indices[other * 3 + 0]], vertices[indices[other * 3 + 1]], vertices[indices[other * 3 + 2]]))
+                if (RayHitsTriangle(origin, up, vertices[indices[other * 3 + 0]], vertices[indices[other * 3 + 1]], vertices[indices[other * 3 + 2]]))
                     return true;
             }
             return false;
         }
 
-        static bool Ray(Vector3 origin, Vector3 direction, Vector3 a, Vector3 b, Vector3 c)
+        static bool RayHitsTriangle(Vector3 origin, Vector3 direction, Vector3 a, Vector3 b, Vector3 c)
         {
             Vector3 edge1 = b - a;
             Vector3 edge2 = c - a;
