@@ -34,8 +34,8 @@ namespace MuckReforged
         internal static Material Resolve(Material material, int tier)
         {
             if (material == null || material.shader == null || !material.HasProperty("_Color")) return material;
-            Material repeated;
-            if (Origins.TryGetValue(material, out repeated) && repeated != null) material = repeated;
+            Material origin;
+            if (Origins.TryGetValue(material, out origin) && origin != null) material = origin;
             Texture baseTexture = material.HasProperty("_MainTex") ? material.mainTexture : null;
             Texture original = BaseTexture(baseTexture);
             // Never create a second instance for an already-equivalent look.
