@@ -87,9 +87,9 @@ namespace MuckReforged
             if (Environment.GetCommandLineArgs().Contains("-mr-world-settings-ui-audit"))
             {
                 yield return new WaitForSecondsRealtime(3f);
-                StringBuilder characterReport = new StringBuilder("NATIVE UNITY IMGUI AUDIT: menu preview only, no lobby created, no draft confirmed.\n");
-                yield return CaptureUi(WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal), false, characterReport);
-                Finish(characterReport, errors.Count > 0 || captureFailures > 0 || uiCaptures != 6 ? 34 : 0);
+                StringBuilder uiReport = new StringBuilder("NATIVE UNITY IMGUI AUDIT: menu preview only, no lobby created, no draft confirmed.\n");
+                yield return CaptureUi(WorldGenerationSettings.Preset(WorldGenerationPresetKind.Normal), false, uiReport);
+                Finish(uiReport, errors.Count > 0 || captureFailures > 0 || uiCaptures != 6 ? 34 : 0);
                 yield break;
             }
             float deadline = Time.realtimeSinceStartup + 210f;
