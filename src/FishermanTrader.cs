@@ -154,7 +154,7 @@ namespace MuckReforged
             if (tradeSerial == int.MaxValue) { pendingOffer = -1; return true; }
             pendingSerial = tradeSerial = tradeSerial + 1;
             if (LocalClient.serverOwner) Authorize(LocalClient.instance.myId, pendingSerial, pendingOffer);
-            else using (Packet packet = new Packet(224)) { packet.Write(4); packet.Write(pendingSerial); packet.Write(pendingOffer); packet.Write(0); packet.Write(0); try { AccessTools.Method(typeof(ClientSend), "SendTCPData", new[] { typeof(Packet) }).Invoke(null, new object[] { packet }); } catch { pendingOffer = -1; pendingSerial = 0; throw; } }
+            else using (Packet packet = new Packet(FishingSystem.RequestPacket)) { packet.Write(4); packet.Write(pendingSerial); packet.Write(pendingOffer); packet.Write(0); packet.Write(0); try { AccessTools.Method(typeof(ClientSend), "SendTCPData", new[] { typeof(Packet) }).Invoke(null, new object[] { packet }); } catch { pendingOffer = -1; pendingSerial = 0; throw; } }
             return true;
         }
 

@@ -183,7 +183,7 @@ namespace MuckReforged
             if (Plugin.Settings.EnableRunSaves.Value && LocalClient.serverOwner &&
                 GameManager.instance != null && GameManager.instance.currentDay > 0)
             {
-                RunSaveService.SaveSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, 24), true, false);
+                RunSaveService.SaveSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, RunSaveService.MaxWorldSlots), true, false);
             }
         }
     }

@@ -70,9 +70,9 @@ namespace MuckReforged
         {
             if (Server.PacketHandlers != null)
             {
-                Server.PacketHandlers[246] = ShieldNetwork.Receive;
-                Server.PacketHandlers[220] = RailTransport.ReceiveRequest;
-                Server.PacketHandlers[236] = AccessoryNetwork.ReceiveRequest;
+                Server.PacketHandlers[ShieldNetwork.BlockStatePacketId] = ShieldNetwork.Receive;
+                Server.PacketHandlers[RailTransport.RequestPacketId] = RailTransport.ReceiveRequest;
+                Server.PacketHandlers[AccessoryNetwork.RequestPacketId] = AccessoryNetwork.ReceiveRequest;
             }
         }
     }
@@ -84,9 +84,9 @@ namespace MuckReforged
         {
             if (LocalClient.packetHandlers != null)
             {
-                LocalClient.packetHandlers[247] = ShieldNetwork.ReceiveVisual;
-                LocalClient.packetHandlers[221] = RailTransport.ReceiveSync;
-                LocalClient.packetHandlers[237] = AccessoryNetwork.ReceiveSync;
+                LocalClient.packetHandlers[ShieldNetwork.VisualStatePacketId] = ShieldNetwork.ReceiveVisual;
+                LocalClient.packetHandlers[RailTransport.SyncPacketId] = RailTransport.ReceiveSync;
+                LocalClient.packetHandlers[AccessoryNetwork.SyncPacketId] = AccessoryNetwork.ReceiveSync;
                 LocalClient.packetHandlers[PlayerPresentationNetwork.VisualPacketId] = PlayerPresentationNetwork.ReceiveVisual;
             }
         }
