@@ -31,8 +31,8 @@ namespace MuckReforged
         internal GameObject Telegraph => warning?.Root;
         internal bool TelegraphGrassReadable =>
             warning?.GrassReadable ?? false;
-        private float next;
-        private float resolve;
+        private float nextAbility;
+        private float nextPulse;
         private float hideAt;
         private float nextSync;
         private float remoteUntil;
@@ -47,7 +47,7 @@ namespace MuckReforged
         {
             mob = value; Definition = definition;
             baseSpeed = definition.Type.speed;
-            next = Time.time + 4f + (mob.id & 3);
+            nextAbility = Time.time + 4f + (mob.id & 3);
             mob.transform.localScale *= definition.SizeFactor;
             foreach (var source in mob.GetComponentsInChildren<Renderer>(true).Where(v=>v is MeshRenderer || v is SkinnedMeshRenderer))
             {
@@ -85,7 +85,7 @@ namespace MuckReforged
             if (BiomeExpansion.Ground(strike, out RaycastHit hit)) strike.y = hit.point.y;
             pulse = ResolvedPulses = PlayersAffected = AlliesHastened = 0;
             blasted.Clear(); observed.Clear(); casting = true;
-            resolve = Time.time + Trait.Windup; hideAt = 0f;
+            nextPulse = Time.time + Trait.Windup; hideAt = 0f;
             ObservePlayers();
             warning.Build(transform, Trait, strike, direction, MarkerColor());
             warning.Show(true);
@@ -120,7 +120,7 @@ namespace MuckReforged
                 CancelAbility();
                 return;
             }
-            if (!casting && Trait.Effect != MonsterTraitEffect.None && Time.time >= next
+            if (!casting && Trait.Effect != MonsterTraitEffect.None && Time.time >= nextAbility
                 && mob.target != null && mob.targetPlayerId >= 0
                 && BiomeSpawnPolicy.Player(mob.targetPlayerId) != null
                 && Vector3.Distance(mob.target.position, transform.position) < 24f
@@ -140,22 +140,22 @@ namespace MuckReforged
             if (!LocalClient.serverOwner || !casting
                 || SaveCheckpointSafety.MutationsBlocked) return;
             ObservePlayers(); warning.Pulse(pulse > 0);
-            if (pulse < Trait.Pulses && now >= resolve)
+            if (pulse < Trait.Pulses && now >= nextPulse)
             {
                 if (pulse == 0) StartMovement();
                 ApplyPulse(strike, direction, pulse); ResolvedPulses++; pulse++;
                 SendWarning(1 + pulse, Trait.Interval + .45f);
-                resolve = now + Trait.Interval;
+                nextPulse = now + Trait.Interval;
                 if (pulse == Trait.Pulses) hideAt = now + .45f;
             }
             if (pulse == Trait.Pulses && now >= hideAt)
             {
-                casting = false; warning.Show(false); next = now + Trait.Cooldown;
+                casting = false; warning.Show(false); nextAbility = now + Trait.Cooldown;
                 SendWarning(0, 0f);
             }
             else if (Time.time >= nextSync)
                 SendWarning(pulse == 0 ? 1 : 1 + pulse,
-                    Mathf.Max(.05f, (pulse == Trait.Pulses ? hideAt : resolve) - now) + .3f);
+                    Mathf.Max(.05f, (pulse == Trait.Pulses ? hideAt : nextPulse) - now) + .3f);
         }
         private void SendWarning(int phase, float remaining)
         {
@@ -236,12 +236,12 @@ namespace MuckReforged
         }
         internal Vector3 PulseCenter(Vector3 point, Vector3 forward, int index)
         {
-            Vector3 p = Trait.Shape == MonsterTraitShape.Steps ? point + forward * (index * 2.5f)
+            Vector3 center = Trait.Shape == MonsterTraitShape.Steps ? point + forward * (index * 2.5f)
                 : Trait.Shape == MonsterTraitShape.Triple
                     ? point + new Vector3(forward.z, 0f, -forward.x) * ((index - 1) * 4f)
                     : point;
-            if (BiomeExpansion.Ground(p, out RaycastHit hit)) p.y = hit.point.y;
-            return p;
+            if (BiomeExpansion.Ground(center, out RaycastHit hit)) center.y = hit.point.y;
+            return center;
         }
         private void StartMovement()
         {
