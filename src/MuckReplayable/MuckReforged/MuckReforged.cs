@@ -523,16 +523,16 @@ namespace MuckReforged
             if (amount <= 0 || ItemManager.Instance?.allItems == null || !ItemManager.Instance.allItems.TryGetValue(itemId, out InventoryItem template) || template == null)
                 return;
 
-            int stored = amount;
+            int leftover = amount;
             if (InventoryUI.Instance != null)
             {
-                InventoryItem temp = UnityEngine.Object.Instantiate(template);
-                temp.amount = amount;
-                try { stored = Mathf.Clamp(InventoryUI.Instance.AddItemToInventory(temp), 0, amount); }
+                InventoryItem copy = UnityEngine.Object.Instantiate(template);
+                copy.amount = amount;
+                try { leftover = Mathf.Clamp(InventoryUI.Instance.AddItemToInventory(copy), 0, amount); }
                 catch (Exception e) { Plugin.Log.LogWarning("Inventory refund deferred to ground drop: " + e.Message); }
-                UnityEngine.Object.Destroy(temp);
+                UnityEngine.Object.Destroy(copy);
             }
-            Drop(itemId, stored);
+            Drop(itemId, leftover);
         }
 
         internal static void Drop(int itemId, int amount)
