@@ -80,14 +80,14 @@ namespace MuckReforged
             foreach (var rail in RailTransport.Pieces)
             {
                 if (rail == null || !rail.Cart || rail.Rider < 0) continue;
-                Vector3 p = rail.transform.position + Vector3.up * 1.7f;
+                Vector3 seat = rail.transform.position + Vector3.up * 1.7f;
                 if (LocalClient.instance != null && rail.Rider == LocalClient.instance.myId && PlayerMovement.Instance != null)
                 {
-                    PlayerMovement.Instance.transform.position = p;
+                    PlayerMovement.Instance.transform.position = seat;
                     PlayerMovement.Instance.GetRb().velocity = Vector3.zero;
                 }
                 else if (GameManager.players != null && GameManager.players.TryGetValue(rail.Rider, out var remote) && remote != null)
-                    remote.transform.position = p;
+                    remote.transform.position = seat;
             }
         }
 
