@@ -405,8 +405,8 @@ namespace MuckReforged
                 GUILayout.Label(roomName, ReforgedGuiTheme.Heading, GUILayout.ExpandWidth(true), GUILayout.Height(30f));
                 if (GUILayout.Button(LocalizationService.T("join"), ReforgedGuiTheme.PrimaryButton, GUILayout.Width(108f), GUILayout.Height(38f))) RequestJoinLobby(lobby);
                 GUILayout.EndHorizontal();
-                string status = inProgress ? LocalizationService.Ui("ui_running_world") + " • " + LocalizationService.T("day") + " " + lobby.GetData("MRDay") : LocalizationService.Ui("ui_waiting_lobby");
-                GUILayout.Label(status + "     " + lobby.MemberCount + "/" + lobby.MaxMembers + " " + LocalizationService.T("players") + "     v" + lobby.GetData("MRVersion"), ReforgedGuiTheme.Muted, GUILayout.Height(24f));
+                string lobbyState = inProgress ? LocalizationService.Ui("ui_running_world") + " • " + LocalizationService.T("day") + " " + lobby.GetData("MRDay") : LocalizationService.Ui("ui_waiting_lobby");
+                GUILayout.Label(lobbyState + "     " + lobby.MemberCount + "/" + lobby.MaxMembers + " " + LocalizationService.T("players") + "     v" + lobby.GetData("MRVersion"), ReforgedGuiTheme.Muted, GUILayout.Height(24f));
                 if (int.TryParse(lobby.GetData("MRModifiers"), out int modifiers) && modifiers != 0) GUILayout.Label(LocalizationService.Ui("ui_modifiers") + ": " + WorldModifierSettings.FromMask(modifiers).Summary(), ReforgedGuiTheme.Muted, GUILayout.Height(24f));
                 GUILayout.EndVertical();
             }
