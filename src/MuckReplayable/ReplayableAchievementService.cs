@@ -71,7 +71,7 @@ namespace MuckReforged
             PlayerPrefs.SetInt(Prefix + id, 1);
             PlayerPrefs.SetString(Prefix + id + TimeSuffix, DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture));
             PlayerPrefs.Save();
-            Plugin.Log?.LogInfo((object)("Replayable achievement unlocked: " + id));
+            Plugin.Log?.LogInfo("Replayable achievement unlocked: " + id);
             UiAchievementToast.Show(definition);
         }
 
@@ -275,7 +275,7 @@ namespace MuckReforged
             }
             catch (Exception exception)
             {
-                Plugin.Log?.LogDebug((object)("Steam achievements unavailable: " + exception.Message));
+                Plugin.Log?.LogDebug("Steam achievements unavailable: " + exception.Message);
             }
 
             Entries = result;
@@ -314,7 +314,7 @@ namespace MuckReforged
             }
             catch (Exception exception)
             {
-                Plugin.Log?.LogDebug((object)("Steam achievement icon failed: " + exception.Message));
+                Plugin.Log?.LogDebug("Steam achievement icon failed: " + exception.Message);
             }
         }
 
