@@ -290,8 +290,8 @@ internal static class WorldPopulationRuntime
                     if (generator.noiseDistribution.Evaluate((float)random.NextDouble()) <= 1f - n) continue;
 
                     int offset = Math.Max(0, Math.Min(100, generator.randPos));
-                    Vector3 point = new Vector3((float)(x - (w - 1) * 0.5f), 100f,
-                        (float)((h - 1) * 0.5f - z)) * generator.worldScale;
+                    Vector3 point = new Vector3(x - (w - 1) * 0.5f, 100f,
+                        (h - 1) * 0.5f - z) * generator.worldScale;
                     point.x += (float)((random.NextDouble() * 2 - 1) * offset);
                     point.z += (float)((random.NextDouble() * 2 - 1) * offset);
                     RaycastHit hit;
