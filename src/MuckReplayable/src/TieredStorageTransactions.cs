@@ -216,8 +216,8 @@ namespace MuckReforged
             if (tiered) TieredStorage.EnsureCapacity(chest); bool indexValid = tiered && cell >= 0 && cell < chest.cells.Length;
             Stack actual = indexValid ? Read(chest.cells[cell]) : Stack.Empty, canonical = actual;
             bool accepted = indexValid && GameManager.state == GameManager.GameState.Playing
-                && InteractionGuard.CanUseChest(chestId, player) && InteractionGuard.TryPlayer(player, out PlayerManager playerObj)
-                && InteractionGuard.InRange(playerObj, chest.transform.position, 15)
+                && InteractionGuard.CanUseChest(chestId, player) && InteractionGuard.TryPlayer(player, out PlayerManager playerManager)
+                && InteractionGuard.InRange(playerManager, chest.transform.position, 15)
                 && Equal(before, actual) && TieredStorage.ValidStack(before.Id, before.Amount) && TieredStorage.ValidStack(offer.Id, offer.Amount)
                 && TryTransition(before, offer, take, Limit(offer.Amount > 0 ? offer.Id : before.Id), out canonical);
             InventoryItem materialized = accepted ? Materialize(canonical) : null;
@@ -242,10 +242,10 @@ namespace MuckReforged
         internal static void ReceiveResult(Packet packet)
         {
             if (LocalClient.serverOwner || packet == null || packet.UnreadLength() != 28) return;
-            long serial = packet.ReadLong(true); int chest = packet.ReadInt(true), cell = packet.ReadInt(true), flag = packet.ReadInt(true);
+            long serial = packet.ReadLong(true); int chest = packet.ReadInt(true), cell = packet.ReadInt(true), acceptedValue = packet.ReadInt(true);
             Stack canonical = new Stack { Id = packet.ReadInt(true), Amount = packet.ReadInt(true) };
-            if ((flag != 0 && flag != 1) || !TieredStorage.ValidStack(canonical.Id, canonical.Amount)) return;
-            ApplyResult(serial, chest, cell, flag == 1, canonical);
+            if ((acceptedValue != 0 && acceptedValue != 1) || !TieredStorage.ValidStack(canonical.Id, canonical.Amount)) return;
+            ApplyResult(serial, chest, cell, acceptedValue == 1, canonical);
         }
 
         private static void ApplyResult(long serial, int chest, int cell, bool accepted, Stack canonical)
@@ -359,8 +359,8 @@ namespace MuckReforged
             exact &= !rejected.Resolve(false) && rejected.Delivery.Amount == 0 && rejected.CanSettle(100) && !rejected.CanSettle(99);
             Pending accepted = new Pending { Serial = 101, Before = before, Offer = Stack.Empty, Take = 10 };
             exact &= accepted.Resolve(true) && accepted.Delivery.Id == 7 && accepted.Delivery.Amount == 10 && !accepted.Resolve(true);
-            Pending empty2 = new Pending { Serial = 102, Before = Stack.Empty, Offer = new Stack(8, 4), Take = 0 };
-            exact &= empty2.Resolve(true) && empty2.Delivery.Amount == 0 && empty2.CanSettle(102);
+            Pending deposit = new Pending { Serial = 102, Before = Stack.Empty, Offer = new Stack(8, 4), Take = 0 };
+            exact &= deposit.Resolve(true) && deposit.Delivery.Amount == 0 && deposit.CanSettle(102);
             object owner = new object(), other = new object();
             exact &= SameOwner(owner, 123, owner, 123) && !SameOwner(owner, 123, other, 456) && !SameOwner(owner, 123, other, 123) && !SameOwner(owner, 123, owner, 456) && !SameOwner(owner, 123, null, 0);
             details = exact ? "Transfer conservation, rejection refund, duplicate result, receipt order, and connection identity checks passed" : "Transfer protocol check failed";
