@@ -34,12 +34,12 @@ namespace MuckReforged
         internal static void ApplyHealth(HitableMob hitable)
         {
             if (hitable == null) return;
-            int existing = MobSpawner.Instance?.allMobs?
+            int strongestBobHp = MobSpawner.Instance?.allMobs?
                 .Where(type => type != null && type.boss
                                && (type.name ?? string.Empty).IndexOf("bob", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 .Select(type => type.mobPrefab?.GetComponent<HitableMob>()?.maxHp ?? 0)
                 .DefaultIfEmpty(0).Max() ?? 0;
-            int target = Mathf.Max(hitable.maxHp * 2, existing * 2);
+            int target = Mathf.Max(hitable.maxHp * 2, strongestBobHp * 2);
             hitable.maxHp = Mathf.Max(1, target);
             hitable.hp = hitable.maxHp;
         }
