@@ -109,19 +109,19 @@ namespace MuckReforged
         {
             PayPendingRewards();
             if (Active.Count == 0 || InventoryUI.Instance?.cells == null) return;
-            foreach (var c in Active.Where(value => !value.Completed))
+            foreach (var contract in Active.Where(value => !value.Completed))
             {
-                switch (c.Kind)
+                switch (contract.Kind)
                 {
                     case WorldContractKind.GatherCoalIron:
-                        c.Progress = Count("coal"); c.SecondaryProgress = Count("iron"); break;
-                    case WorldContractKind.GatherFirWood: c.Progress = Count("fir wood"); break;
-                    case WorldContractKind.GatherAdamantite: c.Progress = Count("adamantite"); break;
-                    case WorldContractKind.GatherOakWood: c.Progress = Count("oak wood"); break;
-                    case WorldContractKind.GatherObamium: c.Progress = Count("obamium"); break;
-                    case WorldContractKind.GatherDarkOakWood: c.Progress = Count("dark oak"); break;
+                        contract.Progress = Count("coal"); contract.SecondaryProgress = Count("iron"); break;
+                    case WorldContractKind.GatherFirWood: contract.Progress = Count("fir wood"); break;
+                    case WorldContractKind.GatherAdamantite: contract.Progress = Count("adamantite"); break;
+                    case WorldContractKind.GatherOakWood: contract.Progress = Count("oak wood"); break;
+                    case WorldContractKind.GatherObamium: contract.Progress = Count("obamium"); break;
+                    case WorldContractKind.GatherDarkOakWood: contract.Progress = Count("dark oak"); break;
                 }
-                TryComplete(c);
+                TryComplete(contract);
             }
         }
 
@@ -169,14 +169,14 @@ namespace MuckReforged
             if (!LocalClient.serverOwner) return;
             bool armored = hitable.mob.GetComponent<ArmoredMobVisual>() != null;
             int tier = GetTier(name, armored);
-            foreach (var c in Active.Where(value => !value.Completed))
+            foreach (var contract in Active.Where(value => !value.Completed))
             {
-                if (c.Kind == WorldContractKind.KillWeak && tier == 1) c.Progress++;
-                else if (c.Kind == WorldContractKind.KillModerate && (tier == 2 || tier == 3)) c.Progress++;
-                else if (c.Kind == WorldContractKind.KillHard && tier >= 4) c.Progress++;
+                if (contract.Kind == WorldContractKind.KillWeak && tier == 1) contract.Progress++;
+                else if (contract.Kind == WorldContractKind.KillModerate && (tier == 2 || tier == 3)) contract.Progress++;
+                else if (contract.Kind == WorldContractKind.KillHard && tier >= 4) contract.Progress++;
                 else continue;
                 progressDirty = true;
-                TryComplete(c);
+                TryComplete(contract);
             }
         }
 
@@ -216,11 +216,11 @@ namespace MuckReforged
                 int day = packet.ReadInt(), seed = packet.ReadInt(), count = packet.ReadInt();
                 if (count < 0 || count > 8 || GameManager.instance == null) return;
                 Ensure(Mathf.Max(0, GameManager.instance.currentDay), GameManager.GetSeed());
-                bool header = day == activeDay && seed == activeSeed && count == Active.Count;
+                bool headerMatches = day == activeDay && seed == activeSeed && count == Active.Count;
                 for (int index = 0; index < count; index++)
                 {
                     int kind = packet.ReadInt(), progress = packet.ReadInt();
-                    if (!header || (int)Active[index].Kind != kind || !Shared(Active[index].Kind)) continue;
+                    if (!headerMatches || (int)Active[index].Kind != kind || !Shared(Active[index].Kind)) continue;
                     var contract = Active[index];
                     if (contract.Completed) continue;
                     contract.Progress = Mathf.Clamp(Mathf.Max(contract.Progress, progress), 0, 1000);
@@ -246,13 +246,13 @@ namespace MuckReforged
         internal static void RecordTotem(bool epic, int totemId)
         {
             if (!LocalClient.serverOwner || !CountedTotems.Add(totemId)) return;
-            foreach (var c in Active.Where(value => !value.Completed))
+            foreach (var contract in Active.Where(value => !value.Completed))
             {
-                if (epic && c.Kind == WorldContractKind.CompleteEpicTotem) c.Progress++;
-                else if (!epic && c.Kind == WorldContractKind.CompleteTotem) c.Progress++;
+                if (epic && contract.Kind == WorldContractKind.CompleteEpicTotem) contract.Progress++;
+                else if (!epic && contract.Kind == WorldContractKind.CompleteTotem) contract.Progress++;
                 else continue;
                 progressDirty = true;
-                TryComplete(c);
+                TryComplete(contract);
             }
         }
 
