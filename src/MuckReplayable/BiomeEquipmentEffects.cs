@@ -20,14 +20,14 @@ namespace MuckReforged {
       if (Server.clients==null || !Server.clients.TryGetValue(playerId,out Client client) || client?.player==null || client.player.dead || !InteractionGuard.TryPlayer(playerId,out PlayerManager entity)) yield break;
       int weaponId=playerId==LocalClient.instance?.myId?Hotbar.Instance?.currentItem?.id??-1:entity.onlinePlayer?.currentWeaponId??-1;
       BiomeMineral weaponMatch=weaponId>=0&&ItemManager.Instance.allItems.TryGetValue(weaponId,out InventoryItem weapon)&&weapon.type==InventoryItem.ItemType.Weapon?BiomeMinerals.For(weapon):null; if(weaponMatch!=null)yield return weaponMatch;
-      var armor=client.player.armor; if(armor==null||armor.Length!=4)yield break; BiomeMineral one=null;
+      var armor=client.player.armor; if(armor==null||armor.Length!=4)yield break; BiomeMineral armorSet=null;
       for(int i=0;i<4;++i){
         if(!ItemManager.Instance.allItems.TryGetValue(armor[i],out InventoryItem item)||!item.IsArmour())yield break;
         BiomeMineral match=BiomeMinerals.For(item);
-        if(match==null||match.Armor[i]?.id!=item.id||one!=null&&one!=match)yield break;
-        one=match;
+        if(match==null||match.Armor[i]?.id!=item.id||armorSet!=null&&armorSet!=match)yield break;
+        armorSet=match;
       }
-      if(one!=null&&one!=weaponMatch)yield return one;
+      if(armorSet!=null&&armorSet!=weaponMatch)yield return armorSet;
     }
     internal static bool Protected(int player,ExpansionBiome biome)=>Active(player).Any(mineral=>mineral.Biome==biome&&mineral.Rank==3);
     internal static bool Hostile(Mob mob)=>mob!=null&&mob.mobType!=null&&mob.mobType.behaviour != MobType.MobBehaviour.Passive&&!CaveNetwork.IsVillagerType(mob.mobType)&&mob.GetComponent<HitableMob>()?.hp>0;
@@ -72,11 +72,11 @@ namespace MuckReforged {
         }
     }
     internal static void UpdateStates(){
-      foreach(var item in States.ToArray()){
-        Status status=item.Value;Mob mob=status.Mob;
-        if(mob==null||mob.agent==null){States.Remove(item.Key);continue;}
+      foreach(var entry in States.ToArray()){
+        Status status=entry.Value;Mob mob=status.Mob;
+        if(mob==null||mob.agent==null){States.Remove(entry.Key);continue;}
         if(!LocalClient.serverOwner){
-          if(Time.time<status.RemoteUntil)mob.agent.speed=status.RemoteSpeed;else{mob.agent.speed=status.BaseSpeed;States.Remove(item.Key);}
+          if(Time.time<status.RemoteUntil)mob.agent.speed=status.RemoteSpeed;else{mob.agent.speed=status.BaseSpeed;States.Remove(entry.Key);}
           continue;
         }
         if(SaveCheckpointSafety.MutationsBlocked)continue;
@@ -87,7 +87,7 @@ namespace MuckReforged {
         if(status.LastSpeed<0||!Mathf.Approximately(mob.agent.speed,status.LastSpeed))status.BaseSpeed=mob.agent.speed;
         mob.agent.speed=status.BaseSpeed*factor;status.LastSpeed=mob.agent.speed;
         if(Time.time>=status.NextSync){status.NextSync=Time.time+.5f;Send(mob.id,mob.agent.speed,factor<1||Time.time<status.DotUntil?status.Kind:-1);}
-        if(factor==1&&Time.time>=status.DotUntil&&Time.time>=status.FreezeReady){Send(mob.id,mob.agent.speed,-1);States.Remove(item.Key);}
+        if(factor==1&&Time.time>=status.DotUntil&&Time.time>=status.FreezeReady){Send(mob.id,mob.agent.speed,-1);States.Remove(entry.Key);}
       }
     }
     static void Send(int id,float speed,int kind){
