@@ -10,7 +10,7 @@ namespace MuckReforged
         internal static void Apply(ItemManager manager)
         {
             if (manager?.allScriptableItems == null) return;
-            var chiefAxe = manager.GetItemByName("Adamantite Pickaxe");
+            var adamantitePickaxe = manager.GetItemByName("Adamantite Pickaxe");
             foreach (var item in manager.allScriptableItems)
             {
                 if (item == null || !Applied.Add(item.GetInstanceID())) continue;
@@ -26,7 +26,7 @@ namespace MuckReforged
                     case "Red Soup": item.heal = 50f; break;
                     case "Chunky Hammer":
                         item.type = InventoryItem.ItemType.Pickaxe; item.resourceDamage = 50;
-                        if (chiefAxe != null) { item.tier = chiefAxe.tier; item.attackTypes = chiefAxe.attackTypes; }
+                        if (adamantitePickaxe != null) { item.tier = adamantitePickaxe.tier; item.attackTypes = adamantitePickaxe.attackTypes; }
                         break;
                     case "Chunkium Ore": item.processTime = 17f; break;
                     case "Chiefs Spear": item.attackSpeed = 0.9f; item.attackDamage = 140; break;
