@@ -35,8 +35,8 @@ namespace MuckReforged
             var oldCulling = camera.cullingMask;
             var oldClear = camera.clearFlags;
             var oldTime = DayCycle.time;
-            var oldLayers = Array.Empty<Renderer>();
-            var oldSourceLayers = Array.Empty<int>();
+            var modelRenderers = Array.Empty<Renderer>();
+            var oldRendererLayers = Array.Empty<int>();
             try
             {
                 CharacterAppearance.Save(colors);
@@ -82,8 +82,8 @@ namespace MuckReforged
                     report.AppendLine("NATIVE FIRST-PERSON MATERIALS: " + renderer.name + "; " +
                         string.Join(",", renderer.sharedMaterials.Select(material => material?.name)));
 
-                oldLayers = model.GetComponentsInChildren<Renderer>(true);
-                oldSourceLayers = oldLayers.Select(renderer => renderer.gameObject.layer).ToArray();
+                modelRenderers = model.GetComponentsInChildren<Renderer>(true);
+                oldRendererLayers = modelRenderers.Select(renderer => renderer.gameObject.layer).ToArray();
                 camera.cullingMask = -33;
                 camera.clearFlags = CameraClearFlags.Skybox;
                 DayCycle.time = .3f;
@@ -111,9 +111,9 @@ namespace MuckReforged
             }
             finally
             {
-                for (int i = 0; i < oldLayers.Length; i++)
-                    if (oldLayers[i] != null)
-                        oldLayers[i].gameObject.layer = oldSourceLayers[i];
+                for (int i = 0; i < modelRenderers.Length; i++)
+                    if (modelRenderers[i] != null)
+                        modelRenderers[i].gameObject.layer = oldRendererLayers[i];
                 camera.cullingMask = oldCulling;
                 camera.clearFlags = oldClear;
                 DayCycle.time = oldTime;
