@@ -7,8 +7,7 @@ namespace MuckReforged
     {
         static void Postfix(int playerId)
         {
-            PlayerManager player;
-            if (GameManager.players == null || !GameManager.players.TryGetValue(playerId, out player) || player == null || player.graveId < 0) return;
+            if (GameManager.players == null || !GameManager.players.TryGetValue(playerId, out PlayerManager player) || player == null || player.graveId < 0) return;
             if (ResourceManager.Instance?.list == null || !ResourceManager.Instance.list.TryGetValue(player.graveId, out GameObject grave) || grave == null) return;
             var interaction = grave.GetComponentInChildren<GraveInteract>();
             if (interaction != null) interaction.SetTime(Mathf.Max(0, Mathf.RoundToInt(interaction.timeLeft * .5f)));
