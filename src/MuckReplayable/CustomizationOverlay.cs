@@ -62,8 +62,7 @@ namespace MuckReforged
             set
             {
                 if (Plugin.Settings == null) { return; }
-                Color color;
-                if (ColorUtility.TryParseHtmlString(value, out color))
+                if (ColorUtility.TryParseHtmlString(value, out Color color))
                 {
                     Plugin.Settings.SkinTone.Value = "#" + ColorUtility.ToHtmlStringRGB(color);
                     ApplyLocal();
@@ -87,9 +86,8 @@ namespace MuckReforged
 
         private static Color SkinColor(string value)
         {
-            Color parsed;
             if (!string.IsNullOrWhiteSpace(value) && value.TrimStart().StartsWith("#", StringComparison.Ordinal)
-                && ColorUtility.TryParseHtmlString(value.Trim(), out parsed)) { parsed.a = 1f; return parsed; }
+                && ColorUtility.TryParseHtmlString(value.Trim(), out Color parsed)) { parsed.a = 1f; return parsed; }
             switch (NormalizeTone(value))
             {
                 case "warm": return new Color(.82f, .52f, .36f, 1f);
