@@ -41,8 +41,7 @@ namespace MuckReforged
 
         internal static Texture2D Png(string name, bool repeat = true)
         {
-            Texture2D texture;
-            if (Pngs.TryGetValue(name, out texture) && texture != null) return texture;
+            if (Pngs.TryGetValue(name, out Texture2D texture) && texture != null) return texture;
             if (MissingPngs.Contains(name)) return null;
             var dir = Directory("Visuals");
             var path = dir == null ? null : Path.Combine(dir, name + ".png");
@@ -80,8 +79,7 @@ namespace MuckReforged
         {
             if (mesh == null) return null;
             var id = mesh.GetInstanceID();
-            MeshData cached;
-            if (Readable.TryGetValue(id, out cached)) return cached;
+            if (Readable.TryGetValue(id, out MeshData cached)) return cached;
             MeshData result = null;
             try
             {
@@ -106,14 +104,13 @@ namespace MuckReforged
         private static MeshData Shipped(Mesh mesh)
         {
             if (shipped == null) LoadShipped();
-            List<MeshData> candidates;
             var key = mesh.name + "|" + mesh.vertexCount;
-            if (!shipped.TryGetValue(key, out candidates)) return null;
-            var b = mesh.bounds; MeshData best = null; var err = 0.05f;
-            foreach (var c in candidates)
+            if (!shipped.TryGetValue(key, out List<MeshData> candidates)) return null;
+            var bounds = mesh.bounds; MeshData best = null; var bestError = 0.05f;
+            foreach (var candidate in candidates)
             {
-                var e = (c.Extent - b.extents).magnitude + (c.Center - b.center).magnitude;
-                if (e < err) { err = e; best = c; }
+                var error = (candidate.Extent - bounds.extents).magnitude + (candidate.Center - bounds.center).magnitude;
+                if (error < bestError) { bestError = error; best = candidate; }
             }
             return best;
         }
@@ -125,26 +122,26 @@ namespace MuckReforged
             if (path == null || !File.Exists(path)) { Plugin.Log.LogInfo("Snow-cap mesh data not shipped; frost material fallback will be used."); return; }
             try
             {
-                using (var r = new BinaryReader(File.OpenRead(path)))
+                using (var reader = new BinaryReader(File.OpenRead(path)))
                 {
-                    if (new string(r.ReadChars(4)) != "VMSH" || r.ReadInt32() != 1) throw new InvalidDataException("bad header");
-                    int n = r.ReadInt32();
-                    for (int i = 0; i < n; i++)
+                    if (new string(reader.ReadChars(4)) != "VMSH" || reader.ReadInt32() != 1) throw new InvalidDataException("bad header");
+                    int count = reader.ReadInt32();
+                    for (int i = 0; i < count; i++)
                     {
-                        var md = new MeshData { Id = nextId++ };
-                        md.Name = Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32()));
-                        md.VertexCount = r.ReadInt32();
-                        md.Center = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-                        md.Extent = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-                        md.Vertices = new Vector3[r.ReadInt32()];
-                        for (int v = 0; v < md.Vertices.Length; v++) md.Vertices[v] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-                        md.Indices = new int[r.ReadInt32()];
-                        for (int t = 0; t < md.Indices.Length; t++) md.Indices[t] = r.ReadInt32();
-                        var key = md.Name + "|" + md.VertexCount; List<MeshData> list;
-                        if (!shipped.TryGetValue(key, out list)) shipped[key] = list = new List<MeshData>();
-                        list.Add(md);
+                        var meshData = new MeshData { Id = nextId++ };
+                        meshData.Name = Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32()));
+                        meshData.VertexCount = reader.ReadInt32();
+                        meshData.Center = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                        meshData.Extent = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                        meshData.Vertices = new Vector3[reader.ReadInt32()];
+                        for (int v = 0; v < meshData.Vertices.Length; v++) meshData.Vertices[v] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                        meshData.Indices = new int[reader.ReadInt32()];
+                        for (int t = 0; t < meshData.Indices.Length; t++) meshData.Indices[t] = reader.ReadInt32();
+                        var key = meshData.Name + "|" + meshData.VertexCount;
+                        if (!shipped.TryGetValue(key, out List<MeshData> list)) shipped[key] = list = new List<MeshData>();
+                        list.Add(meshData);
                     }
-                    Plugin.Log.LogInfo("Loaded " + n + " snow-cap source meshes.");
+                    Plugin.Log.LogInfo("Loaded " + count + " snow-cap source meshes.");
                 }
             }
             catch (Exception e)
