@@ -15,8 +15,7 @@ namespace MuckReforged {
       Color color = Biome == ExpansionBiome.Snow ? new Color(.30f,.75f,1f) : Biome == ExpansionBiome.Swamp ? new Color(.4f,.8f,.15f) : new Color(1,.2f,.035f);
       for (int i = 0; i < 16; ++i) {
         float angle = i * (float)Math.PI / 8, x = Mathf.Cos(angle) * 8f, z = Mathf.Sin(angle) * 8f;
-        RaycastHit ground;
-        if (!BiomeExpansion.Ground(transform.position + new Vector3(x,0,z), out ground))
+        if (!BiomeExpansion.Ground(transform.position + new Vector3(x,0,z), out RaycastHit ground))
           throw new InvalidOperationException("Biome hazard warning has no terrain backing.");
         GameObject segment = BiomeVisuals.Part(transform,"Visible Hazard Boundary",Vector3.zero,new Vector3(1.8f,.12f,.6f),color,false,false,true);
         segment.transform.position = ground.point + Vector3.up*0.14f;
@@ -53,11 +52,11 @@ namespace MuckReforged {
       NextTick = Time.time + .2f;
       foreach (PlayerManager character in GameManager.players.Values) {
         if (character == null || character.dead || character.disconnected) continue;
-        Vector3 p = character.transform.position;
-        bool inside = new Vector2(p.x-transform.position.x,p.z-transform.position.z).sqrMagnitude < 64 && Mathf.Abs(p.y-transform.position.y)<6 && BiomeExpansion.Sample(p)==Biome;
+        Vector3 position = character.transform.position;
+        bool inside = new Vector2(position.x-transform.position.x,position.z-transform.position.z).sqrMagnitude < 64 && Mathf.Abs(position.y-transform.position.y)<6 && BiomeExpansion.Sample(position)==Biome;
         if (!inside) { Entered.Remove(character.id); continue; }
-        double enteredAt; if (!Entered.TryGetValue(character.id,out enteredAt)) Entered[character.id]=enteredAt=Time.time;
-        if (BiomeRules.CanStrike(LocalClient.serverOwner,SaveCheckpointSafety.MutationsBlocked,!character.dead,inside,BiomeEnvironment.Counterplay(Biome,p),phase,
+        if (!Entered.TryGetValue(character.id,out double enteredAt)) Entered[character.id]=enteredAt=Time.time;
+        if (BiomeRules.CanStrike(LocalClient.serverOwner,SaveCheckpointSafety.MutationsBlocked,!character.dead,inside,BiomeEnvironment.Counterplay(Biome,position),phase,
             WarningObserved >= 2 ? Time.time-enteredAt : 0,Struck.Contains(character.id))) { Struck.Add(character.id); BiomeEnvironment.Damage(character,Biome,transform.position,0); }
       }
     }
@@ -89,11 +88,11 @@ namespace MuckReforged {
       if (!BiomeExpansion.Built || GameManager.state!=GameManager.GameState.Playing || Camera.main==null) return;
       Apply(Camera.main.transform.position,__instance);
     }
-    internal static void Apply(Vector3 point, DayCycle __instance) {
+    internal static void Apply(Vector3 point, DayCycle dayCycle) {
       Vector4 weights = BiomeColorBlend.Weights(point); ExpansionBiome water=BiomeWater.At(point); if(water!=ExpansionBiome.Temperate) {weights=Vector4.zero;weights[(int)water]=1;}
       if (CaveNetwork.IsInside(point)) { changed = false; return; }
       if (water != ExpansionBiome.Temperate && point.y < BiomeWater.Level) {
-        RenderSettings.fogColor = Color.Lerp(__instance.dayFog,__instance.nightFog,__instance.waterGraph.Evaluate((DayCycle.time+0.75f)%1f));
+        RenderSettings.fogColor = Color.Lerp(dayCycle.dayFog,dayCycle.nightFog,dayCycle.waterGraph.Evaluate((DayCycle.time+0.75f)%1f));
         RenderSettings.fogDensity=0.0035f;
       }
       previousColor=RenderSettings.fogColor;previousDensity=RenderSettings.fogDensity;Color tint=previousColor*weights.x+new Color(.65f,.78f,.88f)*weights.y+new Color(.35f,.43f,.25f)*weights.z+new Color(.45f,.3f,.24f)*weights.w;
