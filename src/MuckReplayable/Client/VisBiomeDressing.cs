@@ -75,10 +75,10 @@ namespace MuckReforged
             if (!changed && spawnerScans >= 3) return;
             lastListCount = list.Count;
             int before = queue.Count;
-            foreach (var kv in list)
+            foreach (var entry in list)
             {
-                if (kv.Value == null || ResourceManager.Instance.builds != null && ResourceManager.Instance.builds.ContainsKey(kv.Key)) continue;
-                Enqueue(kv.Value);
+                if (entry.Value == null || ResourceManager.Instance.builds != null && ResourceManager.Instance.builds.ContainsKey(entry.Key)) continue;
+                Enqueue(entry.Value);
             }
             // Structure resource entries are components on pooled prefabs, while
             // rendered spawns are only tracked by each StructureSpawner.  Poll
@@ -124,9 +124,9 @@ namespace MuckReforged
             if (weights.y < 0.12f && weights.z < 0.2f && weights.w < 0.2f) return true;
             var shared = go.GetComponentInChildren<SharedObject>(true);
             int stableId = shared != null ? shared.GetId() : Mathf.RoundToInt(position.x * 10f) * 73856093 ^ Mathf.RoundToInt(position.z * 10f) * 19349663;
-            uint o = BiomeLayout.Hash(BiomeExpansion.Seed, stableId, 4241);
-            float selection = (o & 1023) / 1023f;
-            float feature = ((o >> 10) & 1023) / 1023f;
+            uint hash = BiomeLayout.Hash(BiomeExpansion.Seed, stableId, 4241);
+            float selection = (hash & 1023) / 1023f;
+            float feature = ((hash >> 10) & 1023) / 1023f;
             bool natural = go.GetComponentInChildren<HitableTree>(true) != null || go.GetComponentInChildren<HitableRock>(true) != null;
             if (Plugin.Settings.BiomeSnowCaps.Value && selection < Smooth(0.12f, 0.55f, weights.y))
             {
@@ -147,9 +147,9 @@ namespace MuckReforged
             if (renderer == null || renderer.name.StartsWith("Vis ", StringComparison.Ordinal) || HandledRenderers.Contains(renderer.GetInstanceID())) return false;
             mesh = renderer.GetComponent<MeshFilter>()?.sharedMesh;
             if (mesh == null) return false;
-            var s = Vector3.Scale(mesh.bounds.size, renderer.transform.lossyScale);
+            var size = Vector3.Scale(mesh.bounds.size, renderer.transform.lossyScale);
             // Skip small ground grass/rubble models.
-            if (Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))) < 0.6f) return false;
+            if (Mathf.Max(Mathf.Abs(size.x), Mathf.Max(Mathf.Abs(size.y), Mathf.Abs(size.z))) < 0.6f) return false;
             var material = renderer.sharedMaterial;
             return material != null && material.renderQueue < 2450;
         }
@@ -159,8 +159,7 @@ namespace MuckReforged
             var frostMaterial = VisSnowCaps.Material();
             foreach (var renderer in go.GetComponentsInChildren<MeshRenderer>(true))
             {
-                Mesh mesh;
-                if (!Candidate(renderer, out mesh)) continue;
+                if (!Candidate(renderer, out Mesh mesh)) continue;
                 var data = VisAssets.Geometry(mesh);
                 if (data != null && frostMaterial != null)
                 {
@@ -168,8 +167,7 @@ namespace MuckReforged
                     // A new mesh is a separate first-use Unity resource spike,
                     // so build at most one per frame rather than dressing
                     // many unique tree prefabs at once.
-                    Mesh capMesh;
-                    if (!VisSnowCaps.TryGet(data, up, level, false, out capMesh))
+                    if (!VisSnowCaps.TryGet(data, up, level, false, out Mesh capMesh))
                     {
                         if (!CapBudget()) return false;
                         capBuildFrame = Time.frameCount;
@@ -199,8 +197,7 @@ namespace MuckReforged
         {
             foreach (var renderer in go.GetComponentsInChildren<MeshRenderer>(true))
             {
-                Mesh mesh;
-                if (!Candidate(renderer, out mesh)) continue;
+                if (!Candidate(renderer, out _)) continue;
                 if (!SwapRenderer(renderer, kind)) return false;
                 if (kind == 2) Mossy++; else Ashen++;
             }
@@ -222,8 +219,7 @@ namespace MuckReforged
             for (int i = 0; i < replacement.Length; i++)
             {
                 if (!Natural(replacement[i])) continue;
-                Material variant;
-                if (!VisMaterialVariants.TryGet(replacement[i], kind, true, out variant)) return false;
+                if (!VisMaterialVariants.TryGet(replacement[i], kind, true, out Material variant)) return false;
                 if (variant != null && variant != replacement[i]) { replacement[i] = variant; changed = true; }
             }
             HandledRenderers.Add(renderer.GetInstanceID());
@@ -271,8 +267,8 @@ namespace MuckReforged
                     var variants = Variants(child.name);
                     if (variants == null || child.Find(ModelChild) != null) continue;
                     var at = child.position;
-                    uint h = (uint)(Mathf.RoundToInt(at.x * 10f) * 73856093 ^ Mathf.RoundToInt(at.z * 10f) * 19349663);
-                    string model = variants[(int)(h % (uint)variants.Length)];
+                    uint hash = (uint)(Mathf.RoundToInt(at.x * 10f) * 73856093 ^ Mathf.RoundToInt(at.z * 10f) * 19349663);
+                    string model = variants[(int)(hash % (uint)variants.Length)];
                     var overlay = VisModelLibrary.Attach(child, model, ModelChild, Vector3.zero, 0f, 1f);
                     if (overlay == null) continue;   // keep proven fallback
                     foreach (var renderer in child.GetComponentsInChildren<Renderer>(true)) if (renderer != overlay) renderer.forceRenderingOff = true;
