@@ -78,17 +78,17 @@ namespace MuckReforged
         static void HistoryInput(ChatBox __instance)
         {
             if (!__instance.typing || History.Count == 0) return;
-            int prev = selected;
+            int previous = selected;
             if (Input.GetKeyDown(KeyCode.UpArrow))
                 selected = Mathf.Min(History.Count - 1, selected + 1);
             if (Input.GetKeyDown(KeyCode.DownArrow))
                 selected = Mathf.Max(-1, selected - 1);
-            if (selected >= 0 && selected != prev)
+            if (selected >= 0 && selected != previous)
             {
                 __instance.inputField.text = History[selected];
                 __instance.inputField.caretPosition = __instance.inputField.text.Length;
             }
-            else if (selected < 0 && prev >= 0)
+            else if (selected < 0 && previous >= 0)
                 __instance.inputField.text = string.Empty;
         }
 
