@@ -43,8 +43,7 @@ namespace MuckReforged
             ApplyingRemote = true;
             try
             {
-                int setting;
-                if (int.TryParse(parts[0], out setting)) AccessTools.Method(typeof(UiSettings), "UpdateSetting")?.Invoke(LobbySettings.Instance.difficultySetting, new object[] { Mathf.Clamp(setting, 0, 3) });
+                if (int.TryParse(parts[0], out int setting)) AccessTools.Method(typeof(UiSettings), "UpdateSetting")?.Invoke(LobbySettings.Instance.difficultySetting, new object[] { Mathf.Clamp(setting, 0, 3) });
                 if (int.TryParse(parts[1], out setting)) AccessTools.Method(typeof(UiSettings), "UpdateSetting")?.Invoke(LobbySettings.Instance.friendlyFireSetting, new object[] { Mathf.Clamp(setting, 0, 1) });
                 if (int.TryParse(parts[2], out setting)) AccessTools.Method(typeof(UiSettings), "UpdateSetting")?.Invoke(LobbySettings.Instance.gamemodeSetting, new object[] { Mathf.Clamp(setting, 0, 2) });
                 LobbySettings.Instance.seed.text = parts[3];
