@@ -13,13 +13,12 @@ namespace MuckReforged
         private static readonly ConditionalWeakTable<PlayerPing, Holder> PingMarkers = new ConditionalWeakTable<PlayerPing, Holder>();
 
         internal static void Set(PlayerPing ping, Map.MapMarker marker) { PingMarkers.GetOrCreateValue(ping).Marker = marker; }
-        internal static Map.MapMarker Get(PlayerPing ping) { Holder holder; return ping != null && PingMarkers.TryGetValue(ping, out holder) ? holder.Marker : null; }
+        internal static Map.MapMarker Get(PlayerPing ping) { return ping != null && PingMarkers.TryGetValue(ping, out Holder holder) ? holder.Marker : null; }
 
         internal static void SetPlayerFade(int playerId, bool dead)
         {
             if (Map.Instance?.mapMarkers == null || GameManager.players == null) return;
-            PlayerManager player;
-            if (!GameManager.players.TryGetValue(playerId, out player) || player == null) return;
+            if (!GameManager.players.TryGetValue(playerId, out PlayerManager player) || player == null) return;
             foreach (var marker in Map.Instance.mapMarkers)
             {
                 if (marker == null || marker.type != Map.MarkerType.Player || marker.worldObject != player.transform || marker.marker == null) continue;
