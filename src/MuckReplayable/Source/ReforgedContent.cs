@@ -109,9 +109,9 @@ namespace MuckReforged
 
         private void AddBomb()
         {
-            var wick = Primitive("Powder Bomb", PrimitiveType.Sphere, transform, new Vector3(0.34f, 0.82f, -0.34f), Vector3.one * 0.48f,
+            var bomb = Primitive("Powder Bomb", PrimitiveType.Sphere, transform, new Vector3(0.34f, 0.82f, -0.34f), Vector3.one * 0.48f,
                 new Color(0.06f, 0.06f, 0.07f));
-            Primitive("Fuse", PrimitiveType.Cylinder, wick.transform, new Vector3(0f, 0.55f, 0f), new Vector3(0.08f, 0.32f, 0.08f), new Color(0.72f, 0.42f, 0.14f));
+            Primitive("Fuse", PrimitiveType.Cylinder, bomb.transform, new Vector3(0f, 0.55f, 0f), new Vector3(0.08f, 0.32f, 0.08f), new Color(0.72f, 0.42f, 0.14f));
         }
 
         private void AddStaff(Color color)
