@@ -106,8 +106,7 @@ namespace MuckReforged
             int width = Mathf.Max(1, Mathf.CeilToInt(rect.width));
             int height = Mathf.Max(1, Mathf.CeilToInt(rect.height));
             Tuple<GUIStyle, string, int, int> key = Tuple.Create(style, value ?? "", width, height);
-            Caption cached;
-            if (cache.TryGetValue(key, out cached))
+            if (cache.TryGetValue(key, out Caption cached))
             {
                 return cached;
             }
@@ -243,10 +242,10 @@ namespace MuckReforged
                 // Explicit runtime proof only; normal launches never write private UI pixels.
                 if (caption.Issues > 0 && Environment.GetCommandLineArgs().Contains("-mr-character-ui-audit"))
                 {
-                    string root = Environment.GetCommandLineArgs().FirstOrDefault(arg => arg.StartsWith("-mr-world-expansion-output=", StringComparison.Ordinal));
-                    if (root != null)
+                    string outputArgument = Environment.GetCommandLineArgs().FirstOrDefault(arg => arg.StartsWith("-mr-world-expansion-output=", StringComparison.Ordinal));
+                    if (outputArgument != null)
                     {
-                        string directory = System.IO.Path.Combine(root.Substring(root.IndexOf('=') + 1).Trim('"'), "caption-issues");
+                        string directory = System.IO.Path.Combine(outputArgument.Substring(outputArgument.IndexOf('=') + 1).Trim('"'), "caption-issues");
                         System.IO.Directory.CreateDirectory(directory);
                         System.IO.File.WriteAllBytes(System.IO.Path.Combine(directory, LocalizationService.CurrentCode + "-" + (value ?? "").GetHashCode() + "-" + width + "x" + height + ".png"), caption.Texture.EncodeToPNG());
                     }
@@ -276,8 +275,7 @@ namespace MuckReforged
             {
                 return source;
             }
-            Material material;
-            if (!materials.TryGetValue(source, out material))
+            if (!materials.TryGetValue(source, out Material material))
             {
                 materials[source] = material = new Material(source) { name = "Replayable Owned Caption Material" };
             }
