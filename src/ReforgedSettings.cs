@@ -18,7 +18,7 @@ namespace MuckReforged
         internal ReforgedSettings(ConfigFile c)
         {
             EnableRunSaves = c.Bind("Saves", "EnableRunSaves", true, "Save and restore runs in world slots.");
-            ActiveSaveSlot = c.Bind("Saves", "ActiveSaveSlot", 1, new ConfigDescription("World slot used by the next save.", new AcceptableValueRange<int>(1, 24)));
+            ActiveSaveSlot = c.Bind("Saves", "ActiveSaveSlot", 1, new ConfigDescription("World slot used by the next save.", new AcceptableValueRange<int>(1, RunSaveService.MaxWorldSlots)));
             AutosaveSeconds = c.Bind("Saves", "AutosaveSeconds", 300, "Seconds between autosaves (at least 30).");
             EnableLobbyBrowser = c.Bind("Lobby", "EnableLobbyBrowser", true, "Show the lobby browser.");
             EnableModList = c.Bind("Interface", "EnableModList", true, "Show the mod list.");

@@ -19,7 +19,7 @@ namespace MuckReforged {
           throw new InvalidOperationException("Biome hazard warning has no terrain backing.");
         GameObject segment = BiomeVisuals.Part(transform,"Visible Hazard Boundary",Vector3.zero,new Vector3(1.8f,.12f,.6f),color,false,false,true);
         segment.transform.position = ground.point + Vector3.up*0.14f;
-        segment.transform.rotation = Quaternion.Euler(0,-angle*57.2957801f,0);
+        segment.transform.rotation = Quaternion.Euler(0,-angle*Mathf.Rad2Deg,0);
         WarningRing.Add(segment.GetComponent<Renderer>());
       }
 

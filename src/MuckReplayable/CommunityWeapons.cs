@@ -193,13 +193,13 @@ namespace MuckReforged
     [HarmonyPatch(typeof(Server), nameof(Server.InitializeServerPackets))]
     internal static class CommunityWeaponServerPackets
     {
-        private static void Postfix() => Server.PacketHandlers[226] = CommunityWeapons.ReceiveRequest;
+        private static void Postfix() => Server.PacketHandlers[CommunityWeapons.RequestPacket] = CommunityWeapons.ReceiveRequest;
     }
 
     [HarmonyPatch(typeof(LocalClient), nameof(LocalClient.InitializeClientData))]
     internal static class CommunityWeaponClientPackets
     {
-        private static void Postfix() => LocalClient.packetHandlers[227] = CommunityWeapons.ReceiveSync;
+        private static void Postfix() => LocalClient.packetHandlers[CommunityWeapons.SyncPacket] = CommunityWeapons.ReceiveSync;
     }
 
     [HarmonyPatch(typeof(GameManager), nameof(GameManager.Awake))]

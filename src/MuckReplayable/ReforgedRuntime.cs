@@ -271,7 +271,7 @@ namespace MuckReforged
             }
             if (Input.GetKeyDown(KeyCode.F6)) Toggle();
             if (Input.GetKeyDown(KeyCode.F5)) SaveActiveSlot();
-            if (!creatingLobby && !generationAuditPreview && Input.GetKeyDown(KeyCode.F9)) ContinueSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, 24));
+            if (!creatingLobby && !generationAuditPreview && Input.GetKeyDown(KeyCode.F9)) ContinueSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, RunSaveService.MaxWorldSlots));
             DetailedMapService.TickDiscovery();
             NativeMenuIntegration.RefreshMainButton();
             if (Time.unscaledTime >= nextNativeUiRefresh)
@@ -284,7 +284,7 @@ namespace MuckReforged
             {
                 nextAutosave = Time.unscaledTime + Mathf.Max(30, Plugin.Settings.AutosaveSeconds.Value);
                 if (GameManager.instance != null && LocalClient.serverOwner && GameManager.state == GameManager.GameState.Playing)
-                    RunSaveService.SaveSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, 24), true, false);
+                    RunSaveService.SaveSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, RunSaveService.MaxWorldSlots), true, false);
             }
             if (GameManager.instance != null && !LocalClient.serverOwner && Time.unscaledTime >= nextModifierRefresh)
             {
@@ -895,7 +895,7 @@ namespace MuckReforged
         private void SaveActiveSlot()
         {
             if (!Plugin.Settings.EnableRunSaves.Value) return;
-            RunSaveService.SaveSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, 24), false, false);
+            RunSaveService.SaveSlot(Mathf.Clamp(Plugin.Settings.ActiveSaveSlot.Value, 1, RunSaveService.MaxWorldSlots), false, false);
             InvalidateWorldSummaries();
         }
 

@@ -311,8 +311,8 @@ namespace MuckReforged
             DrawLabel(new Rect(box.x + 12, box.y + 8, box.width - 24, 26), heading, label);
             DrawLabel(new Rect(box.x + 12, box.y + 45, 140, 26), CharacterUiCatalog.Caption("ui_eye_horizontal"), label);
             DrawLabel(new Rect(box.x + 12, box.y + 94, 140, 26), CharacterUiCatalog.Caption("ui_eye_vertical"), label);
-            yaw = GUI.HorizontalSlider(Physical(new Rect(box.x + 160, box.y + 52, 195, 20)), yaw, -45f, 45f);
-            pitch = GUI.HorizontalSlider(Physical(new Rect(box.x + 160, box.y + 101, 195, 20)), pitch, -45f, 45f);
+            yaw = GUI.HorizontalSlider(Physical(new Rect(box.x + 160, box.y + 52, 195, 20)), yaw, -EyeLookRules.Limit, EyeLookRules.Limit);
+            pitch = GUI.HorizontalSlider(Physical(new Rect(box.x + 160, box.y + 101, 195, 20)), pitch, -EyeLookRules.Limit, EyeLookRules.Limit);
             DrawLabel(new Rect(box.x + 365, box.y + 45, 60, 26), yaw.ToString("0", CultureInfo.InvariantCulture) + "°", label);
             DrawLabel(new Rect(box.x + 365, box.y + 94, 60, 26), pitch.ToString("0", CultureInfo.InvariantCulture) + "°", label);
         }

@@ -194,7 +194,7 @@ namespace MuckReforged
             if (!progressDirty && Time.unscaledTime < nextBroadcast) return;
             progressDirty = false;
             nextBroadcast = Time.unscaledTime + 5f;
-            using (var packet = new Packet(273))
+            using (var packet = new Packet(MpPackets.ContractProgress))
             {
                 packet.Write(activeDay);
                 packet.Write(activeSeed);
