@@ -60,18 +60,18 @@ internal static class ArtifactChestSinkPatch
         GameObject sink = null;
         try
         {
-            GameObject source_visual = VisualRoot(source);
-            GameObject target = source_visual;
-            if (source_visual == source.gameObject)
+            GameObject sourceVisual = VisualRoot(source);
+            GameObject target = sourceVisual;
+            if (sourceVisual == source.gameObject)
             {
                 staging = new GameObject("Muck Replayable Inactive Chest Clone Staging");
                 staging.SetActive(false);
-                sink = UnityEngine.Object.Instantiate(source_visual, staging.transform, false);
+                sink = UnityEngine.Object.Instantiate(sourceVisual, staging.transform, false);
                 target = sink;
                 target.SetActive(false);
-                target.transform.position = source_visual.transform.position;
-                target.transform.rotation = source_visual.transform.rotation;
-                target.transform.localScale = source_visual.transform.lossyScale;
+                target.transform.position = sourceVisual.transform.position;
+                target.transform.rotation = sourceVisual.transform.rotation;
+                target.transform.localScale = sourceVisual.transform.lossyScale;
                 foreach (MonoBehaviour behaviour in target.GetComponentsInChildren<MonoBehaviour>(true))
                     if (behaviour != null) UnityEngine.Object.DestroyImmediate(behaviour);
             }
@@ -89,8 +89,8 @@ internal static class ArtifactChestSinkPatch
                 foreach (Animator animator in target.GetComponentsInChildren<Animator>(true))
                     if (animator.runtimeAnimatorController != null) animator.Play("OpenChest");
             }
-            ArtifactChestSink component = target.GetComponent<ArtifactChestSink>() ?? target.AddComponent<ArtifactChestSink>();
-            component.BeginSink();
+            ArtifactChestSink chestSink = target.GetComponent<ArtifactChestSink>() ?? target.AddComponent<ArtifactChestSink>();
+            chestSink.BeginSink();
         }
         catch (Exception error)
         {
