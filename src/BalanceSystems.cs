@@ -32,14 +32,14 @@ internal static class StaminaEconomyPatch
     {
         if (__instance == null) return;
         AdaptiveHungerDrainPatch.Reset();
-        float value = Mathf.Clamp(Plugin.Settings.StaminaDrainMultiplier.Value, 0f, 2f);
-        if (DrainRate != null) DrainRate.SetValue(__instance, (float)DrainRate.GetValue(__instance) * value);
+        float drainMultiplier = Mathf.Clamp(Plugin.Settings.StaminaDrainMultiplier.Value, 0f, 2f);
+        if (DrainRate != null) DrainRate.SetValue(__instance, (float)DrainRate.GetValue(__instance) * drainMultiplier);
         if (JumpDrain != null) JumpDrain.SetValue(__instance, (float)JumpDrain.GetValue(__instance) * Mathf.Clamp(Plugin.Settings.JumpStaminaMultiplier.Value, 0f, 2f));
         if (RegenRate != null) RegenRate.SetValue(__instance, (float)RegenRate.GetValue(__instance) * Mathf.Clamp(Plugin.Settings.StaminaRegenMultiplier.Value, 0.1f, 5f));
         if (HungerDrainRate != null)
         {
-            float hungerValue = Mathf.Clamp(Plugin.Settings.HungerDrainMultiplier.Value, 0f, 2f);
-            HungerDrainRate.SetValue(__instance, (float)HungerDrainRate.GetValue(__instance) * hungerValue);
+            float hungerMultiplier = Mathf.Clamp(Plugin.Settings.HungerDrainMultiplier.Value, 0f, 2f);
+            HungerDrainRate.SetValue(__instance, (float)HungerDrainRate.GetValue(__instance) * hungerMultiplier);
         }
     }
     private static readonly FieldInfo DrainRate = AccessTools.Field(typeof(PlayerStatus), "staminaDrainRate");
