@@ -151,8 +151,8 @@ namespace MuckReforged
         {
             bed = null;
             if (!Beds.TryGetValue(playerId, out var bedId) || ResourceManager.Instance?.list == null ||
-                !ResourceManager.Instance.list.TryGetValue(bedId, out var broken) || broken == null) return false;
-            bed = broken.transform; return true;
+                !ResourceManager.Instance.list.TryGetValue(bedId, out var bedObject) || bedObject == null) return false;
+            bed = bedObject.transform; return true;
         }
 
         internal static void ValidateServerState()
