@@ -22,10 +22,10 @@ namespace MuckReforged {
             Vector3 playerPosition = PlayerMovement.Instance.transform.position;
             int[] previousArmor = Server.clients[LocalClient.instance.myId].player.armor;
             InventoryItem previousWeapon = Hotbar.Instance.currentItem;
-            int mask = camera.cullingMask;
-            CameraClearFlags clear = camera.clearFlags;
+            int originalCullingMask = camera.cullingMask;
+            CameraClearFlags originalClearFlags = camera.clearFlags;
             Color originalFog = RenderSettings.fogColor;
-            float density = RenderSettings.fogDensity;
+            float originalFogDensity = RenderSettings.fogDensity;
             Light previewLight = new GameObject("Isolated creature inspection light").AddComponent<Light>();
             previewLight.type = LightType.Directional;
             previewLight.color = Color.white;
@@ -133,8 +133,8 @@ namespace MuckReforged {
                     Object.Destroy(mob.gameObject);
                     yield return null;
                 }
-                camera.cullingMask = mask;
-                camera.clearFlags = clear;
+                camera.cullingMask = originalCullingMask;
+                camera.clearFlags = originalClearFlags;
                 foreach (ExpansionBiome biome in new[] { ExpansionBiome.Snow, ExpansionBiome.Swamp, ExpansionBiome.Volcano }) {
                     List<Vector3> points = BiomeWater.AuditPoints[(int)biome];
                     bool valid = points.Count > 0;
@@ -173,7 +173,7 @@ namespace MuckReforged {
                     camera.transform.position = point + new Vector3(44f, 32f, -45f);
                     camera.transform.LookAt(point);
                     RenderSettings.fogColor = originalFog;
-                    RenderSettings.fogDensity = density;
+                    RenderSettings.fogDensity = originalFogDensity;
                     DayCycle.time = .3f;
                     PlayerMovement.Instance.transform.position = point + Vector3.up * 2f;
                     BiomeAtmospherePatch.Apply(point + Vector3.up * 2f, Object.FindObjectOfType<DayCycle>());
@@ -199,7 +199,7 @@ namespace MuckReforged {
                     Vector4 blend = BiomeColorBlend.Weights(position);
                     pass &= blend[(int)biome] > .9f;
                     RenderSettings.fogColor = originalFog;
-                    RenderSettings.fogDensity = density;
+                    RenderSettings.fogDensity = originalFogDensity;
                     BiomeAtmospherePatch.Apply(position, Object.FindObjectOfType<DayCycle>());
                     Color fog = RenderSettings.fogColor;
                     bool changed = fog != originalFog;
@@ -211,10 +211,10 @@ namespace MuckReforged {
                 Server.clients[LocalClient.instance.myId].player.armor = previousArmor;
                 Hotbar.Instance.currentItem = previousWeapon;
                 BiomePlayerConditions.Reset();
-                camera.cullingMask = mask;
-                camera.clearFlags = clear;
+                camera.cullingMask = originalCullingMask;
+                camera.clearFlags = originalClearFlags;
                 RenderSettings.fogColor = originalFog;
-                RenderSettings.fogDensity = density;
+                RenderSettings.fogDensity = originalFogDensity;
                 Object.Destroy(previewLight.gameObject);
             }
             Passed = pass;
