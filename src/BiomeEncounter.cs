@@ -231,13 +231,13 @@ namespace MuckReforged
         private static bool Prefix(int fromClient, Packet packet)
         {
             int id = packet.ReadInt(false);
-            if (ResourceManager.Instance?.list == null || !ResourceManager.Instance.list.TryGetValue(id, out GameObject selector) || selector == null) return true;
-            BiomeEncounterSeal seal = selector.GetComponent<BiomeEncounterSeal>();
+            if (ResourceManager.Instance?.list == null || !ResourceManager.Instance.list.TryGetValue(id, out GameObject sealObject) || sealObject == null) return true;
+            BiomeEncounterSeal seal = sealObject.GetComponent<BiomeEncounterSeal>();
             if (seal == null) return true;
             if (seal.StartSeal && LocalClient.serverOwner && !SaveCheckpointSafety.MutationsBlocked
                 && InteractionGuard.TryPlayer(fromClient, out PlayerManager player)
                 && !player.dead && !player.disconnected
-                && Vector3.Distance(player.transform.position, selector.transform.position) <= 9f) seal.ServerExecute(fromClient);
+                && Vector3.Distance(player.transform.position, sealObject.transform.position) <= 9f) seal.ServerExecute(fromClient);
             return false;
         }
     }
