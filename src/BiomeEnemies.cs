@@ -97,30 +97,30 @@ namespace MuckReforged
             Bounds bounds = renderers.Length > 0 ? renderers[0].bounds : new Bounds(transform.position + Vector3.up, Vector3.one * 2f);
             foreach (Renderer renderer in renderers.Skip(1))
                 bounds.Encapsulate(renderer.bounds);
-            Vector3 c = transform.InverseTransformPoint(bounds.center);
+            Vector3 center = transform.InverseTransformPoint(bounds.center);
             float low = transform.InverseTransformPoint(new Vector3(bounds.center.x, bounds.min.y, bounds.center.z)).y;
             float high = transform.InverseTransformPoint(new Vector3(bounds.center.x, bounds.max.y, bounds.center.z)).y;
             float side = Mathf.Abs(transform.InverseTransformVector(Vector3.right * bounds.size.x).x);
             if (biome == ExpansionBiome.Snow)
             {
                 // Frost Wolf: a crest following the backbone.
-                Accent("Frost Wolf Mane", new Vector3(c.x, low + (high - low) * .70f, c.z),
+                Accent("Frost Wolf Mane", new Vector3(center.x, low + (high - low) * .70f, center.z),
                     new Vector3(.5f, .8f, .7f), new Color(.35f, .75f, 1f), "spine", true);
             }
             else if (biome == ExpansionBiome.Swamp)
             {
                 // Bog Goblin: reeds on the head and a charm satchel on the backbone.
-                Accent("Bog Goblin Reed Crest", new Vector3(c.x, high, c.z),
+                Accent("Bog Goblin Reed Crest", new Vector3(center.x, high, center.z),
                     new Vector3(.5f, .9f, .5f), new Color(.5f, .8f, .18f), "head", false);
-                Accent("Bog Glow Satchel", new Vector3(c.x + side * .30f, low + (high - low) * .45f, c.z),
+                Accent("Bog Glow Satchel", new Vector3(center.x + side * .30f, low + (high - low) * .45f, center.z),
                     new Vector3(.35f, .5f, .35f), new Color(.5f, .8f, .18f), "spine", true);
             }
             else
             {
                 // Basalt Golem: embers beside the rock shoulders.
-                for (int side2 = -1; side2 <= 1; side2 += 2)
-                    Accent("Basalt Golem Ember Shoulder", new Vector3(c.x + side2 * side * .30f, low + (high - low) * .72f, c.z),
-                        new Vector3(.6f, 1f, .6f), new Color(1f, .3f, .07f), side2 < 0 ? "leftshoulder" : "rightshoulder", true);
+                for (int sign = -1; sign <= 1; sign += 2)
+                    Accent("Basalt Golem Ember Shoulder", new Vector3(center.x + sign * side * .30f, low + (high - low) * .72f, center.z),
+                        new Vector3(.6f, 1f, .6f), new Color(1f, .3f, .07f), sign < 0 ? "leftshoulder" : "rightshoulder", true);
             }
             ornamentRenderers = ornamentParts.SelectMany(part => part.GetComponentsInChildren<Renderer>(true)).ToArray();
         }
@@ -308,18 +308,18 @@ namespace MuckReforged
             int raw = rawDamage > 0 ? Mathf.Clamp(rawDamage, 1, 12) : biome == ExpansionBiome.Swamp ? 6 : biome == ExpansionBiome.Snow ? 5 : 8;
             float armor = PowerupInventory.Instance.GetDefenseMultiplier(player.powerups) + player.totalArmor;
             int damage = GameManager.instance.CalculateDamage(raw, armor, 0f, .5f);
-            int before = player.currentHp, dealt = player.Damage(damage), serverAfter = Mathf.Max(0, before - dealt);
-            float max = Mathf.Max(1, PowerupInventory.Instance.GetMaxHpAndShield(player.powerups));
-            float normalized = Mathf.Clamp01(dealt / max);
-            if (player.stats != null && player.stats.ContainsKey("DamageTaken")) player.stats["DamageTaken"] += serverAfter;
-            if (serverAfter == 0) return 0;
+            int hpBefore = player.currentHp, hpAfter = player.Damage(damage), damageTaken = Mathf.Max(0, hpBefore - hpAfter);
+            float maxHp = Mathf.Max(1, PowerupInventory.Instance.GetMaxHpAndShield(player.powerups));
+            float hpRatio = Mathf.Clamp01(hpAfter / maxHp);
+            if (player.stats != null && player.stats.ContainsKey("DamageTaken")) player.stats["DamageTaken"] += damageTaken;
+            if (damageTaken == 0) return 0;
             Packet packet = new Packet(PlayerHitPacket);
             try
             {
-                packet.Write(manager.id); packet.Write(serverAfter); packet.Write(normalized); packet.Write(manager.id); packet.Write(0); packet.Write(source);
+                packet.Write(manager.id); packet.Write(damageTaken); packet.Write(hpRatio); packet.Write(manager.id); packet.Write(0); packet.Write(source);
                 using (Packet local = new Packet(packet.CloneBytes())) { local.ReadInt(); ClientHandle.PlayerHit(local); }
                 MpNet.ToAllPeers(packet);
-                return serverAfter;
+                return damageTaken;
             }
             finally { packet?.Dispose(); }
         }
