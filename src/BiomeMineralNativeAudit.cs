@@ -66,8 +66,8 @@ namespace MuckReforged
 
                 foreach (InventoryItem value in new[] { mineral.Bar, mineral.Sword }.Concat(mineral.Armor))
                 {
-                    var stackCap = new ItemStackSave { ItemId = value.id, ItemName = value.name, Amount = 1 };
-                    pass &= SaveContentPreflight.Require(stackCap) == value && BiomeMinerals.KoreanName(value.name) != value.name;
+                    var itemStack = new ItemStackSave { ItemId = value.id, ItemName = value.name, Amount = 1 };
+                    pass &= SaveContentPreflight.Require(itemStack) == value && BiomeMinerals.KoreanName(value.name) != value.name;
                 }
             }
 
@@ -135,9 +135,9 @@ namespace MuckReforged
                     int hpBeforeHit = target.GetComponent<HitableMob>().hp;
                     UnityEngine.Random.InitState(negativeSeed);
                     using (Packet positive = PacketSanitizer.RebuildMobHit(mobId, 10, 0.5f, 0, target.transform.position, 0)) ServerHandle.PlayerDamageMob(player, positive);
-                    bool shaderFroze = target.GetComponent<HitableMob>().hp < hpBeforeHit && BiomeEquipmentEffects.Frozen(target);
-                    report.AppendLine("NATIVE MINERAL COMMITTED HIT: positiveDamageFroze=" + shaderFroze + "; zeroDamageRejected=" + true);
-                    pass &= shaderFroze;
+                    bool positiveDamageFroze = target.GetComponent<HitableMob>().hp < hpBeforeHit && BiomeEquipmentEffects.Frozen(target);
+                    report.AppendLine("NATIVE MINERAL COMMITTED HIT: positiveDamageFroze=" + positiveDamageFroze + "; zeroDamageRejected=" + true);
+                    pass &= positiveDamageFroze;
                 }
                 finally { UnityEngine.Random.state = previousRandom; }
                 yield return null; yield return null;
