@@ -25,11 +25,11 @@ namespace MuckReforged
             try
             {
                 GameManager.players.Add(remote.id, remote);
-                var building = AccessTools.Field(typeof(BiomeExpansion), "<Built>k__BackingField");
+                var builtField = AccessTools.Field(typeof(BiomeExpansion), "<Built>k__BackingField");
                 Vector3 layoutStanding = original;
                 int layoutType = MobSpawner.Instance.allMobs.First(m => m.name == "Wolf").id;
-                try { building.SetValue(null, false); layoutRejected = BiomeSpawnPolicy.WaitingForLayout && !BiomeSpawnPolicy.Prepare(ref layoutStanding, ref layoutType); }
-                finally { building.SetValue(null, true); }
+                try { builtField.SetValue(null, false); layoutRejected = BiomeSpawnPolicy.WaitingForLayout && !BiomeSpawnPolicy.Prepare(ref layoutStanding, ref layoutType); }
+                finally { builtField.SetValue(null, true); }
                 var hostPoints = new Vector3[4];
                 hostPoints[0] = original;
                 for (int b = 1; b <= 3; b++)
