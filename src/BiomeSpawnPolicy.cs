@@ -160,10 +160,10 @@ namespace MuckReforged
 
         internal sealed class Scope : IDisposable
         {
-            private readonly int previous = Target;
-            private readonly Vector3? point = ZonePoint;
+            private readonly int previousTarget = Target;
+            private readonly Vector3? previousZonePoint = ZonePoint;
             internal Scope(int player, Vector3? position = null) { Target = player; ZonePoint = position; }
-            public void Dispose() { Target = previous; ZonePoint = point; }
+            public void Dispose() { Target = previousTarget; ZonePoint = previousZonePoint; }
         }
     }
 
