@@ -259,15 +259,15 @@ namespace MuckReforged
             Color grass = NativeGrassColor();
             for (int index = 0; index < vertices.Length; index++)
             {
-                Vector3 local = frame.TransformPoint(vertices[index])
+                Vector3 worldPoint = frame.TransformPoint(vertices[index])
                     - Vector3.up * 0.075f;
-                if (local.y <= BiomeExpansion.Layout.Water + 0.6f
-                    || BiomeExpansion.Sample(local) != ExpansionBiome.Temperate)
+                if (worldPoint.y <= BiomeExpansion.Layout.Water + 0.6f
+                    || BiomeExpansion.Sample(worldPoint) != ExpansionBiome.Temperate)
                 {
                     continue;
                 }
 
-                colors[index] = BiomeColorBlend.Surface(local, grass, 1f, 1f);
+                colors[index] = BiomeColorBlend.Surface(worldPoint, grass, 1f, 1f);
             }
 
             mesh.colors = colors;
@@ -292,12 +292,12 @@ namespace MuckReforged
             Color grass = NativeGrassColor();
             for (int index = 0; index < vertices.Length; index++)
             {
-                Vector3 local = terrain.transform.TransformPoint(vertices[index]);
-                dry[index] = local.y > BiomeExpansion.Layout.Water + 0.6f;
-                BiomeExpansion.Sample(local);
+                Vector3 worldPoint = terrain.transform.TransformPoint(vertices[index]);
+                dry[index] = worldPoint.y > BiomeExpansion.Layout.Water + 0.6f;
+                BiomeExpansion.Sample(worldPoint);
                 float spatialVariation = 0.94f
                     + (BiomeLayout.Hash(BiomeExpansion.Seed, index, 31) & 31u) / 500f;
-                colors[index] = BiomeColorBlend.Surface(local, grass,
+                colors[index] = BiomeColorBlend.Surface(worldPoint, grass,
                     normals.Length == vertices.Length ? normals[index].y : 1f,
                     spatialVariation);
                 if (dry[index])
@@ -467,7 +467,7 @@ namespace MuckReforged
 
         internal static void AuthorPoi(BiomePoi poi)
         {
-            Transform r = poi.Root.transform;
+            Transform anchor = poi.Root.transform;
             Color wood = new Color(.32f, .22f, .14f);
             Color snow = Tint(ExpansionBiome.Snow);
             Color moss = new Color(.36f, .46f, .22f);
@@ -476,7 +476,7 @@ namespace MuckReforged
             {
                 // Settlement shelters bridge outside the native slope-fitted terrain
                 // instead of sinking a flat deck into one side of a hill.
-                r = ShelterFoundation(poi, poi.Biome == ExpansionBiome.Volcano ? ash : wood);
+                anchor = ShelterFoundation(poi, poi.Biome == ExpansionBiome.Volcano ? ash : wood);
             }
             if (poi.Biome == ExpansionBiome.Snow && poi.Type == 0)
             {
@@ -484,32 +484,32 @@ namespace MuckReforged
                 {
                     for (int z = -1; z <= 1; z += 2)
                     {
-                        Part(r, "Watch Refuge Post", new Vector3(x * 4f, 2f, z * 4f),
+                        Part(anchor, "Watch Refuge Post", new Vector3(x * 4f, 2f, z * 4f),
                             new Vector3(.55f, 4f, .55f), wood);
                     }
                 }
-                Part(r, "Snow Refuge Roof", new Vector3(0, 4, 1), new Vector3(12, .6f, 14),
+                Part(anchor, "Snow Refuge Roof", new Vector3(0, 4, 1), new Vector3(12, .6f, 14),
                     snow);
-                Part(r, "Watch Platform", new Vector3(5, 3.5f, -4), new Vector3(3, .4f, 3),
+                Part(anchor, "Watch Platform", new Vector3(5, 3.5f, -4), new Vector3(3, .4f, 3),
                     wood);
-                Part(r, "Watch Spire", new Vector3(5, 5.5f, -4), new Vector3(3, 4, 3),
+                Part(anchor, "Watch Spire", new Vector3(5, 5.5f, -4), new Vector3(3, 4, 3),
                     snow, true);
-                Beacon(r, new Vector3(0, .5f, -2), new Color(1f, .65f, .25f));
+                Beacon(anchor, new Vector3(0, .5f, -2), new Color(1f, .65f, .25f));
             }
             else if (poi.Biome == ExpansionBiome.Snow)
             {
                 for (int tooth = 0; tooth < 8; tooth++)
                 {
                     float angle = tooth * Mathf.PI / 4f;
-                    Part(r, "Frozen Shrine Ice Tooth",
+                    Part(anchor, "Frozen Shrine Ice Tooth",
                         new Vector3(Mathf.Cos(angle) * 6f, 1.8f, Mathf.Sin(angle) * 6f),
                         new Vector3(1.3f, 4f, 1.3f), snow, true);
                 }
-                Part(r, "Wolf Idol Body", new Vector3(0, 2f, -2), new Vector3(2f, 1f, 3f),
+                Part(anchor, "Wolf Idol Body", new Vector3(0, 2f, -2), new Vector3(2f, 1f, 3f),
                     new Color(.45f, .65f, .8f), true);
-                Part(r, "Wolf Idol Head", new Vector3(0, 2.9f, -3.2f),
+                Part(anchor, "Wolf Idol Head", new Vector3(0, 2.9f, -3.2f),
                     new Vector3(1.2f, 1.7f, 1.2f), snow, true);
-                Part(r, "Wolf Idol Plinth", new Vector3(0, .5f, -2), new Vector3(3, 1, 4),
+                Part(anchor, "Wolf Idol Plinth", new Vector3(0, .5f, -2), new Vector3(3, 1, 4),
                     new Color(.34f, .46f, .54f));
             }
             else if (poi.Biome == ExpansionBiome.Swamp && poi.Type == 0)
@@ -518,27 +518,27 @@ namespace MuckReforged
                 {
                     for (int z = -1; z <= 1; z += 2)
                     {
-                        Part(r, "Stilt Lodge Posts", new Vector3(x * 4.5f, 1.5f,
+                        Part(anchor, "Stilt Lodge Posts", new Vector3(x * 4.5f, 1.5f,
                             1f + z * 5.5f), new Vector3(.4f, 3, .4f), wood);
                     }
-                    GameObject slope = Part(r, "Reed Lodge Roof",
+                    GameObject slope = Part(anchor, "Reed Lodge Roof",
                         new Vector3(x * 2.65f, 3.6f, 1f), new Vector3(5.8f, .4f, 14f),
                         moss);
                     slope.transform.localRotation = Quaternion.Euler(0f, 0f, -x * 18f);
                 }
                 for (int fish = 0; fish < 4; fish++)
                 {
-                    Part(r, "Drying Fish Rack", new Vector3(4, 1f + fish * .45f, 3),
+                    Part(anchor, "Drying Fish Rack", new Vector3(4, 1f + fish * .45f, 3),
                         new Vector3(.25f, .18f, 2), wood);
                 }
-                Beacon(r, new Vector3(-3, 1.2f, -2), new Color(1f, .66f, .25f));
+                Beacon(anchor, new Vector3(-3, 1.2f, -2), new Color(1f, .66f, .25f));
                 if (TryWaterShore(poi.Position, out Vector3 water))
                 {
                     Vector3 toWater = new Vector3(water.x - poi.Position.x, 0f,
                         water.z - poi.Position.z).normalized;
                     for (int plank = 1; plank <= 4; plank++)
                     {
-                        GameObject step = Part(r, "Fishing Jetty Plank", Vector3.zero,
+                        GameObject step = Part(anchor, "Fishing Jetty Plank", Vector3.zero,
                             new Vector3(3f, .24f, 2.1f), wood, solid: true);
                         step.transform.position = new Vector3(poi.Position.x,
                             poi.ShelterFloorY - .12f, poi.Position.z) + toWater
@@ -552,54 +552,54 @@ namespace MuckReforged
                 for (int idol = 0; idol < 6; idol++)
                 {
                     float angle = idol * Mathf.PI / 3;
-                    Part(r, "Bog Altar Reed Effigy", new Vector3(Mathf.Cos(angle) * 6f, 2f,
+                    Part(anchor, "Bog Altar Reed Effigy", new Vector3(Mathf.Cos(angle) * 6f, 2f,
                         Mathf.Sin(angle) * 6f), new Vector3(.7f, 4f, .7f), moss, true);
                 }
-                Part(r, "Bog Altar Stone Table", new Vector3(0, 1.1f, -2), new Vector3(3.5f,
+                Part(anchor, "Bog Altar Stone Table", new Vector3(0, 1.1f, -2), new Vector3(3.5f,
                     1.2f, 2.5f), new Color(.28f, .34f, .27f), true);
                 for (int cap = -1; cap <= 1; cap++)
                 {
-                    Part(r, "Bog Glow Cap", new Vector3(cap * 2, .5f, -4), new Vector3(1, .6f,
+                    Part(anchor, "Bog Glow Cap", new Vector3(cap * 2, .5f, -4), new Vector3(1, .6f,
                         1), new Color(.46f, .86f, .24f), true, false, true);
                 }
             }
             else if (poi.Type == 0)
             {
-                Part(r, "Caravan Forge Canopy", new Vector3(0, 3.5f, 1), new Vector3(12, .45f,
+                Part(anchor, "Caravan Forge Canopy", new Vector3(0, 3.5f, 1), new Vector3(12, .45f,
                     14), new Color(.52f, .3f, .17f));
                 for (int x = -1; x <= 1; x += 2)
                 {
                     for (int z = -1; z <= 1; z += 2)
                     {
-                        Part(r, "Forge Stone Post", new Vector3(x * 4f, 1.8f,
+                        Part(anchor, "Forge Stone Post", new Vector3(x * 4f, 1.8f,
                             z * 4f), new Vector3(.6f, 3.6f, .6f), ash, true);
                     }
                 }
-                Part(r, "Forge Furnace", new Vector3(4, 1, -2), new Vector3(2.8f, 2.8f,
+                Part(anchor, "Forge Furnace", new Vector3(4, 1, -2), new Vector3(2.8f, 2.8f,
                     2.8f), ash, true);
-                Part(r, "Furnace Ember Opening", new Vector3(3.1f, 1f, -0.8f),
+                Part(anchor, "Furnace Ember Opening", new Vector3(3.1f, 1f, -0.8f),
                     new Vector3(.7f, .8f, .15f), new Color(1f, .3f, .05f), false, false,
                     true);
-                Part(r, "Smith Anvil", new Vector3(2, 1, -2), new Vector3(1.7f, .8f, .7f),
+                Part(anchor, "Smith Anvil", new Vector3(2, 1, -2), new Vector3(1.7f, .8f, .7f),
                     new Color(.35f, .36f, .4f));
-                Beacon(r, new Vector3(0, .5f, -2), new Color(1f, .43f, .12f));
+                Beacon(anchor, new Vector3(0, .5f, -2), new Color(1f, .43f, .12f));
             }
             else
             {
-                Part(r, "Obsidian Spire", new Vector3(0, 4f, -3), new Vector3(4f, 10f,
+                Part(anchor, "Obsidian Spire", new Vector3(0, 4f, -3), new Vector3(4f, 10f,
                     4f), ash, true);
                 for (int x = -1; x <= 1; x += 2)
                 {
-                    Part(r, "Caldera Broken Column", new Vector3(x * 6f, 2f, -1f),
+                    Part(anchor, "Caldera Broken Column", new Vector3(x * 6f, 2f, -1f),
                         new Vector3(1.7f, 5f, 1.7f), ash, true);
-                    Part(r, "Spire Ember Vein", new Vector3(x * 1.1f, 2.4f, -1.5f),
+                    Part(anchor, "Spire Ember Vein", new Vector3(x * 1.1f, 2.4f, -1.5f),
                         new Vector3(.3f, 4f, .3f), new Color(1f, .25f, .06f), true, false,
                         true);
                 }
             }
 
             GameObject sign = new GameObject("Biome POI Sign");
-            sign.transform.SetParent(r, false);
+            sign.transform.SetParent(anchor, false);
             sign.transform.localPosition = new Vector3(0, 2.5f,
                 poi.Type == 0 ? -7.2f : -10f);
             TextMesh text = sign.AddComponent<TextMesh>();
@@ -614,7 +614,7 @@ namespace MuckReforged
 
         // Levels the shelter deck at the floor height derived from terrain probes,
         // fits stilts down to the ground beneath it and adds an approach ramp.
-        private static Transform ShelterFoundation(BiomePoi poi, Color material)
+        private static Transform ShelterFoundation(BiomePoi poi, Color color)
         {
             poi.ShelterFloorY = BiomeFoundationRules.FloorTop(poi.Position.x,
                 poi.Position.z, poi.Plan.YawDegrees, (x, z) =>
@@ -633,7 +633,7 @@ namespace MuckReforged
                 * (poi.ShelterFloorY - poi.Position.y);
             poi.ShelterContents = contents.transform;
             Part(contents.transform, "Level Shelter Deck", new Vector3(0f, -.15f, 1f),
-                new Vector3(12f, .3f, 14f), material, solid: true);
+                new Vector3(12f, .3f, 14f), color, solid: true);
             foreach (int side in new[] { -1, 1 })
             {
                 foreach (float z in new[] { -5.4f, 1f, 7.4f })
@@ -649,17 +649,17 @@ namespace MuckReforged
                     float floor = poi.ShelterFloorY - .3f;
                     local.y = (floor + terrain) * .5f - poi.Position.y;
                     Part(poi.Root.transform, "Slope Fitted Shelter Foundation", local,
-                        new Vector3(.55f, floor - terrain, .55f), material);
+                        new Vector3(.55f, floor - terrain, .55f), color);
                 }
             }
 
-            ShelterRamp(poi, material);
+            ShelterRamp(poi, color);
             return contents.transform;
         }
 
         // Picks the side whose ground lies below the deck, preferring one with clear
         // access, and spans it with a walkable ramp.
-        private static void ShelterRamp(BiomePoi poi, Color material)
+        private static void ShelterRamp(BiomePoi poi, Color color)
         {
             Vector3[] candidates =
             {
@@ -677,8 +677,8 @@ namespace MuckReforged
             {
                 Vector3 top = poi.Root.transform.TransformPoint(candidates[index]);
                 top.y = poi.ShelterFloorY;
-                Vector3 world = poi.Root.transform.TransformDirection(outward[index]);
-                if (!BiomeExpansion.Ground(top + world * 6f, out RaycastHit hit))
+                Vector3 outwardDirection = poi.Root.transform.TransformDirection(outward[index]);
+                if (!BiomeExpansion.Ground(top + outwardDirection * 6f, out RaycastHit hit))
                 {
                     continue;
                 }
@@ -707,7 +707,7 @@ namespace MuckReforged
 
             Vector3 delta = bestTop - bestBase;
             GameObject ramp = Part(poi.Root.transform, "Walkable Shelter Approach",
-                Vector3.zero, new Vector3(2.6f, .25f, delta.magnitude + .4f), material,
+                Vector3.zero, new Vector3(2.6f, .25f, delta.magnitude + .4f), color,
                 solid: true);
             ramp.transform.position = (bestTop + bestBase) * .5f;
             ramp.transform.rotation = Quaternion.LookRotation(delta, Vector3.up);
@@ -754,10 +754,10 @@ namespace MuckReforged
                 new Vector3(.9f, 1.4f, .6f), Tint(poi.Biome), true);
             Part(vendor.transform, "Trader Head", new Vector3(0f, 2.3f, -.7f),
                 new Vector3(.6f, .6f, .6f), new Color(.8f, .6f, .4f), true);
-            BoxCollider distance = vendor.AddComponent<BoxCollider>();
-            distance.center = new Vector3(0, 1.2f, 0);
-            distance.size = new Vector3(2.5f, 2.4f, 2f);
-            distance.isTrigger = true;
+            BoxCollider interactTrigger = vendor.AddComponent<BoxCollider>();
+            interactTrigger.center = new Vector3(0, 1.2f, 0);
+            interactTrigger.size = new Vector3(2.5f, 2.4f, 2f);
+            interactTrigger.isTrigger = true;
             int interact = LayerMask.NameToLayer("Interact");
             ChestInteract native = ResourceManager.Instance.list.Values.Where(o => o != null)
                 .Select(o => o.GetComponentInChildren<ChestInteract>(true))
