@@ -156,7 +156,7 @@ namespace MuckReforged
                 epicEvery = WorldModifierState.Active.EpicWorld ? 3 : 8;
             } while (hash % (uint)epicEvery == 0u);
             shrine.SetId(id);
-            bool activationRejected, endpointCorrect, epicExcluded;
+            bool activationRejected, endpointCorrect, regularTotemValid;
             Mob[] mobs;
             var before = MobManager.Instance.mobs.Keys.ToArray();
             try
@@ -166,9 +166,9 @@ namespace MuckReforged
                 local.dead = false; shrine.ServerExecute(local.id);
                 mobs = MobManager.Instance.mobs.Where(v => !before.Contains(v.Key)).Select(v => v.Value).ToArray();
                 endpointCorrect = shrine.started && mobs.Length == 3 && mobs.All(m => BiomeSpawnPolicy.Matches(m.transform.position, local));
-                epicExcluded = activationRejected && endpointCorrect;
+                regularTotemValid = activationRejected && endpointCorrect;
                 report.AppendLine("NATIVE SPAWN REGULAR TOTEM: unavailableTargetRejected=" + activationRejected + "; threeSameBiomeMobs=" + endpointCorrect + "; started=" + shrine.started + "; count=" + mobs.Length + "; epic=" + (shrine.GetComponent<EpicTotemController>() != null) + "; mobs=" + string.Join(",", mobs.Select(m => m.mobType.name + "@" + BiomeExpansion.Sample(m.transform.position)).ToArray()) + "; player=" + BiomeSpawnPolicy.StandingBiome(local));
-                return epicExcluded;
+                return regularTotemValid;
             }
             finally
             {
