@@ -137,7 +137,7 @@ namespace MuckReforged
             }
         }
 
-        internal static bool TryPlaceHud(Rect safe, System.Collections.Generic.IReadOnlyList<Rect> obstacles,
+        internal static bool TryPlaceHud(Rect safe, IReadOnlyList<Rect> obstacles,
             float width, float height, out Rect panel)
         {
             panel = default;
@@ -230,11 +230,11 @@ namespace MuckReforged
         internal static void Prepare()
         {
             if (!WorldExpansionVisualAudit.Enabled || !CaveAuditMode.Enabled) return;
-            string argument = System.Linq.Enumerable.FirstOrDefault(System.Environment.GetCommandLineArgs(),
+            string argument = System.Environment.GetCommandLineArgs().FirstOrDefault(
                 value => value.StartsWith("-mr-world-restore-fixture=", System.StringComparison.Ordinal));
             if (argument == null)
             {
-                string generationArgument = System.Linq.Enumerable.FirstOrDefault(System.Environment.GetCommandLineArgs(),
+                string generationArgument = System.Environment.GetCommandLineArgs().FirstOrDefault(
                     value => value.StartsWith("-mr-world-generation=", System.StringComparison.Ordinal));
                 if (generationArgument != null)
                 {
@@ -256,7 +256,7 @@ namespace MuckReforged
                     Expected = (RunSaveData) new System.Xml.Serialization.XmlSerializer(typeof(RunSaveData)).Deserialize(gzip);
             Expected = (RunSaveData) AccessTools.Method(typeof(RunSaveService), "Normalize").Invoke(null, new object[] { Expected });
             typeof(RunSaveService).GetProperty("Pending", BindingFlags.Static | BindingFlags.NonPublic).GetSetMethod(true).Invoke(null, new object[] { Expected });
-            var removed = (System.Collections.Generic.HashSet<int>) AccessTools.Field(typeof(RunSaveService), "RemovedResources").GetValue(null);
+            var removed = (HashSet<int>) AccessTools.Field(typeof(RunSaveService), "RemovedResources").GetValue(null);
             removed.Clear(); removed.UnionWith(Expected.RemovedResourceIds);
             WorldGenerationRuntime.SetPending(Expected.Generation);
             WorldModifierState.SetPending(Expected.Modifiers);
@@ -265,9 +265,9 @@ namespace MuckReforged
         internal static void PopulateTestScene()
         {
             if (Expected != null || !WorldExpansionVisualAudit.Enabled || !CaveAuditMode.Enabled) return;
-            InventoryItem source = System.Linq.Enumerable.OrderBy(
-                System.Linq.Enumerable.Where(ItemManager.Instance.allItems.Values, item => item != null && item.stackable && item.max >= 7),
-                item => item.id).First();
+            InventoryItem source = ItemManager.Instance.allItems.Values
+                .Where(item => item != null && item.stackable && item.max >= 7)
+                .OrderBy(item => item.id).First();
             if (WorldGenerationRuntime.Active.GeneratorVersion >= 2)
                 source = BiomeMinerals.Definitions[0].Ore ?? throw new System.IO.InvalidDataException("Mineral save probe catalog missing.");
             var stack = ScriptableObject.CreateInstance<InventoryItem>();
@@ -275,10 +275,9 @@ namespace MuckReforged
             if (!BiomeExpansion.Built) return;
             // Exercise container persistence without depending
             // on where the player happened to walk in the local biome.
-            var generated = System.Linq.Enumerable.OrderBy(
-                System.Linq.Enumerable.Where(ChestManager.Instance.chests,
-                    pair => BiomeExpansion.OwnsObject(pair.Key) && pair.Value != null && pair.Value.cells != null && pair.Value.cells.Length > 0),
-                pair => pair.Key).ToArray();
+            var generated = ChestManager.Instance.chests
+                .Where(pair => BiomeExpansion.OwnsObject(pair.Key) && pair.Value != null && pair.Value.cells != null && pair.Value.cells.Length > 0)
+                .OrderBy(pair => pair.Key).ToArray();
             if (generated.Length < 2) throw new System.IO.InvalidDataException("Audit needs two generated biome containers.");
             var copy = ScriptableObject.CreateInstance<InventoryItem>();
             copy.Copy(source, 7);
@@ -301,7 +300,7 @@ namespace MuckReforged
                     throw new System.IO.InvalidDataException("Player inventory slot count changed on reload.");
                 foreach (var item in Expected.Player.Inventory)
                 {
-                    var restored = System.Linq.Enumerable.FirstOrDefault(actual.Player.Inventory, value => value.Cell == item.Cell);
+                    var restored = actual.Player.Inventory.FirstOrDefault(value => value.Cell == item.Cell);
                     if (restored == null || restored.ItemName != item.ItemName || restored.Amount != item.Amount || restored.FuelUses != item.FuelUses)
                         throw new System.IO.InvalidDataException("Player inventory did not restore at cell " + item.Cell);
                 }
@@ -309,11 +308,11 @@ namespace MuckReforged
                     throw new System.IO.InvalidDataException("Player position did not restore.");
                 foreach (var container in Expected.Containers)
                 {
-                    var restored = System.Linq.Enumerable.FirstOrDefault(actual.Containers, value => value.ObjectId == container.ObjectId);
+                    var restored = actual.Containers.FirstOrDefault(value => value.ObjectId == container.ObjectId);
                     if (restored == null || restored.Capacity != container.Capacity || restored.Items.Count != container.Items.Count)
                         throw new System.IO.InvalidDataException("Generated container changed on reload: " + container.ObjectId);
                     foreach (var item in container.Items)
-                        if (!System.Linq.Enumerable.Any(restored.Items, value => value.Cell == item.Cell && value.ItemName == item.ItemName &&
+                        if (!restored.Items.Any(value => value.Cell == item.Cell && value.ItemName == item.ItemName &&
                             value.Amount == item.Amount && value.FuelUses == item.FuelUses))
                             throw new System.IO.InvalidDataException("Generated container contents changed on reload: " + container.ObjectId);
                 }
