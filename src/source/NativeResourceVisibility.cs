@@ -140,7 +140,7 @@ namespace MuckReforged
             Vector3 original = player.transform.position;
             float waterY = World.Instance?.water != null ? World.Instance.water.position.y : float.NegativeInfinity;
             RaycastHit[] hits = Physics.RaycastAll(original + Vector3.up * 12f, Vector3.down, 40f, ~4, QueryTriggerInteraction.Ignore);
-            foreach (RaycastHit hit in System.Linq.Enumerable.OrderByDescending(hits, value => value.point.y))
+            foreach (RaycastHit hit in hits.OrderByDescending(value => value.point.y))
             {
                 if (hit.collider == null) continue;
                 if (World.Instance?.water != null && hit.collider.transform.IsChildOf(World.Instance.water)) continue;
