@@ -101,9 +101,9 @@ internal static class MobHealthBarUpdateSafetyPatch
         // throws every frame. Clear only the transient UI object instead. The
         // division by a non-positive max HP is guarded at the same point.
         if(__instance==null)return false;
-        var hit=MobField?.GetValue(__instance) as HitableMob;
-        if(hit==null||__instance.attachedObject==null){MobHealthBarPresentationPatch.ClearBinding(__instance);return false;}
-        if(hit.maxHp<=0){if(__instance.hpBar!=null)__instance.hpBar.transform.localScale=new Vector3(0f,1f,1f);return false;}
+        var hitable=MobField?.GetValue(__instance) as HitableMob;
+        if(hitable==null||__instance.attachedObject==null){MobHealthBarPresentationPatch.ClearBinding(__instance);return false;}
+        if(hitable.maxHp<=0){if(__instance.hpBar!=null)__instance.hpBar.transform.localScale=new Vector3(0f,1f,1f);return false;}
         return true;
     }
 }
@@ -140,7 +140,7 @@ internal sealed class ReplayableMobHealthBar : MonoBehaviour
         var textObject=new GameObject("Replayable Mob HP Name",typeof(RectTransform),typeof(TextMeshProUGUI));textObject.transform.SetParent(transform,false);
         label=textObject.GetComponent<TextMeshProUGUI>();label.alignment=TextAlignmentOptions.Center;label.raycastTarget=false;label.fontStyle=FontStyles.Bold;label.color=new Color(1f,.82f,.61f,1f);label.enableWordWrapping=false;label.overflowMode=TextOverflowModes.Ellipsis;
         var textRect=textObject.GetComponent<RectTransform>();if(host!=null){var ultraThin=host.rect.height>.01f&&host.rect.height<4f&&host.rect.width<12f;textRect.anchorMin=host.anchorMin;textRect.anchorMax=host.anchorMax;textRect.pivot=new Vector2(.5f,.5f);float h=Mathf.Max(.01f,host.rect.height),w=Mathf.Max(.01f,host.rect.width);textRect.anchoredPosition=host.anchoredPosition+Vector2.up*(h*(ultraThin?.9f:.85f));if(ultraThin){textRect.sizeDelta=new Vector2(Mathf.Max(w*1.25f,1.1f),Mathf.Max(h*1.35f,.18f));label.fontSize=Mathf.Clamp(h*.62f,.08f,.34f);label.fontSizeMin=.06f;label.fontSizeMax=.34f;label.enableAutoSizing=true;}else{textRect.sizeDelta=new Vector2(Mathf.Max(w*1.1f,80f),Mathf.Max(h*1.2f,18f));label.fontSize=Mathf.Clamp(h*.62f,8f,22f);label.fontSizeMin=8f;label.fontSizeMax=22f;label.enableAutoSizing=true;}}else{textRect.anchorMin=new Vector2(.5f,.5f);textRect.anchorMax=new Vector2(.5f,.5f);textRect.pivot=new Vector2(.5f,.5f);textRect.anchoredPosition=new Vector2(0f,18f);textRect.sizeDelta=new Vector2(180f,24f);label.fontSize=16f;}}
-    private void LateUpdate(){if(bar==null||label==null)return;var mob=bar.attachedObject;var visible=mob!=null&&gameObject.activeInHierarchy;label.enabled=visible;if(backing!=null)backing.enabled=visible;if(!visible||Time.unscaledTime<nextRefresh)return;nextRefresh=Time.unscaledTime+.2f;var hp=mob!=null?mob.GetComponentInParent<HitableMob>():null;var name=DisplayName(hp!=null?hp.entityName:(mob!=null?mob.name:"Enemy"));if(label.text!=name){label.text=name;FontFallbackService.Apply(label);}}
+    private void LateUpdate(){if(bar==null||label==null)return;var mob=bar.attachedObject;var visible=mob!=null&&gameObject.activeInHierarchy;label.enabled=visible;if(backing!=null)backing.enabled=visible;if(!visible||Time.unscaledTime<nextRefresh)return;nextRefresh=Time.unscaledTime+.2f;var hitable=mob!=null?mob.GetComponentInParent<HitableMob>():null;var name=DisplayName(hitable!=null?hitable.entityName:(mob!=null?mob.name:"Enemy"));if(label.text!=name){label.text=name;FontFallbackService.Apply(label);}}
     internal static string DisplayName(string raw){return KoreanContentLocalization.EntityName(NormalizeName(raw));}
     internal static string NormalizeName(string raw)
     {
