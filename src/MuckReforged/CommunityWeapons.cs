@@ -44,14 +44,14 @@ internal static class CommunityWeapons
  }
  internal static bool AuditCatalog(out string details)
  {
-  List<string> e=new();
-  AuditItem(Flintlock,"Flintlock",e);AuditItem(Musket,"Musket",e);AuditItem(Dynamite,"Dynamite",e);
-  AuditRecipe(Flintlock,"Anvil",1,e,"Iron bar:8","Wood:5","Coal:5");AuditRecipe(Musket,"Anvil",1,e,"Iron bar:14","Wood:10","Coal:8");AuditRecipe(Dynamite,"Anvil",3,e,"Coal:3","Rope:1","Iron bar:1");
-  if(Flintlock!=null&&Musket!=null&&Dynamite!=null&&(Musket.id!=Flintlock.id+1||Dynamite.id!=Musket.id+1||Flintlock.stackable||Musket.stackable||!Dynamite.stackable||Dynamite.max<3))e.Add("weapon ordering/stack rules");
-  if(!FishingSystem.AuditCatalog(out string fishing))e.Add(fishing);
-  InventoryItem[] all={Flintlock,Musket,Dynamite,FishingSystem.Rod,FishingSystem.RawFish,FishingSystem.CookedFish};if(all.All(i=>i!=null)&&all.Select(i=>i.id).Distinct().Count()!=6)e.Add("duplicate item ids");
-  string protocol;if(!AuditProtocol(out protocol))e.Add(protocol);
-  details=e.Count==0?$"PASS: six registered items; recipes/cooking; meshes/materials/icons/prefabs; stable ids; {protocol}":"FAIL: "+string.Join("; ",e);return e.Count==0;
+  List<string> errors=new();
+  AuditItem(Flintlock,"Flintlock",errors);AuditItem(Musket,"Musket",errors);AuditItem(Dynamite,"Dynamite",errors);
+  AuditRecipe(Flintlock,"Anvil",1,errors,"Iron bar:8","Wood:5","Coal:5");AuditRecipe(Musket,"Anvil",1,errors,"Iron bar:14","Wood:10","Coal:8");AuditRecipe(Dynamite,"Anvil",3,errors,"Coal:3","Rope:1","Iron bar:1");
+  if(Flintlock!=null&&Musket!=null&&Dynamite!=null&&(Musket.id!=Flintlock.id+1||Dynamite.id!=Musket.id+1||Flintlock.stackable||Musket.stackable||!Dynamite.stackable||Dynamite.max<3))errors.Add("weapon ordering/stack rules");
+  if(!FishingSystem.AuditCatalog(out string fishing))errors.Add(fishing);
+  InventoryItem[] all={Flintlock,Musket,Dynamite,FishingSystem.Rod,FishingSystem.RawFish,FishingSystem.CookedFish};if(all.All(i=>i!=null)&&all.Select(i=>i.id).Distinct().Count()!=6)errors.Add("duplicate item ids");
+  string protocol;if(!AuditProtocol(out protocol))errors.Add(protocol);
+  details=errors.Count==0?$"PASS: six registered items; recipes/cooking; meshes/materials/icons/prefabs; stable ids; {protocol}":"FAIL: "+string.Join("; ",errors);return errors.Count==0;
  }
  internal static void AuditItem(InventoryItem item,string name,List<string> errors)
  {var manager=ItemManager.Instance;if(item==null){errors.Add(name+" missing");return;}
@@ -59,7 +59,7 @@ internal static class CommunityWeapons
   if(item.mesh==null||item.mesh.vertexCount==0||item.material==null||item.material.shader==null||item.sprite==null||item.sprite.texture==null||item.prefab==null)errors.Add(name+" incomplete art");}
  internal static void AuditRecipe(InventoryItem item,string station,int amount,List<string> errors,params string[] recipe)
  {if(item==null)return;var actual=(item.requirements??Array.Empty<InventoryItem.CraftRequirement>()).Select(r=>r?.item==null?"missing":r.item.name+":"+r.amount).OrderBy(s=>s);if(!item.craftable||item.craftAmount!=amount||item.stationRequirement?.name!=station||!actual.SequenceEqual(recipe.OrderBy(s=>s)))errors.Add(item.name+" recipe");
-  var catalog=ItemManager.Instance?.allItems;if(catalog==null||item.stationRequirement==null||!catalog.TryGetValue(item.stationRequirement.id,out var station2)||station2!=item.stationRequirement||(item.requirements??Array.Empty<InventoryItem.CraftRequirement>()).Any(r=>r?.item==null||!catalog.TryGetValue(r.item.id,out var part)||part!=r.item))errors.Add(item.name+" unregistered recipe reference");}
+  var catalog=ItemManager.Instance?.allItems;if(catalog==null||item.stationRequirement==null||!catalog.TryGetValue(item.stationRequirement.id,out var registeredStation)||registeredStation!=item.stationRequirement||(item.requirements??Array.Empty<InventoryItem.CraftRequirement>()).Any(r=>r?.item==null||!catalog.TryGetValue(r.item.id,out var part)||part!=r.item))errors.Add(item.name+" unregistered recipe reference");}
  internal static bool AuditProtocol(out string details)
  {
   var ok=true;int[] lengths={-1,0,4,11,12,13,19,20,21,31,32,33,int.MaxValue};
@@ -88,7 +88,7 @@ internal static class CommunityWeapons
   else
   {
    if(item.id==Dynamite.id)
-   {if(InventoryUI.Instance==null)return;InventoryItem copy=UnityEngine.Object.Instantiate(item);copy.amount=1;pendingThrow=new PendingThrow{Serial=serial,Deadline=Time.unscaledTime+CommunityWeapons.PendingSeconds,Item=copy,Inventory=InventoryUI.Instance};}
+   {if(InventoryUI.Instance==null)return;InventoryItem copy=UnityEngine.Object.Instantiate(item);copy.amount=1;pendingThrow=new PendingThrow{Serial=serial,Deadline=Time.unscaledTime+PendingSeconds,Item=copy,Inventory=InventoryUI.Instance};}
    using Packet p=new(RequestPacket);p.Write(item.id);p.Write(serial);p.Write(direction);
    try{HarmonyLib.AccessTools.Method(typeof(ClientSend),"SendTCPData",new[]{typeof(Packet)}).Invoke(null,new object[]{p});}catch{ClearPending();throw;}
   }
