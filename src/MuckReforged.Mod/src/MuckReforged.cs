@@ -103,9 +103,9 @@ namespace MuckReforged
         private static bool Prefix(float[,] heightMap,TextureData textureData,ref Texture2D __result)
         {
             if(heightMap==null||textureData?.layers==null||textureData.layers.Length==0)return true;
-            int x=heightMap.GetLength(0),y=heightMap.GetLength(1);Color[] colors=new Color[x*y];
-            for(int z=0;z<y;z++){int src=y-1-z;for(int i=0;i<x;i++)colors[z*x+i]=TextureGenerator.GetColor(heightMap[i,src],textureData);}
-            __result=TextureGenerator.textureFromColorMap(colors,x,y);return false;
+            int width=heightMap.GetLength(0),height=heightMap.GetLength(1);Color[] colors=new Color[width*height];
+            for(int row=0;row<height;row++){int src=height-1-row;for(int column=0;column<width;column++)colors[row*width+column]=TextureGenerator.GetColor(heightMap[column,src],textureData);}
+            __result=TextureGenerator.textureFromColorMap(colors,width,height);return false;
         }
     }
 
