@@ -22,21 +22,21 @@ namespace MuckReforged
         internal Transform ShelterContents;
         internal float ShelterFloorY;
         internal BiomeEncounter Encounter;
-        internal int ChestId { get { return this.Plan.Id; } }
-        internal int StartId { get { return this.Plan.Id + 1; } }
-        internal int VictoryId { get { return this.Plan.Id + 2; } }
+        internal int ChestId { get { return Plan.Id; } }
+        internal int StartId { get { return Plan.Id + 1; } }
+        internal int VictoryId { get { return Plan.Id + 2; } }
         internal string Name
         {
             get
             {
-                if (this.Biome == ExpansionBiome.Snow)
+                if (Biome == ExpansionBiome.Snow)
                 {
-                    return this.Type == 0 ? "Ice Watch Refuge" : "Frozen Wolf Shrine";
+                    return Type == 0 ? "Ice Watch Refuge" : "Frozen Wolf Shrine";
                 }
 
-                return this.Biome == ExpansionBiome.Swamp
-                    ? (this.Type == 0 ? "Reed Fisher Lodge" : "Bog Altar")
-                    : (this.Type == 0 ? "Basalt Caravan Forge" : "Obsidian Spire");
+                return Biome == ExpansionBiome.Swamp
+                    ? (Type == 0 ? "Reed Fisher Lodge" : "Bog Altar")
+                    : (Type == 0 ? "Basalt Caravan Forge" : "Obsidian Spire");
             }
         }
     }
