@@ -75,17 +75,17 @@ namespace MuckReforged
 
             for (int i = 0; i < 3; i++)
             {
-                var beam = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                beam.name = "Mythical Ruby Facet";
-                var beamCollider = beam.GetComponent<Collider>();
-                if (beamCollider != null) UnityEngine.Object.Destroy(beamCollider);
-                beam.transform.SetParent(transform, true);
+                var facet = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                facet.name = "Mythical Ruby Facet";
+                var facetCollider = facet.GetComponent<Collider>();
+                if (facetCollider != null) UnityEngine.Object.Destroy(facetCollider);
+                facet.transform.SetParent(transform, true);
                 float angle = i * 120f * Mathf.Deg2Rad;
-                beam.transform.position = bounds.center + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * sealSize * 0.72f
+                facet.transform.position = bounds.center + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * sealSize * 0.72f
                     + Vector3.up * (bounds.extents.y + sealSize * 0.38f);
-                beam.transform.localScale = new Vector3(sealSize * 0.38f, sealSize * 0.64f, sealSize * 0.38f);
-                beam.transform.rotation = Quaternion.Euler(0f, i * 120f + 45f, 0f);
-                beam.GetComponent<MeshRenderer>().sharedMaterial = material;
+                facet.transform.localScale = new Vector3(sealSize * 0.38f, sealSize * 0.64f, sealSize * 0.38f);
+                facet.transform.rotation = Quaternion.Euler(0f, i * 120f + 45f, 0f);
+                facet.GetComponent<MeshRenderer>().sharedMaterial = material;
             }
         }
     }
