@@ -64,10 +64,10 @@ internal static class GroundWheatVisibilityPatch
         if (__instance == null) return;
         GrassPressService.Register(__instance);
         if (__instance.item == null || !string.Equals(__instance.item.name, "Wheat", System.StringComparison.OrdinalIgnoreCase)) return;
-        var xzScale = __instance.transform.localScale;
-        xzScale.x = Mathf.Max(xzScale.x, 1.6f);
-        xzScale.z = Mathf.Max(xzScale.z, 1.6f);
-        __instance.transform.localScale = xzScale;
+        var scale = __instance.transform.localScale;
+        scale.x = Mathf.Max(scale.x, 1.6f);
+        scale.z = Mathf.Max(scale.z, 1.6f);
+        __instance.transform.localScale = scale;
         var body = __instance.GetComponent<Rigidbody>();
         if (body != null) body.constraints |= RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
         var renderer = __instance.GetComponent<MeshRenderer>();
