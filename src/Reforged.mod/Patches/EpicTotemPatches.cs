@@ -6,14 +6,14 @@ namespace MuckReforged;
 [HarmonyPatch(typeof(ShrineInteractable), "SetId")]
 internal static class EpicTotemVisualPatch
 {
-    internal static void EnsureVisual(ShrineInteractable __instance)
+    internal static void EnsureVisual(ShrineInteractable shrine)
     {
-        if (__instance == null)
+        if (shrine == null)
         {
             return;
         }
 
-        int shrineId = __instance.GetId();
+        int shrineId = shrine.GetId();
         if (shrineId <= 0)
         {
             return;
@@ -25,9 +25,9 @@ internal static class EpicTotemVisualPatch
             return;
         }
 
-        EpicTotemController controller = __instance.GetComponent<EpicTotemController>() ??
-            __instance.gameObject.AddComponent<EpicTotemController>();
-        controller.Initialize(__instance);
+        EpicTotemController controller = shrine.GetComponent<EpicTotemController>() ??
+            shrine.gameObject.AddComponent<EpicTotemController>();
+        controller.Initialize(shrine);
     }
 
     private static void Postfix(ShrineInteractable __instance) => EnsureVisual(__instance);
