@@ -44,18 +44,18 @@ namespace MuckReforged
 
         public WorldGenerationSettings Normalized()
         {
-            WorldGenerationSettings s = Clone();
-            s.GeneratorVersion = Clamp(GeneratorVersion, 0, CurrentVersion);
-            s.AreaPercent = Clamp(AreaPercent, 100, 400);
-            s.SnowPercent = Clamp(SnowPercent, 0, 30);
-            s.SwampPercent = Clamp(SwampPercent, 0, 30);
-            s.VolcanoPercent = Clamp(VolcanoPercent, 0, 30);
-            s.CaveCount = Clamp(CaveCount, 1, 6);
-            s.ResourceDensity = Clamp(ResourceDensity, 50, 150);
-            s.EnemyDensity = Clamp(EnemyDensity, 50, 150);
-            s.LandmarkDensity = Clamp(LandmarkDensity, 50, 150);
-            s.EventFrequency = Clamp(EventFrequency, 50, 150);
-            return s;
+            WorldGenerationSettings normalized = Clone();
+            normalized.GeneratorVersion = Clamp(GeneratorVersion, 0, CurrentVersion);
+            normalized.AreaPercent = Clamp(AreaPercent, 100, 400);
+            normalized.SnowPercent = Clamp(SnowPercent, 0, 30);
+            normalized.SwampPercent = Clamp(SwampPercent, 0, 30);
+            normalized.VolcanoPercent = Clamp(VolcanoPercent, 0, 30);
+            normalized.CaveCount = Clamp(CaveCount, 1, 6);
+            normalized.ResourceDensity = Clamp(ResourceDensity, 50, 150);
+            normalized.EnemyDensity = Clamp(EnemyDensity, 50, 150);
+            normalized.LandmarkDensity = Clamp(LandmarkDensity, 50, 150);
+            normalized.EventFrequency = Clamp(EventFrequency, 50, 150);
+            return normalized;
         }
 
         public bool IsValid() { return Encode() == Normalized().Encode(); }
@@ -79,13 +79,13 @@ namespace MuckReforged
             if (value == null || !value.StartsWith(Prefix, StringComparison.Ordinal)) return false;
             string[] parts = value.Substring(Prefix.Length).Split(',');
             if (parts.Length != 12) return false;
-            int[] v = new int[12];
+            int[] fields = new int[12];
             for (int i = 0; i < 12; i++)
-                if (!int.TryParse(parts[i], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out v[i])) return false;
+                if (!int.TryParse(parts[i], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out fields[i])) return false;
             WorldGenerationSettings decoded = new WorldGenerationSettings
             {
-                GeneratorVersion = v[0], AreaPercent = v[1], EnableBiomes = v[2] == 1, SnowPercent = v[3], SwampPercent = v[4], VolcanoPercent = v[5],
-                EnableCaves = v[6] == 1, CaveCount = v[7], ResourceDensity = v[8], EnemyDensity = v[9], LandmarkDensity = v[10], EventFrequency = v[11]
+                GeneratorVersion = fields[0], AreaPercent = fields[1], EnableBiomes = fields[2] == 1, SnowPercent = fields[3], SwampPercent = fields[4], VolcanoPercent = fields[5],
+                EnableCaves = fields[6] == 1, CaveCount = fields[7], ResourceDensity = fields[8], EnemyDensity = fields[9], LandmarkDensity = fields[10], EventFrequency = fields[11]
             };
             if (!decoded.IsValid() || decoded.Encode() != value) return false;
             settings = decoded;
