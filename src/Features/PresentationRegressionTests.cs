@@ -34,8 +34,7 @@ namespace MuckReforged
                 if (fps == 30) target = position;
                 else
                 {
-                    var a = target; var b = position;
-                    check("camera-equal-time-" + fps, Near(a, b), "same elapsed time at 30 FPS and " + fps + " FPS");
+                    check("camera-equal-time-" + fps, Near(target, position), "same elapsed time at 30 FPS and " + fps + " FPS");
                 }
             }
 
