@@ -111,7 +111,7 @@ namespace MuckReforged
             return null;
         }
 
-        private static System.Collections.Generic.IEnumerable<string> AssetDirectories()
+        private static IEnumerable<string> AssetDirectories()
         {
             string assemblyFolder = Path.GetDirectoryName(typeof(Plugin).Assembly.Location) ?? Paths.PluginPath;
             yield return Path.Combine(assemblyFolder, "MuckReplayableAssets", "Textures");
