@@ -171,7 +171,7 @@ internal static class CharacterCustomizationNativeAudit
                 foreach (var probe in CharacterCustomizationOverlay.DrawnTexts)
                 {
                     var caption = probe.Caption; if (caption?.AuditPixels == null) continue;
-                    var topLeft = 0; var missing = 0;
+                    var captionInk = 0; var missing = 0;
                     for (var y = 0; y < caption.Texture.height; y++) for (var x = 0; x < caption.Texture.width; x++)
                     {
                         var source = caption.AuditPixels[y * caption.Texture.width + x];
@@ -180,13 +180,13 @@ internal static class CharacterCustomizationNativeAudit
                         var unityScreenY = Mathf.RoundToInt(probe.Rect.y + caption.Texture.height - 1 - y);
                         var textureY = Screen.height - 1 - unityScreenY;
                         if (screenX < 0 || textureY < 0 || screenX >= Screen.width || textureY >= Screen.height) continue;
-                        topLeft++;
+                        captionInk++;
                         if (pixels[textureY * Screen.width + screenX].r + 20 < source.r * source.a / 255) missing++;
                     }
-                    inkPixels += topLeft;
-                    if (missing > Mathf.Max(4, topLeft / 10))
+                    inkPixels += captionInk;
+                    if (missing > Mathf.Max(4, captionInk / 10))
                     {
-                        bad++; activeReport?.AppendLine("NATIVE SCREEN TEXT ISSUE: " + file + "; " + probe.Text + "; missingPixels=" + missing + "/" + topLeft);
+                        bad++; activeReport?.AppendLine("NATIVE SCREEN TEXT ISSUE: " + file + "; " + probe.Text + "; missingPixels=" + missing + "/" + captionInk);
                     }
                 }
                 Passed &= bad == 0 && inkPixels > 100;
