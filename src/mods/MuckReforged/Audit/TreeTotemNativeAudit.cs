@@ -19,12 +19,12 @@ internal static class TreeTotemNativeAudit {
             .Distinct()
             .ToArray();
         if (trees.Length == 0) { report.AppendLine("TREE/TOTEM FAIL: no registered native trees"); yield break; }
-        var materialPass = true;
+        var allPassed = true;
         var playerCam = PlayerMovement.Instance?.playerCam;
         NativeResourceVisibility.RefreshAudit(null);
-        materialPass = playerCam != null &&
+        allPassed = playerCam != null &&
                        Object.FindObjectsOfType<DrawChunks>().Where(draw => draw.chunks != null).All(draw => draw.player == playerCam);
-        report.AppendLine($"NATIVE TREE CAMERA: followsActualPlayer={materialPass}; player={playerCam?.position}; registeredTrees={trees.Length}; activeTrees={trees.Count(tree => tree.gameObject.activeInHierarchy)}");
+        report.AppendLine($"NATIVE TREE CAMERA: followsActualPlayer={allPassed}; player={playerCam?.position}; registeredTrees={trees.Length}; activeTrees={trees.Count(tree => tree.gameObject.activeInHierarchy)}");
 
         foreach (var biomeGroup in trees.GroupBy(tree => BiomeExpansion.Sample(tree.transform.position)).OrderBy(group => group.Key)) {
             var tree = biomeGroup.OrderBy(value => Vector3.Distance(value.transform.position, Vector3.zero)).First();
@@ -33,9 +33,9 @@ internal static class TreeTotemNativeAudit {
             NativeResourceVisibility.RefreshAudit(camera.transform);
             yield return null;
             var visible = tree.gameObject.activeInHierarchy && tree.GetComponentsInChildren<Renderer>(true).Any(renderer => renderer.enabled && renderer.gameObject.activeInHierarchy);
-            materialPass &= visible;
+            allPassed &= visible;
             report.AppendLine($"NATIVE TREE VISIBILITY: biome={biomeGroup.Key}; trees={biomeGroup.Count()}; nearbyNativeTreeVisible={visible}; tree={tree.name}");
-            materialPass &= capture($"native-tree-{biomeGroup.Key}.png", $"Native tree in {biomeGroup.Key}");
+            allPassed &= capture($"native-tree-{biomeGroup.Key}.png", $"Native tree in {biomeGroup.Key}");
         }
         NativeResourceVisibility.RefreshAudit(null);
 
@@ -81,7 +81,7 @@ internal static class TreeTotemNativeAudit {
                     neck.max.y > monolithParts[$"Iron ore tier {tier + 1}"].min.y + 0.01f)
                     connectedMonolithParts++;
             }
-            materialPass &= connectedMonolithParts == 3;
+            allPassed &= connectedMonolithParts == 3;
             report.AppendLine($"NATIVE EPIC SUPPORTS: connected={connectedMonolithParts}/3; slightOverlapAtBothEnds=True");
             int connectedPillarBodies = 0;
             for (int tier = 1; tier <= 3; tier++) {
@@ -92,17 +92,17 @@ internal static class TreeTotemNativeAudit {
                     Mathf.Abs(body.size.x - 1.76f) < 0.01f && Mathf.Abs(body.size.z - 1.76f) < 0.01f)
                     connectedPillarBodies++;
             }
-            materialPass &= connectedPillarBodies == 3;
+            allPassed &= connectedPillarBodies == 3;
             report.AppendLine($"NATIVE EPIC BODY CONNECTIONS: connected={connectedPillarBodies}/3; fullWidthPillars=True");
             bool laterallyConnected = interactionStretched;
             for (int direction = 0; direction < 4; direction++) {
                 var horizontal = Quaternion.Euler(0f, direction * 90f, 0f) * Vector3.forward;
                 laterallyConnected &= interactionArea.Raycast(new Ray(interactionCenter + horizontal * 4f, -horizontal), out RaycastHit hit, 6f) && hit.collider == interactionArea;
             }
-            materialPass &= laterallyConnected;
+            allPassed &= laterallyConnected;
             var originalRenderers = clone.GetComponentsInChildren<MeshRenderer>(true);
             bool isolatedMeshHidden = originalRenderers.All(renderer => renderer.forceRenderingOff);
-            materialPass &= isolatedMeshHidden;
+            allPassed &= isolatedMeshHidden;
             report.AppendLine($"NATIVE EPIC ORIGINAL MESH: hiddenDespiteNativeLOD={isolatedMeshHidden}; visualTiers={epic.VisualTierCount}");
             foreach (var renderer in interactionArea.GetComponentsInChildren<Renderer>(true)) {
                 renderer.gameObject.layer = 31;
@@ -112,14 +112,14 @@ internal static class TreeTotemNativeAudit {
             camera.clearFlags = CameraClearFlags.SolidColor;
             camera.transform.position = interactionCenter + new Vector3(6f, 4f, -8f);
             camera.transform.LookAt(interactionCenter);
-            materialPass &= capture("epic-totem-fixed.png", "Isolated native Epic model: matching upright interaction trigger");
+            allPassed &= capture("epic-totem-fixed.png", "Isolated native Epic model: matching upright interaction trigger");
             totemCopy.SetActive(false);
             yield return null; // explicit native OnDisable boundary
             bool inactiveHidden = !interactionArea.gameObject.activeInHierarchy;
             totemCopy.SetActive(true);
             yield return null;
             bool reenabled = interactionArea.gameObject.activeInHierarchy;
-            materialPass &= inactiveHidden && reenabled;
+            allPassed &= inactiveHidden && reenabled;
             report.AppendLine($"NATIVE EPIC INTERACTION: fourSides={laterallyConnected}; inactiveOwnerHidden={inactiveHidden}; reenabled={reenabled}");
             for (int wave = 1; wave <= 3; wave++) {
                 PlayerMovement.Instance.transform.position = totemCopy.transform.position + Vector3.up * 2f;
@@ -134,7 +134,7 @@ internal static class TreeTotemNativeAudit {
                     spawned.All(MobManager.Instance.mobs.ContainsKey);
                 clone.StartShrine(spawned);
                 waveSpawned &= epic.CurrentWave == wave && !interactionArea.enabled;
-                materialPass &= waveSpawned;
+                allPassed &= waveSpawned;
                 report.AppendLine($"NATIVE EPIC WAVE: wave={wave}; expected={expectedMobs}; actual={spawned.Length}; duplicateDidNotAdvance={epic.CurrentWave == wave}; triggerDisabled={!interactionArea.enabled}");
 
                 // Every spawned mob is a real MobManager entity and is removed
@@ -148,11 +148,11 @@ internal static class TreeTotemNativeAudit {
                 yield return null;
                 epic.CheckWave();
                 report.AppendLine($"NATIVE EPIC LIGHTS: afterClear={wave}; lit={epic.LitWaveCount}; currentWave={epic.CurrentWave}");
-                materialPass &= epic.LitWaveCount == wave;
+                allPassed &= epic.LitWaveCount == wave;
                 if (wave == 2) {
                     camera.transform.position = interactionCenter + new Vector3(6f, 4f, -8f);
                     camera.transform.LookAt(interactionCenter);
-                    materialPass &= capture("epic-totem-two-waves-fixed.png", "Epic tower: two completed wave indicators");
+                    allPassed &= capture("epic-totem-two-waves-fixed.png", "Epic tower: two completed wave indicators");
 
                     bool prevOrthographic = camera.orthographic;
                     float prevOrthographicSize = camera.orthographicSize;
@@ -176,10 +176,10 @@ internal static class TreeTotemNativeAudit {
                             oldWidthScale.y = 1.1550001f;
                             pillars[pillar].localScale = oldWidthScale;
                         }
-                        materialPass &= capture("epic-pillars-before-front.png", "Reconstructed prior .66 pillar geometry, isolated native front view");
+                        allPassed &= capture("epic-pillars-before-front.png", "Reconstructed prior .66 pillar geometry, isolated native front view");
                         for (int pillar = 0; pillar < pillars.Length; pillar++)
                             pillars[pillar].localScale = actualPillarScales[pillar];
-                        materialPass &= capture("epic-pillars-after-front.png", "Actual .92 full-width connected pillars, isolated native front view");
+                        allPassed &= capture("epic-pillars-after-front.png", "Actual .92 full-width connected pillars, isolated native front view");
                     } finally {
                         for (int pillar = 0; pillar < pillars.Length; pillar++)
                             pillars[pillar].localScale = actualPillarScales[pillar];
@@ -194,7 +194,7 @@ internal static class TreeTotemNativeAudit {
             yield return null;
 
             bool removed = !ResourceManager.Instance.list.ContainsKey(objectId) && interactionArea == null;
-            materialPass &= removed;
+            allPassed &= removed;
             report.AppendLine($"NATIVE EPIC COMPLETION: shrineAndDetachedVisualRemoved={removed}");
         } finally {
             NativeResourceVisibility.RefreshAudit(null);
@@ -213,8 +213,8 @@ internal static class TreeTotemNativeAudit {
             ResourceManager.Instance.list.Remove(objectId);
             if (totemCopy != null) Object.Destroy(totemCopy);
         }
-        Passed = materialPass;
-        report.AppendLine(materialPass
+        Passed = allPassed;
+        report.AppendLine(allPassed
             ? "NATIVE TREE/TOTEM PASS: registered native trees, visibility, interaction, lifecycle and three scripted-clear waves."
             : "NATIVE TREE/TOTEM FAIL");
         report.AppendLine("Wave clears remove audit mobs; not a manual combat or two-client gameplay test.");
