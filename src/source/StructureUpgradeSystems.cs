@@ -179,12 +179,12 @@ namespace MuckReforged
         internal static void SendSnapshot(int toClient)
         {
             if (!LocalClient.serverOwner || ServerSendTcp == null || ResourceManager.Instance?.builds == null) return;
-            foreach (KeyValuePair<int, State> state in States)
+            foreach (KeyValuePair<int, State> entry in States)
             {
-                if (!ResourceManager.Instance.builds.TryGetValue(state.Key, out GameObject structure) || structure == null) continue;
+                if (!ResourceManager.Instance.builds.TryGetValue(entry.Key, out GameObject structure) || structure == null) continue;
                 HitableResource resource = structure.GetComponentInChildren<HitableResource>();
                 if (resource == null) continue;
-                using (Packet packet = CreateSyncPacket(state.Key, state.Value.Tier, resource.hp, resource.maxHp))
+                using (Packet packet = CreateSyncPacket(entry.Key, entry.Value.Tier, resource.hp, resource.maxHp))
                     ServerSendTcp.Invoke(null, new object[] { toClient, packet });
             }
         }
