@@ -62,25 +62,25 @@ internal sealed class ArmoredMobVisual : MonoBehaviour
             yield break;
         }
 
-        Bounds b = source.bounds;
-        float width = Mathf.Clamp(Mathf.Max(b.size.x, b.size.z), 0.55f, 1.8f);
-        float depth = Mathf.Clamp(Mathf.Min(b.size.x, b.size.z), 0.42f, 1.5f);
+        Bounds bodyBounds = source.bounds;
+        float width = Mathf.Clamp(Mathf.Max(bodyBounds.size.x, bodyBounds.size.z), 0.55f, 1.8f);
+        float depth = Mathf.Clamp(Mathf.Min(bodyBounds.size.x, bodyBounds.size.z), 0.42f, 1.5f);
         float helmetWidth = Mathf.Clamp(width * 0.34f, 0.4f, 0.58f);
         float helmetDepth = Mathf.Clamp(depth * 0.42f, 0.34f, 0.52f);
-        float helmetHeight = Mathf.Clamp(b.size.y * 0.15f, 0.3f, 0.48f);
+        float helmetHeight = Mathf.Clamp(bodyBounds.size.y * 0.15f, 0.3f, 0.48f);
         Color color = tier == 1 ? new Color(0.36f, 0.48f, 0.60f) : tier == 2 ? new Color(0.88f, 0.65f, 0.16f) : new Color(0.20f, 0.82f, 0.76f);
         Material armorMaterial = GetArmorMaterial(color, source.sharedMaterial);
-        if (IsUsableAttachment(head, b))
+        if (IsUsableAttachment(head, bodyBounds))
         {
             CreatePlate("Replayable Armor Helmet", head, head.position + head.up * (helmetHeight * 1.12f),
                 new Vector3(helmetWidth, helmetHeight, helmetDepth), armorMaterial, Quaternion.identity);
         }
         Transform chestParent = FindAttachment("spine", "chest", "body") ?? source.transform;
-        if (IsUsableAttachment(chestParent, b))
+        if (IsUsableAttachment(chestParent, bodyBounds))
         {
-            Vector3 chestCenter = b.center + Vector3.up * (b.size.y * 0.12f);
+            Vector3 chestCenter = bodyBounds.center + Vector3.up * (bodyBounds.size.y * 0.12f);
             CreatePlate("Replayable Armor Chestplate", chestParent, chestCenter,
-                new Vector3(width * 0.42f, Mathf.Clamp(b.size.y * 0.22f, 0.4f, 0.80f), depth * 0.52f),
+                new Vector3(width * 0.42f, Mathf.Clamp(bodyBounds.size.y * 0.22f, 0.4f, 0.80f), depth * 0.52f),
                 armorMaterial, Quaternion.Inverse(chestParent.rotation) * transform.rotation);
         }
     }
@@ -254,7 +254,7 @@ internal sealed class ArmoredMobVisual : MonoBehaviour
         {
             return armorPlateMesh;
         }
-        List<Vector3> ringCenters = new List<Vector3> { new Vector3(0f, 0.42f, 0f) };
+        List<Vector3> vertices = new List<Vector3> { new Vector3(0f, 0.42f, 0f) };
         for (int index = 0; index < 3; index++)
         {
             float y = index == 0 ? 0.25f : index == 1 ? -0.02f : -0.42f;
@@ -263,7 +263,7 @@ internal sealed class ArmoredMobVisual : MonoBehaviour
             for (int segment = 0; segment < 8; segment++)
             {
                 float angle = (Mathf.PI * 2f * segment) / 8f;
-                ringCenters.Add(new Vector3(Mathf.Sin(angle) * radiusX, y, Mathf.Cos(angle) * radiusZ));
+                vertices.Add(new Vector3(Mathf.Sin(angle) * radiusX, y, Mathf.Cos(angle) * radiusZ));
             }
         }
         List<int> triangles = new List<int>();
@@ -276,7 +276,7 @@ internal sealed class ArmoredMobVisual : MonoBehaviour
             AddQuad(triangles, upper, upperNext, middle, middleNext);
             if (segment != 0 && segment != 7) AddQuad(triangles, middle, middleNext, bottom, bottomNext);
         }
-        armorPlateMesh = new Mesh { name = "Muck Replayable Open Face Goblin Helmet", vertices = ringCenters.ToArray(), triangles = triangles.ToArray() };
+        armorPlateMesh = new Mesh { name = "Muck Replayable Open Face Goblin Helmet", vertices = vertices.ToArray(), triangles = triangles.ToArray() };
         armorPlateMesh.RecalculateNormals();
         armorPlateMesh.RecalculateBounds();
         DontDestroyOnLoad(armorPlateMesh);
