@@ -226,26 +226,26 @@ namespace MuckReforged
             float pitch = icon + 18f;
             float travel = Travel(local, slot);
             int tick = Mathf.FloorToInt(travel);
-            float sub = travel - tick;
-            int reward_index = Array.IndexOf(pool, reward);
+            float fraction = travel - tick;
+            int rewardIndex = Array.IndexOf(pool, reward);
             for (int offset = -2; offset <= 2; offset++)
             {
-                int index = ((reward_index + tick - (27 + slot * 5) + offset) % pool.Length + pool.Length) % pool.Length;
-                Rect icon_rect = new Rect((area.width - icon) / 2f, (area.height - icon) / 2f + (offset - sub) * pitch, icon, icon);
-                if (idle) GUI.Label(icon_rect, "?", new GUIStyle(label) { fontSize = 48, alignment = TextAnchor.MiddleCenter });
+                int index = ((rewardIndex + tick - (27 + slot * 5) + offset) % pool.Length + pool.Length) % pool.Length;
+                Rect iconRect = new Rect((area.width - icon) / 2f, (area.height - icon) / 2f + (offset - fraction) * pitch, icon, icon);
+                if (idle) GUI.Label(iconRect, "?", new GUIStyle(label) { fontSize = 48, alignment = TextAnchor.MiddleCenter });
                 else
                 {
                     Sprite sprite = pool[index].sprite;
                     if (sprite != null && sprite.texture != null)
                     {
                         Rect uv = sprite.textureRect;
-                        GUI.DrawTextureWithTexCoords(icon_rect, sprite.texture, new Rect(uv.x / sprite.texture.width, uv.y / sprite.texture.height, uv.width / sprite.texture.width, uv.height / sprite.texture.height));
+                        GUI.DrawTextureWithTexCoords(iconRect, sprite.texture, new Rect(uv.x / sprite.texture.width, uv.y / sprite.texture.height, uv.width / sprite.texture.width, uv.height / sprite.texture.height));
                     }
                 }
             }
-            Color lock_color = locked ? new Color(0.95f, 0.78f, 0.26f) : new Color(0.6f, 0.42f, 0.18f);
-            Box(new Rect(0f, (area.height - pitch) / 2f, area.width, 2f), lock_color);
-            Box(new Rect(0f, (area.height + pitch) / 2f, area.width, 2f), lock_color);
+            Color lockColor = locked ? new Color(0.95f, 0.78f, 0.26f) : new Color(0.6f, 0.42f, 0.18f);
+            Box(new Rect(0f, (area.height - pitch) / 2f, area.width, 2f), lockColor);
+            Box(new Rect(0f, (area.height + pitch) / 2f, area.width, 2f), lockColor);
             GUI.EndGroup();
             GUI.Label(new Rect(rect.x + 8f, rect.yMax - 38f, rect.width - 16f, 30f), idle ? "?" : locked ? "✓" : "▼", label);
         }
