@@ -357,8 +357,8 @@ namespace MuckReforged
                 RainbowSlotPresentation.Reel(card, reelPool, powerup, slot, reelsElapsed, false, bodyStyle);
                 return;
             }
-            Color card3d = isMythical ? new Color(1f, 0.025f, 0.025f, 1f) : powerup.GetOutlineColor();
-            ReforgedGuiTheme.DrawCard(card, new Color(card3d.r * 0.35f + 0.65f, card3d.g * 0.35f + 0.65f, card3d.b * 0.35f + 0.65f, 1f));
+            Color outline = isMythical ? new Color(1f, 0.025f, 0.025f, 1f) : powerup.GetOutlineColor();
+            ReforgedGuiTheme.DrawCard(card, new Color(outline.r * 0.35f + 0.65f, outline.g * 0.35f + 0.65f, outline.b * 0.35f + 0.65f, 1f));
             if (isMythical)
             {
                 Color red = new Color(1f, 0.02f, 0.02f, 1f);
