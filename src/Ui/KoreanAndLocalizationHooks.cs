@@ -223,7 +223,7 @@ sealed class LanguageSettingsOverlay : MonoBehaviour
             LocalizationService.T("settings_language_title"), label!);
 
         float x = rect.x + width * 0.36f;
-        float f = width * 0.60f;
+        float selectorWidth = width * 0.60f;
         float arrowWidth = 38f * scale;
         if (GUI.Button(new Rect(x, top, arrowWidth, 34f * scale), "‹", arrow!)) SelectRelative(-1);
 
@@ -231,7 +231,7 @@ sealed class LanguageSettingsOverlay : MonoBehaviour
             LocalizationService.T("automatic") :
             LocalizationService.LanguageDisplayName(LocalizationService.LanguageIndex);
         Rect valueRect = new(x + arrowWidth + 6f * scale, top,
-            f - arrowWidth * 2f - 12f * scale, 34f * scale);
+            selectorWidth - arrowWidth * 2f - 12f * scale, 34f * scale);
         DrawFittedLabel(valueRect, selectedLanguage, value!);
 
         if (GUI.Button(new Rect(valueRect.xMax + 6f * scale, top, arrowWidth, 34f * scale),
