@@ -25,8 +25,8 @@ namespace MuckReforged
             {
                 foreach (Vector3 entrance in CaveNetwork.BuildResult.Entrances) Append(layout, entrance);
                 foreach (CavePathSample sample in CaveNetwork.BuildResult.PathSamples) { layout.Append('|').Append(sample.Source); Append(layout, sample.Floor); }
-                foreach (int resourceId in ((IEnumerable<int>)CaveNetwork.BuildResult.ResourceIds).OrderBy(id => id)) layout.Append('|').Append(resourceId);
-                foreach (int chestId in ((IEnumerable<int>)CaveNetwork.BuildResult.ChestIds).OrderBy(id => id)) layout.Append('|').Append(chestId);
+                foreach (int resourceId in CaveNetwork.BuildResult.ResourceIds.OrderBy(id => id)) layout.Append('|').Append(resourceId);
+                foreach (int chestId in CaveNetwork.BuildResult.ChestIds.OrderBy(id => id)) layout.Append('|').Append(chestId);
             }
             using (SHA256 sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(layout.ToString()))).Replace("-", "").ToLowerInvariant();
@@ -83,8 +83,8 @@ namespace MuckReforged
             foreach (BiomeRegion r in Biomes)
                 layout.Append('|').Append((int)r.Kind).Append(':').Append(r.CenterAngleRadians.ToString("R", CultureInfo.InvariantCulture))
                     .Append(':').Append(r.HalfAngleRadians.ToString("R", CultureInfo.InvariantCulture));
-            foreach (PoiEntry v in Landmarks) AppendEntry(layout, v);
-            foreach (PoiEntry v in Caves) AppendEntry(layout, v);
+            foreach (PoiEntry entry in Landmarks) AppendEntry(layout, entry);
+            foreach (PoiEntry entry in Caves) AppendEntry(layout, entry);
             using (SHA256 sha = SHA256.Create())
                 Signature = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(layout.ToString()))).Replace("-", "").ToLowerInvariant();
         }
@@ -176,39 +176,39 @@ namespace MuckReforged
         internal static WorldGenerationPlan Create(int seed, WorldGenerationSettings settings, float mapRadius)
         {
             if (float.IsNaN(mapRadius) || float.IsInfinity(mapRadius) || mapRadius <= 0f || mapRadius > 100000f) throw new ArgumentOutOfRangeException("mapRadius");
-            WorldGenerationSettings s = (settings ?? WorldGenerationSettings.Legacy()).Normalized();
-            WorldPopulationBudget budget = WorldPopulationBudget.Create(s, (double)mapRadius * mapRadius / (1100d * 1100d));
+            WorldGenerationSettings normalized = (settings ?? WorldGenerationSettings.Legacy()).Normalized();
+            WorldPopulationBudget budget = WorldPopulationBudget.Create(normalized, (double)mapRadius * mapRadius / (1100d * 1100d));
             List<BiomeRegion> biomes = new List<BiomeRegion>(3); List<LandmarkEntry> landmarks = new List<LandmarkEntry>(18); List<CaveEntry> caves = new List<CaveEntry>(6);
-            if (s.GeneratorVersion >= 1)
+            if (normalized.GeneratorVersion >= 1)
             {
                 WorldGenerationRandom random = new WorldGenerationRandom(WorldGenerationRandom.Salt(seed, "biomes.v1"));
                 float angle = (float)(random.NextDouble() * Math.PI * 2d); float finalGap = 0.9085f;
-                int[] raw = { s.SnowPercent, s.SwampPercent, s.VolcanoPercent };
-                if (s.EnableBiomes) for (int i = 0; i < 3; i++)
+                int[] percents = { normalized.SnowPercent, normalized.SwampPercent, normalized.VolcanoPercent };
+                if (normalized.EnableBiomes) for (int i = 0; i < 3; i++)
                 {
-                    if (raw[i] == 0) continue;
-                    float arc = (float)(Math.PI * 2d * raw[i] / 100d / finalGap), half = arc * 0.5f;
-                    BiomeRegion region = new BiomeRegion((WorldPlanBiome)(i + 1), raw[i], angle + half, half, mapRadius * 0.18f, mapRadius * 0.97f);
+                    if (percents[i] == 0) continue;
+                    float arc = (float)(Math.PI * 2d * percents[i] / 100d / finalGap), half = arc * 0.5f;
+                    BiomeRegion region = new BiomeRegion((WorldPlanBiome)(i + 1), percents[i], angle + half, half, mapRadius * 0.18f, mapRadius * 0.97f);
                     biomes.Add(region);
                     for (int l = 0; l < 2; l++) for (int ordinal = 0; ordinal < budget.LandmarksPerType; ordinal++)
                     {
                         WorldLandmarkKind kind = (WorldLandmarkKind)(i * 2 + l); int poiSeed = WorldGenerationRandom.Salt(seed, "landmark.v1." + ((int)kind).ToString(), ordinal);
-                        WorldGenerationRandom rr = new WorldGenerationRandom(poiSeed); float slot = ((l * 3) + ordinal + 0.5f) / 6f;
-                        float theta = region.CenterAngleRadians + region.HalfAngleRadians * (slot * 1.5f - 0.75f); float radius = mapRadius * (float)(0.43d + rr.NextDouble() * 0.31d);
-                        landmarks.Add(new LandmarkEntry(seed, kind, ordinal, poiSeed, region.Kind, Polar(theta, radius), (float)(rr.NextDouble() * 360d)));
+                        WorldGenerationRandom poiRandom = new WorldGenerationRandom(poiSeed); float slot = ((l * 3) + ordinal + 0.5f) / 6f;
+                        float theta = region.CenterAngleRadians + region.HalfAngleRadians * (slot * 1.5f - 0.75f); float radius = mapRadius * (float)(0.43d + poiRandom.NextDouble() * 0.31d);
+                        landmarks.Add(new LandmarkEntry(seed, kind, ordinal, poiSeed, region.Kind, Polar(theta, radius), (float)(poiRandom.NextDouble() * 360d)));
                     }
                     angle += arc + 0.03f;
                 }
-                if (s.EnableCaves) for (int c = 0; c < s.CaveCount; c++)
+                if (normalized.EnableCaves) for (int c = 0; c < normalized.CaveCount; c++)
                 {
-                    int poiSeed = WorldGenerationRandom.Salt(seed, "caves.v1", c); WorldGenerationRandom rr = new WorldGenerationRandom(poiSeed);
-                    Vector3 position = Polar((float)(c * Math.PI / 3d + rr.NextDouble() * 0.32d), mapRadius * (float)(0.40d + rr.NextDouble() * 0.24d));
+                    int poiSeed = WorldGenerationRandom.Salt(seed, "caves.v1", c); WorldGenerationRandom poiRandom = new WorldGenerationRandom(poiSeed);
+                    Vector3 position = Polar((float)(c * Math.PI / 3d + poiRandom.NextDouble() * 0.32d), mapRadius * (float)(0.40d + poiRandom.NextDouble() * 0.24d));
                     WorldPlanBiome biome = WorldPlanBiome.Temperate;
                     foreach (BiomeRegion r in biomes) { if (r.Contains(position)) { biome = r.Kind; break; } }
-                    caves.Add(new CaveEntry(seed, c, poiSeed, biome, position, (float)(rr.NextDouble() * 360d), budget));
+                    caves.Add(new CaveEntry(seed, c, poiSeed, biome, position, (float)(poiRandom.NextDouble() * 360d), budget));
                 }
             }
-            return new WorldGenerationPlan(seed, mapRadius, s, budget, biomes, landmarks, caves);
+            return new WorldGenerationPlan(seed, mapRadius, normalized, budget, biomes, landmarks, caves);
         }
 
         private static Vector3 Polar(float angle, float radius) { return new Vector3((float)Math.Cos(angle) * radius, 0f, (float)Math.Sin(angle) * radius); }
