@@ -120,7 +120,7 @@ namespace MuckReforged
                 }
             }
             var builds = new HashSet<int>();
-            var active = new HashSet<int>(save.RemovedResourceIds);
+            var removed = new HashSet<int>(save.RemovedResourceIds);
             foreach (var build in save.Builds)
             {
                 if (build == null || build.Chest == null || !builds.Add(build.ObjectId))
@@ -136,7 +136,7 @@ namespace MuckReforged
                 Position(build.Position);
                 if (ResourceManager.Instance.list.ContainsKey(build.ObjectId) &&
                     !ResourceManager.Instance.builds.ContainsKey(build.ObjectId) &&
-                    !active.Contains(build.ObjectId))
+                    !removed.Contains(build.ObjectId))
                     throw new InvalidDataException(
                         "Saved building collides with generated resource IDs.");
                 var chest = item.prefab.GetComponentInChildren<Chest>(true);
@@ -151,7 +151,7 @@ namespace MuckReforged
                 }
             }
             // Built and world containers share ObjectId ownership.
-            var world = new HashSet<int>();
+            var drops = new HashSet<int>();
             var worldContainers = new HashSet<int>();
             foreach (var container in save.Containers ??
                 new List<ContainerRunSave>())
@@ -182,7 +182,7 @@ namespace MuckReforged
             }
             foreach (var drop in save.WorldItems)
             {
-                if (drop == null || !world.Add(drop.ObjectId))
+                if (drop == null || !drops.Add(drop.ObjectId))
                     throw new InvalidDataException("Invalid/duplicate saved drop.");
                 Position(drop.Position);
                 if (drop.IsPowerup)
@@ -275,9 +275,9 @@ namespace MuckReforged
                 }
                 Check(failedSafely, "Unknown legacy owner fails safely");
 
-                var contract = ParticipantSaves.Decode(ParticipantSaves.Encode(hostState));
-                Check(contract.PendingContractCoins == 1234 &&
-                    contract.Hp == 70f,
+                var decoded = ParticipantSaves.Decode(ParticipantSaves.Encode(hostState));
+                Check(decoded.PendingContractCoins == 1234 &&
+                    decoded.Hp == 70f,
                     "Contract debt XML round trip");
                 Check(new PlayerRunSave().PendingContractCoins == 0,
                     "Old optional field defaults to zero");
