@@ -239,8 +239,8 @@ namespace MuckReforged
         {
             var player = Server.clients != null && Server.clients.TryGetValue(playerId, out var client) ? client?.player : null;
             if (player == null) return;
-            Vector3 refund = GameManager.players != null && GameManager.players.TryGetValue(playerId, out var pm) && pm != null
-                ? pm.transform.position + Vector3.up * 1.2f : Vector3.zero;
+            Vector3 refund = GameManager.players != null && GameManager.players.TryGetValue(playerId, out var manager) && manager != null
+                ? manager.transform.position + Vector3.up * 1.2f : Vector3.zero;
             if (ResourceManager.Instance?.list != null && ResourceManager.Instance.list.TryGetValue(chestId, out var chestObject) && chestObject != null)
                 refund = chestObject.transform.position + Vector3.up * 1.2f;
             ServerOffers[OfferKey(playerId, chestId)] = new ArtifactOffer
