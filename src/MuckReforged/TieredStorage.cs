@@ -66,15 +66,15 @@ namespace MuckReforged
                 }
 
                 int capacity = (tier + 2) * PageSize;
-                var furniture = CommunityFurniture.NewItem(manager, asset, names[tier], chest, workbench);
-                furniture.type = InventoryItem.ItemType.Placeable;
-                furniture.tier = tier + 2;
-                furniture.description = capacity + " storage slots in " + (tier + 2) + " pages. Use the arrows above the chest inventory.";
-                furniture.requirements = new[] {
+                var storageItem = CommunityFurniture.NewItem(manager, asset, names[tier], chest, workbench);
+                storageItem.type = InventoryItem.ItemType.Placeable;
+                storageItem.tier = tier + 2;
+                storageItem.description = capacity + " storage slots in " + (tier + 2) + " pages. Use the arrows above the chest inventory.";
+                storageItem.requirements = new[] {
                     new InventoryItem.CraftRequirement { item = wood, amount = 20 + tier * 10 },
                     new InventoryItem.CraftRequirement { item = bars[tier], amount = 10 + tier * 5 }
                 };
-                furniture.mesh = chest.mesh;
+                storageItem.mesh = chest.mesh;
                 var texture = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = asset + "_Texture" };
                 texture.filterMode = FilterMode.Point;
                 var pixels = new Color[32 * 32];
@@ -86,28 +86,28 @@ namespace MuckReforged
                 texture.SetPixels(pixels);
                 texture.Apply(false, true);
                 Object.DontDestroyOnLoad(texture);
-                furniture.material.mainTexture = texture;
-                if (furniture.material.HasProperty("_Color"))
-                    furniture.material.color = Color.white;
-                furniture.sprite = CommunityFurniture.RenderIcon(furniture.mesh, furniture.material);
-                furniture.prefab = CommunityFurniture.CloneTemplate(chest.prefab, asset + "_Prefab");
-                foreach (var renderer in furniture.prefab.GetComponentsInChildren<Renderer>(true))
+                storageItem.material.mainTexture = texture;
+                if (storageItem.material.HasProperty("_Color"))
+                    storageItem.material.color = Color.white;
+                storageItem.sprite = CommunityFurniture.RenderIcon(storageItem.mesh, storageItem.material);
+                storageItem.prefab = CommunityFurniture.CloneTemplate(chest.prefab, asset + "_Prefab");
+                foreach (var renderer in storageItem.prefab.GetComponentsInChildren<Renderer>(true))
                 {
                     var materials = renderer.sharedMaterials;
                     for (int j = 0; j < materials.Length; j++)
-                        materials[j] = furniture.material;
+                        materials[j] = storageItem.material;
                     renderer.sharedMaterials = materials;
                 }
-                CommunityFurniture.ConfigureResource(furniture.prefab.GetComponentInChildren<HitableResource>(true), furniture, 100 + tier * 75);
-                var component = furniture.prefab.GetComponentInChildren<Chest>(true);
-                component.gameObject.AddComponent<TieredStorageIdentity>().Capacity = capacity;
-                component.chestSize = capacity;
-                component.cells = new InventoryItem[capacity];
-                component.locked = new bool[capacity];
-                component.inUse = false;
+                CommunityFurniture.ConfigureResource(storageItem.prefab.GetComponentInChildren<HitableResource>(true), storageItem, 100 + tier * 75);
+                var prefabChest = storageItem.prefab.GetComponentInChildren<Chest>(true);
+                prefabChest.gameObject.AddComponent<TieredStorageIdentity>().Capacity = capacity;
+                prefabChest.chestSize = capacity;
+                prefabChest.cells = new InventoryItem[capacity];
+                prefabChest.locked = new bool[capacity];
+                prefabChest.inUse = false;
 
-                ItemCatalogUtilities.Register(manager, furniture);
-                Items[tier] = furniture;
+                ItemCatalogUtilities.Register(manager, storageItem);
+                Items[tier] = storageItem;
             }
         }
 
@@ -162,10 +162,10 @@ namespace MuckReforged
                 allItems.Where(i => i != null).Select(i => i.id).Distinct().Count() == 6;
             for (int tier = 0; tier < Items.Length; tier++)
             {
-                var component = Items[tier]?.prefab?.GetComponentInChildren<Chest>(true);
+                var prefabChest = Items[tier]?.prefab?.GetComponentInChildren<Chest>(true);
                 int capacity = (tier + 2) * PageSize;
-                ready &= component != null && component.chestSize == capacity &&
-                    component.cells?.Length == capacity && component.locked?.Length == capacity;
+                ready &= prefabChest != null && prefabChest.chestSize == capacity &&
+                    prefabChest.cells?.Length == capacity && prefabChest.locked?.Length == capacity;
             }
             details = string.Join(", ", allItems.Select(i => i != null ? i.name + "=" + i.id : "missing"));
             return ready;
