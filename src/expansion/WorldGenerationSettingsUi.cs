@@ -103,10 +103,10 @@ namespace MuckReforged
             return value.Length == 0 || int.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _);
         }
 
-        internal static Rect WindowBounds(int w, int h)
+        internal static Rect WindowBounds(int screenWidth, int screenHeight)
         {
-            float width = Mathf.Max(120f, Mathf.Min(840f, w - 32f)), height = Mathf.Max(120f, Mathf.Min(720f, h - 32f));
-            return new Rect((w - width) * 0.5f, (h - height) * 0.5f, width, height);
+            float width = Mathf.Max(120f, Mathf.Min(840f, screenWidth - 32f)), height = Mathf.Max(120f, Mathf.Min(720f, screenHeight - 32f));
+            return new Rect((screenWidth - width) * 0.5f, (screenHeight - height) * 0.5f, width, height);
         }
 
         internal static string Text(string key, bool korean)
