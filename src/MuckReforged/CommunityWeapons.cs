@@ -44,14 +44,14 @@ internal static class CommunityWeapons
  }
  internal static bool AuditCatalog(out string details)
  {
-  List<string> e=new();
-  AuditItem(Flintlock,"Flintlock",e);AuditItem(Musket,"Musket",e);AuditItem(Dynamite,"Dynamite",e);
-  AuditRecipe(Flintlock,"Anvil",1,e,"Iron bar:8","Wood:5","Coal:5");AuditRecipe(Musket,"Anvil",1,e,"Iron bar:14","Wood:10","Coal:8");AuditRecipe(Dynamite,"Anvil",3,e,"Coal:3","Rope:1","Iron bar:1");
-  if(Flintlock!=null&&Musket!=null&&Dynamite!=null&&(Musket.id!=Flintlock.id+1||Dynamite.id!=Musket.id+1||Flintlock.stackable||Musket.stackable||!Dynamite.stackable||Dynamite.max<3))e.Add("weapon ordering/stack rules");
-  if(!FishingSystem.AuditCatalog(out string fishing))e.Add(fishing);
-  InventoryItem[] all={Flintlock,Musket,Dynamite,FishingSystem.Rod,FishingSystem.RawFish,FishingSystem.CookedFish};if(all.All(i=>i!=null)&&all.Select(i=>i.id).Distinct().Count()!=6)e.Add("duplicate item ids");
-  string protocol;if(!AuditProtocol(out protocol))e.Add(protocol);
-  details=e.Count==0?$"PASS: six registered items; recipes/cooking; meshes/materials/icons/prefabs; stable ids; {protocol}":"FAIL: "+string.Join("; ",e);return e.Count==0;
+  List<string> errors=new();
+  AuditItem(Flintlock,"Flintlock",errors);AuditItem(Musket,"Musket",errors);AuditItem(Dynamite,"Dynamite",errors);
+  AuditRecipe(Flintlock,"Anvil",1,errors,"Iron bar:8","Wood:5","Coal:5");AuditRecipe(Musket,"Anvil",1,errors,"Iron bar:14","Wood:10","Coal:8");AuditRecipe(Dynamite,"Anvil",3,errors,"Coal:3","Rope:1","Iron bar:1");
+  if(Flintlock!=null&&Musket!=null&&Dynamite!=null&&(Musket.id!=Flintlock.id+1||Dynamite.id!=Musket.id+1||Flintlock.stackable||Musket.stackable||!Dynamite.stackable||Dynamite.max<3))errors.Add("weapon ordering/stack rules");
+  if(!FishingSystem.AuditCatalog(out string fishing))errors.Add(fishing);
+  InventoryItem[] all={Flintlock,Musket,Dynamite,FishingSystem.Rod,FishingSystem.RawFish,FishingSystem.CookedFish};if(all.All(i=>i!=null)&&all.Select(i=>i.id).Distinct().Count()!=6)errors.Add("duplicate item ids");
+  string protocol;if(!AuditProtocol(out protocol))errors.Add(protocol);
+  details=errors.Count==0?$"PASS: six registered items; recipes/cooking; meshes/materials/icons/prefabs; stable ids; {protocol}":"FAIL: "+string.Join("; ",errors);return errors.Count==0;
  }
  internal static void AuditItem(InventoryItem item,string name,List<string> errors)
  {var manager=ItemManager.Instance;if(item==null){errors.Add(name+" missing");return;}
@@ -59,7 +59,7 @@ internal static class CommunityWeapons
   if(item.mesh==null||item.mesh.vertexCount==0||item.material==null||item.material.shader==null||item.sprite==null||item.sprite.texture==null||item.prefab==null)errors.Add(name+" incomplete art");}
  internal static void AuditRecipe(InventoryItem item,string station,int amount,List<string> errors,params string[] recipe)
  {if(item==null)return;var actual=(item.requirements??Array.Empty<InventoryItem.CraftRequirement>()).Select(r=>r?.item==null?"missing":r.item.name+":"+r.amount).OrderBy(s=>s);if(!item.craftable||item.craftAmount!=amount||item.stationRequirement?.name!=station||!actual.SequenceEqual(recipe.OrderBy(s=>s)))errors.Add(item.name+" recipe");
-  var catalog=ItemManager.Instance?.allItems;if(catalog==null||item.stationRequirement==null||!catalog.TryGetValue(item.stationRequirement.id,out var station2)||station2!=item.stationRequirement||(item.requirements??Array.Empty<InventoryItem.CraftRequirement>()).Any(r=>r?.item==null||!catalog.TryGetValue(r.item.id,out var part)||part!=r.item))errors.Add(item.name+" unregistered recipe reference");}
+  var catalog=ItemManager.Instance?.allItems;if(catalog==null||item.stationRequirement==null||!catalog.TryGetValue(item.stationRequirement.id,out var registeredStation)||registeredStation!=item.stationRequirement||(item.requirements??Array.Empty<InventoryItem.CraftRequirement>()).Any(r=>r?.item==null||!catalog.TryGetValue(r.item.id,out var part)||part!=r.item))errors.Add(item.name+" unregistered recipe reference");}
  internal static bool AuditProtocol(out string details)
  {
   var ok=true;int[] lengths={-1,0,4,11,12,13,19,20,21,31,32,33,int.MaxValue};
@@ -88,7 +88,7 @@ internal static class CommunityWeapons
   else
   {
    if(item.id==Dynamite.id)
-   {if(InventoryUI.Instance==null)return;InventoryItem copy=UnityEngine.Object.Instantiate(item);copy.amount=1;pendingThrow=new PendingThrow{Serial=serial,Deadline=Time.unscaledTime+CommunityWeapons.PendingSeconds,Item=copy,Inventory=InventoryUI.Instance};}
+   {if(InventoryUI.Instance==null)return;InventoryItem copy=UnityEngine.Object.Instantiate(item);copy.amount=1;pendingThrow=new PendingThrow{Serial=serial,Deadline=Time.unscaledTime+PendingSeconds,Item=copy,Inventory=InventoryUI.Instance};}
    using Packet p=new(RequestPacket);p.Write(item.id);p.Write(serial);p.Write(direction);
    try{HarmonyLib.AccessTools.Method(typeof(ClientSend),"SendTCPData",new[]{typeof(Packet)}).Invoke(null,new object[]{p});}catch{ClearPending();throw;}
   }
@@ -133,5 +133,5 @@ internal static class CommunityWeapons
  private static void Broadcast(int kind,int id,Vector3 a,Vector3 b){using Packet p=new(SyncPacket);p.Write(kind);p.Write(id);p.Write(a);p.Write(b);HarmonyLib.AccessTools.Method(typeof(ServerSend),"SendTCPDataToAll",new[]{typeof(int),typeof(Packet)}).Invoke(null,new object[]{LocalClient.instance.myId,p});}
  private static void Sync(int kind,int id,Vector3 a,Vector3 b){Visual(kind,id,a,b);Broadcast(kind,id,a,b);}
  internal static void ReceiveSync(Packet packet){if(LocalClient.serverOwner)return;try{int bytes=packet.UnreadLength();if(bytes<4)return;int kind=packet.ReadInt();if(!ValidSyncLength(kind,bytes))return;int id=packet.ReadInt();if(kind==3){ApplyAck(id,packet.ReadInt());return;}Vector3 a=packet.ReadVector3(),b=packet.ReadVector3();if(kind<0||kind>2||!PacketSanitizer.ValidVector(a)||!PacketSanitizer.ValidVector(b))return;Visual(kind,id,a,b);}catch(Exception){}}
- private static void Visual(int kind,int id,Vector3 a,Vector3 b){if(kind==1){SpawnCharge(id,a,b,-1,false,false);return;}if(kind==2&&runtime!=null)foreach(CommunityDynamiteCharge charge in runtime.GetComponentsInChildren<CommunityDynamiteCharge>())if(charge.Id==id&&!charge.Authority)UnityEngine.Object.Destroy(charge.gameObject);GameObject g=GameObject.CreatePrimitive(kind==2?PrimitiveType.Sphere:PrimitiveType.Cube);UnityEngine.Object.Destroy(g.GetComponent<Collider>());g.transform.SetParent(Runtime.transform);g.transform.position=kind==2?a:(a+b)*0.5f;if(kind==0&&(b-a).sqrMagnitude>0.01f)g.transform.rotation=Quaternion.LookRotation(b-a);g.transform.localScale=kind==2?Vector3.one*2:new(0.035f,0.035f,Vector3.Distance(a,b));g.GetComponent<Renderer>().sharedMaterial=CommunityWeaponModels.Flash;UnityEngine.Object.Destroy(g,kind==2?0.25f:0.09f);}
+ private static void Visual(int kind,int id,Vector3 a,Vector3 b){if(kind==1){SpawnCharge(id,a,b,-1,false,false);return;}if(kind==2&&runtime!=null)foreach(CommunityDynamiteCharge charge in runtime.GetComponentsInChildren<CommunityDynamiteCharge>())if(charge.Id==id&&!charge.Authority)UnityEngine.Object.Destroy(charge.gameObject);GameObject flash=GameObject.CreatePrimitive(kind==2?PrimitiveType.Sphere:PrimitiveType.Cube);UnityEngine.Object.Destroy(flash.GetComponent<Collider>());flash.transform.SetParent(Runtime.transform);flash.transform.position=kind==2?a:(a+b)*0.5f;if(kind==0&&(b-a).sqrMagnitude>0.01f)flash.transform.rotation=Quaternion.LookRotation(b-a);flash.transform.localScale=kind==2?Vector3.one*2:new(0.035f,0.035f,Vector3.Distance(a,b));flash.GetComponent<Renderer>().sharedMaterial=CommunityWeaponModels.Flash;UnityEngine.Object.Destroy(flash,kind==2?0.25f:0.09f);}
 }
