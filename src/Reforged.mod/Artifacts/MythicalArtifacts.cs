@@ -73,7 +73,7 @@ internal static class MythicalPacketRegistrationPatch
     {
         if (LocalClient.packetHandlers != null)
         {
-            LocalClient.packetHandlers[251] = MythicalArtifactService.ReceiveDrop;
+            LocalClient.packetHandlers[MythicalArtifactService.DropSyncPacketId] = MythicalArtifactService.ReceiveDrop;
             LocalClient.packetHandlers[EpicTotemNetwork.SnapshotPacketId] = EpicTotemNetwork.ReceiveSnapshot;
             LocalClient.packetHandlers[GolitahCacheNetwork.SpawnPacketId] = GolitahCacheNetwork.ReceiveSpawn;
             LocalClient.packetHandlers[GolitahCacheNetwork.CampChestPacketId] = GolitahCacheNetwork.ReceivePowerupSpawn;

@@ -80,7 +80,7 @@ internal static class EpicTotemNetwork
             int wave = packet.ReadInt();
             int length = packet.ReadInt();
             if (shrineId < 0 || wave < 0 || wave > 3 || length < 0 ||
-                length > 26)
+                length > EpicTotemController.MaxMobs)
             {
                 throw new InvalidOperationException("Epic Totem snapshot bounds are invalid.");
             }
