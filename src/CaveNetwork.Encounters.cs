@@ -51,7 +51,7 @@ internal static class GeneratedTreasureRemovalPatch
 	{
 		Chest chest;
 		GameObject value;
-		if (__instance?.chests == null || !__instance.chests.TryGetValue(chestId, out chest) || (UnityEngine.Object)(object)chest == (UnityEngine.Object)null || ResourceManager.Instance?.list == null || !ResourceManager.Instance.list.TryGetValue(chestId, out value) || ResourceManager.Instance.builds?.ContainsKey(chestId) == true || (UnityEngine.Object)(object)value == (UnityEngine.Object)null || (UnityEngine.Object)(object)value.GetComponentInChildren<Chest>(true) != (UnityEngine.Object)(object)chest)
+		if (__instance?.chests == null || !__instance.chests.TryGetValue(chestId, out chest) || chest == null || ResourceManager.Instance?.list == null || !ResourceManager.Instance.list.TryGetValue(chestId, out value) || ResourceManager.Instance.builds?.ContainsKey(chestId) == true || value == null || value.GetComponentInChildren<Chest>(true) != chest)
 		{
 			return;
 		}
@@ -89,8 +89,8 @@ internal static class CaveGuardDefeatSavePatch
 {
 	private static void Prefix(HitableMob __instance)
 	{
-		CaveGuardDefeatMarker component = ((Component)__instance)?.GetComponent<CaveGuardDefeatMarker>();
-		if (LocalClient.serverOwner && (UnityEngine.Object)(object)component != (UnityEngine.Object)null && component.EncounterId >= 0)
+		CaveGuardDefeatMarker component = __instance?.GetComponent<CaveGuardDefeatMarker>();
+		if (LocalClient.serverOwner && component != null && component.EncounterId >= 0)
 		{
 			RunSaveService.TrackRemovedResource(component.EncounterId);
 		}
@@ -141,11 +141,11 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 
 	private void Awake()
 	{
-		mob = ((Component)this).GetComponent<Mob>();
-		lastRemotePosition = ((Component)this).transform.position;
+		mob = GetComponent<Mob>();
+		lastRemotePosition = transform.position;
 		int num = LayerMask.NameToLayer("Ground");
-		groundMask = ((num >= 0) ? (1 << num) : (-5));
-		if ((UnityEngine.Object)(object)mob?.agent != (UnityEngine.Object)null)
+		groundMask = num >= 0 ? 1 << num : -5;
+		if (mob?.agent != null)
 		{
 			mob.agent.updatePosition = false;
 			mob.agent.updateRotation = false;
@@ -163,7 +163,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		nextRouteRefresh = Time.time + 1.25f;
 		routeTarget = value;
 		routeIndex = 0;
-		hasDestination = CaveNetwork.TryBuildNavigationRoute(((Component)this).transform.position, value, route);
+		hasDestination = CaveNetwork.TryBuildNavigationRoute(transform.position, value, route);
 	}
 
 	internal void ApplyKnockback(Vector3 value)
@@ -174,11 +174,11 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 			knockbackVelocity = vector.normalized * SnapDistance;
 			knockbackUntil = Time.time + 0.75f;
 			motorKnocked = true;
-			if ((UnityEngine.Object)(object)mob != (UnityEngine.Object)null)
+			if (mob != null)
 			{
 				mob.knocked = true;
 			}
-			if ((UnityEngine.Object)(object)mob?.animator != (UnityEngine.Object)null)
+			if (mob?.animator != null)
 			{
 				mob.animator.SetBool("Knockback", true);
 			}
@@ -187,10 +187,10 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 
 	internal void ReceiveRemotePosition(Vector3 position)
 	{
-		Vector3 vector = position - ((Component)this).transform.position;
+		Vector3 vector = position - transform.position;
 		if (vector.sqrMagnitude > 100f)
 		{
-			((Component)this).transform.position = position;
+			transform.position = position;
 			remoteCorrection = Vector3.zero;
 			lastRemotePosition = position;
 		}
@@ -202,7 +202,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 
 	private void Update()
 	{
-		if (!((UnityEngine.Object)(object)mob == (UnityEngine.Object)null) && CaveNetwork.IsInside(((Component)this).transform.position))
+		if (mob != null && CaveNetwork.IsInside(transform.position))
 		{
 			if (!LocalClient.serverOwner)
 			{
@@ -213,16 +213,16 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 				if (Time.time >= nextHostSync)
 				{
 					nextHostSync = Time.time + 0.5f;
-					if ((((Component)this).transform.position - lastSyncedPosition).sqrMagnitude > 0.04f)
+					if ((transform.position - lastSyncedPosition).sqrMagnitude > 0.04f)
 					{
-						lastSyncedPosition = ((Component)this).transform.position;
+						lastSyncedPosition = transform.position;
 						try
 						{
-							ServerSend.MobMove(mob.GetId(), ((Component)this).transform.position);
+							ServerSend.MobMove(mob.GetId(), transform.position);
 						}
 						catch (Exception ex)
 						{
-							Plugin.Log.LogDebug((object)("Cave mob sync skipped: " + ex.Message));
+							Plugin.Log.LogDebug("Cave mob sync skipped: " + ex.Message);
 						}
 					}
 				}
@@ -233,7 +233,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 
 	private void ClientUpdate()
 	{
-		Vector3 position = ((Component)this).transform.position;
+		Vector3 position = transform.position;
 		if (CaveNetwork.BuildResult.State == CaveBuildState.Passed)
 		{
 			Simulate();
@@ -241,18 +241,18 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		if (remoteCorrection.sqrMagnitude > 0.0001f)
 		{
 			Vector3 vector = remoteCorrection * Mathf.Clamp01(Time.deltaTime * 6f);
-			((Component)this).transform.position += vector;
+			transform.position += vector;
 			remoteCorrection -= vector;
 		}
-		Vector3 velocity = (((Component)this).transform.position - position) / Mathf.Max(Time.deltaTime, 0.001f);
+		Vector3 velocity = (transform.position - position) / Mathf.Max(Time.deltaTime, 0.001f);
 		velocity.y = 0f;
 		SetVelocity(velocity);
-		lastRemotePosition = ((Component)this).transform.position;
+		lastRemotePosition = transform.position;
 	}
 
 	private void Simulate()
 	{
-		if ((UnityEngine.Object)(object)mob.target != (UnityEngine.Object)null && Time.time >= nextTargetRefresh)
+		if (mob.target != null && Time.time >= nextTargetRefresh)
 		{
 			nextTargetRefresh = Time.time + 0.35f;
 			SetDestination(mob.target.position);
@@ -265,7 +265,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 				Vector3 next;
 				if (TryStep(knockbackVelocity.normalized, num, out next))
 				{
-					((Component)this).transform.position = next;
+					transform.position = next;
 				}
 				knockbackVelocity = Vector3.Lerp(knockbackVelocity, Vector3.zero, Time.deltaTime * 4.5f);
 				SetVelocity(knockbackVelocity);
@@ -273,7 +273,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 			}
 			motorKnocked = false;
 			mob.knocked = false;
-			if ((UnityEngine.Object)(object)mob.animator != (UnityEngine.Object)null)
+			if (mob.animator != null)
 			{
 				mob.animator.SetBool("Knockback", false);
 			}
@@ -285,7 +285,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		Vector3 position = destination;
 		while (routeIndex < route.Count)
 		{
-			Vector3 vector = route[routeIndex] - ((Component)this).transform.position;
+			Vector3 vector = route[routeIndex] - transform.position;
 			vector.y = 0f;
 			if (vector.sqrMagnitude > 7.84f)
 			{
@@ -294,7 +294,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 			}
 			routeIndex++;
 		}
-		Vector3 vector2 = position - ((Component)this).transform.position;
+		Vector3 vector2 = position - transform.position;
 		vector2.y = 0f;
 		if (vector2.sqrMagnitude < 1.4f)
 		{
@@ -312,17 +312,17 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 			{
 				nextStuckRebuild = Time.time + 0.6f + UnityEngine.Random.value * 0.3f;
 				nextRouteRefresh = 0f;
-				CaveNetwork.TryBuildNavigationRoute(((Component)this).transform.position, destination, route);
+				CaveNetwork.TryBuildNavigationRoute(transform.position, destination, route);
 				routeIndex = 0;
 			}
 		}
 		else
 		{
-			Vector3 vector5 = (vector4 - ((Component)this).transform.position) / Mathf.Max(Time.deltaTime, 0.001f);
-			((Component)this).transform.position = vector4;
+			Vector3 vector5 = (vector4 - transform.position) / Mathf.Max(Time.deltaTime, 0.001f);
+			transform.position = vector4;
 			if (vector5.sqrMagnitude > 0.02f)
 			{
-				((Component)this).transform.rotation = Quaternion.Slerp(((Component)this).transform.rotation, Quaternion.LookRotation(new Vector3(vector5.x, 0f, vector5.z)), Time.deltaTime * 8f);
+				transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(new Vector3(vector5.x, 0f, vector5.z)), Time.deltaTime * 8f);
 			}
 			SetVelocity(vector5);
 		}
@@ -333,32 +333,32 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		int[] array = new int[12] { 0, 24, -24, 48, -48, 72, -72, 105, -105, 145, -145, 180 };
 		foreach (int num in array)
 		{
-			if (TryStep(Quaternion.Euler(0f, (float)num, 0f) * direction, step, out next))
+			if (TryStep(Quaternion.Euler(0f, num, 0f) * direction, step, out next))
 			{
 				return true;
 			}
 		}
-		next = ((Component)this).transform.position;
+		next = transform.position;
 		return false;
 	}
 
 	private bool TryStep(Vector3 direction, float step, out Vector3 next)
 	{
-		next = ((Component)this).transform.position;
-		Vector3 point = ((Component)this).transform.position + Vector3.up * 0.64f;
-		Vector3 point2 = ((Component)this).transform.position + Vector3.up * 2.55f;
+		next = transform.position;
+		Vector3 point = transform.position + Vector3.up * 0.64f;
+		Vector3 point2 = transform.position + Vector3.up * 2.55f;
 		if (Physics.CapsuleCast(point, point2, 0.34f, direction, step + 0.15f, groundMask, QueryTriggerInteraction.Ignore))
 		{
 			return false;
 		}
-		int num = Physics.RaycastNonAlloc(((Component)this).transform.position + direction * step + Vector3.up * 3f, Vector3.down, groundHits, 7f, groundMask, QueryTriggerInteraction.Ignore);
+		int num = Physics.RaycastNonAlloc(transform.position + direction * step + Vector3.up * 3f, Vector3.down, groundHits, 7f, groundMask, QueryTriggerInteraction.Ignore);
 		float num2 = float.PositiveInfinity;
 		Vector3 point3 = Vector3.zero;
 		bool result = false;
 		for (int i = 0; i < num; i++)
 		{
 			RaycastHit val = groundHits[i];
-			if (!(Vector3.Dot(val.normal, Vector3.up) < 0.52f) && CaveNetwork.IsInside(val.point + Vector3.up * 0.8f) && !(Mathf.Abs(val.point.y - ((Component)this).transform.position.y) > 1.25f) && !(val.distance >= num2))
+			if (!(Vector3.Dot(val.normal, Vector3.up) < 0.52f) && CaveNetwork.IsInside(val.point + Vector3.up * 0.8f) && !(Mathf.Abs(val.point.y - transform.position.y) > 1.25f) && !(val.distance >= num2))
 			{
 				num2 = val.distance;
 				point3 = val.point;
@@ -375,7 +375,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 
 	private void SetVelocity(Vector3 velocity)
 	{
-		if ((UnityEngine.Object)(object)mob?.animator != (UnityEngine.Object)null)
+		if (mob?.animator != null)
 		{
 			mob.animator.SetFloat("Speed", velocity.magnitude);
 		}
@@ -387,7 +387,7 @@ internal static class CaveMobVanillaAnimationPatch
 {
 	private static bool Prefix(Mob __instance)
 	{
-		return ((Component)__instance)?.GetComponent<CaveGroundMobMotor>() == (UnityEngine.Object)null;
+		return __instance?.GetComponent<CaveGroundMobMotor>() == null;
 	}
 }
 
@@ -396,7 +396,7 @@ internal static class CaveMobVanillaFootstepPatch
 {
 	private static bool Prefix(Mob __instance)
 	{
-		return ((Component)__instance)?.GetComponent<CaveGroundMobMotor>() == (UnityEngine.Object)null;
+		return __instance?.GetComponent<CaveGroundMobMotor>() == null;
 	}
 }
 
@@ -405,8 +405,8 @@ internal static class CaveMobKnockbackPatch
 {
 	private static bool Prefix(Mob __instance, Vector3 dir)
 	{
-		CaveGroundMobMotor component = ((Component)__instance)?.GetComponent<CaveGroundMobMotor>();
-		if ((UnityEngine.Object)(object)component == (UnityEngine.Object)null)
+		CaveGroundMobMotor component = __instance?.GetComponent<CaveGroundMobMotor>();
+		if (component == null)
 		{
 			return true;
 		}
@@ -420,8 +420,8 @@ internal static class CaveMobDestinationPatch
 {
 	private static bool Prefix(Mob __instance, Vector3 dest)
 	{
-		CaveGroundMobMotor component = ((Component)__instance)?.GetComponent<CaveGroundMobMotor>();
-		if ((UnityEngine.Object)(object)component == (UnityEngine.Object)null)
+		CaveGroundMobMotor component = __instance?.GetComponent<CaveGroundMobMotor>();
+		if (component == null)
 		{
 			return true;
 		}
@@ -435,7 +435,7 @@ internal static class CaveMobTargetPatch
 {
 	private static bool Prefix(Mob __instance, int targetId)
 	{
-		if ((UnityEngine.Object)((Component)__instance)?.GetComponent<CaveGroundMobMotor>() == (UnityEngine.Object)null)
+		if (__instance?.GetComponent<CaveGroundMobMotor>() == null)
 		{
 			return true;
 		}
@@ -447,7 +447,7 @@ internal static class CaveMobTargetPatch
 		}
 		else
 		{
-			target = ((Component)value).transform;
+			target = value.transform;
 		}
 		__instance.target = target;
 		return false;
@@ -459,7 +459,7 @@ internal static class CaveMobPositionPatch
 {
 	private static bool Prefix(Mob __instance, Vector3 nextPosition)
 	{
-		if ((UnityEngine.Object)(object)__instance == (UnityEngine.Object)null || !CaveNetwork.IsInside(nextPosition))
+		if (__instance == null || !CaveNetwork.IsInside(nextPosition))
 		{
 			return true;
 		}
@@ -467,21 +467,21 @@ internal static class CaveMobPositionPatch
 		{
 			return true;
 		}
-		if ((UnityEngine.Object)((Component)__instance).GetComponent<MobFlying>() != (UnityEngine.Object)null)
+		if (__instance.GetComponent<MobFlying>() != null)
 		{
 			return false;
 		}
-		CaveGroundMobMotor component = ((Component)__instance).GetComponent<CaveGroundMobMotor>();
-		if ((UnityEngine.Object)component != (UnityEngine.Object)null && !LocalClient.serverOwner && CaveNetwork.IsInside(((Component)__instance).transform.position))
+		CaveGroundMobMotor component = __instance.GetComponent<CaveGroundMobMotor>();
+		if (component != null && !LocalClient.serverOwner && CaveNetwork.IsInside(__instance.transform.position))
 		{
 			component.ReceiveRemotePosition(nextPosition);
 			return false;
 		}
-		if ((UnityEngine.Object)component == (UnityEngine.Object)null)
+		if (component == null)
 		{
-			((Component)__instance).gameObject.AddComponent<CaveGroundMobMotor>();
+			__instance.gameObject.AddComponent<CaveGroundMobMotor>();
 		}
-		((Component)__instance).transform.position = nextPosition;
+		__instance.transform.position = nextPosition;
 		return false;
 	}
 }
@@ -494,9 +494,9 @@ internal static class ContentVariantSpawnPatch
 		if (MobManager.Instance?.mobs != null && MobManager.Instance.mobs.TryGetValue(mobId, out var value))
 		{
 			NewMonsterRegistry.ApplySpawnedType(value, mobType);
-			if (!CaveNetwork.IsVillagerType(value.mobType) && CaveNetwork.IsInside(((Component)value).transform.position) && (UnityEngine.Object)((Component)value).GetComponent<MobFlying>() == (UnityEngine.Object)null && (UnityEngine.Object)((Component)value).GetComponent<CaveGroundMobMotor>() == (UnityEngine.Object)null)
+			if (!CaveNetwork.IsVillagerType(value.mobType) && CaveNetwork.IsInside(value.transform.position) && value.GetComponent<MobFlying>() == null && value.GetComponent<CaveGroundMobMotor>() == null)
 			{
-				((Component)value).gameObject.AddComponent<CaveGroundMobMotor>();
+				value.gameObject.AddComponent<CaveGroundMobMotor>();
 			}
 		}
 	}
@@ -517,7 +517,7 @@ internal static class KeepVillagersOutOfCavesPatch
 		for (int i = 0; i < 16; i++)
 		{
 			Vector2 vector = UnityEngine.Random.insideUnitCircle * zone.roamDistance;
-			Vector3 origin = ((Component)zone).transform.position + new Vector3(vector.x, 0f, vector.y);
+			Vector3 origin = zone.transform.position + new Vector3(vector.x, 0f, vector.y);
 			origin.y = 200f;
 			if (Physics.Raycast(origin, Vector3.down, out var hitInfo, 500f, (int)zone.whatIsGround, QueryTriggerInteraction.Ignore) && !CaveNetwork.IsInside(hitInfo.point) && !CaveNetwork.IsInside(hitInfo.point + Vector3.up * 0.8f))
 			{
@@ -525,7 +525,7 @@ internal static class KeepVillagersOutOfCavesPatch
 				break;
 			}
 		}
-		Plugin.Log.LogWarning((object)((__result == Vector3.zero) ? $"Rejected cave villager spawn for zone {zone.id} at {result}; no safe surface point was found." : $"Relocated cave villager spawn for zone {zone.id} from {result} to {__result}."));
+		Plugin.Log.LogWarning((__result == Vector3.zero) ? $"Rejected cave villager spawn for zone {zone.id} at {result}; no safe surface point was found." : $"Relocated cave villager spawn for zone {zone.id} from {result} to {__result}.");
 	}
 }
 
@@ -633,7 +633,7 @@ internal static class WorldGenerationCompletionPatch
 			{
 				throw new InvalidOperationException(reason);
 			}
-			if (CaveNetwork.BuildResult.State != CaveBuildState.Passed && CaveNetwork.BuildResult.State != 0)
+			if (CaveNetwork.BuildResult.State != CaveBuildState.Passed && CaveNetwork.BuildResult.State != CaveBuildState.Disabled)
 			{
 				throw new InvalidOperationException("Cave validation is incomplete.");
 			}
@@ -670,12 +670,12 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 
 	private void CreateBossStatue()
 	{
-		if ((UnityEngine.Object)(object)((Component)this).transform.Find("Golitah Boss Statue") != (UnityEngine.Object)null)
+		if (transform.Find("Golitah Boss Statue") != null)
 		{
 			return;
 		}
 		GameObject val = new GameObject("Golitah Boss Statue");
-		val.transform.SetParent(((Component)this).transform, false);
+		val.transform.SetParent(transform, false);
 		val.transform.position = arena;
 		Material material = new Material(Shader.Find("Standard"))
 		{
@@ -686,21 +686,21 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 			color = new Color(1f, 0.06f, 0.015f)
 		};
 		GameObject body = GameObject.CreatePrimitive(PrimitiveType.Cube);
-		((UnityEngine.Object)body).name = "Golitah Statue Body";
+		body.name = "Golitah Statue Body";
 		body.transform.SetParent(val.transform, false);
 		body.transform.localPosition = new Vector3(0f, 2.2f, 0f);
 		body.transform.localScale = new Vector3(3.5f, 4.4f, 2.4f);
 		body.GetComponent<Renderer>().sharedMaterial = material;
-		UnityEngine.Object.Destroy((UnityEngine.Object)(object)body.GetComponent<Collider>());
+		UnityEngine.Object.Destroy(body.GetComponent<Collider>());
 		for (int i = -1; i <= 1; i += 2)
 		{
 			GameObject val2 = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-			((UnityEngine.Object)val2).name = "Golitah Statue Ember Eye";
+			val2.name = "Golitah Statue Ember Eye";
 			val2.transform.SetParent(val.transform, false);
-			val2.transform.localPosition = new Vector3((float)i * 0.75f, 3.05f, -1.22f);
+			val2.transform.localPosition = new Vector3(i * 0.75f, 3.05f, -1.22f);
 			val2.transform.localScale = Vector3.one * 0.42f;
 			val2.GetComponent<Renderer>().sharedMaterial = material2;
-			UnityEngine.Object.Destroy((UnityEngine.Object)(object)val2.GetComponent<Collider>());
+			UnityEngine.Object.Destroy(val2.GetComponent<Collider>());
 		}
 		val.AddComponent<GolitahStatueMarker>();
 	}
@@ -716,18 +716,18 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 
 	private void TrySpawn()
 	{
-		if (spawned || !LocalClient.serverOwner || RunSaveService.RestoreBlocked || RunSaveService.WasRemovedAtLoad(encounterId) || CaveNetwork.BuildResult.State != CaveBuildState.Passed || MobSpawner.Instance?.allMobs == null || (UnityEngine.Object)(object)MobManager.Instance == (UnityEngine.Object)null || (BiomeSpawnPolicy.Enabled && (UnityEngine.Object)(object)BiomeSpawnPolicy.CaveTarget(arena) == (UnityEngine.Object)null))
+		if (spawned || !LocalClient.serverOwner || RunSaveService.RestoreBlocked || RunSaveService.WasRemovedAtLoad(encounterId) || CaveNetwork.BuildResult.State != CaveBuildState.Passed || MobSpawner.Instance?.allMobs == null || MobManager.Instance == null || (BiomeSpawnPolicy.Enabled && BiomeSpawnPolicy.CaveTarget(arena) == null))
 		{
 			return;
 		}
-		MobType val = NewMonsterRegistry.Get(ReforgedMobKind.Golitah) ?? System.Linq.Enumerable.FirstOrDefault<MobType>((System.Collections.Generic.IEnumerable<MobType>)MobSpawner.Instance.allMobs, (System.Func<MobType, bool>)((MobType value) => (UnityEngine.Object)(object)value != (UnityEngine.Object)null && !value.boss && ((value.name ?? string.Empty).IndexOf("golem", StringComparison.OrdinalIgnoreCase) >= 0 || (value.name ?? string.Empty).IndexOf("chunk", StringComparison.OrdinalIgnoreCase) >= 0)));
-		if ((UnityEngine.Object)(val?.mobPrefab) == (UnityEngine.Object)null)
+		MobType val = NewMonsterRegistry.Get(ReforgedMobKind.Golitah) ?? MobSpawner.Instance.allMobs.FirstOrDefault((MobType value) => value != null && !value.boss && ((value.name ?? string.Empty).IndexOf("golem", StringComparison.OrdinalIgnoreCase) >= 0 || (value.name ?? string.Empty).IndexOf("chunk", StringComparison.OrdinalIgnoreCase) >= 0));
+		if (val?.mobPrefab == null)
 		{
 			return;
 		}
 		Vector3 vector = arena + Vector3.up * 0.08f;
-		Transform val2 = System.Linq.Enumerable.FirstOrDefault<Transform>((System.Collections.Generic.IEnumerable<Transform>)System.Linq.Enumerable.OrderBy<Transform, float>(CaveNetwork.Entrances, (System.Func<Transform, float>)((Transform value) => (value.position - arena).sqrMagnitude)));
-		if ((UnityEngine.Object)val2 == (UnityEngine.Object)null || !NavMesh.SamplePosition(val2.position, out var hit, 120f, -1))
+		Transform val2 = CaveNetwork.Entrances.OrderBy((Transform value) => (value.position - arena).sqrMagnitude).FirstOrDefault();
+		if (val2 == null || !NavMesh.SamplePosition(val2.position, out var hit, 120f, -1))
 		{
 			return;
 		}
@@ -736,7 +736,7 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 		{
 			CaveSpawnContext.RelocatingGroundMob = true;
 			MobSpawner.Instance.ServerSpawnNewMob(nextId, val.id, hit.position, 1f, 1f);
-			if (!MobManager.Instance.mobs.TryGetValue(nextId, out var value) || (UnityEngine.Object)(object)value == (UnityEngine.Object)null)
+			if (!MobManager.Instance.mobs.TryGetValue(nextId, out var value) || value == null)
 			{
 				return;
 			}
@@ -748,13 +748,13 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 			CaveSpawnContext.RelocatingGroundMob = false;
 		}
 		spawned = true;
-		((MonoBehaviour)this).StartCoroutine(AttachMarker(nextId));
+		StartCoroutine(AttachMarker(nextId));
 	}
 
 	private IEnumerator AttachMarker(int id)
 	{
 		yield return null;
-		if (!((MobManager.Instance?.mobs != null) && MobManager.Instance.mobs.TryGetValue(id, out var value) && (UnityEngine.Object)(object)value != (UnityEngine.Object)null))
+		if (!((MobManager.Instance?.mobs != null) && MobManager.Instance.mobs.TryGetValue(id, out var value) && value != null))
 		{
 			spawned = false;
 			yield break;
@@ -771,24 +771,24 @@ internal sealed class GolitahStatueMarker : MonoBehaviour
 
 	private void Awake()
 	{
-		renderers = ((Component)this).GetComponentsInChildren<Renderer>(true);
+		renderers = GetComponentsInChildren<Renderer>(true);
 	}
 
 	private void Update()
 	{
-		if (marker == null && !((UnityEngine.Object)(object)Map.Instance == (UnityEngine.Object)null) && !((UnityEngine.Object)(object)Camera.main == (UnityEngine.Object)null) && renderers != null)
+		if (marker == null && Map.Instance != null && Camera.main != null && renderers != null)
 		{
 			Plane[] planes = GeometryUtility.CalculateFrustumPlanes(Camera.main);
-			if (renderers.Any((Renderer renderer) => (UnityEngine.Object)(object)renderer != (UnityEngine.Object)null && GeometryUtility.TestPlanesAABB(planes, renderer.bounds)))
+			if (renderers.Any((Renderer renderer) => renderer != null && GeometryUtility.TestPlanesAABB(planes, renderer.bounds)))
 			{
-				marker = Map.Instance.AddMarker(((Component)this).transform, (Map.MarkerType)3, (Texture)null, new Color(1f, 0.05f, 0.02f), "<size=50%>Goliath", 0.95f);
+				marker = Map.Instance.AddMarker(transform, (Map.MarkerType)3, (Texture)null, new Color(1f, 0.05f, 0.02f), "<size=50%>Goliath", 0.95f);
 			}
 		}
 	}
 
 	private void OnDestroy()
 	{
-		if (marker != null && !((UnityEngine.Object)(object)Map.Instance == (UnityEngine.Object)null))
+		if (marker != null && Map.Instance != null)
 		{
 			Map.Instance.RemoveMarker(marker);
 		}
