@@ -50,8 +50,8 @@ internal static class GeneratedTreasureRemovalPatch
 	private static void Prefix(ChestManager __instance, int chestId)
 	{
 		Chest chest;
-		GameObject value;
-		if (__instance?.chests == null || !__instance.chests.TryGetValue(chestId, out chest) || chest == null || ResourceManager.Instance?.list == null || !ResourceManager.Instance.list.TryGetValue(chestId, out value) || ResourceManager.Instance.builds?.ContainsKey(chestId) == true || value == null || value.GetComponentInChildren<Chest>(true) != chest)
+		GameObject chestObject;
+		if (__instance?.chests == null || !__instance.chests.TryGetValue(chestId, out chest) || chest == null || ResourceManager.Instance?.list == null || !ResourceManager.Instance.list.TryGetValue(chestId, out chestObject) || ResourceManager.Instance.builds?.ContainsKey(chestId) == true || chestObject == null || chestObject.GetComponentInChildren<Chest>(true) != chest)
 		{
 			return;
 		}
@@ -89,10 +89,10 @@ internal static class CaveGuardDefeatSavePatch
 {
 	private static void Prefix(HitableMob __instance)
 	{
-		CaveGuardDefeatMarker component = __instance?.GetComponent<CaveGuardDefeatMarker>();
-		if (LocalClient.serverOwner && component != null && component.EncounterId >= 0)
+		CaveGuardDefeatMarker marker = __instance?.GetComponent<CaveGuardDefeatMarker>();
+		if (LocalClient.serverOwner && marker != null && marker.EncounterId >= 0)
 		{
-			RunSaveService.TrackRemovedResource(component.EncounterId);
+			RunSaveService.TrackRemovedResource(marker.EncounterId);
 		}
 	}
 }
@@ -143,8 +143,8 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 	{
 		mob = GetComponent<Mob>();
 		lastRemotePosition = transform.position;
-		int num = LayerMask.NameToLayer("Ground");
-		groundMask = num >= 0 ? 1 << num : -5;
+		int groundLayer = LayerMask.NameToLayer("Ground");
+		groundMask = groundLayer >= 0 ? 1 << groundLayer : -5;
 		if (mob?.agent != null)
 		{
 			mob.agent.updatePosition = false;
@@ -168,10 +168,10 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 
 	internal void ApplyKnockback(Vector3 value)
 	{
-		Vector3 vector = new Vector3(value.x, 0f, value.z);
-		if (!(vector.sqrMagnitude < 0.01f))
+		Vector3 horizontal = new Vector3(value.x, 0f, value.z);
+		if (!(horizontal.sqrMagnitude < 0.01f))
 		{
-			knockbackVelocity = vector.normalized * SnapDistance;
+			knockbackVelocity = horizontal.normalized * SnapDistance;
 			knockbackUntil = Time.time + 0.75f;
 			motorKnocked = true;
 			if (mob != null)
@@ -187,8 +187,8 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 
 	internal void ReceiveRemotePosition(Vector3 position)
 	{
-		Vector3 vector = position - transform.position;
-		if (vector.sqrMagnitude > 100f)
+		Vector3 offset = position - transform.position;
+		if (offset.sqrMagnitude > 100f)
 		{
 			transform.position = position;
 			remoteCorrection = Vector3.zero;
@@ -196,7 +196,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		}
 		else
 		{
-			remoteCorrection = vector;
+			remoteCorrection = offset;
 		}
 	}
 
@@ -233,18 +233,18 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 
 	private void ClientUpdate()
 	{
-		Vector3 position = transform.position;
+		Vector3 startPosition = transform.position;
 		if (CaveNetwork.BuildResult.State == CaveBuildState.Passed)
 		{
 			Simulate();
 		}
 		if (remoteCorrection.sqrMagnitude > 0.0001f)
 		{
-			Vector3 vector = remoteCorrection * Mathf.Clamp01(Time.deltaTime * 6f);
-			transform.position += vector;
-			remoteCorrection -= vector;
+			Vector3 correction = remoteCorrection * Mathf.Clamp01(Time.deltaTime * 6f);
+			transform.position += correction;
+			remoteCorrection -= correction;
 		}
-		Vector3 velocity = (transform.position - position) / Mathf.Max(Time.deltaTime, 0.001f);
+		Vector3 velocity = (transform.position - startPosition) / Mathf.Max(Time.deltaTime, 0.001f);
 		velocity.y = 0f;
 		SetVelocity(velocity);
 		lastRemotePosition = transform.position;
@@ -261,9 +261,9 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		{
 			if (Time.time < knockbackUntil)
 			{
-				float num = knockbackVelocity.magnitude * Time.deltaTime;
+				float distance = knockbackVelocity.magnitude * Time.deltaTime;
 				Vector3 next;
-				if (TryStep(knockbackVelocity.normalized, num, out next))
+				if (TryStep(knockbackVelocity.normalized, distance, out next))
 				{
 					transform.position = next;
 				}
@@ -282,30 +282,29 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		{
 			return;
 		}
-		Vector3 position = destination;
+		Vector3 waypoint = destination;
 		while (routeIndex < route.Count)
 		{
-			Vector3 vector = route[routeIndex] - transform.position;
-			vector.y = 0f;
-			if (vector.sqrMagnitude > 7.84f)
+			Vector3 toNode = route[routeIndex] - transform.position;
+			toNode.y = 0f;
+			if (toNode.sqrMagnitude > 7.84f)
 			{
-				position = route[routeIndex];
+				waypoint = route[routeIndex];
 				break;
 			}
 			routeIndex++;
 		}
-		Vector3 vector2 = position - transform.position;
-		vector2.y = 0f;
-		if (vector2.sqrMagnitude < 1.4f)
+		Vector3 toWaypoint = waypoint - transform.position;
+		toWaypoint.y = 0f;
+		if (toWaypoint.sqrMagnitude < 1.4f)
 		{
 			hasDestination = false;
 			SetVelocity(Vector3.zero);
 			return;
 		}
-		float num2 = Mathf.Clamp(mob.mobType?.speed ?? 3f, 1.5f, 12f) * Time.deltaTime;
-		Vector3 vector3 = vector2.normalized;
-		Vector3 vector4;
-		if (!TrySteeredStep(vector3, num2, out vector4))
+		float step = Mathf.Clamp(mob.mobType?.speed ?? 3f, 1.5f, 12f) * Time.deltaTime;
+		Vector3 nextPosition;
+		if (!TrySteeredStep(toWaypoint.normalized, step, out nextPosition))
 		{
 			SetVelocity(Vector3.zero);
 			if (!(Time.time < nextStuckRebuild))
@@ -318,22 +317,22 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		}
 		else
 		{
-			Vector3 vector5 = (vector4 - transform.position) / Mathf.Max(Time.deltaTime, 0.001f);
-			transform.position = vector4;
-			if (vector5.sqrMagnitude > 0.02f)
+			Vector3 velocity = (nextPosition - transform.position) / Mathf.Max(Time.deltaTime, 0.001f);
+			transform.position = nextPosition;
+			if (velocity.sqrMagnitude > 0.02f)
 			{
-				transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(new Vector3(vector5.x, 0f, vector5.z)), Time.deltaTime * 8f);
+				transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(new Vector3(velocity.x, 0f, velocity.z)), Time.deltaTime * 8f);
 			}
-			SetVelocity(vector5);
+			SetVelocity(velocity);
 		}
 	}
 
 	private bool TrySteeredStep(Vector3 direction, float step, out Vector3 next)
 	{
-		int[] array = new int[12] { 0, 24, -24, 48, -48, 72, -72, 105, -105, 145, -145, 180 };
-		foreach (int num in array)
+		int[] turnAngles = new int[12] { 0, 24, -24, 48, -48, 72, -72, 105, -105, 145, -145, 180 };
+		foreach (int angle in turnAngles)
 		{
-			if (TryStep(Quaternion.Euler(0f, num, 0f) * direction, step, out next))
+			if (TryStep(Quaternion.Euler(0f, angle, 0f) * direction, step, out next))
 			{
 				return true;
 			}
@@ -345,31 +344,31 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 	private bool TryStep(Vector3 direction, float step, out Vector3 next)
 	{
 		next = transform.position;
-		Vector3 point = transform.position + Vector3.up * 0.64f;
-		Vector3 point2 = transform.position + Vector3.up * 2.55f;
-		if (Physics.CapsuleCast(point, point2, 0.34f, direction, step + 0.15f, groundMask, QueryTriggerInteraction.Ignore))
+		Vector3 bottom = transform.position + Vector3.up * 0.64f;
+		Vector3 top = transform.position + Vector3.up * 2.55f;
+		if (Physics.CapsuleCast(bottom, top, 0.34f, direction, step + 0.15f, groundMask, QueryTriggerInteraction.Ignore))
 		{
 			return false;
 		}
-		int num = Physics.RaycastNonAlloc(transform.position + direction * step + Vector3.up * 3f, Vector3.down, groundHits, 7f, groundMask, QueryTriggerInteraction.Ignore);
-		float num2 = float.PositiveInfinity;
-		Vector3 point3 = Vector3.zero;
-		bool result = false;
-		for (int i = 0; i < num; i++)
+		int hitCount = Physics.RaycastNonAlloc(transform.position + direction * step + Vector3.up * 3f, Vector3.down, groundHits, 7f, groundMask, QueryTriggerInteraction.Ignore);
+		float closestDistance = float.PositiveInfinity;
+		Vector3 closestPoint = Vector3.zero;
+		bool found = false;
+		for (int i = 0; i < hitCount; i++)
 		{
-			RaycastHit val = groundHits[i];
-			if (!(Vector3.Dot(val.normal, Vector3.up) < 0.52f) && CaveNetwork.IsInside(val.point + Vector3.up * 0.8f) && !(Mathf.Abs(val.point.y - transform.position.y) > 1.25f) && !(val.distance >= num2))
+			RaycastHit hit = groundHits[i];
+			if (!(Vector3.Dot(hit.normal, Vector3.up) < 0.52f) && CaveNetwork.IsInside(hit.point + Vector3.up * 0.8f) && !(Mathf.Abs(hit.point.y - transform.position.y) > 1.25f) && !(hit.distance >= closestDistance))
 			{
-				num2 = val.distance;
-				point3 = val.point;
-				result = true;
+				closestDistance = hit.distance;
+				closestPoint = hit.point;
+				found = true;
 			}
 		}
-		if (!result)
+		if (!found)
 		{
 			return false;
 		}
-		next = point3 + Vector3.up * 0.08f;
+		next = closestPoint + Vector3.up * 0.08f;
 		return true;
 	}
 
@@ -405,12 +404,12 @@ internal static class CaveMobKnockbackPatch
 {
 	private static bool Prefix(Mob __instance, Vector3 dir)
 	{
-		CaveGroundMobMotor component = __instance?.GetComponent<CaveGroundMobMotor>();
-		if (component == null)
+		CaveGroundMobMotor motor = __instance?.GetComponent<CaveGroundMobMotor>();
+		if (motor == null)
 		{
 			return true;
 		}
-		component.ApplyKnockback(dir);
+		motor.ApplyKnockback(dir);
 		return false;
 	}
 }
@@ -420,12 +419,12 @@ internal static class CaveMobDestinationPatch
 {
 	private static bool Prefix(Mob __instance, Vector3 dest)
 	{
-		CaveGroundMobMotor component = __instance?.GetComponent<CaveGroundMobMotor>();
-		if (component == null)
+		CaveGroundMobMotor motor = __instance?.GetComponent<CaveGroundMobMotor>();
+		if (motor == null)
 		{
 			return true;
 		}
-		component.SetDestination(dest);
+		motor.SetDestination(dest);
 		return false;
 	}
 }
@@ -441,13 +440,13 @@ internal static class CaveMobTargetPatch
 		}
 		__instance.targetPlayerId = targetId;
 		Transform target;
-		if (GameManager.players == null || !GameManager.players.TryGetValue(targetId, out PlayerManager value))
+		if (GameManager.players == null || !GameManager.players.TryGetValue(targetId, out PlayerManager player))
 		{
 			target = null;
 		}
 		else
 		{
-			target = value.transform;
+			target = player.transform;
 		}
 		__instance.target = target;
 		return false;
@@ -471,13 +470,13 @@ internal static class CaveMobPositionPatch
 		{
 			return false;
 		}
-		CaveGroundMobMotor component = __instance.GetComponent<CaveGroundMobMotor>();
-		if (component != null && !LocalClient.serverOwner && CaveNetwork.IsInside(__instance.transform.position))
+		CaveGroundMobMotor motor = __instance.GetComponent<CaveGroundMobMotor>();
+		if (motor != null && !LocalClient.serverOwner && CaveNetwork.IsInside(__instance.transform.position))
 		{
-			component.ReceiveRemotePosition(nextPosition);
+			motor.ReceiveRemotePosition(nextPosition);
 			return false;
 		}
-		if (component == null)
+		if (motor == null)
 		{
 			__instance.gameObject.AddComponent<CaveGroundMobMotor>();
 		}
@@ -491,12 +490,12 @@ internal static class ContentVariantSpawnPatch
 {
 	private static void Postfix(int mobType, int mobId)
 	{
-		if (MobManager.Instance?.mobs != null && MobManager.Instance.mobs.TryGetValue(mobId, out var value))
+		if (MobManager.Instance?.mobs != null && MobManager.Instance.mobs.TryGetValue(mobId, out var mob))
 		{
-			NewMonsterRegistry.ApplySpawnedType(value, mobType);
-			if (!CaveNetwork.IsVillagerType(value.mobType) && CaveNetwork.IsInside(value.transform.position) && value.GetComponent<MobFlying>() == null && value.GetComponent<CaveGroundMobMotor>() == null)
+			NewMonsterRegistry.ApplySpawnedType(mob, mobType);
+			if (!CaveNetwork.IsVillagerType(mob.mobType) && CaveNetwork.IsInside(mob.transform.position) && mob.GetComponent<MobFlying>() == null && mob.GetComponent<CaveGroundMobMotor>() == null)
 			{
-				value.gameObject.AddComponent<CaveGroundMobMotor>();
+				mob.gameObject.AddComponent<CaveGroundMobMotor>();
 			}
 		}
 	}
@@ -512,12 +511,12 @@ internal static class KeepVillagersOutOfCavesPatch
 		{
 			return;
 		}
-		Vector3 result = __result;
+		Vector3 requested = __result;
 		__result = Vector3.zero;
 		for (int i = 0; i < 16; i++)
 		{
-			Vector2 vector = UnityEngine.Random.insideUnitCircle * zone.roamDistance;
-			Vector3 origin = zone.transform.position + new Vector3(vector.x, 0f, vector.y);
+			Vector2 offset = UnityEngine.Random.insideUnitCircle * zone.roamDistance;
+			Vector3 origin = zone.transform.position + new Vector3(offset.x, 0f, offset.y);
 			origin.y = 200f;
 			if (Physics.Raycast(origin, Vector3.down, out var hitInfo, 500f, (int)zone.whatIsGround, QueryTriggerInteraction.Ignore) && !CaveNetwork.IsInside(hitInfo.point) && !CaveNetwork.IsInside(hitInfo.point + Vector3.up * 0.8f))
 			{
@@ -525,7 +524,7 @@ internal static class KeepVillagersOutOfCavesPatch
 				break;
 			}
 		}
-		Plugin.Log.LogWarning((__result == Vector3.zero) ? $"Rejected cave villager spawn for zone {zone.id} at {result}; no safe surface point was found." : $"Relocated cave villager spawn for zone {zone.id} from {result} to {__result}.");
+		Plugin.Log.LogWarning((__result == Vector3.zero) ? $"Rejected cave villager spawn for zone {zone.id} at {requested}; no safe surface point was found." : $"Relocated cave villager spawn for zone {zone.id} from {requested} to {__result}.");
 	}
 }
 
@@ -539,9 +538,9 @@ internal static class ExpandedWorldSetupPatch
 		BiomeExpansion.Reset();
 		if (WorldGenerationRuntime.Expanded || Plugin.Settings.EnableExpandedIsland.Value)
 		{
-			float propertyRatio = 1100f;
-			float num = MapGenerator.mapChunkSize / 241f;
-			AccessTools.Field(typeof(GameManager), "mapRadius")?.SetValue(__instance, propertyRatio * num);
+			float baseMapRadius = 1100f;
+			float chunkScale = MapGenerator.mapChunkSize / 241f;
+			AccessTools.Field(typeof(GameManager), "mapRadius")?.SetValue(__instance, baseMapRadius * chunkScale);
 		}
 	}
 }
@@ -590,9 +589,9 @@ internal static class WorldGenerationCompletionPatch
 			yield break;
 		}
 		yield return CaveNetwork.WaitForValidation();
-		bool flag = CompleteWorldStages();
-		WorldGenerationRuntime.CompleteGeneration(flag);
-		if (flag)
+		bool completed = CompleteWorldStages();
+		WorldGenerationRuntime.CompleteGeneration(completed);
+		if (completed)
 		{
 			RunSaveService.OnWorldReady();
 		}
@@ -674,35 +673,35 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 		{
 			return;
 		}
-		GameObject val = new GameObject("Golitah Boss Statue");
-		val.transform.SetParent(transform, false);
-		val.transform.position = arena;
-		Material material = new Material(Shader.Find("Standard"))
+		GameObject statue = new GameObject("Golitah Boss Statue");
+		statue.transform.SetParent(transform, false);
+		statue.transform.position = arena;
+		Material bodyMaterial = new Material(Shader.Find("Standard"))
 		{
 			color = new Color(0.42f, 0.035f, 0.025f)
 		};
-		Material material2 = new Material(Shader.Find("Standard"))
+		Material eyeMaterial = new Material(Shader.Find("Standard"))
 		{
 			color = new Color(1f, 0.06f, 0.015f)
 		};
 		GameObject body = GameObject.CreatePrimitive(PrimitiveType.Cube);
 		body.name = "Golitah Statue Body";
-		body.transform.SetParent(val.transform, false);
+		body.transform.SetParent(statue.transform, false);
 		body.transform.localPosition = new Vector3(0f, 2.2f, 0f);
 		body.transform.localScale = new Vector3(3.5f, 4.4f, 2.4f);
-		body.GetComponent<Renderer>().sharedMaterial = material;
+		body.GetComponent<Renderer>().sharedMaterial = bodyMaterial;
 		UnityEngine.Object.Destroy(body.GetComponent<Collider>());
 		for (int i = -1; i <= 1; i += 2)
 		{
-			GameObject val2 = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-			val2.name = "Golitah Statue Ember Eye";
-			val2.transform.SetParent(val.transform, false);
-			val2.transform.localPosition = new Vector3(i * 0.75f, 3.05f, -1.22f);
-			val2.transform.localScale = Vector3.one * 0.42f;
-			val2.GetComponent<Renderer>().sharedMaterial = material2;
-			UnityEngine.Object.Destroy(val2.GetComponent<Collider>());
+			GameObject eye = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+			eye.name = "Golitah Statue Ember Eye";
+			eye.transform.SetParent(statue.transform, false);
+			eye.transform.localPosition = new Vector3(i * 0.75f, 3.05f, -1.22f);
+			eye.transform.localScale = Vector3.one * 0.42f;
+			eye.GetComponent<Renderer>().sharedMaterial = eyeMaterial;
+			UnityEngine.Object.Destroy(eye.GetComponent<Collider>());
 		}
-		val.AddComponent<GolitahStatueMarker>();
+		statue.AddComponent<GolitahStatueMarker>();
 	}
 
 	private IEnumerator Start()
@@ -720,46 +719,46 @@ internal sealed class CaveGolitahEncounter : MonoBehaviour
 		{
 			return;
 		}
-		MobType val = NewMonsterRegistry.Get(ReforgedMobKind.Golitah) ?? MobSpawner.Instance.allMobs.FirstOrDefault((MobType value) => value != null && !value.boss && ((value.name ?? string.Empty).IndexOf("golem", StringComparison.OrdinalIgnoreCase) >= 0 || (value.name ?? string.Empty).IndexOf("chunk", StringComparison.OrdinalIgnoreCase) >= 0));
-		if (val?.mobPrefab == null)
+		MobType golitahType = NewMonsterRegistry.Get(ReforgedMobKind.Golitah) ?? MobSpawner.Instance.allMobs.FirstOrDefault((MobType value) => value != null && !value.boss && ((value.name ?? string.Empty).IndexOf("golem", StringComparison.OrdinalIgnoreCase) >= 0 || (value.name ?? string.Empty).IndexOf("chunk", StringComparison.OrdinalIgnoreCase) >= 0));
+		if (golitahType?.mobPrefab == null)
 		{
 			return;
 		}
-		Vector3 vector = arena + Vector3.up * 0.08f;
-		Transform val2 = CaveNetwork.Entrances.OrderBy((Transform value) => (value.position - arena).sqrMagnitude).FirstOrDefault();
-		if (val2 == null || !NavMesh.SamplePosition(val2.position, out var hit, 120f, -1))
+		Vector3 standPosition = arena + Vector3.up * 0.08f;
+		Transform nearestEntrance = CaveNetwork.Entrances.OrderBy((Transform value) => (value.position - arena).sqrMagnitude).FirstOrDefault();
+		if (nearestEntrance == null || !NavMesh.SamplePosition(nearestEntrance.position, out var hit, 120f, -1))
 		{
 			return;
 		}
-		int nextId = MobManager.Instance.GetNextId();
+		int mobId = MobManager.Instance.GetNextId();
 		try
 		{
 			CaveSpawnContext.RelocatingGroundMob = true;
-			MobSpawner.Instance.ServerSpawnNewMob(nextId, val.id, hit.position, 1f, 1f);
-			if (!MobManager.Instance.mobs.TryGetValue(nextId, out var value) || value == null)
+			MobSpawner.Instance.ServerSpawnNewMob(mobId, golitahType.id, hit.position, 1f, 1f);
+			if (!MobManager.Instance.mobs.TryGetValue(mobId, out var mob) || mob == null)
 			{
 				return;
 			}
-			value.SetPosition(vector);
-			ServerSend.MobMove(nextId, vector);
+			mob.SetPosition(standPosition);
+			ServerSend.MobMove(mobId, standPosition);
 		}
 		finally
 		{
 			CaveSpawnContext.RelocatingGroundMob = false;
 		}
 		spawned = true;
-		StartCoroutine(AttachMarker(nextId));
+		StartCoroutine(AttachMarker(mobId));
 	}
 
 	private IEnumerator AttachMarker(int id)
 	{
 		yield return null;
-		if (!((MobManager.Instance?.mobs != null) && MobManager.Instance.mobs.TryGetValue(id, out var value) && value != null))
+		if (!((MobManager.Instance?.mobs != null) && MobManager.Instance.mobs.TryGetValue(id, out var mob) && mob != null))
 		{
 			spawned = false;
 			yield break;
 		}
-		value.gameObject.AddComponent<GolitahMarker>().EncounterId = encounterId;
+		mob.gameObject.AddComponent<GolitahMarker>().EncounterId = encounterId;
 	}
 }
 
