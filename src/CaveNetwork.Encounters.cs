@@ -171,7 +171,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 		Vector3 horizontal = new Vector3(value.x, 0f, value.z);
 		if (!(horizontal.sqrMagnitude < 0.01f))
 		{
-			knockbackVelocity = horizontal.normalized * SnapDistance;
+			knockbackVelocity = horizontal.normalized * 10f;
 			knockbackUntil = Time.time + 0.75f;
 			motorKnocked = true;
 			if (mob != null)
@@ -188,7 +188,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 	internal void ReceiveRemotePosition(Vector3 position)
 	{
 		Vector3 offset = position - transform.position;
-		if (offset.sqrMagnitude > 100f)
+		if (offset.sqrMagnitude > SnapDistance * SnapDistance)
 		{
 			transform.position = position;
 			remoteCorrection = Vector3.zero;
@@ -212,7 +212,7 @@ internal sealed class CaveGroundMobMotor : MonoBehaviour
 			{
 				if (Time.time >= nextHostSync)
 				{
-					nextHostSync = Time.time + 0.5f;
+					nextHostSync = Time.time + HostSyncInterval;
 					if ((transform.position - lastSyncedPosition).sqrMagnitude > 0.04f)
 					{
 						lastSyncedPosition = transform.position;
