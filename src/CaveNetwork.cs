@@ -116,15 +116,15 @@ internal static partial class CaveNetwork {
 			quad(top+half,left+half,below+half,right+half);
 		}
 		for(int z=0;z<rows.Length-1;z++) {
-			int tx=z*columns,below=tx+columns;
-			quad(tx,below,below+half,tx+half);
-			tx+=columns-1;below+=columns-1;
-			quad(tx,tx+half,below+half,below);
+			int edge=z*columns,below=edge+columns;
+			quad(edge,below,below+half,edge+half);
+			edge+=columns-1;below+=columns-1;
+			quad(edge,edge+half,below+half,below);
 		}
 		for(int column=0;column<columns-1;column++) {
 			quad(column,column+half,column+half+1,column+1);
-			int tx=(rows.Length-1)*columns+column;
-			quad(tx,tx+1,tx+half+1,tx+half);
+			int edge=(rows.Length-1)*columns+column;
+			quad(edge,edge+1,edge+half+1,edge+half);
 		}
 		var mesh=new Mesh{name="Natural Cave Entrance Ramp Visual Mesh",vertices=vertices,uv=uvs,triangles=triangles.ToArray()};
 		mesh.RecalculateNormals();
@@ -145,8 +145,8 @@ internal static partial class CaveNetwork {
 		}
 		foreach(var group in BuildResult.PathSamples.GroupBy(sample=>sample.Source)) {
 			// Center the physical route, not its path-search endpoints.
-			var path=group.ElementAt(group.Count()/2);
-			yield return new KeyValuePair<string,Vector3>(group.Key,path.Floor+Vector3.up*1.7f);
+			var middleSample=group.ElementAt(group.Count()/2);
+			yield return new KeyValuePair<string,Vector3>(group.Key,middleSample.Floor+Vector3.up*1.7f);
 		}
 	}
 
@@ -216,9 +216,9 @@ internal static partial class CaveNetwork {
 			var lateral=Vector3.Cross(Vector3.up,outward);
 			var requested=chamber+lateral*10f;
 			if(!CaveGeometryValidation.TryFloor(root,requested,out var floor,false))throw new InvalidOperationException("Treasure chest floor is unavailable.");
-			var negotiation=new ConsistentRandom(GameManager.GetSeed()^unchecked((int)0x42005u)+index*7919);
+			var lootRandom=new ConsistentRandom(GameManager.GetSeed()^unchecked((int)0x42005u)+index*7919);
 			var activeTables=chestTemplate.lootTables.Where(value=>value!=null&&value.table!=null&&value.weight>0f).ToArray();
-			var lootTable=chestTemplate.FindLootTable(activeTables,activeTables.Sum(value=>value.weight),negotiation);
+			var lootTable=chestTemplate.FindLootTable(activeTables,activeTables.Sum(value=>value.weight),lootRandom);
 			var owner=new GameObject("Connected Cave Treasure Owner "+(index+1));owner.transform.SetParent(root);
 			var chestObject=UnityEngine.Object.Instantiate(chestTemplate.chest,floor+Vector3.up*0.08f,Quaternion.LookRotation(-lateral),owner.transform);
 			chestObject.name="Connected Cave Treasure "+(index+1);
@@ -231,15 +231,15 @@ internal static partial class CaveNetwork {
 			if(ResourceManager.Instance.list.ContainsKey(propId))throw new InvalidOperationException("Cave treasure ID collides with a resource.");
 			ResourceManager.Instance.AddObject(propId,chestObject);
 			foreach(var hitable in chestObject.GetComponentsInChildren<Hitable>(true))hitable.SetId(propId);
-			chest.InitChest(lootTable.GetLoot(negotiation),negotiation);
+			chest.InitChest(lootTable.GetLoot(lootRandom),lootRandom);
 		}
 	}
 
 	static void AddCavernOreProbes(List<OreSlotCandidate> slots,Vector3 center,float radius,float height,int seed,int count) {
 		var angle=Noise01(0,318,seed)*Mathf.PI*2f;
 		for(int index=0;index<count;index++) {
-			var direction=angle+index*2.3999631f;
-			var horizontal=new Vector3(Mathf.Cos(direction),0f,Mathf.Sin(direction));
+			var probeAngle=angle+index*2.3999631f;
+			var horizontal=new Vector3(Mathf.Cos(probeAngle),0f,Mathf.Sin(probeAngle));
 			AddOreProbe(slots,center+horizontal*(radius*0.62f)-Vector3.up*(height*0.5f-1.5f),horizontal,CaveSurfaceKind.Wall);
 			AddOreProbe(slots,center+horizontal*(radius*0.65f)-Vector3.up*(height*0.5f-1.1f),Vector3.down,CaveSurfaceKind.Floor);
 		}
