@@ -325,8 +325,8 @@ namespace MuckReforged
                 {
                     if (hit.collider == null || Vector3.Dot(hit.normal, Vector3.up) < 0.48f) continue;
                     bool generatedCave = hit.collider.transform.IsChildOf(caveRoot);
-                    bool cartRail = hit.collider.GetComponentInParent<MapDisplay>() != null;
-                    if (!generatedCave && !cartRail) continue;
+                    bool worldTerrain = hit.collider.GetComponentInParent<MapDisplay>() != null;
+                    if (!generatedCave && !worldTerrain) continue;
                     floor = hit.point;
                     floorCollider = hit.collider;
                     return true;
