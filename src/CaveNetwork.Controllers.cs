@@ -217,7 +217,7 @@ namespace MuckReforged
                 if (MobManager.Instance.mobs != null && MobManager.Instance.mobs.Count >= GlobalMobCap)
                     return;
 
-                int attempts = 0;
+                int spawns = 0;
                 foreach (GuardedOre guard in guards)
                 {
                     if (RunSaveService.WasRemovedAtLoad(guard.Id)) continue;
@@ -238,9 +238,9 @@ namespace MuckReforged
                     {
                         guard.MobId = mobId;
                         guard.SpawnedOnce = true;
-                        attempts += 1;
+                        spawns += 1;
                     }
-                    if (attempts >= 2) break; // never catch a burst of new spawns
+                    if (spawns >= 2) break; // never catch a burst of new spawns
                     if (MobManager.Instance.mobs.Count >= GlobalMobCap) return;
                 }
             }
@@ -337,11 +337,11 @@ namespace MuckReforged
 
                 try
                 {
-                    Transform fallback = SurfaceEntrances.Where(
+                    Transform nearestEntrance = SurfaceEntrances.Where(
                         delegate(Transform value) { return value != null; })
                         .OrderBy(delegate(Transform value) { return (value.position - guard.Position).sqrMagnitude; }).FirstOrDefault();
                     // Emerge from the nearest entrance, then move onto the guarded floor.
-                    Vector3 position = fallback != null ? fallback.position : guard.Position;
+                    Vector3 position = nearestEntrance != null ? nearestEntrance.position : guard.Position;
                     NavMeshHit hit;
                     if (!NavMesh.SamplePosition(position, out hit, 120f, -1))
                         return false;
@@ -353,8 +353,8 @@ namespace MuckReforged
                     Mob spawned;
                     if (MobManager.Instance.mobs.TryGetValue(mobId, out spawned) && spawned != null)
                     {
-                        CaveGuardDefeatMarker reward = spawned.gameObject.AddComponent<CaveGuardDefeatMarker>();
-                        reward.EncounterId = guard.EncounterId;
+                        CaveGuardDefeatMarker defeatMarker = spawned.gameObject.AddComponent<CaveGuardDefeatMarker>();
+                        defeatMarker.EncounterId = guard.EncounterId;
                         spawned.SetPosition(guard.Position);
                         ServerSend.MobMove(mobId, guard.Position);
                         return true;
