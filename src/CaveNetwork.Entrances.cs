@@ -236,9 +236,9 @@ internal static partial class CaveNetwork
             {
                 continue;
             }
-            var hit = resource.Value.GetComponentInChildren<HitableResource>();
+            var hitable = resource.Value.GetComponentInChildren<HitableResource>();
             var isNativeResource = NativeCavePositions.Any(point => HorizontalDistance(point, resource.Value.transform.position) < 85f);
-            if (!isNativeResource && hit != null)
+            if (!isNativeResource && hitable != null)
                 TryRelocateEntranceResource(resource.Value, entrances, resource.Key);
         }
         Physics.SyncTransforms();
@@ -294,9 +294,9 @@ internal static partial class CaveNetwork
         return match;
     }
 
-    static bool TryRelocateEntranceResource(GameObject resource, List<Transform> entrances, int seed)
+    static bool TryRelocateEntranceResource(GameObject resource, List<Transform> entrances, int resourceId)
     {
-        if (BiomeExpansion.OwnsObject(seed))
+        if (BiomeExpansion.OwnsObject(resourceId))
             return false;
         var entrance = entrances.Where(value => value != null)
             .OrderBy(value => HorizontalDistance(value.position, resource.transform.position))
@@ -309,7 +309,7 @@ internal static partial class CaveNetwork
         var lateral = Vector3.Cross(Vector3.up, radial).normalized;
         for (var attempt = 0; attempt < 12; attempt++)
         {
-            var side = ((seed + attempt) & 1) == 0 ? -1f : 1f;
+            var side = ((resourceId + attempt) & 1) == 0 ? -1f : 1f;
             var distance = 26f + (attempt / 4) * 7f;
             var lateralDistance = side * (8f + (attempt % 4) * 6f);
             var candidate = entrance.position + radial * distance + lateral * lateralDistance;
