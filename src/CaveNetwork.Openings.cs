@@ -331,15 +331,15 @@ namespace MuckReforged
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
 
-            var obj = new GameObject(name);
-            obj.transform.SetParent(root);
+            var meshObject = new GameObject(name);
+            meshObject.transform.SetParent(root);
             int groundLayer = LayerMask.NameToLayer("Ground");
             if (groundLayer >= 0)
             {
-                obj.layer = groundLayer;
+                meshObject.layer = groundLayer;
             }
-            obj.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer = obj.AddComponent<MeshRenderer>();
+            meshObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = meshObject.AddComponent<MeshRenderer>();
             if (material != null)
             {
                 renderer.sharedMaterial = material;
@@ -352,11 +352,11 @@ namespace MuckReforged
                 colliderMesh.triangles = collisionTriangles ?? triangles;
                 colliderMesh.RecalculateNormals();
                 colliderMesh.RecalculateBounds();
-                obj.AddComponent<MeshCollider>().sharedMesh = colliderMesh;
+                meshObject.AddComponent<MeshCollider>().sharedMesh = colliderMesh;
                 if (collisionTriangles != null && collisionTriangles.Length < triangles.Length)
                 {
                     var query = new GameObject(name + " Ore Placement Query");
-                    query.transform.SetParent(obj.transform, false);
+                    query.transform.SetParent(meshObject.transform, false);
                     if (groundLayer >= 0)
                     {
                         query.layer = groundLayer;
@@ -439,24 +439,24 @@ namespace MuckReforged
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
 
-            var obj = new GameObject(name);
-            obj.transform.SetParent(root);
-            obj.transform.position = position;
-            obj.transform.rotation = rotation;
+            var rock = new GameObject(name);
+            rock.transform.SetParent(root);
+            rock.transform.position = position;
+            rock.transform.rotation = rotation;
             int groundLayer = LayerMask.NameToLayer("Ground");
             if (groundLayer >= 0)
             {
-                obj.layer = groundLayer;
+                rock.layer = groundLayer;
             }
-            obj.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer = obj.AddComponent<MeshRenderer>();
+            rock.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = rock.AddComponent<MeshRenderer>();
             if (material != null)
             {
                 renderer.sharedMaterial = material;
             }
             if (collider)
             {
-                obj.AddComponent<MeshCollider>().sharedMesh = mesh;
+                rock.AddComponent<MeshCollider>().sharedMesh = mesh;
             }
         }
 
@@ -516,12 +516,12 @@ namespace MuckReforged
                 Vector3 b = filter.transform.InverseTransformPoint(world + outward * 14f);
                 return new[] { new Vector2(a.x, a.z), new Vector2(b.x, b.z) };
             }).ToList();
-            Vector3 localScale3 = filter.transform.lossyScale;
-            float localScale = Mathf.Max(0.01f, Mathf.Max(Mathf.Abs(localScale3.x), Mathf.Abs(localScale3.z)));
-            float collisionRadius = 6.05f / localScale;
-            float collisionEndRadius = 5.7f / localScale;
-            float visualRadius = 5.85f / localScale;
-            float visualEndRadius = 5.15f / localScale;
+            Vector3 worldScale = filter.transform.lossyScale;
+            float horizontalScale = Mathf.Max(0.01f, Mathf.Max(Mathf.Abs(worldScale.x), Mathf.Abs(worldScale.z)));
+            float collisionRadius = 6.05f / horizontalScale;
+            float collisionEndRadius = 5.7f / horizontalScale;
+            float visualRadius = 5.85f / horizontalScale;
+            float visualEndRadius = 5.15f / horizontalScale;
             var collisionTriangles = new List<int>(sourceTriangles.Length);
             var renderTriangles = new List<int>(sourceTriangles.Length);
             int removedCollision = 0, removedVisual = 0;
