@@ -160,21 +160,21 @@ namespace MuckReforged
             grounded = null;
             int groundLayer = LayerMask.NameToLayer("Ground");
             int groundMask = groundLayer >= 0 ? 1 << groundLayer : Physics.DefaultRaycastLayers;
-            foreach (RaycastHit source in Physics
+            foreach (RaycastHit hit in Physics
                 .RaycastAll(candidate.Origin, candidate.Direction, 14f, groundMask, QueryTriggerInteraction.Ignore)
                 .OrderBy(value => value.distance))
             {
-                if (source.collider == null ||
-                    !source.collider.transform.IsChildOf(caveRoot) ||
-                    Vector3.Dot(source.normal, -candidate.Direction) < 0.42f ||
-                    !IsInside(source.point + source.normal * 1.1f))
+                if (hit.collider == null ||
+                    !hit.collider.transform.IsChildOf(caveRoot) ||
+                    Vector3.Dot(hit.normal, -candidate.Direction) < 0.42f ||
+                    !IsInside(hit.point + hit.normal * 1.1f))
                 {
                     continue;
                 }
                 if (candidate.Kind == CaveSurfaceKind.Ceiling &&
                     Physics.Raycast(
-                        source.point + source.normal * 0.18f,
-                        source.normal,
+                        hit.point + hit.normal * 0.18f,
+                        hit.normal,
                         out RaycastHit clearance,
                         2.8f,
                         groundMask,
@@ -186,8 +186,8 @@ namespace MuckReforged
                 }
                 grounded = new CaveOreSurfaceSlot
                 {
-                    Position = source.point,
-                    Normal = source.normal,
+                    Position = hit.point,
+                    Normal = hit.normal,
                     Kind = candidate.Kind
                 };
                 return true;
@@ -204,21 +204,21 @@ namespace MuckReforged
             int groundLayer = LayerMask.NameToLayer("Ground");
             int groundMask = groundLayer >= 0 ? 1 << groundLayer : Physics.DefaultRaycastLayers;
             Vector3 above = candidate + Vector3.up * 3.5f;
-            foreach (RaycastHit source in Physics
+            foreach (RaycastHit hit in Physics
                 .RaycastAll(above, Vector3.down, 32f, groundMask, QueryTriggerInteraction.Ignore)
                 .OrderBy(value => value.distance))
             {
-                if (source.collider == null ||
-                    !source.collider.transform.IsChildOf(caveRoot) ||
-                    Vector3.Dot(source.normal, Vector3.up) < 0.48f ||
-                    !IsInside(source.point + Vector3.up * 1.1f))
+                if (hit.collider == null ||
+                    !hit.collider.transform.IsChildOf(caveRoot) ||
+                    Vector3.Dot(hit.normal, Vector3.up) < 0.48f ||
+                    !IsInside(hit.point + Vector3.up * 1.1f))
                 {
                     continue;
                 }
                 grounded = new CaveOreSurfaceSlot
                 {
-                    Position = source.point,
-                    Normal = source.normal,
+                    Position = hit.point,
+                    Normal = hit.normal,
                     Kind = CaveSurfaceKind.Floor
                 };
                 return true;
@@ -296,13 +296,13 @@ namespace MuckReforged
             foreach (Transform entrance in SurfaceEntrances)
             {
                 Vector3 outward = new Vector3(-entrance.position.x, 0f, -entrance.position.z).normalized;
-                Vector3 width = Vector3.Cross(Vector3.up, outward);
+                Vector3 lateral = Vector3.Cross(Vector3.up, outward);
                 for (int step = 0; step <= 30; step++)
                 {
                     foreach (float offset in new[] { -1.2f, 0f, 1.2f })
                     {
                         Vector3 probe = entrance.position +
-                            outward * step + width * offset - Vector3.up * (step * 0.5095255f);
+                            outward * step + lateral * offset - Vector3.up * (step * 0.5095255f);
                         physicsChecks++;
                         if (!CaveGeometryValidation.TryFloor(root, probe, out Vector3 standing, true) ||
                             !CaveGeometryValidation.ClearCapsule(standing))
