@@ -370,14 +370,14 @@ namespace MuckReforged {
         private static void AddDistantEntrances(Transform root, List<Transform> entrances, Material material, int targetCount, IEnumerable<Vector3> exclusions = null) {
             List<Vector3> placed = entrances.Select(delegate(Transform value) { return value.position; }).ToList();
             List<Vector3> existing = (exclusions ?? Enumerable.Empty<Vector3>()).ToList();
-            float peakRun = 1100f * MapGenerator.mapChunkSize / 241f;
+            float mapRadius = 1100f * MapGenerator.mapChunkSize / 241f;
             float seaLevel = World.Instance?.water != null ? World.Instance.water.position.y : 0f;
             int groundLayer = LayerMask.NameToLayer("Ground");
             int groundMask = groundLayer >= 0 ? (1 << groundLayer) : -5; MeshCollider terrainSampler = UnityEngine.Object.FindObjectOfType<MapDisplay>()?.meshCollider;
             if (terrainSampler == null) { Plugin.Log.LogWarning("Connected cave entrances skipped: the terrain collider was unavailable."); return; }
             for (int i = 0; i < 768 && entrances.Count < targetCount; i++) {
                 double angle = CaveExpansionPlan.CandidateAngle(GameManager.GetSeed(), i);
-                double radius = CaveExpansionPlan.CandidateRadius(peakRun, i);
+                double radius = CaveExpansionPlan.CandidateRadius(mapRadius, i);
                 Vector3 start = new Vector3((float)(Math.Cos(angle) * radius), 1200f, (float)(Math.Sin(angle) * radius));
                 if (!TryRaycastTerrain(start, terrainSampler, groundMask, out RaycastHit ground)) continue;
                 Vector3 point = ground.point;
