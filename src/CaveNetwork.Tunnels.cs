@@ -557,14 +557,14 @@ internal static partial class CaveNetwork
         int lowerCenter = 65;
         vertices[lowerCenter] = vertices[0] + Vector3.down * 0.85f;
         uvs[lowerCenter] = new Vector2(0.5f, 0.5f);
-        float radius01 = radius + 1.25f;
+        float sealRadius = radius + 1.25f;
         for (int step = 0; step < 64; step++)
         {
             float theta = step * Mathf.PI * 2f / 64f;
             int outer = step + 1;
             int outerLower = lowerCenter + step + 1;
-            vertices[outer] = new Vector3(center.x + Mathf.Cos(theta) * radius01,
-                floorY, center.z + Mathf.Sin(theta) * radius01);
+            vertices[outer] = new Vector3(center.x + Mathf.Cos(theta) * sealRadius,
+                floorY, center.z + Mathf.Sin(theta) * sealRadius);
             vertices[outerLower] = vertices[outer] + Vector3.down * 0.85f;
             uvs[outer] = new Vector2(Mathf.Cos(theta) * 0.5f + 0.5f,
                 Mathf.Sin(theta) * 0.5f + 0.5f);
