@@ -236,7 +236,7 @@ internal static partial class CaveNetwork
 
         for (int section = 0; section < sectionCount; section++)
         {
-            float t = (float)section / (float)(sectionCount - 1);
+            float t = section / (float)(sectionCount - 1);
             Vector3 center = Vector3.Lerp(start, end, t);
             float ellipse = Mathf.Sin(t * Mathf.PI);
             if (irregular)
