@@ -74,12 +74,12 @@ internal static class CaveGeometryValidation {
             }
             radius = Math.Max(radius, capsule.radius * Math.Max(Math.Abs(scale.x), Math.Abs(scale.z)));
             height = Math.Max(height, capsule.height * Math.Abs(scale.y));
-            var type = collider switch {
+            var dimensions = collider switch {
                 CapsuleCollider captured => $"radius={captured.radius}; height={captured.height}; axis={captured.direction}; center={captured.center}",
                 BoxCollider box => $"box={box.size}; center={box.center}",
                 _ => collider.GetType().Name
             };
-            PlayerCollisionDetails += $"\nNative body dimensions: {type}; worldScale={scale}";
+            PlayerCollisionDetails += $"\nNative body dimensions: {dimensions}; worldScale={scale}";
         }
         playerRadius = radius;
         playerBodyHeight = height;
@@ -175,7 +175,7 @@ internal static class CaveGeometryValidation {
             return;
         }
         var bounds = collider != null ? collider.bounds : default;
-        var traversable = collider?.GetComponentInParent<Hitable>();
+        var owner = collider?.GetComponentInParent<Hitable>();
         var water = collider != null && World.Instance?.water != null &&
                     (collider.transform == World.Instance.water || collider.transform.IsChildOf(World.Instance.water));
         var values = new[] {
@@ -185,7 +185,7 @@ internal static class CaveGeometryValidation {
             Csv(collider != null ? LayerMask.LayerToName(collider.gameObject.layer) : ""),
             collider?.isTrigger == true ? "1" : "0", collider?.enabled == true ? "1" : "0",
             IsWorldBlocker(collider) ? "1" : "0",
-            traversable != null ? traversable.GetId().ToString(CultureInfo.InvariantCulture) : "", water ? "1" : "0",
+            owner != null ? owner.GetId().ToString(CultureInfo.InvariantCulture) : "", water ? "1" : "0",
             IsTerrainCollider(collider) ? "1" : "0",
             F(hit.distance), F(hit.normal.x), F(hit.normal.y), F(hit.normal.z),
             hit.triangleIndex.ToString(CultureInfo.InvariantCulture), F(bounds.min.x), F(bounds.min.y),
@@ -197,13 +197,13 @@ internal static class CaveGeometryValidation {
     internal static bool TryFloor(Transform root, Vector3 expected, out Vector3 floor,
         bool allowTerrain = false) {
         floor = expected;
-        foreach (var ray in Physics.RaycastAll(
+        foreach (var hit in Physics.RaycastAll(
             expected + Vector3.up * 0.75f, Vector3.down, 1.6f,
             ~4, QueryTriggerInteraction.Ignore).OrderBy(value => value.distance)) {
-            if (IsWorldBlocker(ray.collider) && ray.normal.y >= 0.82f &&
-                Math.Abs(ray.point.y - expected.y) <= 0.35f && (ray.collider.transform.IsChildOf(root) ||
-                (allowTerrain && IsTerrainCollider(ray.collider)))) {
-                floor = ray.point;
+            if (IsWorldBlocker(hit.collider) && hit.normal.y >= 0.82f &&
+                Math.Abs(hit.point.y - expected.y) <= 0.35f && (hit.collider.transform.IsChildOf(root) ||
+                (allowTerrain && IsTerrainCollider(hit.collider)))) {
+                floor = hit.point;
                 return true;
             }
         }
