@@ -16,8 +16,8 @@ internal static partial class CaveNetwork
         foreach (var entrance in entrances)
         {
             var inward = new Vector3(-entrance.position.x, 0f, -entrance.position.z).normalized;
-            var drySample = (entrance.position.y - waterY) / 0.5095255f - 3f;
-            var transition = (entrance.position.y + 10f - waterY) / 0.5095255f + 3f;
+            var drySample = (entrance.position.y - waterY) / CaveExpansionPlan.AccessSlope - 3f;
+            var transition = (entrance.position.y + 10f - waterY) / CaveExpansionPlan.AccessSlope + 3f;
             var start = entrance.position + inward * drySample;
             var end = entrance.position + inward * transition;
             var opening = Rect.MinMaxRect(Math.Min(start.x, end.x) - 7f, Math.Min(start.z, end.z) - 7f,

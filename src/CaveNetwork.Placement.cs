@@ -302,7 +302,7 @@ namespace MuckReforged
                     foreach (float offset in new[] { -1.2f, 0f, 1.2f })
                     {
                         Vector3 probe = entrance.position +
-                            outward * step + lateral * offset - Vector3.up * (step * 0.5095255f);
+                            outward * step + lateral * offset - Vector3.up * (step * CaveExpansionPlan.AccessSlope);
                         physicsChecks++;
                         if (!CaveGeometryValidation.TryFloor(root, probe, out Vector3 standing, true) ||
                             !CaveGeometryValidation.ClearCapsule(standing))

@@ -375,7 +375,7 @@ namespace MuckReforged {
             int groundLayer = LayerMask.NameToLayer("Ground");
             int groundMask = groundLayer >= 0 ? (1 << groundLayer) : -5; MeshCollider terrainSampler = UnityEngine.Object.FindObjectOfType<MapDisplay>()?.meshCollider;
             if (terrainSampler == null) { Plugin.Log.LogWarning("Connected cave entrances skipped: the terrain collider was unavailable."); return; }
-            for (int i = 0; i < 768 && entrances.Count < targetCount; i++) {
+            for (int i = 0; i < CaveExpansionPlan.CandidateLimit && entrances.Count < targetCount; i++) {
                 double angle = CaveExpansionPlan.CandidateAngle(GameManager.GetSeed(), i);
                 double radius = CaveExpansionPlan.CandidateRadius(mapRadius, i);
                 Vector3 start = new Vector3((float)(Math.Cos(angle) * radius), 1200f, (float)(Math.Sin(angle) * radius));

@@ -236,7 +236,7 @@ namespace MuckReforged
 
             private static List<EntranceAudit> AuditEntrances(Transform caveRoot)
             {
-                const float runSlope = 0.5095255f;
+                const float runSlope = CaveExpansionPlan.AccessSlope;
                 List<EntranceAudit> audits = new List<EntranceAudit>(SurfaceEntrances.Count);
                 for (int index = 0; index < SurfaceEntrances.Count; index++)
                 {

@@ -20,7 +20,7 @@ internal static partial class CaveNetwork {
 			if(!TryRaycastTerrain(point+inward*distance+Vector3.up*1200f,terrainCollider,mask,out var hit))return false;
 			if(hit.point.y<=waterY+10f||Vector3.Dot(hit.normal,Vector3.up)<0.52f)return false;
 			if(distance<0f&&Mathf.Abs(hit.point.y-point.y)>-distance*0.45f)return false;
-			if(distance>=26f&&hit.point.y<point.y-distance*0.5095255f+10f+0.9f)return false;
+			if(distance>=26f&&hit.point.y<point.y-distance*CaveExpansionPlan.AccessSlope+10f+0.9f)return false;
 		}
 		return true;
 	}
@@ -60,7 +60,7 @@ internal static partial class CaveNetwork {
 		var routePoints=new List<Vector3>();
 		for(int row=0;row<rows.Length;row++) {
 			var z=rows[row];
-			var height=-Mathf.Max(0f,z)*0.5095255f;
+			var height=-Mathf.Max(0f,z)*CaveExpansionPlan.AccessSlope;
 			if(z<0f) {
 				var support=anchor.position+rotation*new Vector3(0f,0f,z);
 				if(!terrainCollider.Raycast(new Ray(support+Vector3.up*1200f,Vector3.down),out var supportHit,2400f))throw new InvalidOperationException("Entrance central lane has no original terrain support.");
@@ -156,7 +156,7 @@ internal static partial class CaveNetwork {
 			if(name.EndsWith("overview",StringComparison.Ordinal))return entrance.position+Vector3.up*4f;
 			var inward=new Vector3(-entrance.position.x,0f,-entrance.position.z).normalized;
 			float distance=name.EndsWith("outside",StringComparison.Ordinal)?18:28;
-			return entrance.position+inward*distance+Vector3.up*(1.7f-distance*0.5095255f);
+			return entrance.position+inward*distance+Vector3.up*(1.7f-distance*CaveExpansionPlan.AccessSlope);
 		}
 		// Project fixed directional targets for remaining corridor samples.
 		var lookDirection=new Vector3(-eye.x,0f,-eye.z).normalized;
@@ -165,7 +165,7 @@ internal static partial class CaveNetwork {
 	}
 
 	static void BuildSharedNetwork(Transform root,List<Transform> entrances,Material material,List<OreSlotCandidate> oreSlots) {
-		const float routeY=-102f;
+		const float routeY=CaveExpansionPlan.FloorY;
 		const float centerY=routeY+9f;
 		var center=new Vector3(0f,centerY,0f);
 		var centralOpenings=new List<CaveOpening>();
